@@ -1,0 +1,11 @@
+namespace NortaRel.Core;
+
+public enum ScreenMotionDemandLevel
+{
+    /// <summary>
+    /// Demand levels run from Idle through Interactive to Continuous.
+    /// </summary>
+    Idle,
+    Interactive,
+    Continuous,
+}
