@@ -115,7 +115,7 @@ public sealed class QualityRefreshPolicy
     }
 
     private static bool IsIntenseActivity(ContentActivity activity)
-        => activity is ContentActivity.Scroll or ContentActivity.Video;
+        => activity is ContentActivity.Scroll or ContentActivity.FullMotion;
 
     private bool IsRecentLargeTransition(long nowMs)
         => _lastLargeTransitionMs != long.MinValue

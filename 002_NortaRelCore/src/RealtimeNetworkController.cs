@@ -316,7 +316,7 @@ public sealed class RealtimeNetworkController
             : double.PositiveInfinity;
 
         var encodedFps = sample.EncodedFps;
-        var highSceneChurn = sample.Activity is ContentActivity.HighMotion or ContentActivity.SceneChange;
+        var highSceneChurn = sample.Activity == ContentActivity.FullMotion;
         var sourceChangeFps = sample.SourceChangeFps > 0 ? sample.SourceChangeFps : encodedFps;
         // Absent QP only counts as missing quality evidence once enough samples arrived.
         var qpHasEvidence = H264QpQualityPolicy.HasEnoughSamples(sample.EncoderQpSamples);
@@ -482,7 +482,7 @@ public sealed class RealtimeNetworkController
             windowFillRatio <= 0.45 &&
             lossFraction <= 0.008;
         var idleWithoutQpEvidence = !qpHasEvidence &&
-            sample.Activity == ContentActivity.Idle &&
+            sample.Activity == ContentActivity.Static &&
             sample.SentFrames == 0 &&
             sample.SentBytes == 0 &&
             sample.EncodedFps <= 0 &&

@@ -46,7 +46,7 @@ public static class StartupVisualRefinementPolicy
         }
         if (keyframePending || visualRefreshActive)
             return false;
-        if (activity is ContentActivity.Motion or ContentActivity.DeviceMotion)
+        if (activity is ContentActivity.FullMotion or ContentActivity.Scroll)
             return false;
         if (controlLossFraction > MaximumLossFraction)
             return false;
