@@ -9,9 +9,12 @@ public enum SessionVideoFallbackComponents
 	Transport = 1 << 1,
 	Decoder = 1 << 2,
 	Presenter = 1 << 3,
+	EncoderH264 = 1 << 4,
+	Blur = 1 << 5,
+	NativeBuffers = 1 << 6,
 	/// <summary>
-	/// All is the union of the four bits, value 15. It must be extended whenever a new component is
-	/// added.
+	/// All is the union of the seven bits, value 127. It must be extended whenever a new component
+	/// is added.
 	/// </summary>
-	All = Capture | Transport | Decoder | Presenter,
+	All = Capture | Transport | Decoder | Presenter | EncoderH264 | Blur | NativeBuffers,
 }

@@ -84,27 +84,27 @@ internal sealed class AudioPlaybackService : IDisposable
 
         return new AudioPlaybackTelemetrySnapshot(
             Started: _started,
-            Packets: Interlocked.Read(ref _statPacketsReceived),
-            Samples: Interlocked.Read(ref _statSamplesDecoded),
+            PacketsReceived: Interlocked.Read(ref _statPacketsReceived),
+            SamplesDecoded: Interlocked.Read(ref _statSamplesDecoded),
             DecodeErrors: Interlocked.Read(ref _statDecodeErrors),
-            TargetMs: jitter.TargetMs,
-            P95Ms: jitter.P95Ms,
-            WindowCount: jitter.WindowCount,
-            LearnedFloorMs: jitter.LearnedFloorMs,
-            LastUnderrunAgeMs: jitter.LastUnderrunAgeMs,
-            FloorHoldRemainingMs: jitter.FloorHoldRemainingMs,
-            BufferLevelMs: bufferLevelMs,
+            JitterTargetMs: jitter.TargetMs,
+            JitterP95Ms: jitter.P95Ms,
+            JitterWindowSamples: jitter.WindowCount,
+            JitterLearnedFloorMs: jitter.LearnedFloorMs,
+            JitterUnderrunAgeMs: jitter.LastUnderrunAgeMs,
+            JitterFloorHoldRemainingMs: jitter.FloorHoldRemainingMs,
+            PlaybackBufferMs: bufferLevelMs,
             PotentialUnderruns: Interlocked.Read(ref _statPotentialUnderruns),
             ConfirmedUnderruns: Interlocked.Read(ref _statConfirmedUnderruns),
             ConfirmedUnderrunBytes: Interlocked.Read(ref _statConfirmedUnderrunBytes),
-            LastConfirmedUnderrunAgeMs: Interlocked.Read(ref _lastConfirmedUnderrunTick) > 0
+            ConfirmedUnderrunAgeMs: Interlocked.Read(ref _lastConfirmedUnderrunTick) > 0
                 ? Math.Max(0, Environment.TickCount64 - Interlocked.Read(ref _lastConfirmedUnderrunTick))
                 : -1,
-            Primed: Volatile.Read(ref _playbackPrimed) != 0,
+            PlaybackPrimed: Volatile.Read(ref _playbackPrimed) != 0,
             Rebuffering: _trackingProvider?.IsRebuffering == true,
             Rebuffers: Interlocked.Read(ref _statRebuffers),
             RebufferRecoveries: Interlocked.Read(ref _statRebufferRecoveries),
-            LastRebufferAgeMs: Interlocked.Read(ref _lastRebufferTick) > 0
+            RebufferAgeMs: Interlocked.Read(ref _lastRebufferTick) > 0
                 ? Math.Max(0, Environment.TickCount64 - Interlocked.Read(ref _lastRebufferTick))
                 : -1,
             BufferOverflows: Interlocked.Read(ref _statBufferOverflows),

@@ -132,7 +132,7 @@ internal sealed partial class RtpPacer : IDisposable
         _logger = logger;
         _targetBitrateKbps = initialPacingRateKbps;
         var initialPaceRate = ComputePacingRateKbps(initialPacingRateKbps, _pacingFactor);
-        _budget = new IntervalBudget(initialPaceRate, allowNegative: false);
+        _budget = new IntervalBudget(initialPaceRate, canBuildUpUnderuse: false);
         _lastDrainTicks = Stopwatch.GetTimestamp();
     }
 
@@ -220,7 +220,7 @@ internal sealed partial class RtpPacer : IDisposable
 
     private void DrainWorkerLoop()
     {
-        using var rtpRealtimeScope = RealtimeThreadScope.Enter("Games", RealtimeThreadPriority.Highest, _logger);
+        using var rtpRealtimeScope = RealtimeThreadScope.Enter("Games", RealtimeThreadPriority.Critical, _logger);
         using var wakeWait = new RtpPacerWakeWait(_drainWake);
         _logger?.Invoke($"RtpPacer preciseWake={(wakeWait.HighResolutionAvailable ? 1 : 0)}");
         while (true)

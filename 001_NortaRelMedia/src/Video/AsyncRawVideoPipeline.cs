@@ -483,7 +483,7 @@ internal sealed class AsyncRawVideoPipeline : IDisposable
 
     private void WorkerLoop()
     {
-        using var realtime = RealtimeThreadScope.Enter("Playback", RealtimeThreadPriority.EncoderWorker);
+        using var realtime = RealtimeThreadScope.Enter("Playback", RealtimeThreadPriority.High);
         while (true)
         {
             _wake.WaitOne();

@@ -145,7 +145,7 @@ internal sealed class D3D11DecodedFrameConverter : IDisposable
         _enumerator = _videoDevice.CreateVideoProcessorEnumerator(content);
         // Output must be BGRA because the shared slot textures are created in that format.
         if ((_enumerator.CheckVideoProcessorFormat(Format.B8G8R8A8_UNorm) &
-             VideoProcessFormatSupport.Output) == 0)
+             VideoProcessorFormatSupport.Output) == 0)
         {
             throw new InvalidOperationException("Video processor cannot output BGRA.");
         }

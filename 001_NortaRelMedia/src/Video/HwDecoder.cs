@@ -68,7 +68,7 @@ public sealed unsafe partial class HwDecoder : IDisposable
     public SessionVideoFallbackComponents SessionVideoFallbackMask =>
         SafeVideoFeaturePolicy.IsSafeMode
             ? SessionVideoFallbackComponents.EncoderH264 |
-              SessionVideoFallbackComponents.DecoderH264 |
+              SessionVideoFallbackComponents.Decoder |
               SessionVideoFallbackComponents.Blur |
               SessionVideoFallbackComponents.NativeBuffers
             : SessionVideoFallbackProfile.Normalize(
@@ -77,7 +77,7 @@ public sealed unsafe partial class HwDecoder : IDisposable
         SafeVideoFeaturePolicy.IsSafeMode ||
         SessionVideoFallbackProfile.Includes(
             SessionVideoFallbackMask,
-            SessionVideoFallbackComponents.DecoderH264);
+            SessionVideoFallbackComponents.Decoder);
     public bool NativeBufferOutputEnabled =>
         SafeVideoFeaturePolicy.NativeDecoderBuffersEnabled &&
         !DecoderFallbackActive &&
@@ -287,12 +287,12 @@ public sealed unsafe partial class HwDecoder : IDisposable
         components = SessionVideoFallbackProfile.Normalize((int)components);
         if (!SessionVideoFallbackProfile.Includes(
                 components,
-                SessionVideoFallbackComponents.DecoderH264))
+                SessionVideoFallbackComponents.Decoder))
             return IsAvailable;
 
         Interlocked.Or(
             ref _sessionVideoFallbackMask,
-            (int)SessionVideoFallbackComponents.DecoderH264);
+            (int)SessionVideoFallbackComponents.Decoder);
         // The mask bit and native-buffer disable are set before the restart, so
         // NativeBufferOutputEnabled already reads false during it.
         Volatile.Write(ref _nativeBuffersDisabled, 1);
@@ -307,7 +307,7 @@ public sealed unsafe partial class HwDecoder : IDisposable
     public bool EnterSafeVideoMode(string reason) =>
         EnterSessionVideoFallback(
             SessionVideoFallbackComponents.EncoderH264 |
-            SessionVideoFallbackComponents.DecoderH264 |
+            SessionVideoFallbackComponents.Decoder |
             SessionVideoFallbackComponents.Blur |
             SessionVideoFallbackComponents.NativeBuffers,
             reason);
@@ -319,13 +319,13 @@ public sealed unsafe partial class HwDecoder : IDisposable
         components = SessionVideoFallbackProfile.Normalize((int)components);
         if (!SessionVideoFallbackProfile.Includes(
                 components,
-                SessionVideoFallbackComponents.DecoderH264))
+                SessionVideoFallbackComponents.Decoder))
             return IsAvailable;
 
         // Clears only the decoder bit; other components in the mask are kept.
         Interlocked.And(
             ref _sessionVideoFallbackMask,
-            unchecked((int)~SessionVideoFallbackComponents.DecoderH264));
+            unchecked((int)~SessionVideoFallbackComponents.Decoder));
         Volatile.Write(ref _nativeBuffersDisabled, 0);
         lock (_lock)
         {

@@ -73,7 +73,7 @@ public sealed class HwEncoder : IDisposable
     public int ContentHeight => _contentHeight;
     public int ContentOffsetX => _contentOffsetX;
     public int ContentOffsetY => _contentOffsetY;
-    public VideoScalerMode ScalerMode => VideoScalerMode.ZeroCopy;
+    public VideoScalerMode ScalerMode => VideoScalerMode.DirectCopy;
     public string ScalerName => "zero-copy";
     public long LastConvertTicks { get; private set; }
     public long LastCodecTicks { get; private set; }
@@ -81,7 +81,7 @@ public sealed class HwEncoder : IDisposable
     public double LastCodecMilliseconds => LastCodecTicks * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
     public VisualFrameSignature? LastEncodedVisualSignature { get; private set; }
     public double AverageEncodedQp => _qpWindow.Snapshot().AverageQp;
-    public int EncodedQpSamples => _qpWindow.Snapshot().SampleCount;
+    public int EncodedQpSamples => _qpWindow.Snapshot().Samples;
 
     private static void Log(string msg)
     {
@@ -226,7 +226,7 @@ public sealed class HwEncoder : IDisposable
                 return false;
             }
 
-            VideoScalerMode mode = VideoScalerMode.ZeroCopy;
+            VideoScalerMode mode = VideoScalerMode.DirectCopy;
 
             // Any previous native state is released only after all new allocations succeed. A
             // failure partway leaves the earlier fields untouched.

@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using NortaRel.Core.Logging;
 using NortaRel.Network.Nat;
 
 namespace NortaRel.Network.Signaling;
@@ -23,4 +22,5 @@ internal readonly record struct TcpPunchResult(
     TcpPunchPhases Phases,
     NatPortMapping.Result? NatMapping = null,
     int NatMappedLocalPort = 0,              // 0 = porta aleatória do socket
-    int Attempt = 0);                        // índice da tentativa no ciclo retry
+    int Attempt = 0,                         // índice da tentativa no ciclo retry
+    string Mode = "");                       // modo do plano de punch (ex.: "sequential")

@@ -1,0 +1,85 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using NortaRel.Network.Nat;
+
+namespace NortaRel.Tests.Network;
+
+/// <summary>
+/// Drives UPnPService after SSDP discovery against an HttpListener on 127.0.0.1; no multicast is
+/// sent. The steps past discovery are private, so they are reached by reflection.
+/// </summary>
+public class UPnPServiceTests
+{
+    private const string ServiceType = "urn:schemas-upnp-org:service:WANIPConnection:1";
+
+    [Theory]
+    [InlineData(200, true)]
+    [InlineData(500, false)]
+    public async Task AddPortMapping_PostsSoapAndSucceedsOnlyOn2xx(int status, bool expected)
+    {
+        using var listener = StartListener(out string baseUrl);
+        var request = Task.Run(async () =>
+        {
+            var ctx = await listener.GetContextAsync();
+            string body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+            string? action = ctx.Request.Headers["SOAPAction"];
+            ctx.Response.StatusCode = status;
+            ctx.Response.Close();
+            return (action, body);
+        });
+
+        var endpoint = Activator.CreateInstance(
+            typeof(UPnPService).GetNestedType("IgdEndpoint", BindingFlags.NonPublic)!,
+            baseUrl + "/ctl", ServiceType, IPAddress.Loopback)!;
+        object? ok = await CallPrivate("AddPortMappingAsync", endpoint, "192.168.1.10", 5000, 443, "A&B", "TCP");
+        var (action, body) = await request;
+
+        Assert.Equal(expected, ok);
+        Assert.Equal($"\"{ServiceType}#AddPortMapping\"", action);
+        Assert.Contains("<NewExternalPort>443</NewExternalPort><NewProtocol>TCP</NewProtocol>" +
+            "<NewInternalPort>5000</NewInternalPort><NewInternalClient>192.168.1.10</NewInternalClient>", body);
+        Assert.Contains("<NewPortMappingDescription>A&amp;B</NewPortMappingDescription>", body);
+    }
+
+    [Fact]
+    public async Task DeviceDescription_LocationOffTheLanIsNeverFetched()
+    {
+        using var listener = StartListener(out string baseUrl);
+        var request = listener.GetContextAsync();
+
+        object? endpoint = await CallPrivate("FetchControlEndpointAsync", baseUrl + "/desc.xml", IPAddress.Loopback);
+
+        Assert.Null(endpoint);
+        Assert.False(request.IsCompleted);
+    }
+
+    [Theory]
+    [InlineData("<NewExternalIPAddress> 203.0.113.7 </NewExternalIPAddress>", "203.0.113.7")]
+    [InlineData("<NewExternalIPAddress>192.168.0.1</NewExternalIPAddress>", null)]
+    [InlineData("<NewExternalIPAddress>100.64.1.1</NewExternalIPAddress>", null)]
+    [InlineData("<NewExternalIPAddress>not-an-ip</NewExternalIPAddress>", null)]
+    public void ExternalIp_OnlyAPublicIPv4FromTheRouterIsKept(string xml, string? expected)
+        => Assert.Equal(expected, UPnPService.ParseExternalIpAddress(xml)?.ToString());
+
+    private static HttpListener StartListener(out string baseUrl)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        baseUrl = $"http://127.0.0.1:{port}";
+        var listener = new HttpListener();
+        listener.Prefixes.Add(baseUrl + "/");
+        listener.Start();
+        return listener;
+    }
+
+    private static async Task<object?> CallPrivate(string method, params object[] args)
+    {
+        var task = (Task)typeof(UPnPService).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!
+            .Invoke(null, args)!;
+        await task;
+        return task.GetType().GetProperty("Result")!.GetValue(task);
+    }
+}
