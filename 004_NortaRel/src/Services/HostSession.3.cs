@@ -45,7 +45,7 @@ internal sealed partial class HostSession : IDisposable
         bool viewerPausedSeen = false;
         var lastCaptureRecoverySw = Stopwatch.StartNew();
         int hostRecoveryAttempts = 0;
-        var stallRecoveryProgress = new HostCaptureRecoveryProgress();
+        var stallRecoveryProgress = new CaptureRecoveryStabilityTracker();
         // Stall-recovery cooldown in milliseconds: doubles after each recovery up to 12000 and
         // returns to 1500 when frames are sustained again.
         int hostStallCooldownMs = 1500;
@@ -482,7 +482,7 @@ internal sealed partial class HostSession : IDisposable
                         lastVideoAdmissionSw.Restart();
                         // True once frames are sustained after a stall episode; attempts and
                         // cooldown then go back to their starting values.
-                        if (stallRecoveryProgress.ObserveFrame(hostRecoveryAttempts, Environment.TickCount64))
+                        if (hostRecoveryAttempts > 0 && stallRecoveryProgress.ObserveHealthyCapture(Environment.TickCount64))
                         {
                             Log($"StreamLoop: episodio de stall encerrado apos {hostRecoveryAttempts} tentativa(s) — frames sustentados");
                             hostRecoveryAttempts = 0;
