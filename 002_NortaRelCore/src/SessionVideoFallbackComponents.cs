@@ -17,4 +17,9 @@ public enum SessionVideoFallbackComponents
 	/// is added.
 	/// </summary>
 	All = Capture | Transport | Decoder | Presenter | EncoderH264 | Blur | NativeBuffers,
+	/// <summary>
+	/// The persistent safe-video profile: the set the decoder's safe video mode enters (H.264
+	/// encoder, decoder, blur and native buffers). A preset, not a component of its own.
+	/// </summary>
+	ProductionSafe = EncoderH264 | Decoder | Blur | NativeBuffers,
 }

@@ -38,14 +38,14 @@ namespace NortaRel.Views
             => SessionVideoFallbackProfile.Includes(SessionVideoFallbackMask, SessionVideoFallbackComponents.Transport);
 
         bool DecoderFallbackActive
-            => SessionVideoFallbackProfile.Includes(SessionVideoFallbackMask, SessionVideoFallbackComponents.NativeBufferDecoder);
+            => SessionVideoFallbackProfile.Includes(SessionVideoFallbackMask, SessionVideoFallbackComponents.Decoder);
 
         /// <summary>
         /// True when either the decoder or the GPU presenter component is in fallback.
         /// </summary>
         bool DecoderPresenterFallbackActive
             => DecoderFallbackActive ||
-               SessionVideoFallbackProfile.Includes(SessionVideoFallbackMask, SessionVideoFallbackComponents.GpuPresenter);
+               SessionVideoFallbackProfile.Includes(SessionVideoFallbackMask, SessionVideoFallbackComponents.Presenter);
 
         /// <summary>
         /// Builds one telemetry record from snapshots taken up front. Counters that were never set
@@ -300,18 +300,18 @@ namespace NortaRel.Views
 
             // Apply changed component policies without interrupting already healthy media
             // unless the new component necessarily requires a full decoder/device switch.
-            if (SessionVideoFallbackProfile.Includes(components, SessionVideoFallbackComponents.NativeBufferDecoder))
+            if (SessionVideoFallbackProfile.Includes(components, SessionVideoFallbackComponents.Decoder))
             {
                 lock (_decoderLock)
                     _decoder?.EnterSessionVideoFallback(components, normalizedReason);
             }
-            else if (SessionVideoFallbackProfile.Includes(components, SessionVideoFallbackComponents.GpuPresenter))
+            else if (SessionVideoFallbackProfile.Includes(components, SessionVideoFallbackComponents.Presenter))
             {
                 lock (_decoderLock)
                     _decoder?.DisableGpuOutput();
             }
 
-            if (SessionVideoFallbackProfile.Includes(components, SessionVideoFallbackComponents.GpuPresenter))
+            if (SessionVideoFallbackProfile.Includes(components, SessionVideoFallbackComponents.Presenter))
             {
                 // The flag is set before the dispose is queued, so it is already set while the
                 // presenter still exists on the UI thread.
@@ -357,7 +357,7 @@ namespace NortaRel.Views
             var safeModeEpoch = _peer.CurrentSessionEpoch;
             if (SessionVideoFallbackProfile.Includes(
                     components,
-                    SessionVideoFallbackComponents.CaptureCompatibility))
+                    SessionVideoFallbackComponents.Capture))
             {
                 RequestVideoProducerRecovery(
                     "runtime_capture_silent",
@@ -560,7 +560,7 @@ namespace NortaRel.Views
 
             // Only a restored native buffer decoder component needs the decoder itself to switch
             // back.
-            if (SessionVideoFallbackProfile.Includes(restored, SessionVideoFallbackComponents.NativeBufferDecoder))
+            if (SessionVideoFallbackProfile.Includes(restored, SessionVideoFallbackComponents.Decoder))
             {
                 lock (_decoderLock)
                     _decoder?.LeaveSessionVideoFallback(restored, reason);

@@ -237,7 +237,7 @@ public partial class ViewerWindow : Window
     {
         using var decodeThreadScope = RealtimeThreadScope.Enter(
             "Playback",
-            RealtimeThreadPriority.AboveNormal,
+            RealtimeThreadPriority.High,
             Log);
 
         while (Volatile.Read(in _decodeStopping) == 0)

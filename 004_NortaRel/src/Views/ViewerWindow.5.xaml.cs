@@ -68,7 +68,7 @@ namespace NortaRel.Views
 
                     switch (StartupVideoRecoveryPolicy.Evaluate(startupSample))
                     {
-                        case StartupVideoRecoveryAction.SendRemoteCaptureRecovery:
+                        case StartupVideoRecoveryAction.RequestRemoteRecovery:
                             if (TryAdmitStartupRemoteRecovery(now))
                             {
                                 // Time spent waiting since the control channel opened, or the
@@ -238,13 +238,13 @@ namespace NortaRel.Views
                             }
                             break;
 
-                        case StartupVideoRecoveryAction.EnableFallbackProfile:
+                        case StartupVideoRecoveryAction.EnterSafeMode:
                             if (Interlocked.CompareExchange(ref _startupSafeModeTriggered, 1, 0) == 0)
                             {
                                 // 0 rendered frames, since this path only runs before the first
                                 // render.
                                 ActivateSessionVideoFallback(
-                                    SessionVideoFallbackComponents.Conservative,
+                                    SessionVideoFallbackComponents.All,
                                     "startup_recovery_exhausted_stage_" + startupStage,
                                     0);
                             }
@@ -356,7 +356,7 @@ namespace NortaRel.Views
                 if (!DecisionStillCurrent())
                     return;
 
-                if (action == VideoStallAction.Healthy)
+                if (action == VideoStallAction.None)
                 {
                     // Backoff resets only when control is fresh (8000 ms or less) and no input
                     // waits on a frame. Otherwise the PLI cooldown keeps growing.
@@ -373,7 +373,7 @@ namespace NortaRel.Views
                     return;
                 }
 
-                if (action == VideoStallAction.FlushKeyframe)
+                if (action == VideoStallAction.RestartDecoderSoftware)
                 {
                     // Stage 1 of the runtime ladder runs once. The compare-exchange from 0 keeps
                     // concurrent passes from restarting the decoder twice.
@@ -414,7 +414,7 @@ namespace NortaRel.Views
                     return;
                 }
 
-                if (action == VideoStallAction.SafeMode)
+                if (action == VideoStallAction.EnterSafeMode)
                 {
                     // Acts only when the stage was below 2, so the fallback is activated once per
                     // ladder.
@@ -452,7 +452,7 @@ namespace NortaRel.Views
                     return;
                 }
 
-                if (action == VideoStallAction.ProducerRecovery)
+                if (action == VideoStallAction.RecoverVideoProducer)
                 {
                     if (!DecisionStillCurrent())
                         return;
@@ -774,7 +774,7 @@ namespace NortaRel.Views
                         await _peer.SendJsonAsync(new ResumeMsg
                         {
                             reason = "network_transition",
-                            appVersion = AppVersion.AppVersionText
+                            appVersion = BuildInfo.Version
                         });
                     }
 
@@ -930,7 +930,7 @@ namespace NortaRel.Views
                             _qualityTelemetry.Event(
                                 "transport_escalation",
                                 $"reason=network_probe_failed target=any ice={iceState} control={controlAlive}");
-                            TransportDiagnostics.RecordConnectionEvent(
+                            AnomalyTelemetryRecorder.Record(
                                 "network_probe_failed",
                                 "target=any category=local_p2p_escape_hatch allowed_after_relay=1");
                             _peer.RemoveRendezvousDescribedTransport(_peer.RemoteSessionId);
@@ -949,7 +949,7 @@ namespace NortaRel.Views
                     if (transition.InputIdleSent)
                     {
                         transition.ResumeSent = true;
-                        _ = _peer.SendJsonAsync(new ResumeMsg { reason = "network_transition", appVersion = AppVersion.AppVersionText });
+                        _ = _peer.SendJsonAsync(new ResumeMsg { reason = "network_transition", appVersion = BuildInfo.Version });
                         _peer.RequestKeyframe();
                         await Task.Run(async () =>
                         {
