@@ -7,7 +7,7 @@ public static class ReconnectBudgetPolicy
 {
     /// <summary>
     /// A rapid attempt (the short part of the backoff) to a remote that reported ready gets the
-    /// modest rapid deadline: 5.5 s, or 9.5 s when the path that died was TCP-family. The peer's
+    /// modest rapid deadline: 5.5 s, or 9.5 s when the path that died was TCP. The peer's
     /// last proven connect time, times 1.5 plus 3 s, stretches it, never past the full window.
     /// Any other attempt gets the full window of <see cref="ConnectRetryPolicy"/>, itself learned
     /// from the same connect time.
