@@ -55,6 +55,43 @@ public class RTPPacket
     }
 
     public ArraySegment<byte> GetPayloadSegment() => new(Payload);
+
+    public int GetPayloadLength() => Payload.Length;
+
+    /// <summary>A copy of the payload.</summary>
+    public byte[] GetPayloadBytes() => Payload.ToArray();
+
+    /// <summary>
+    /// Reads a two-byte value from the one-byte-header extension element <paramref name="id"/>
+    /// (RFC 8285 §4.2: profile 0xBEDE, each element an ID/length byte then length+1 bytes). False
+    /// when there is no such extension block, no element with that id, or the element is not two
+    /// bytes long.
+    /// </summary>
+    public bool TryGetOneByteExtensionUInt16(int id, out ushort value)
+    {
+        value = 0;
+        var ext = Header.ExtensionPayload;
+        if (Header.HeaderExtensionFlag != 1 || Header.ExtensionProfile != 0xBEDE || ext is null)
+            return false;
+        int i = 0;
+        while (i < ext.Length)
+        {
+            int elementId = ext[i] >> 4;
+            // A zero byte is padding; ID 15 stops the parse (RFC 8285 §4.2).
+            if (elementId == 0) { i++; continue; }
+            if (elementId == 15) return false;
+            int length = (ext[i] & 0x0F) + 1;
+            if (i + 1 + length > ext.Length) return false;
+            if (elementId == id)
+            {
+                if (length != 2) return false;
+                value = BinaryPrimitives.ReadUInt16BigEndian(ext.AsSpan(i + 1));
+                return true;
+            }
+            i += 1 + length;
+        }
+        return false;
+    }
 }
 
 /// <summary>RTP header fields (RFC 3550 §5.1); flags are 0 or 1.</summary>
