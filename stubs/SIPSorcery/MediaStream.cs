@@ -8,17 +8,14 @@ public class MediaStream
 {
     private readonly RTPChannel _rtpChannel;
 
-    public SDPMediaTypesEnum MediaType { get; }
-
     /// <summary>The track this side sends, once added.</summary>
     public MediaStreamTrack? LocalTrack { get; internal set; }
 
     /// <summary>Raise events for RTP header extensions other than the ones the stream uses itself.</summary>
     public bool EnableGenericRtpHeaderExtensionEvents { get; set; } = true;
 
-    internal MediaStream(SDPMediaTypesEnum mediaType, RTPChannel rtpChannel)
+    internal MediaStream(RTPChannel rtpChannel)
     {
-        MediaType = mediaType;
         _rtpChannel = rtpChannel;
     }
 
@@ -29,7 +26,7 @@ public class MediaStream
 /// <summary>The audio stream of a peer connection.</summary>
 public class AudioStream : MediaStream
 {
-    internal AudioStream(RTPChannel rtpChannel) : base(SDPMediaTypesEnum.audio, rtpChannel)
+    internal AudioStream(RTPChannel rtpChannel) : base(rtpChannel)
     {
     }
 }
@@ -46,7 +43,7 @@ public class VideoStream : MediaStream
     /// <summary>How long the reorder buffer waits for a missing packet; null while there is no buffer.</summary>
     public TimeSpan? ReorderBufferTimeout { get; private set; }
 
-    internal VideoStream(RTPChannel rtpChannel) : base(SDPMediaTypesEnum.video, rtpChannel)
+    internal VideoStream(RTPChannel rtpChannel) : base(rtpChannel)
     {
     }
 

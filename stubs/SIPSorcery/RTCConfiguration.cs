@@ -7,10 +7,6 @@ public class RTCIceServer
 {
     /// <summary>The server's URL(s), e.g. "stun:stun.example:3478"; several may be comma-separated.</summary>
     public string urls { get; set; } = string.Empty;
-
-    public string? username { get; set; }
-
-    public string? credential { get; set; }
 }
 
 /// <summary>Configuration of a new peer connection.</summary>

@@ -42,8 +42,6 @@ public class ChecklistEntry
     /// <summary>The remote side checked this pair first (a triggered check).</summary>
     public bool ReceivedBindingRequest { get; set; }
 
-    public bool Nominated { get; set; }
-
     /// <param name="controlling">Whether the local agent is controlling, which picks G and D in the pair priority.</param>
     public ChecklistEntry(RTCIceCandidate localCandidate, RTCIceCandidate remoteCandidate, bool controlling)
     {
