@@ -170,7 +170,7 @@ public class RTCPeerConnection : IDisposable
             var sdp = NewSessionDescription();
             int mid = 0;
             foreach (var track in _localTracks)
-                sdp.Media.Add(TrackAnnouncement(track, track.Capabilities, track.StreamStatus,
+                sdp.Media.Add(TrackAnnouncement(track, OfferedFormats(track), track.StreamStatus,
                     (mid++).ToString(CultureInfo.InvariantCulture), "actpass", track.HeaderExtensions.Values));
             if (_dataChannels.Count > 0)
                 sdp.Media.Add(ApplicationAnnouncement((mid++).ToString(CultureInfo.InvariantCulture), "actpass"));
@@ -508,24 +508,28 @@ public class RTCPeerConnection : IDisposable
         });
         m.Lines.Add("a=rtcp-mux");
 
-        var all = new List<SDPAudioVideoMediaFormat>(formats);
-        // RFC 4733 telephone events go with audio unless the track leaves them out.
-        if (track.Kind == SDPMediaTypesEnum.audio && !track.NoDtmfSupport &&
-            !all.Any(f => string.Equals(f.Name, "telephone-event", StringComparison.OrdinalIgnoreCase)))
-        {
-            int id = 101;
-            while (all.Any(f => f.ID == id)) id++;
-            all.Add(new SDPAudioVideoMediaFormat(SDPMediaTypesEnum.audio, id, "telephone-event", 8000, 1, "0-16"));
-        }
-        foreach (var format in all)
+        foreach (var format in formats)
         {
             m.Formats.Add(format.ID.ToString(CultureInfo.InvariantCulture));
             m.Lines.Add(string.Create(CultureInfo.InvariantCulture, $"a=rtpmap:{format.ID} {format.Rtpmap}"));
             if (!string.IsNullOrEmpty(format.Fmtp))
                 m.Lines.Add(string.Create(CultureInfo.InvariantCulture, $"a=fmtp:{format.ID} {format.Fmtp}"));
         }
-        m.Lines.Add(string.Create(CultureInfo.InvariantCulture, $"a=ssrc:{track.Ssrc} cname:{_iceUfrag}"));
         return m;
+    }
+
+    /// <summary>The track's formats, with RFC 4733 telephone events added to audio unless the track leaves them out.</summary>
+    private static List<SDPAudioVideoMediaFormat> OfferedFormats(MediaStreamTrack track)
+    {
+        var formats = new List<SDPAudioVideoMediaFormat>(track.Capabilities);
+        if (track.Kind == SDPMediaTypesEnum.audio && !track.NoDtmfSupport &&
+            !formats.Any(f => string.Equals(f.Name, "telephone-event", StringComparison.OrdinalIgnoreCase)))
+        {
+            int id = 101;
+            while (formats.Any(f => f.ID == id)) id++;
+            formats.Add(new SDPAudioVideoMediaFormat(SDPMediaTypesEnum.audio, id, "telephone-event", 8000, 1, "0-16"));
+        }
+        return formats;
     }
 
     private SDPMediaAnnouncement ApplicationAnnouncement(string mid, string setup)
