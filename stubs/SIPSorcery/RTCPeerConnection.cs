@@ -74,11 +74,11 @@ public class RTCPeerConnection : IDisposable
     /// <summary>Largest video frame, in bytes, reconstructed from RTP; larger frames are dropped.</summary>
     public int MaxReconstructedVideoFrameSize { get; set; } = 1024 * 1024;
 
-    /// <summary>The remote endpoint video is sent to; null while no path is selected.</summary>
-    public IPEndPoint? VideoDestinationEndPoint { get; private set; }
+    /// <summary>The remote endpoint video is sent to; null while no path is selected (always, here).</summary>
+    public IPEndPoint? VideoDestinationEndPoint { get; }
 
-    /// <summary>The remote endpoint audio is sent to; null while no path is selected.</summary>
-    public IPEndPoint? AudioDestinationEndPoint { get; private set; }
+    /// <summary>The remote endpoint audio is sent to; null while no path is selected (always, here).</summary>
+    public IPEndPoint? AudioDestinationEndPoint { get; }
 
 #pragma warning disable CS0067 // Raised by the transport this stand-in does not have.
     /// <summary>A local candidate was gathered.</summary>
@@ -363,34 +363,19 @@ public class RTCPeerConnection : IDisposable
     /// <exception cref="InvalidOperationException">The connection is closed.</exception>
     public void SendRtpRaw(SDPMediaTypesEnum mediaType, byte[] payload, uint timestamp, int markerBit,
         int payloadTypeID, ushort seqNum, uint syncSourceOverride = 0, bool overrideCanAssignAtEptId = true)
-    {
-        _ = DestinationFor(mediaType);
-    }
+        => EnsureOpen();
 
     /// <summary>Sends an encoded audio sample of <paramref name="durationRtpUnits"/>; dropped with no selected path.</summary>
     /// <exception cref="InvalidOperationException">The connection is closed.</exception>
-    public void SendAudio(uint durationRtpUnits, byte[] sample)
-    {
-        _ = DestinationFor(SDPMediaTypesEnum.audio);
-    }
+    public void SendAudio(uint durationRtpUnits, byte[] sample) => EnsureOpen();
 
     /// <summary>Sends an RTCP feedback message; dropped with no selected path.</summary>
     /// <exception cref="InvalidOperationException">The connection is closed.</exception>
-    public void SendRtcpFeedback(SDPMediaTypesEnum mediaType, RTCPFeedback feedback)
-    {
-        if (DestinationFor(mediaType) is null)
-            return;
-        _ = feedback.GetBytes();
-    }
+    public void SendRtcpFeedback(SDPMediaTypesEnum mediaType, RTCPFeedback feedback) => EnsureOpen();
 
     /// <summary>Sends TWCC feedback; dropped with no selected path.</summary>
     /// <exception cref="InvalidOperationException">The connection is closed.</exception>
-    public void SendRtcpTWCCFeedback(SDPMediaTypesEnum mediaType, RTCPTWCCFeedback feedback)
-    {
-        if (DestinationFor(mediaType) is null)
-            return;
-        _ = feedback.GetBytes();
-    }
+    public void SendRtcpTWCCFeedback(SDPMediaTypesEnum mediaType, RTCPTWCCFeedback feedback) => EnsureOpen();
 
     /// <summary>
     /// Closes the connection: the data channels close, then ICE, signalling and the connection
@@ -405,8 +390,6 @@ public class RTCPeerConnection : IDisposable
                 return;
             signalingState = RTCSignalingState.closed;
             channels = _dataChannels.ToArray();
-            VideoDestinationEndPoint = null;
-            AudioDestinationEndPoint = null;
         }
         foreach (var channel in channels)
             channel.close();
@@ -418,13 +401,10 @@ public class RTCPeerConnection : IDisposable
 
     public void Dispose() => close();
 
-    private IPEndPoint? DestinationFor(SDPMediaTypesEnum mediaType)
+    /// <summary>Sends have no path to go out on here; a send on a closed connection throws.</summary>
+    private void EnsureOpen()
     {
-        lock (_sync)
-        {
-            ThrowIfClosed();
-            return mediaType == SDPMediaTypesEnum.audio ? AudioDestinationEndPoint : VideoDestinationEndPoint;
-        }
+        lock (_sync) ThrowIfClosed();
     }
 
     private void ThrowIfClosed()
