@@ -8,7 +8,7 @@ namespace SIPSorcery.Net;
 public class RTPChannel
 {
     /// <summary>Local UDP port RTP is bound to; 0 while no socket is bound.</summary>
-    public int RTPPort { get; protected set; }
+    public int RTPPort { get; }
 
     /// <summary>Send on the caller's thread instead of queuing to a send loop.</summary>
     public bool UseSynchronousSend { get; set; }
@@ -63,7 +63,6 @@ public class RtpIceChannel : RTPChannel
     private readonly object _sync = new();
     private readonly List<RTCIceCandidate> _remoteCandidates = new();
     private readonly List<ChecklistEntry> _checklist = new();
-    private readonly HashSet<long> _openTcpTraversalWindows = new();
     private long _nextTcpTraversalWindow;
 
     /// <summary>Local candidates gathered so far.</summary>
@@ -81,46 +80,37 @@ public class RtpIceChannel : RTPChannel
         get { lock (_sync) return _checklist.ToArray(); }
     }
 
-    /// <summary>The pair ICE selected, or null before nomination.</summary>
-    public ChecklistEntry? NominatedEntry { get; private set; }
+    /// <summary>The pair ICE selected, or null before nomination (always, here: no check is sent).</summary>
+    public ChecklistEntry? NominatedEntry { get; }
 
     public RTCIceGatheringState IceGatheringState { get; private set; } = RTCIceGatheringState.@new;
 
     public RTCIceConnectionState IceConnectionState { get; private set; } = RTCIceConnectionState.@new;
 
     /// <summary>Local port of the direct-TCP listener; 0 while none is bound.</summary>
-    public int DirectTcpPort { get; private set; }
+    public int DirectTcpPort { get; }
 
     /// <summary>Bytes queued on the direct-TCP path, priority traffic included.</summary>
-    public long DirectTcpQueuedBytes { get; private set; }
+    public long DirectTcpQueuedBytes { get; }
 
     /// <summary>Bytes of priority (non-media) traffic among <see cref="DirectTcpQueuedBytes"/>.</summary>
-    public long DirectTcpPriorityQueuedBytes { get; private set; }
+    public long DirectTcpPriorityQueuedBytes { get; }
 
     /// <summary>Age in ms of the oldest queued direct-TCP packet; 0 when the queue is empty.</summary>
-    public double DirectTcpQueueAgeMs { get; private set; }
+    public double DirectTcpQueueAgeMs { get; }
 
-    public long DirectTcpDroppedPackets { get; private set; }
+    public long DirectTcpDroppedPackets { get; }
 
-    public long DirectTcpSendFailures { get; private set; }
+    public long DirectTcpSendFailures { get; }
 
     /// <summary>TCP pairs nominated early, inside a TCP traversal window.</summary>
-    public int DirectTcpFastNominations { get; private set; }
-
-    /// <summary>Set once the application has seen traffic over the nominated path.</summary>
-    public bool DirectPathConfirmed { get; private set; }
-
-    /// <summary>True while a TCP traversal window is open.</summary>
-    public bool TcpTraversalWindowOpen
-    {
-        get { lock (_sync) return _openTcpTraversalWindows.Count > 0; }
-    }
+    public int DirectTcpFastNominations { get; }
 
     /// <summary>Raised on each gathering state change.</summary>
-    public event Action<RTCIceGatheringState>? OnIceGatheringStateChange;
+    internal event Action<RTCIceGatheringState>? OnIceGatheringStateChange;
 
     /// <summary>Raised on each connection state change.</summary>
-    public event Action<RTCIceConnectionState>? OnIceConnectionStateChange;
+    internal event Action<RTCIceConnectionState>? OnIceConnectionStateChange;
 
     /// <summary>
     /// Starts gathering. With no interface bound there is nothing to gather on, so gathering goes
@@ -162,52 +152,31 @@ public class RtpIceChannel : RTPChannel
             _remoteCandidates.Clear();
             _checklist.Clear();
         }
-        NominatedEntry = null;
-        DirectPathConfirmed = false;
     }
 
-    internal void Close()
-    {
-        lock (_sync) _openTcpTraversalWindows.Clear();
-        SetConnectionState(RTCIceConnectionState.closed);
-    }
+    internal void Close() => SetConnectionState(RTCIceConnectionState.closed);
 
     /// <summary>
-    /// Opens a TCP traversal window: while one is open, ICE may nominate a TCP pair as soon as it
-    /// succeeds. Returns the window's token for <see cref="X_EndTcpTraversalWindow"/>.
+    /// Opens a TCP traversal window, during which ICE may nominate a TCP pair as soon as it
+    /// succeeds, and returns its token for <see cref="X_EndTcpTraversalWindow"/>. No checks run
+    /// here, so the window changes nothing.
     /// </summary>
-    public long X_BeginTcpTraversalWindow()
-    {
-        lock (_sync)
-        {
-            var token = ++_nextTcpTraversalWindow;
-            _openTcpTraversalWindows.Add(token);
-            return token;
-        }
-    }
+    public long X_BeginTcpTraversalWindow() => Interlocked.Increment(ref _nextTcpTraversalWindow);
 
     /// <summary>
     /// Closes the window <paramref name="token"/> names, at once or after <paramref name="graceMs"/>
-    /// so ICE can still pick up a TCP path the punch just opened. Unknown tokens are ignored.
+    /// so ICE can still pick up a TCP path a punch just opened. No checks run here: nothing to do.
     /// </summary>
     public void X_EndTcpTraversalWindow(long token, int graceMs)
     {
-        if (graceMs <= 0)
-        {
-            lock (_sync) _openTcpTraversalWindows.Remove(token);
-            return;
-        }
-        _ = Task.Delay(graceMs).ContinueWith(_ =>
-        {
-            lock (_sync) _openTcpTraversalWindows.Remove(token);
-        }, TaskScheduler.Default);
     }
 
-    /// <summary>Records that the application has seen traffic over the nominated path.</summary>
+    /// <summary>
+    /// Tells ICE the application saw traffic over the nominated path, so it stops probing others.
+    /// No path is nominated here: nothing to do.
+    /// </summary>
     public void X_ConfirmDirectPath()
     {
-        if (NominatedEntry is not null)
-            DirectPathConfirmed = true;
     }
 
     private void SetGatheringState(RTCIceGatheringState state)
