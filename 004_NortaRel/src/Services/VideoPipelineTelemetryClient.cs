@@ -22,6 +22,9 @@ internal static class VideoPipelineTelemetryClient
     private const int MinimumSendSpacingMs = 500;
     private const int MaximumRetryDelayMs = 5000;
 
+    /// <summary>Where reports are posted; the peer ID is appended.</summary>
+    internal static string Endpoint { get; set; } = "https://nortarel.example/api/video-pipeline-telemetry/";
+
     private static readonly HttpClient Http = ResilientHttp.Create(TimeSpan.FromSeconds(5));
     private static readonly ConcurrentDictionary<string, byte> Sent =
         new(StringComparer.Ordinal);
@@ -137,8 +140,7 @@ internal static class VideoPipelineTelemetryClient
             // twice.
             using var request = new HttpRequestMessage(
                 HttpMethod.Post,
-                "https://nortarel.example/api/video-pipeline-telemetry/" +
-                Uri.EscapeDataString(report.PeerId))
+                Endpoint + Uri.EscapeDataString(report.PeerId))
             {
                 Content = JsonContent.Create(report.Snapshot)
             };
