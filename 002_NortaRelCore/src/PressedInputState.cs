@@ -197,6 +197,83 @@ internal sealed class PressedInputState
     }
 
     /// <summary>
+    /// For a "*_down" action whose button is already held, clears that button and returns the
+    /// stored position and viewport, so the caller can release it before pressing it again.
+    /// Returns false for a button not held and for actions that name no button.
+    /// </summary>
+    public bool TryTakeStaleButtonDown(string action, out int x, out int y, out int viewportWidth, out int viewportHeight)
+    {
+        lock (_gate)
+        {
+            x = _x;
+            y = _y;
+            viewportWidth = _viewportWidth;
+            viewportHeight = _viewportHeight;
+            switch (action)
+            {
+                case "left_down" when _leftPressed: _leftPressed = false; return true;
+                case "right_down" when _rightPressed: _rightPressed = false; return true;
+                case "middle_down" when _middlePressed: _middlePressed = false; return true;
+                case "x1_down" when _x1Pressed: _x1Pressed = false; return true;
+                case "x2_down" when _x2Pressed: _x2Pressed = false; return true;
+                default: return false;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Takes out the buttons and modifier keys held here that the caller reports physically up,
+    /// and returns them with the current position and viewport. Buttons and modifiers reported
+    /// down, and every non-modifier key, stay held.
+    /// </summary>
+    public PressedInputSnapshot TakePhysicallyReleasedInputs(
+        bool leftDown,
+        bool rightDown,
+        bool middleDown,
+        bool x1Down,
+        bool x2Down,
+        bool shiftDown,
+        bool ctrlDown,
+        bool altDown,
+        bool windowsDown)
+    {
+        lock (_gate)
+        {
+            // Each modifier counts with both of its left and right codes.
+            var keys = _keys
+                .Where(key => key switch
+                {
+                    0x10 or 0xA0 or 0xA1 => !shiftDown,
+                    0x11 or 0xA2 or 0xA3 => !ctrlDown,
+                    0x12 or 0xA4 or 0xA5 => !altDown,
+                    0x5B or 0x5C => !windowsDown,
+                    _ => false,
+                })
+                .OrderBy(key => key)
+                .ToArray();
+            var snapshot = new PressedInputSnapshot(
+                keys,
+                _leftPressed && !leftDown,
+                _rightPressed && !rightDown,
+                _middlePressed && !middleDown,
+                _x1Pressed && !x1Down,
+                _x2Pressed && !x2Down,
+                _x,
+                _y,
+                _viewportWidth,
+                _viewportHeight);
+            foreach (var key in keys)
+                _keys.Remove(key);
+            _leftPressed &= leftDown;
+            _rightPressed &= rightDown;
+            _middlePressed &= middleDown;
+            _x1Pressed &= x1Down;
+            _x2Pressed &= x2Down;
+            return snapshot;
+        }
+    }
+
+    /// <summary>
     /// Same reset as TakeAndClear without building a snapshot; position and viewport are kept.
     /// </summary>
     public void Clear()

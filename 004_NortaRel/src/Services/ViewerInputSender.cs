@@ -451,7 +451,7 @@ internal sealed class ViewerInputSender : IDisposable
             var result = _queue.OfferCoalescibleHigh("scroll", scrollMsg, MergeConsecutiveScroll);
 
             // A full queue counts the scroll as failed and sends nothing.
-            if (result == InputSendQueueCore.OfferHighResult.QueueFull)
+            if (result == InputSendQueueCore.OfferHighResult.RejectedFull)
             {
                 Interlocked.Increment(ref _highFailed);
                 MaybeLogRateDrop();
@@ -580,7 +580,7 @@ internal sealed class ViewerInputSender : IDisposable
             delta = delta,
             vk = vk,
             input_seq = seq,
-            ack_requested = InputAckTimeoutPolicy.ShouldRequestAck(criticalRelease: false) ? 1 : 0,
+            ack_requested = InputAckTimeoutPolicy.ShouldRequestAck(isMove: false) ? 1 : 0,
             CreatedTicks = Stopwatch.GetTimestamp(),
             IsMove = false
         };
@@ -729,9 +729,9 @@ internal sealed class ViewerInputSender : IDisposable
         {
             var result = _queue.TryTakeNext(
                 _peer.InputMoveChannelBufferedAmount,
-                ref next);
+                out next);
 
-            if (result == InputSendQueueCore.TakeResult.HighReady)
+            if (result == InputSendQueueCore.TakeResult.SendHigh)
             {
                 // SendOne returns true for messages from a dead generation or epoch. Those are
                 // consumed rather than retried.
@@ -756,7 +756,7 @@ internal sealed class ViewerInputSender : IDisposable
                 continue;
             }
 
-            if (result == InputSendQueueCore.TakeResult.MoveReady)
+            if (result == InputSendQueueCore.TakeResult.SendMove)
             {
                 // Taking a move means the channel drained. The dropped-move streak and the
                 // backpressure timer are reset here.
@@ -803,7 +803,7 @@ internal sealed class ViewerInputSender : IDisposable
                 continue;
             }
 
-            if (result == InputSendQueueCore.TakeResult.MoveDropped)
+            if (result == InputSendQueueCore.TakeResult.MoveDroppedBackpressure)
             {
                 Interlocked.Increment(ref _moveBackpressureDropped);
                 // Buffer nao esvaziou a tempo: DESCARTA EM VEZ DE ENFILEIRAR.
