@@ -1,3 +1,5 @@
+using NortaRel.Network.Nat;
+
 namespace NortaRel.Services;
 
 /// <summary>
@@ -116,6 +118,17 @@ internal static class Strings
     public static string ViewerReconnecting => Get("ViewerReconnecting");
     public static string ViewerTitle => Get("ViewerTitle");
     public static string YourIdLabel => Get("YourIdLabel");
+
+    /// <summary>
+    /// The connect-failure text for the local NAT type: a blocked UDP path and a symmetric NAT
+    /// have their own advice, every other type the generic text.
+    /// </summary>
+    public static string PeerConnectFailedFor(NatType natType) => natType switch
+    {
+        NatType.UdpBlocked or NatType.SymmetricUdpFw => Get("PeerConnectFailedUdpBlocked"),
+        NatType.Symmetric => Get("PeerConnectFailedSymmetric"),
+        _ => Get("PeerConnectFailed"),
+    };
 
     /// <summary>
     /// Shown when every reconnect attempt has failed: the tables hold this text as the generic

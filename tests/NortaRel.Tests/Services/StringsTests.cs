@@ -1,4 +1,5 @@
 using NortaRel.Core;
+using NortaRel.Network.Nat;
 using NortaRel.Services;
 
 namespace NortaRel.Tests.Services;
@@ -21,6 +22,8 @@ public class StringsTests
             Assert.Equal("Connetti", Strings.Connect);
             Assert.Equal("Riconnessione... (2/5)", string.Format(Strings.Reconnecting, 2, 5));
             Assert.Equal(1, changed);
+            Assert.Equal(LangIT.Dict["PeerConnectFailedUdpBlocked"], Strings.PeerConnectFailedFor(NatType.SymmetricUdpFw));
+            Assert.Equal(LangIT.Dict["PeerConnectFailed"], Strings.PeerConnectFailedFor(default));
 
             // A key the Italian table lacks is read from the English one; one no table has comes
             // back as the key itself.
