@@ -28,4 +28,26 @@ public static class TcpPunchAttemptOrderPolicy
         // 2→1, 5→4.
         return normalized == 1 ? 3 : Math.Min(1000, normalized - 1);
     }
+
+    /// <summary>
+    /// The race mode a punch plan ran in: true for "race", false for "sequential", null when the
+    /// mode is unknown (the attempt number then decides, as in PeerEndpointHistory).
+    /// </summary>
+    public static bool? LearnedRaceMode(string? mode) => mode switch
+    {
+        "race" => true,
+        "sequential" => false,
+        _ => null,
+    };
+
+    /// <summary>
+    /// A punch mode is remembered only for a TCP path the punch itself set up (the server did not
+    /// declare the route stale), whose control channel is open and whose media stayed stable for
+    /// the stable-route time without failing.
+    /// </summary>
+    public static bool ShouldRecordSuccess(bool serverDeclaredStale, bool dataChannelReady, string? protocol,
+        int attempt, long stableMediaMs, bool failed) =>
+        !failed && !serverDeclaredStale && dataChannelReady && attempt > 0
+        && string.Equals(protocol, "tcp", StringComparison.OrdinalIgnoreCase)
+        && stableMediaMs >= TransportEscalationPolicy.StableUdpResetMs;
 }

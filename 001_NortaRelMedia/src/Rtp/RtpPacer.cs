@@ -1090,6 +1090,8 @@ internal sealed partial class RtpPacer : IDisposable
                     {
                         _lastStallRecoveryTicks = now;
                         Interlocked.Increment(ref _totalStallRecoveries);
+                        // The stuck frame is dropped whole as stale.
+                        Interlocked.Increment(ref _totalDroppedStaleFrames);
                         // The purge clears in-flight state and any boost, so the next frame starts
                         // fresh. The callback gets the purged count, which includes the stuck
                         // packet itself because it was still queued.
