@@ -14,9 +14,7 @@ using System.Windows;
 using Microsoft.Win32;
 using SIPSorcery.Net;
 using NortaRel.Core;
-using NortaRel.Core.Models;
 using NortaRel.Media;
-using NortaRel.Media.Formatter;
 using NortaRel.Network;
 using NortaRel.Network.Signaling;
 
@@ -432,7 +430,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                 PeerEndpointHistory.RecordPunchModeSuccess(
                     profileKey,
                     attempt,
-                    learnedFrom: learnedRace);
+                    actualRace: learnedRace);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
             {
@@ -494,9 +492,9 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
             foreach (var route in ranked)
             {
                 // Routes are deduplicated by IP and port, with the IP compared case-insensitively.
-                if (routes.Any(x => x.Port == route.Port && string.Equals(x.Ip, route.Ip, StringComparison.OrdinalIgnoreCase)))
+                if (routes.Any(x => x.Port == route.Port && string.Equals(x.Ip, route.Address, StringComparison.OrdinalIgnoreCase)))
                     continue;
-                routes.Add((route.Ip, route.Port, route.LastSuccessMs));
+                routes.Add((route.Address, route.Port, route.ConnectMs));
             }
             // The older single entry is used only when no ranked route exists and its protocol is
             // empty or UDP; zero age marks it as legacy in the log.
@@ -504,10 +502,10 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
             {
                 var old = PeerEndpointHistory.Get(profileKey);
                 if (old is null) return;
-                if (!string.IsNullOrEmpty(old.Value.Proto)
-                    && !string.Equals(old.Value.Proto, "udp", StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(old.Value.Protocol)
+                    && !string.Equals(old.Value.Protocol, "udp", StringComparison.OrdinalIgnoreCase))
                     return;
-                routes.Add((old.Value.Ip, old.Value.Port, 0));
+                routes.Add((old.Value.Address, old.Value.Port, 0));
             }
 
             for (int i = 0; i < routes.Count; i++)

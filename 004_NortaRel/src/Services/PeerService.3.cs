@@ -518,7 +518,7 @@ namespace NortaRel.Services
                 using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 // Port zero cannot be connected to, so it is raised to one; only the chosen local
                 // address matters here.
-                socket.Connect(new IPEndPoint(remoteAddress, Math.Max(1, remoteCandidate.port)));
+                socket.Connect(new IPEndPoint(remoteAddress, Math.Max(1, (int)remoteCandidate.port)));
                 return (socket.LocalEndPoint as IPEndPoint)?.Address;
             }
             catch (SocketException)
@@ -669,8 +669,7 @@ namespace NortaRel.Services
                     GetActiveIceProtocol(),
                     pc.connectionState == RTCPeerConnectionState.failed,
                     PeerSilencePolicy.IsControlAlive(transport.ControlChannelOpen, transport.InboundDataAgeMs),
-                    PeerSilencePolicy.IsMediaFresh(transport.InboundRtpAgeMs),
-                    true))
+                    PeerSilencePolicy.IsMediaFresh(transport.InboundRtpAgeMs)))
             {
                 Log("route migration preserved current path: fresh traffic on " + GetActiveIceProtocol());
                 return false;

@@ -110,7 +110,7 @@ sealed partial class PeerService : IDisposable, IPingTransport
                 if (extIp == null && !upnpMustUseRouterIp)
                 {
                     // Sem IP publico ainda: espera um srflx ou o fim do gathering e tenta de novo.
-                    await WaitForSrflxOrGatheringAsync(pc, trace, timeoutMs: DisconnectedGraceMs, ct: ct).ConfigureAwait(false);
+                    await WaitForGatheringCompleteAsync(pc, DisconnectedGraceMs, ct, trace).ConfigureAwait(false);
                     if (ct.IsCancellationRequested || !ReferenceEquals(_pc, pc)) return;
                     (extIp, publicIpSource) = NortaRel.Network.Nat.NatMappedPublicAddressResolver.Resolve(
                         map.ExternalIp,
@@ -362,7 +362,7 @@ sealed partial class PeerService : IDisposable, IPingTransport
             trace.Event("offer_local_description_set", $"sdp_bytes={offer.sdp?.Length ?? 0}");
             // Waiting here lets the posted offer already carry srflx candidates, bounded by the
             // initial gathering budget.
-            await WaitForSrflxOrGatheringAsync(_pc, trace, System.Threading.Volatile.Read(ref _initialGatheringBudgetMs), ct);
+            await WaitForGatheringCompleteAsync(_pc, System.Threading.Volatile.Read(ref _initialGatheringBudgetMs), ct, trace);
 
             // localDescription is preferred because it holds the candidates gathered so far.
             // Otherwise it falls back to the offer, then to an empty string.
@@ -491,7 +491,7 @@ sealed partial class PeerService : IDisposable, IPingTransport
             if (_channel.readyState == RTCDataChannelState.open)
                 openTcs.TrySetResult(true);
 
-            bool opened = await WaitForDataChannelOpenAsync(openTcs, trace, dataChannelOpenTimeoutMs, ct);
+            bool opened = await WaitForChannelOpenAsync(dataChannelOpenTimeoutMs, ct, trace, openTcs);
             Log($"ConnectOfferer: {opened}");
             attemptSucceeded = opened;
             attemptResult = opened ? "connected" : "datachannel_not_open";

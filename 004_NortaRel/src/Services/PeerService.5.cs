@@ -13,14 +13,10 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using NortaRel.Core;
 using NortaRel.Media.Audio;
-using NortaRel.Media.Capture;
 using NortaRel.Media.Rtp;
-using NortaRel.Media.Transport;
 using NortaRel.Media.Video;
 using NortaRel.Network.Signaling;
 using SIPSorcery.Net;
-using NortaRel.Core.Security;
-using NortaRel.Core.Input;
 
 namespace NortaRel.Services
 {
@@ -104,7 +100,7 @@ namespace NortaRel.Services
                 lock (_audioLifecycleLock)
                 {
                     _micMuted = value;
-                    _audioCaptureRecovery?.Update(device => device.MicMuted = value);
+                    _audioCaptureRecovery?.Update(new MicMuteSetter { value = value }.ApplyMute);
                 }
 
                 Log($"MicMuted = {value}");
@@ -152,7 +148,7 @@ namespace NortaRel.Services
                             mode != default(AudioSourceMode),
                             changed),
                         Log,
-                        inputWatchdogIntervalMs: InputWatchdogIntervalMs,
+                        retryMs: InputWatchdogIntervalMs,
                         400);
                 }
 
@@ -189,7 +185,7 @@ namespace NortaRel.Services
                         false,
                         changed),
                     Log,
-                    inputWatchdogIntervalMs: InputWatchdogIntervalMs,
+                    retryMs: InputWatchdogIntervalMs,
                     400);
 
                 _audioPlaybackRecovery.Start();
@@ -260,9 +256,7 @@ namespace NortaRel.Services
                 VideoBytesInFlight,
                 VideoCongestionWindowBytes,
                 InputHighChannelBufferedAmount,
-                InputMoveChannelBufferedAmount,
-                DirectTcpQueueAgeMs,
-                DirectTcpQueuedBytes);
+                InputMoveChannelBufferedAmount);
             var result = FileTransferQoSPolicy.Evaluate(in sample);
             Interlocked.Increment(ref _fileTransferQosEvaluations);
             // A high watermark of 512 KiB (524288 bytes) or less is counted as a yield decision.

@@ -8,7 +8,6 @@ using System.Text.Json;
 using SIPSorcery.Net;
 using NortaRel.Core;
 using NortaRel.Media.Rtp;
-using NortaRel.Media.Srtp;
 using NortaRel.Network;
 using NortaRel.Network.Congestion;
 using NortaRel.Network.Signaling;
@@ -290,7 +289,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
         return false;
     }
 
-    private void RecordSentFrameDiagnostic(SentFrameDiagnostic diagnostic)
+    private void RecordSentFrameDiagnostic(VideoFrameSenderDiagnostics diagnostic)
     {
         int write = _sentFrameDiagnosticWrite;
         _sentFrameDiagnostics[write % TxFrameDiagnosticCapacity] = diagnostic;
@@ -311,7 +310,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
             int slot = write - 1 - age;
             var diagnostic = _sentFrameDiagnostics[slot % TxFrameDiagnosticCapacity];
             sequence
-                .Append(" |ts=").Append(diagnostic.Timestamp)
+                .Append(" |ts=").Append(diagnostic.RtpTimestamp)
                 .Append(",h=").Append(diagnostic.Fingerprint.ToString("X16"))
                 .Append(",b=").Append(diagnostic.Bytes)
                 .Append(",n=").Append(diagnostic.NalCount)
@@ -485,29 +484,14 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
         try
         {
             if (!RtxRetransmissionEnabled) return;
-            _rtxBuffer.TryUseForRetransmit(seq, (copy, timestamp, payloadType, copyLen) =>
+            // The cached payload goes out as an RFC 4588 RTX packet (original sequence number
+            // first, RTX sequence number and SSRC) through the pacer's priority queue.
+            _rtxBuffer.TryUseForRetransmit(seq, new RetransmitContext
             {
-                // RTX can be switched off between the outer check and the cache callback, so it is
-                // checked again before enqueueing.
-                if (!RtxRetransmissionEnabled) return;
-                // The copy is resent with its original sequence number under the RTX SSRC.
-                pacer.Enqueue(new PacedPacket
-                {
-                    Payload = copy,
-                    Timestamp = timestamp,
-                    MarkerBit = 1,
-                    PayloadTypeId = CurrentRtxPayloadTypeId,
-                    SeqNum = seq,
-                    OriginalSeqNum = seq,
-                    SsrcOverride = _rtxSsrc,
-                    RetransmissionAttempt = true,
-                    OriginalLength = copyLen,
-                    IsFrameStart = true,
-                    IsKeyframe = true,
-                    MaxQueueAgeMs = 35,
-                    RecycleAfterSend = true
-                });
-            });
+                ownerService = this,
+                seq = seq,
+                pacer = pacer,
+            }.SendRetransmission);
         }
         catch (ObjectDisposedException)
         {
@@ -531,13 +515,13 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     {
         components = SessionVideoFallbackProfile.Normalize((int)components);
         if (!SessionVideoFallbackProfile.Includes(components,
-                SessionVideoFallbackComponents.PersistentRtxDeadline))
+                SessionVideoFallbackComponents.Transport))
             return;
 
-        // Only the PersistentRtxDeadline component has effect here. Entering it disables RTX,
+        // Only the Transport component has effect here. Entering it disables RTX,
         // detaches the receive bridge and sets a fixed 200 ms reorder buffer.
         Interlocked.Or(ref _sessionVideoFallbackMask,
-            (int)SessionVideoFallbackComponents.PersistentRtxDeadline);
+            (int)SessionVideoFallbackComponents.Transport);
         Volatile.Write(ref _remoteSupportsRtx, 0);
         _rtxReceiveBridge = null;
         var pc = _pc;
@@ -559,13 +543,13 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     {
         components = SessionVideoFallbackProfile.Normalize((int)components);
         if (!SessionVideoFallbackProfile.Includes(components,
-                SessionVideoFallbackComponents.PersistentRtxDeadline))
+                SessionVideoFallbackComponents.Transport))
             return;
 
         // Leaving clears only the mask bit. It does not re-enable RTX or restore the buffer
         // timeout.
         Interlocked.And(ref _sessionVideoFallbackMask,
-            ~(int)SessionVideoFallbackComponents.PersistentRtxDeadline);
+            ~(int)SessionVideoFallbackComponents.Transport);
         Log($"SESSION VIDEO FALLBACK left: component=transport reason={reason} " +
             $"rtx=held persistent={(SafeVideoFeaturePolicy.IsSafeMode ? 1 : 0)}");
     }
@@ -748,6 +732,9 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
         var healthWindow = new ConnectionHealthWindow();
         _statsTimer = new Timer(_ => SampleConnection(healthWindow), null, 30000, 30000);
     }
+
+    private void SampleConnection(ConnectionHealthWindow healthWindow) =>
+        new ConnectionSampler { owner = this, healthWindow = healthWindow }.SampleConnection(null);
 
     /// <summary>
     /// Local watchdog that re-establishes the operational DataChannel when it does not open.

@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using SIPSorcery.Net;
 using SIPSorceryMedia.Abstractions;
-using NortaRel.Media.Capture;
 using NortaRel.Core;
 using NortaRel.Network.Signaling;
 using System.Runtime.CompilerServices;
@@ -119,8 +118,8 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
         var pcRef = pc;
         const int cap = 12000;
         _pacer = new NortaRel.Media.Rtp.RtpPacer(
-            capacity: cap,
-            onPacketReleased: pkt =>
+            initialPacingRateKbps: cap,
+            sendCallback: pkt =>
             {
                 // Sequence assignment, header stamping, the send and TwccProcessor.OnPacketSent
                 // all run under one lock. This keeps the TWCC number written into a packet the
@@ -184,8 +183,8 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                         TwccProcessor.OnPacketSent(twccSeq, sendTimeMs, pkt.Payload.Length);
                 }
             },
-            log: msg => Log(msg),
-            canSendPacket: packetBytes =>
+            logger: msg => Log(msg),
+            sendWindowAllows: packetBytes =>
             {
                 // The window is a 64-bit value written from other threads, so it is read with
                 // Interlocked.Read to avoid a torn value.
@@ -195,7 +194,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                     window,
                     packetBytes);
             },
-            onSendFailed: RecordVideoTransportFailure);
+            frameSendFailed: RecordVideoTransportFailure);
 
         _pacer.Start();
 
@@ -368,7 +367,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                     $"rtp_ts={rtpPkt.Header.Timestamp} seq={rtpPkt.Header.SequenceNumber} payload_bytes={rtpPkt.GetPayloadLength()}");
             }
             TrackReceivedVideoPacket(
-                repair: true,
+                acceptedStage: true,
                 rtpPkt.Header.Timestamp,
                 rtpPkt.Header.SequenceNumber,
                 checked((int)rtpPkt.GetPayloadLength()),
@@ -477,7 +476,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
             {
                 var seq = rtpPkt.Header.SequenceNumber;
                 TrackReceivedVideoPacket(
-                    repair: false,
+                    acceptedStage: false,
                     rtpPkt.Header.Timestamp,
                     seq,
                     checked((int)rtpPkt.GetPayloadLength()),

@@ -1,0 +1,691 @@
+using System.Buffers.Binary;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using SIPSorcery.Net;
+using NortaRel.Core;
+using NortaRel.Network.Signaling;
+
+namespace NortaRel.Services;
+
+/// <summary>
+/// Connection lifecycle: start-up discovery, the offerer and answerer connects, reconnect,
+/// trickle ICE, NAT mapping and punch tasks, in-place ICE recovery and teardown.
+/// </summary>
+internal sealed partial class PeerService
+{
+    private PeerInfo? _myInfo;
+    private string? _lastConnectId;
+    private Func<string, CancellationToken, Task<bool>>? _lastOnOfferPosted;
+    private Func<CancellationToken, Task<PeerInfo?>>? _lastLookup;
+    private int _incomingTransportReady;
+
+    /// <summary>Set once the incoming warm-up finished; announced to the directory.</summary>
+    public bool IncomingTransportReady => Volatile.Read(ref _incomingTransportReady) != 0;
+
+    // ── Start-up ───────────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Finds this machine's local address and its public endpoint (STUN binding on the app's STUN
+    /// server). Null when no public endpoint could be learned.
+    /// </summary>
+    public async Task<PeerInfo?> InitAsync()
+    {
+        try
+        {
+            var server = (await Dns.GetHostAddressesAsync(AppConfig.StunServer).ConfigureAwait(false))
+                .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork);
+            if (server is null)
+            {
+                Log("InitAsync: STUN server has no IPv4 address");
+                return null;
+            }
+            using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            socket.Bind(new IPEndPoint(IPAddress.Any, 0));
+            var stunEp = new IPEndPoint(server, AppConfig.StunPort);
+            using var cts = new CancellationTokenSource(3000);
+            var mapped = await StunBindingAsync(socket, stunEp, cts.Token).ConfigureAwait(false);
+            socket.Connect(stunEp);
+            var local = (IPEndPoint)socket.LocalEndPoint!;
+            if (mapped is null)
+            {
+                Log("InitAsync: no STUN answer");
+                return null;
+            }
+            PublicEndpoint = mapped;
+            var info = new PeerInfo(mapped.Address.ToString(), mapped.Port, local.Address.ToString(), local.Port)
+            {
+                PublicEndpointV4 = mapped.ToString(),
+            };
+            _myInfo = info;
+            Log($"InitAsync: public={mapped} local={local}");
+            return info;
+        }
+        catch (Exception ex) when (ex is SocketException or OperationCanceledException or ObjectDisposedException)
+        {
+            Log("InitAsync ERR: " + ex.GetType().Name + ": " + ex.Message);
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// RFC 5389 binding request; returns the XOR-MAPPED-ADDRESS (or MAPPED-ADDRESS) of the reply.
+    /// </summary>
+    internal static async Task<IPEndPoint?> StunBindingAsync(Socket socket, IPEndPoint server, CancellationToken ct)
+    {
+        const uint MagicCookie = 0x2112A442;
+        var request = new byte[20];
+        BinaryPrimitives.WriteUInt16BigEndian(request.AsSpan(0), 0x0001);
+        BinaryPrimitives.WriteUInt16BigEndian(request.AsSpan(2), 0);
+        BinaryPrimitives.WriteUInt32BigEndian(request.AsSpan(4), MagicCookie);
+        RandomNumberGenerator.Fill(request.AsSpan(8, 12));
+        var buffer = new byte[1024];
+        for (int attempt = 0; attempt < 3 && !ct.IsCancellationRequested; attempt++)
+        {
+            await socket.SendToAsync(request, SocketFlags.None, server, ct).ConfigureAwait(false);
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            wait.CancelAfter(800);
+            SocketReceiveFromResult received;
+            try { received = await socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), wait.Token).ConfigureAwait(false); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { continue; }
+            var reply = buffer.AsSpan(0, received.ReceivedBytes);
+            // A success response (0x0101) for our transaction id.
+            if (reply.Length < 20 || BinaryPrimitives.ReadUInt16BigEndian(reply) != 0x0101
+                || !reply.Slice(8, 12).SequenceEqual(request.AsSpan(8, 12)))
+                continue;
+            return ParseStunMappedAddress(reply);
+        }
+        return null;
+    }
+
+    internal static IPEndPoint? ParseStunMappedAddress(ReadOnlySpan<byte> reply)
+    {
+        const uint MagicCookie = 0x2112A442;
+        int length = Math.Min(reply.Length - 20, BinaryPrimitives.ReadUInt16BigEndian(reply.Slice(2)));
+        int pos = 20;
+        IPEndPoint? plain = null;
+        while (pos + 4 <= 20 + length)
+        {
+            ushort type = BinaryPrimitives.ReadUInt16BigEndian(reply.Slice(pos));
+            ushort len = BinaryPrimitives.ReadUInt16BigEndian(reply.Slice(pos + 2));
+            var value = reply.Slice(pos + 4, Math.Min(len, reply.Length - pos - 4));
+            // Only IPv4 (family 1) values are read.
+            if ((type == 0x0020 || type == 0x0001) && value.Length >= 8 && value[1] == 0x01)
+            {
+                int port = BinaryPrimitives.ReadUInt16BigEndian(value.Slice(2));
+                uint addr = BinaryPrimitives.ReadUInt32BigEndian(value.Slice(4));
+                if (type == 0x0020)
+                {
+                    port ^= (int)(MagicCookie >> 16);
+                    addr ^= MagicCookie;
+                    return new IPEndPoint(new IPAddress(BitConverter.IsLittleEndian ? BinaryPrimitives.ReverseEndianness(addr) : addr), port);
+                }
+                plain = new IPEndPoint(new IPAddress(BitConverter.IsLittleEndian ? BinaryPrimitives.ReverseEndianness(addr) : addr), port);
+            }
+            // Attributes are padded to 4 bytes.
+            pos += 4 + ((len + 3) & ~3);
+        }
+        return plain;
+    }
+
+    /// <summary>
+    /// Warms what an incoming connect needs (the network path ranking and the router's UPnP
+    /// discovery). True when a network is available; <paramref name="force"/> repeats the warm-up
+    /// after a network change.
+    /// </summary>
+    public async Task<bool> PrepareForIncomingAsync(bool force = false, CancellationToken ct = default)
+    {
+        if (!force && IncomingTransportReady) return true;
+        try
+        {
+            await Task.WhenAll(
+                NetworkPathSelector.WarmupAsync(ct),
+                NortaRel.Network.Nat.UPnPService.WarmupDiscoveryAsync()).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return false; }
+        bool ready = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable();
+        Volatile.Write(ref _incomingTransportReady, ready ? 1 : 0);
+        return ready;
+    }
+
+    // ── Offerer (viewer) ───────────────────────────────────────────────────
+
+    /// <summary>
+    /// Connects to <paramref name="remote"/> as the offerer: posts the offer under
+    /// <paramref name="connectionId"/>, runs the invite, waits for the answer and the control
+    /// channel. The arguments are kept for <see cref="ReconnectAsync"/>.
+    /// </summary>
+    public Task<bool> ConnectAsync(
+        PeerInfo remote,
+        string connectionId,
+        Func<string, CancellationToken, Task<bool>>? onOfferPosted,
+        int answerTimeoutSeconds,
+        int dataChannelOpenTimeoutMs,
+        Func<CancellationToken, Task<PeerInfo?>>? lookupRemote,
+        CancellationToken ct)
+    {
+        _lastConnectId = connectionId;
+        _lastOnOfferPosted = onOfferPosted;
+        _lastLookup = lookupRemote;
+        _isOffererRole = true;
+        _lastRemote = remote;
+        UpdatePreferredLocalIPv4(remote);
+        CloseConnection("new_attempt");
+        return ConnectOffererInternalAsync(connectionId, onOfferPosted, answerTimeoutSeconds, dataChannelOpenTimeoutMs, "initial", ct);
+    }
+
+    /// <summary>
+    /// A new offerer attempt with the last connect's identity and invite, after refreshing the
+    /// remote's directory entry.
+    /// </summary>
+    public async Task<bool> ReconnectAsync(int answerTimeoutSeconds, int dataChannelOpenTimeoutMs, CancellationToken ct)
+    {
+        var connectionId = _lastConnectId;
+        if (string.IsNullOrEmpty(connectionId)) return false;
+        if (_lastLookup is { } lookup)
+        {
+            try
+            {
+                var refreshed = await lookup(ct).ConfigureAwait(false);
+                if (refreshed is not null) _lastRemote = refreshed;
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { return false; }
+        }
+        _isOffererRole = true;
+        UpdatePreferredLocalIPv4(_lastRemote);
+        CloseConnection("reconnect");
+        return await ConnectOffererInternalAsync(connectionId, _lastOnOfferPosted, answerTimeoutSeconds,
+            dataChannelOpenTimeoutMs, "reconnect", ct).ConfigureAwait(false);
+    }
+
+    /// <summary>Tears down the dead connection before the viewer reconnects.</summary>
+    public Task PrepareForReconnectAsync()
+    {
+        CloseConnection("prepare_reconnect");
+        return Task.CompletedTask;
+    }
+
+    // ── Answerer (host) ────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Answers <paramref name="sdpOffer"/> from <paramref name="callerId"/>: applies the offer,
+    /// posts the answer, trickles candidates and waits for the control channel the offerer opens.
+    /// </summary>
+    public async Task<bool> AcceptConnectionAsync(string sdpOffer, string callerId, PeerInfo? remote, CancellationToken ct)
+    {
+        CloseConnection("new_attempt");
+        SignalingLicenseDenied = false;
+        LastSignalingHttpStatus = 0;
+        Interlocked.Exchange(ref _disconnectFired, 0);
+        _hasBeenConnected = false;
+        Interlocked.Exchange(ref _lastInboundRtpTicks, 0);
+        Interlocked.Exchange(ref _lastInboundDataTicks, 0);
+        Interlocked.Exchange(ref _lastPongTicks, 0);
+        Interlocked.Exchange(ref _lastProbeSentTicks, 0);
+        _dcEverOpened = false;
+        _fileDcEverOpened = false;
+        _iceConnectedAtTicks = 0;
+        _inputSendHitClosedChannel = false;
+        _isOffererRole = false;
+        _lastRemote = remote;
+        UpdatePreferredLocalIPv4(remote);
+
+        var sessionEpoch = Interlocked.Increment(ref _sessionEpoch);
+        ResetConnectionTiming();
+        var trace = new ConnectionAttemptTrace("answerer", "incoming", sessionEpoch, callerId, RemoteProfileKey);
+        bool attemptSucceeded = false;
+        string attemptResult = "failed";
+        try
+        {
+            trace.Event("path_selection", _lastPathSelectionSummary);
+            var pc = await CreatePeerConnectionAsync(trace).ConfigureAwait(false);
+            _pc = pc;
+            var openTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            // The offerer creates the channels; they arrive here by label.
+            pc.ondatachannel += dc =>
+            {
+                switch (dc.label)
+                {
+                    case InputMoveDataChannelLabel: _inputMoveChannel = dc; WireDataChannel(dc, checkedFromTask: false); break;
+                    case InputHighDataChannelLabel: _inputHighChannel = dc; WireDataChannel(dc, checkedFromTask: false); break;
+                    case FileDataChannelLabel: _fileChannel = dc; WireDataChannel(dc, checkedFromTask: false); break;
+                    default:
+                        _channel = dc;
+                        WireDataChannel(dc, checkedFromTask: true);
+                        dc.onopen += () => openTcs.TrySetResult(true);
+                        if (dc.readyState == RTCDataChannelState.open) openTcs.TrySetResult(true);
+                        break;
+                }
+            };
+
+            var uploadPath = Uri.EscapeDataString(callerId) + "_to_offerer";
+            pc.onicecandidate += c =>
+            {
+                if (c?.candidate == null) return;
+                if (c.type == RTCIceCandidateType.relay || SdpCandidateFilter.IsRelayCandidate(c.candidate))
+                {
+                    Log("ICE local relay rejected by P2P-only policy");
+                    return;
+                }
+                AdjustLocalCandidatePriority(c);
+                _ = HttpSignaling.PostIceCandidateAsync(uploadPath, c);
+                PostPredictedSymmetricNatCandidates(c, uploadPath);
+            };
+
+            var offer = SdpCandidateFilter.EnforceP2pOnly(sdpOffer, Log);
+            var res = pc.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.offer, sdp = offer });
+            if (res != SetDescriptionResultEnum.OK)
+            {
+                attemptResult = "remote_description_failed";
+                trace.Event("remote_description_set", $"success=0 result={res}");
+                return false;
+            }
+            trace.RecordRemoteSdpCandidates(offer);
+            trace.Event("remote_description_set", "success=1 type=offer");
+
+            await RecycleTrickleCtsAsync().ConfigureAwait(false);
+            var trickleToken = _trickleCts!.Token;
+            _pendingIce = new PendingIceCandidateQueue();
+            StartIceTrickleListener(Uri.EscapeDataString(callerId) + "_to_answerer", _pendingIce, trace, trickleToken);
+            FlushPendingIce(_pendingIce, trace);
+            InjectRememberedRemoteCandidate(trace, _pendingIce);
+
+            var answer = pc.createAnswer(null);
+            await pc.setLocalDescription(answer).ConfigureAwait(false);
+            await WaitForGatheringCompleteAsync(pc, Volatile.Read(ref _initialGatheringBudgetMs), ct, trace).ConfigureAwait(false);
+            string localSdp = pc.localDescription?.sdp?.ToString() ?? answer.sdp ?? string.Empty;
+            localSdp = SdpCandidateFilter.Apply(localSdp, Log, Volatile.Read(ref _preferredLocalIPv4), GetLearnedPreferredAddressFamily());
+            if (ct.IsCancellationRequested)
+            {
+                attemptResult = "cancelled_before_answer_post";
+                await StopTrickleAsync().ConfigureAwait(false);
+                return false;
+            }
+
+            trace.Event("answer_post_start", $"sdp_bytes={localSdp.Length}");
+            var posted = await PostAnswerAsync(callerId, localSdp, ct).ConfigureAwait(false);
+            trace.Event("answer_post_end", $"success={(posted ? 1 : 0)}");
+            if (!posted)
+            {
+                attemptResult = "answer_post_failed";
+                await StopTrickleAsync().ConfigureAwait(false);
+                return false;
+            }
+            StartNatMappedCandidateTasks(uploadPath, trace, trickleToken);
+            StartTcpPunchRace(callerId, "callee", uploadPath, trace, trickleToken);
+
+            bool opened = await WaitForChannelOpenAsync(30000, ct, trace, openTcs).ConfigureAwait(false);
+            attemptSucceeded = opened;
+            attemptResult = opened ? "connected" : "datachannel_not_open";
+            if (!opened) await StopTrickleAsync().ConfigureAwait(false);
+            return opened;
+        }
+        catch (Exception ex)
+        {
+            attemptResult = "exception_" + ex.GetType().Name;
+            trace.Event("connection_exception", "type=" + ex.GetType().Name);
+            Log("AcceptConnection EX: " + ex.Message);
+            await StopTrickleAsync().ConfigureAwait(false);
+            return false;
+        }
+        finally
+        {
+            RecordConnectionSnapshot(trace, "final");
+            trace.Complete(attemptSucceeded, attemptResult);
+        }
+    }
+
+    // ── Peer connection ────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Clears the session state and builds a PC with the video and audio tracks, the pacer and
+    /// every handler wired to this attempt's trace.
+    /// </summary>
+    private async Task<RTCPeerConnection> CreatePeerConnectionAsync(ConnectionAttemptTrace trace)
+    {
+        await ResetSessionStateAsync().ConfigureAwait(false);
+        var config = new RTCConfiguration
+        {
+            iceServers = new List<RTCIceServer>
+            {
+                new RTCIceServer { urls = $"stun:{AppConfig.StunServer}:{AppConfig.StunPort}" }
+            },
+        };
+        var pc = new RTCPeerConnection(config);
+        _activeConnectionTrace = trace;
+        var terminalTcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _iceTerminalTcs = terminalTcs;
+        AddVideoTrack(pc);
+        AddAudioTrack(pc);
+        CreateAndStartPacer(pc);
+        WireVideoFrameReceived(pc);
+        WireRtpPacketReceived(pc);
+        WireRtcpReportHandler(pc);
+        WireIceStateHandlers(pc, terminalTcs, trace);
+        WireConnectionStateHandler(pc, terminalTcs, trace);
+        // Disconnect callbacks are live again for the new connection.
+        Interlocked.Exchange(ref _suppressDisconnectCallbacks, 0);
+        return pc;
+    }
+
+    /// <summary>
+    /// Closes the current connection and its timers silently (no PeerDisconnected). The session
+    /// epoch moves on, so callbacks of the closed PC are ignored.
+    /// </summary>
+    private void CloseConnection(string reason)
+    {
+        var pc = Interlocked.Exchange(ref _pc, null);
+        Interlocked.Exchange(ref _suppressDisconnectCallbacks, 1);
+        _keepalive?.Dispose(); _keepalive = null;
+        _statsTimer?.Dispose(); _statsTimer = null;
+        _inputWatchdog?.Dispose(); _inputWatchdog = null;
+        CancelUdpPunch();
+        try { _trickleCts?.Cancel(); } catch (ObjectDisposedException) { }
+        ReleaseNatMapping();
+        if (pc is null) return;
+        Interlocked.Increment(ref _sessionEpoch);
+        _activeConnectionTrace?.Event("connection_closed", "reason=" + reason);
+        foreach (var dc in new[] { _channel, _inputMoveChannel, _inputHighChannel, _fileChannel })
+        {
+            try { dc?.close(); } catch (Exception ex) when (ex is ObjectDisposedException or InvalidOperationException) { }
+        }
+        _channel = _inputMoveChannel = _inputHighChannel = _fileChannel = null;
+        Volatile.Write(ref _channelOpened, 0);
+        try { pc.close(); } catch (Exception ex) when (ex is ObjectDisposedException or InvalidOperationException) { }
+        _pacer?.Dispose();
+        _pacer = null;
+    }
+
+    // ── Trickle ICE ────────────────────────────────────────────────────────
+
+    private async Task RecycleTrickleCtsAsync()
+    {
+        await StopTrickleAsync().ConfigureAwait(false);
+        _trickleCts = new CancellationTokenSource();
+    }
+
+    /// <summary>Stops the trickle listener, the NAT tasks and the punch race of this attempt.</summary>
+    private async Task StopTrickleAsync()
+    {
+        var cts = Interlocked.Exchange(ref _trickleCts, null);
+        if (cts is null) return;
+        try { cts.Cancel(); } catch (ObjectDisposedException) { }
+        var punch = Volatile.Read(ref _tcpPunchTask);
+        if (punch is not null)
+        {
+            // The punch ends on the token; waiting bounds how long its socket outlives the attempt.
+            try { await punch.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false); }
+            catch (Exception ex) when (ex is TimeoutException or OperationCanceledException) { }
+        }
+        cts.Dispose();
+    }
+
+    /// <summary>
+    /// Polls the remote's trickled candidates from <paramref name="downloadPath"/> and applies
+    /// each one, or queues it until the remote description is set.
+    /// </summary>
+    private void StartIceTrickleListener(string downloadPath, PendingIceCandidateQueue queue, ConnectionAttemptTrace trace, CancellationToken ct)
+    {
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await foreach (var line in PollIceCandidatesAsync(downloadPath, ct).ConfigureAwait(false))
+                {
+                    if (string.IsNullOrWhiteSpace(line)) continue;
+                    if (SdpCandidateFilter.IsRelayCandidate(line))
+                    {
+                        trace.RecordRemoteCandidate(line, "rejected_relay");
+                        continue;
+                    }
+                    var init = new RTCIceCandidateInit { candidate = line, sdpMid = "0", sdpMLineIndex = 0 };
+                    if (!queue.TryAcceptOrQueue(init))
+                    {
+                        trace.RecordRemoteCandidate(line, "queued");
+                        continue;
+                    }
+                    var pc = _pc;
+                    if (pc is null) return;
+                    pc.addIceCandidate(init);
+                    trace.RecordRemoteCandidate(line, "applied");
+                    Log("ICE remote: " + DescribeCandidate(line));
+                }
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
+            catch (Exception ex)
+            {
+                trace.Event("ice_trickle_error", "type=" + ex.GetType().Name);
+                Log("ICE trickle listener ERR: " + ex.GetType().Name + ": " + ex.Message);
+            }
+        }, CancellationToken.None);
+    }
+
+    /// <summary>Applies the candidates queued before the remote description was set.</summary>
+    private void FlushPendingIce(PendingIceCandidateQueue? queue, ConnectionAttemptTrace trace)
+    {
+        if (queue is null) return;
+        var pc = _pc;
+        foreach (var init in queue.Release())
+        {
+            if (pc is null) return;
+            try
+            {
+                pc.addIceCandidate(init);
+                trace.RecordRemoteCandidate(init.candidate, "flushed");
+            }
+            catch (Exception ex) when (ex is FormatException or InvalidOperationException)
+            {
+                Log("FlushPendingIce: " + ex.Message);
+            }
+        }
+    }
+
+    // ── NAT mapping and punch ──────────────────────────────────────────────
+
+    /// <summary>UDP mapping always; TCP mapping too when the TCP transport is preferred.</summary>
+    private void StartNatMappedCandidateTasks(string remoteUploadPath, ConnectionAttemptTrace trace, CancellationToken ct)
+    {
+        StartNatMappedCandidateTask(remoteUploadPath, trace, tcp: false, ct);
+        if (PreferTcpTransport || Volatile.Read(ref _tcpPunchFallbackDelayMs) > 0)
+            StartNatMappedCandidateTask(remoteUploadPath, trace, tcp: true, ct);
+    }
+
+    /// <summary>
+    /// Starts the TCP punch (bounded by the ICE channel's traversal window) and the UDP punch of
+    /// this attempt; both end on <paramref name="ct"/>.
+    /// </summary>
+    private void StartTcpPunchRace(string signalingId, string role, string candidateUploadPath, ConnectionAttemptTrace trace, CancellationToken ct)
+    {
+        var pc = _pc;
+        var channel = pc?.GetRtpChannel();
+        if (pc is null || channel is null) return;
+        Interlocked.Increment(ref _tcpPunchAttempts);
+        var punchCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        var runner = new TcpPunchRunner
+        {
+            channel = channel,
+            tcpTraversal = channel.X_BeginTcpTraversalWindow(),
+            Service = this,
+            trace = trace,
+            role = role,
+            signalingId = signalingId,
+            candidateUploadPath = candidateUploadPath,
+            cts = punchCts,
+            punchAttempt = NextTcpPunchAttempt,
+            punchEpoch = CurrentSessionEpoch,
+            pcLocal = pc,
+        };
+        var task = runner.RunTcpPunchAsync();
+        Volatile.Write(ref _tcpPunchTask, task);
+        _ = task.ContinueWith(_ => punchCts.Dispose(), TaskScheduler.Default);
+
+        var udpCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        Interlocked.Exchange(ref _udpPunchCts, udpCts)?.Cancel();
+        var udp = new UdpPunchRunner { signalingId = signalingId, role = role, channel = channel, trace = trace, cts = udpCts };
+        _ = udp.RunUdpPunchAsync();
+    }
+
+    /// <summary>Stops the UDP punch once the direct path is confirmed.</summary>
+    private void CancelUdpPunch()
+    {
+        var cts = Interlocked.Exchange(ref _udpPunchCts, null);
+        if (cts is null) return;
+        try { cts.Cancel(); } catch (ObjectDisposedException) { }
+        cts.Dispose();
+    }
+
+    // ── In-place ICE recovery and route migration ──────────────────────────
+
+    /// <summary>
+    /// Restarts ICE on the live PC and waits for it to report connected again, up to the restart
+    /// timeout. One restart runs at a time; the outcome is published to IceRestartCompleted.
+    /// </summary>
+    private async Task<bool> TryRecoverIceInPlaceAsync(
+        RTCPeerConnection pc, int epoch, ConnectionAttemptTrace trace,
+        bool includeBareSession, string reason, CancellationToken ct = default)
+    {
+        var routeOutcome = includeBareSession ? GetOrCreateRouteMigrationOutcomeSignal() : null;
+        var role = _isOffererRole ? "offerer" : "answerer";
+        if (!SafeVideoFeaturePolicy.IceRestartEnabled || epoch != CurrentSessionEpoch || !ReferenceEquals(pc, _pc))
+        {
+            PublishIceRestartCompleted(false, 0, role, "not_admitted", 0, epoch, routeOutcome);
+            return false;
+        }
+        if (Interlocked.Exchange(ref _iceRestartInProgress, 1) != 0)
+            return false;
+        var generation = Interlocked.Increment(ref _iceRestartGeneration);
+        Interlocked.Increment(ref _iceRestartAttempts);
+        var started = Environment.TickCount64;
+        var connected = GetOrCreateIceRestartConnectedSignal();
+        bool success = false;
+        try
+        {
+            trace.Event("ice_restart_start", $"generation={generation} role={role} reason={reason}");
+            pc.restartIce();
+            var lifetime = _iceRestartLifetimeCts?.Token ?? CancellationToken.None;
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct, lifetime);
+            timeout.CancelAfter(CurrentIceRestartTimeoutMs);
+            if (pc.connectionState == RTCPeerConnectionState.connected)
+                connected.TrySetResult(true);
+            success = await connected.Task.WaitAsync(timeout.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) { success = false; }
+        catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException)
+        {
+            Log("ICE restart ERR: " + ex.Message);
+            success = false;
+        }
+        finally
+        {
+            ClearIceRestartConnectedSignal(connected);
+            Volatile.Write(ref _iceRestartInProgress, 0);
+        }
+        if (success) Interlocked.Increment(ref _iceRestartSuccesses);
+        var elapsed = (int)Math.Min(int.MaxValue, Environment.TickCount64 - started);
+        trace.Event("ice_restart_end", $"generation={generation} success={(success ? 1 : 0)} elapsed_ms={elapsed}");
+        PublishIceRestartCompleted(success, generation, role, reason, elapsed, epoch, routeOutcome);
+        return success;
+    }
+
+    /// <summary>
+    /// The peer asked (route_migration_request) for this side to revalidate its path: the
+    /// offerer restarts ICE in place; an answerer only reports that it cannot lead the restart.
+    /// </summary>
+    public async Task<bool> HandleNetworkRouteMigrationRequestAsync(string? reason, CancellationToken ct = default)
+    {
+        var pc = _pc;
+        var trace = _activeConnectionTrace;
+        var epoch = CurrentSessionEpoch;
+        if (pc is null || trace is null || !_hasBeenConnected)
+            return false;
+        var safeReason = string.IsNullOrWhiteSpace(reason) ? "network_change" : reason.Replace(' ', '_');
+        trace.Event("route_migration_request_received", $"role={(_isOffererRole ? "offerer" : "answerer")} reason={safeReason}");
+        if (!_isOffererRole)
+            return false;
+        UpdatePreferredLocalIPv4(_lastRemote);
+        return await TryRecoverIceInPlaceAsync(pc, epoch, trace, true, safeReason, ct).ConfigureAwait(false);
+    }
+
+    // ── Signalling server: the answer and the trickled candidates ──────────
+
+    // Long polls carry their own deadlines, so the client has none.
+    private static readonly HttpClient s_signalingHttp = new() { Timeout = Timeout.InfiniteTimeSpan };
+
+    /// <summary>
+    /// Posts this side's answer to the offer of <paramref name="offererId"/> (POST
+    /// <c>/answer/{id}</c> with <c>{"sdp"}</c> under <see cref="HttpSignaling.BaseUrl"/>), where the
+    /// offerer's answer poll reads it.
+    /// </summary>
+    private static async Task<bool> PostAnswerAsync(string offererId, string sdp, CancellationToken ct)
+    {
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(TimeSpan.FromSeconds(10));
+        try
+        {
+            using var request = new HttpRequestMessage(HttpMethod.Post, HttpSignaling.BaseUrl + "/answer/" + Uri.EscapeDataString(offererId))
+            {
+                Content = JsonContent.Create(new { sdp }),
+            };
+            P2PAuthState.Apply(request);
+            using var response = await s_signalingHttp.SendAsync(request, timeout.Token).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+                Log($"Answer post HTTP {(int)response.StatusCode}");
+            return response.IsSuccessStatusCode;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+        {
+            Log("Answer post ERR: " + ex.GetType().Name);
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Long-polls GET <c>/ice/{path}?timeout=25</c> for the candidates the peer trickled there (a
+    /// JSON array of candidate objects; 204 when none yet) and yields each candidate line until
+    /// <paramref name="ct"/> ends.
+    /// </summary>
+    private static async IAsyncEnumerable<string> PollIceCandidatesAsync(string path, [EnumeratorCancellation] CancellationToken ct)
+    {
+        string url = HttpSignaling.BaseUrl + "/ice/" + path + "?timeout=25";
+        while (!ct.IsCancellationRequested)
+        {
+            List<string>? lines = null;
+            try
+            {
+                using var pollCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                pollCts.CancelAfter(TimeSpan.FromSeconds(30));
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
+                P2PAuthState.Apply(request);
+                using var response = await s_signalingHttp.SendAsync(request, pollCts.Token).ConfigureAwait(false);
+                if (response.StatusCode == HttpStatusCode.OK)
+                {
+                    var items = await response.Content.ReadFromJsonAsync<JsonElement[]>(pollCts.Token).ConfigureAwait(false);
+                    lines = new List<string>();
+                    foreach (var item in items ?? Array.Empty<JsonElement>())
+                        if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("candidate", out var c) && c.ValueKind == JsonValueKind.String)
+                            lines.Add(c.GetString()!);
+                }
+                else if (response.StatusCode is not (HttpStatusCode.NoContent or HttpStatusCode.NotFound or HttpStatusCode.RequestTimeout))
+                {
+                    Log($"ICE poll HTTP {(int)response.StatusCode} path={path}");
+                    await Task.Delay(500, ct).ConfigureAwait(false);
+                }
+            }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
+            catch (OperationCanceledException) { yield break; }
+            catch (Exception ex) when (ex is HttpRequestException or JsonException)
+            {
+                Log("ICE poll ERR: " + ex.Message);
+                try { await Task.Delay(500, ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) { yield break; }
+            }
+            if (lines is null) continue;
+            foreach (var line in lines)
+                yield return line;
+        }
+    }
+}
