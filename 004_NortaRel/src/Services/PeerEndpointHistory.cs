@@ -68,10 +68,20 @@ internal static class PeerEndpointHistory
     }
 
     private static readonly object Gate = new();
-    private static readonly string PathName = Path.Combine(
+    private static string _pathName = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "NortaRel",
         "peer-endpoint-history.json");
+
+    /// <summary>
+    /// The file the history lives in. Setting it drops the copy in memory, so the next call loads
+    /// that file.
+    /// </summary>
+    internal static string PathName
+    {
+        get { lock (Gate) return _pathName; }
+        set { lock (Gate) { _pathName = value; _entries = null; } }
+    }
     private static Dictionary<string, Entry>? _entries;
 
     public static (string Address, int Port, string Type, string Protocol)? Get(string remoteId)

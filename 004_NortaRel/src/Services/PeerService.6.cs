@@ -529,6 +529,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
         {
             pc.VideoStream.VideoRtx = null;
             pc.VideoStream.UpdateBufferTimeout(TimeSpan.FromMilliseconds(200));
+            Volatile.Write(ref _videoReorderDelayMs, 200);
         }
         Log($"SESSION VIDEO FALLBACK: component=transport reason={reason} reorder=200 rtx=0 " +
             $"deadlines=0 persistent={(SafeVideoFeaturePolicy.IsSafeMode ? 1 : 0)}");
@@ -607,6 +608,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
         if (!decision.Changed) return;
 
         pc.VideoStream?.UpdateBufferTimeout(TimeSpan.FromMilliseconds(decision.DelayMs));
+        Volatile.Write(ref _videoReorderDelayMs, decision.DelayMs);
         Log($"Adaptive jitter buffer={decision.DelayMs}ms target={decision.TargetDelayMs}ms reason={decision.Reason} rtt={decision.SmoothedRttMs:F1} jitter={decision.SmoothedJitterMs:F1} missing={_nackSender.MissingCount}");
     }
 

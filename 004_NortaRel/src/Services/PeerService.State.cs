@@ -172,6 +172,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     private ushort _rtxSeqNum;
     private uint _rtxSsrc;
     private int _sessionVideoFallbackMask;
+    private int _videoReorderDelayMs;
     private uint _recvVideoSsrc;
     private int _pendingPliUntilSsrc;
 
@@ -282,6 +283,15 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
         (Volatile.Read(ref _sessionVideoFallbackMask) & (int)SessionVideoFallbackComponents.Transport) != 0;
     internal bool RtxRetransmissionEnabled =>
         Volatile.Read(ref _remoteSupportsRtx) != 0 && SafeVideoFeaturePolicy.RtxEnabled && !TransportFallbackActive;
+    public bool VideoRtxActive => RtxRetransmissionEnabled;
+    public bool AdaptiveReorderActive => SafeVideoFeaturePolicy.AdaptiveReorderEnabled && !TransportFallbackActive;
+    /// <summary>The reorder (jitter) buffer the video stream was last given.</summary>
+    public int VideoReorderDelayMs => Volatile.Read(ref _videoReorderDelayMs);
+    /// <summary>Transport fallback turns the frame deadlines off (see EnterSessionVideoFallback).</summary>
+    public bool VideoFrameDeadlinesActive => SafeVideoFeaturePolicy.FrameDeadlinesEnabled && !TransportFallbackActive;
+    public SessionVideoFallbackComponents SessionVideoFallbackMask =>
+        (SessionVideoFallbackComponents)Volatile.Read(ref _sessionVideoFallbackMask);
+    public bool SessionSafeVideoModeActive => Volatile.Read(ref _sessionVideoFallbackMask) != 0;
     public bool IceRestartInProgress => Volatile.Read(ref _iceRestartInProgress) != 0;
     public long IceRestartAttempts => Interlocked.Read(ref _iceRestartAttempts);
     public long IceRestartSuccesses => Interlocked.Read(ref _iceRestartSuccesses);

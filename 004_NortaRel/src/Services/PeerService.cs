@@ -251,6 +251,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
             // The reorder buffer is 80 ms in adaptive mode and 200 ms otherwise.
             var reorderMs = adaptiveReorder ? 80 : 200;
             pc.VideoStream?.AddBuffer(TimeSpan.FromMilliseconds(reorderMs));
+            Volatile.Write(ref _videoReorderDelayMs, reorderMs);
             if (pc.VideoStream != null)
             {
                 if (videoRtxEnabled)
