@@ -215,35 +215,20 @@ namespace NortaRel.Services
                 return;
             }
 
-            bool srflxSeen = false;
-            bool gatheringComplete = false;
             // RunContinuationsAsynchronously keeps the awaiting code from running inline inside
-            // the ICE event handler that calls TrySetResult.
-            var ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            // Several srflx candidates or state events may arrive. TrySetResult lets only the
-            // first one complete the wait.
-            Action<RTCIceCandidate> onCand = cand =>
+            // the ICE event handler that calls TrySetResult. Several srflx candidates or state
+            // events may arrive; TrySetResult lets only the first one complete the wait.
+            var signals = new IceGatheringSignals
             {
-                if (cand.type == RTCIceCandidateType.srflx)
-                {
-                    srflxSeen = true;
-                    ready.TrySetResult(true);
-                }
+                ready = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously)
             };
-            Action<RTCIceGatheringState> onState = state =>
-            {
-                if (state == RTCIceGatheringState.complete)
-                {
-                    gatheringComplete = true;
-                    ready.TrySetResult(true);
-                }
-            };
+            var ready = signals.ready;
             // Re-check + subscribe sequence to close the subscribe/complete gap:
             // the state may have ticked to `complete` between the first check
             // and the `+=`, in which case `onicegatheringstatechange` would
             // never fire again and we would block until the timeout.
-            pc.onicecandidate += onCand;
-            pc.onicegatheringstatechange += onState;
+            pc.onicecandidate += signals.OnIceCandidate;
+            pc.onicegatheringstatechange += signals.OnGatheringStateChanged;
             try
             {
                 if (pc.iceGatheringState == RTCIceGatheringState.complete)
@@ -275,15 +260,15 @@ namespace NortaRel.Services
                 }
                 else
                 {
-                    trace.Event("ice_gathering_wait_end", $"result={(srflxSeen ? "srflx" : gatheringComplete ? "complete" : "signaled")} elapsed_ms={trace.ElapsedMilliseconds}");
+                    trace.Event("ice_gathering_wait_end", $"result={(signals.srflxSeen ? "srflx" : signals.gatheringComplete ? "complete" : "signaled")} elapsed_ms={trace.ElapsedMilliseconds}");
                 }
             }
             finally
             {
                 // Unsubscribing in finally covers the early returns and cancellation, so the
                 // handlers never outlive this wait.
-                pc.onicecandidate -= onCand;
-                pc.onicegatheringstatechange -= onState;
+                pc.onicecandidate -= signals.OnIceCandidate;
+                pc.onicegatheringstatechange -= signals.OnGatheringStateChanged;
             }
         }
     }

@@ -245,21 +245,13 @@ internal sealed partial class PeerService
             var pc = await CreatePeerConnectionAsync(trace).ConfigureAwait(false);
             _pc = pc;
             var openTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            // The offerer creates the channels; they arrive here by label.
+            // The offerer creates the channels (OnRemoteDataChannel files them by label); the
+            // control channel's open ends the wait below.
             pc.ondatachannel += dc =>
             {
-                switch (dc.label)
-                {
-                    case InputMoveDataChannelLabel: _inputMoveChannel = dc; WireDataChannel(dc, checkedFromTask: false); break;
-                    case InputHighDataChannelLabel: _inputHighChannel = dc; WireDataChannel(dc, checkedFromTask: false); break;
-                    case FileDataChannelLabel: _fileChannel = dc; WireDataChannel(dc, checkedFromTask: false); break;
-                    default:
-                        _channel = dc;
-                        WireDataChannel(dc, checkedFromTask: true);
-                        dc.onopen += () => openTcs.TrySetResult(true);
-                        if (dc.readyState == RTCDataChannelState.open) openTcs.TrySetResult(true);
-                        break;
-                }
+                if (!IsControlChannel(dc)) return;
+                dc.onopen += () => openTcs.TrySetResult(true);
+                if (dc.readyState == RTCDataChannelState.open) openTcs.TrySetResult(true);
             };
 
             var uploadPath = Uri.EscapeDataString(callerId) + "_to_offerer";
@@ -367,9 +359,29 @@ internal sealed partial class PeerService
         WireRtcpReportHandler(pc);
         WireIceStateHandlers(pc, terminalTcs, trace);
         WireConnectionStateHandler(pc, terminalTcs, trace);
+        pc.ondatachannel += OnRemoteDataChannel;
         // Disconnect callbacks are live again for the new connection.
         Interlocked.Exchange(ref _suppressDisconnectCallbacks, 0);
         return pc;
+    }
+
+    private static bool IsControlChannel(RTCDataChannel dc) =>
+        dc.label is not (InputMoveDataChannelLabel or InputHighDataChannelLabel or FileDataChannelLabel);
+
+    /// <summary>
+    /// A channel the peer opened: the answerer gets all four this way, and either side gets a
+    /// control channel the peer's watchdog reopened.
+    /// </summary>
+    private void OnRemoteDataChannel(RTCDataChannel dc)
+    {
+        switch (dc.label)
+        {
+            case InputMoveDataChannelLabel: _inputMoveChannel = dc; break;
+            case InputHighDataChannelLabel: _inputHighChannel = dc; break;
+            case FileDataChannelLabel: _fileChannel = dc; break;
+            default: _channel = dc; break;
+        }
+        WireDataChannel(dc, checkedFromTask: IsControlChannel(dc) && !_isOffererRole);
     }
 
     /// <summary>
