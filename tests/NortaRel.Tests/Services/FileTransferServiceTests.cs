@@ -9,8 +9,11 @@ namespace NortaRel.Tests.Services;
 
 /// <summary>
 /// Files arrive through PeerService's own message dispatch; the profile's Downloads folder is
-/// pointed into a temporary HOME, where the service saves on this platform.
+/// pointed into a temporary HOME, where the service saves on this platform. HOME is process-wide,
+/// so these tests run alone, after the parallel ones.
 /// </summary>
+[CollectionDefinition(nameof(FileTransferServiceTests), DisableParallelization = true)]
+[Collection(nameof(FileTransferServiceTests))]
 public sealed class FileTransferServiceTests : IDisposable
 {
     private readonly string _home = Path.Combine(Path.GetTempPath(), "nortarel-ft-" + Guid.NewGuid().ToString("N"));
