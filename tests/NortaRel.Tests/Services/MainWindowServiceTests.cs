@@ -1,0 +1,184 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using NortaRel.Core;
+using NortaRel.Services;
+
+namespace NortaRel.Tests.Services;
+
+/// <summary>
+/// The main window's recents, licence and update services against temporary files and an
+/// HttpListener on 127.0.0.1 standing in for the licence and update servers.
+/// </summary>
+public class MainWindowServiceTests
+{
+    private static string TempDir() => Path.Combine(Path.GetTempPath(), "nortarel-test-" + Guid.NewGuid().ToString("N"));
+
+    [Fact]
+    public void RecentsPersistNewestFirstOncePerPeer()
+    {
+        var path = Path.Combine(TempDir(), "recents.json");
+        var recents = new RecentsService(path);
+        recents.Add("111-111-111", "office");
+        recents.Add("222-222-222", "home");
+        recents.Add("111-111-111", "office-pc");
+
+        var reloaded = new RecentsService(path);
+        Assert.Equal(["111-111-111", "222-222-222"], reloaded.Items.Select(x => x.PeerId));
+        Assert.Equal("office-pc (111-111-111)", reloaded.Items[0].ToString());
+    }
+
+    [Fact]
+    public void UnreadableRecentsFileStartsEmpty()
+    {
+        var dir = TempDir();
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "recents.json"), "[{");
+        Assert.Empty(new RecentsService(Path.Combine(dir, "recents.json")).Items);
+    }
+
+    [Fact]
+    public async Task LicenceServerGrantIsTakenWithItsP2PToken()
+    {
+        using var server = new Server(_ => (200, """{"valid":true,"trial":true,"days_remaining":5,"p2p_token":"tok-1"}"""));
+        var license = new LicenseService(server.Url, server.Url);
+        try
+        {
+            Assert.True(await Identify(license));
+            Assert.True(license.IsTrial);
+            Assert.Equal(5, license.DaysRemaining);
+            Assert.False(license.IsConnectionBlocked);
+            Assert.Equal("tok-1", P2PAuthState.Token);
+            Assert.Contains("\"hardware_id\":\"HW\"", server.Bodies.Single());
+        }
+        finally
+        {
+            P2PAuthState.Set(null, null, null);
+        }
+    }
+
+    [Theory]
+    [InlineData(403, """{"valid":true,"days_remaining":30}""", "HTTP 403")]
+    [InlineData(200, "not json", "Resposta invalida do servidor de licenca.")]
+    [InlineData(200, """{"valid":false,"error":"expired"}""", "expired")]
+    public async Task RefusedOrUnreadableLicenceAnswerNeverGrants(int status, string body, string expectedError)
+    {
+        using var server = new Server(_ => (status, body));
+        var license = new LicenseService(server.Url, server.Url);
+        Assert.False(await Identify(license));
+        Assert.False(license.IsValid);
+        Assert.True(license.IsConnectionBlocked);
+        Assert.Equal(expectedError, license.Error);
+        Assert.False(await license.ActivateAsync("ANY-KEY", "HW", "PC", "123-456-789"));
+    }
+
+    [Fact]
+    public async Task UnreachableLicenceServerLeavesNoValidLicence()
+    {
+        var license = new LicenseService(ClosedPortUrl(), ClosedPortUrl());
+        Assert.False(await Identify(license));
+        Assert.False(license.IsValid);
+        Assert.Equal(LicenseErrorPresenter.NetworkFailureMessage, license.Error);
+        Assert.False(await license.RefreshP2PTokenAsync("HW", "PC", "123-456-789", [], "I", 2, []));
+    }
+
+    [Fact]
+    public async Task DownloadWhoseHashDoesNotMatchIsDiscardedAndNeverRun()
+    {
+        string? url = null;
+        using var server = new Server(path => path.EndsWith("installer.exe")
+            ? (200, "not the installer the manifest describes")
+            : (200, $$"""{"version":"99.0.0","url":"{{url}}installer.exe","sha256":"{{new string('0', 64)}}"}"""));
+        url = server.Url;
+        var update = new UpdateService(server.Url + "version");
+        bool prepared = false;
+
+        Assert.True(await update.CheckAsync(force: false));
+        bool installed = await update.DownloadAndInstallAsync(
+            progress: null, silent: true, canInstallNow: () => true,
+            prepareForExitBeforeInstall: () => { prepared = true; return Task.CompletedTask; },
+            prepareTrayForProcessExit: null, restoreTrayAfterAbort: null);
+
+        Assert.False(installed);
+        Assert.Equal("hash_mismatch", update.LastFailureReason);
+        Assert.False(prepared);
+        Assert.Empty(Directory.EnumerateFiles(Path.GetTempPath(), UpdateInstallerPath.Prefix + "*.exe"));
+    }
+
+    [Theory]
+    [InlineData(200, """{"version":"1.0.0","url":"http://127.0.0.1/x.exe","sha256":"SHA"}""", false, false, null)]
+    [InlineData(200, """{"version":"1.0.0","url":"http://127.0.0.1/x.exe","sha256":"SHA"}""", true, true, null)]
+    [InlineData(200, """{"version":"99.0.0","url":"http://127.0.0.1/x.exe","sha256":"abc"}""", false, false, "manifest_invalid")]
+    [InlineData(500, "", false, false, "manifest_http_500")]
+    public async Task UpdateCheckOffersOnlyANewerVersionUnlessForced(int status, string manifest, bool force, bool expected, string? failure)
+    {
+        using var server = new Server(_ => (status, manifest.Replace("SHA", new string('a', 64))));
+        var update = new UpdateService(server.Url);
+        Assert.Equal(expected, await update.CheckAsync(force));
+        Assert.Equal(failure, update.LastCheckFailureReason);
+    }
+
+    [Fact]
+    public async Task UnreachableUpdateServerIsACheckFailure()
+    {
+        var update = new UpdateService(ClosedPortUrl());
+        Assert.False(await update.CheckAsync(force: false));
+        Assert.Equal("manifest_unreachable", update.LastCheckFailureReason);
+        Assert.False(await update.DownloadAndInstallAsync(null));
+    }
+
+    private static Task<bool> Identify(LicenseService license)
+        => license.IdentifyAsync("HW", "PC", "123-456-789", ["p1"], "INSTALL", 2, ["p2"]);
+
+    private static string ClosedPortUrl()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return $"http://127.0.0.1:{port}/";
+    }
+
+    /// <summary>Answers every request with the status and body the handler picks for its path.</summary>
+    private sealed class Server : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+        public List<string> Bodies { get; } = [];
+        public string Url { get; }
+
+        public Server(Func<string, (int Status, string Body)> handler)
+        {
+            int port = FreePort();
+            Url = $"http://127.0.0.1:{port}/";
+            _listener.Prefixes.Add(Url);
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    HttpListenerContext ctx;
+                    try { ctx = await _listener.GetContextAsync(); }
+                    catch (Exception) { return; }
+                    lock (Bodies) Bodies.Add(new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                    var (status, body) = handler(ctx.Request.Url!.AbsolutePath);
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    ctx.Response.StatusCode = status;
+                    ctx.Response.ContentType = "application/json";
+                    ctx.Response.OutputStream.Write(bytes);
+                    ctx.Response.Close();
+                }
+            });
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        public void Dispose() => _listener.Close();
+    }
+}
