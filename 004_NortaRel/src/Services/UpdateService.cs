@@ -87,7 +87,7 @@ internal sealed class UpdateService
             Log($"Update check failed: {ex.GetType().Name}: {ex.Message}");
             return false;
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or NotSupportedException)
         {
             LastCheckFailureReason = "manifest_invalid";
             Log("Update check: manifest unreadable");
