@@ -38,6 +38,23 @@ public class MainWindowServiceTests
     }
 
     [Fact]
+    public void IdentitySurvivesRestartsUntilTheServerHasItRotatedOrRenamed()
+    {
+        var path = Path.Combine(TempDir(), "identity.json");
+        var identity = new IdentityService(path);
+        var again = new IdentityService(path);
+        Assert.Equal((identity.Id, identity.HardwareId), (again.Id, again.HardwareId));
+        Assert.Equal(InstallationIdentityPolicy.DeriveDeviceId(identity.InstallationId), identity.HardwareId);
+        Assert.False(identity.NeedsUniqueIdentityMigration);
+
+        Assert.True(again.RotateInstallationIdentity());
+        Assert.NotEqual(identity.HardwareId, again.HardwareId);
+        Assert.False(again.TryAdoptCanonicalPeerId("12-34"));
+        Assert.True(again.TryAdoptCanonicalPeerId("123-456-789"));
+        Assert.Equal("123-456-789", new IdentityService(path).Id);
+    }
+
+    [Fact]
     public async Task LicenceServerGrantIsTakenWithItsP2PToken()
     {
         using var server = new Server(_ => (200, """{"valid":true,"trial":true,"days_remaining":5,"p2p_token":"tok-1"}"""));
