@@ -12,7 +12,8 @@ namespace NortaRel.Tests.Network;
 /// </summary>
 public class NatDetectionTests
 {
-    private const int TimeoutMs = 300;
+    /// <summary>Generous for loopback answers, as the responders share a busy thread pool.</summary>
+    private const int TimeoutMs = 1000;
     private static readonly IPAddress Public = IPAddress.Parse("203.0.113.7");
 
     [Theory]
@@ -46,7 +47,7 @@ public class NatDetectionTests
         using var wrongTransaction = new StunResponder(new IPEndPoint(Public, 40000), false, false, false, corruptTransaction: true);
         using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var result = await NatTypeDetector.DetectAsync(
-            [wrongTransaction.Endpoint, (IPEndPoint)silent.Client.LocalEndPoint!], TimeoutMs, CancellationToken.None);
+            [wrongTransaction.Endpoint, (IPEndPoint)silent.Client.LocalEndPoint!], 300, CancellationToken.None);
         Assert.Equal(NatType.UdpBlocked, result.Type);
         Assert.Null(result.PublicA);
     }
