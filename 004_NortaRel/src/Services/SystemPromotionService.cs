@@ -8,21 +8,19 @@ namespace NortaRel.Services;
 /// <summary>
 /// Moves a program running as the user over to a SYSTEM instance (through the helper agent) while
 /// nobody is using it: no session, no connect, main window hidden or minimized. Running as SYSTEM
-/// lets the host side keep working on the secure desktop. While a promotion is pending no connect
-/// starts (MainWindow checks <see cref="IsPromotionPending"/>).
+/// lets the host side keep working on the secure desktop. Once the agent accepted, this instance
+/// shuts down, as the remote restart does; while a promotion is pending no connect starts
+/// (MainWindow checks <see cref="IsPromotionPending"/>).
 /// </summary>
 internal static class SystemPromotionService
 {
     private static readonly TimeSpan CheckInterval = TimeSpan.FromSeconds(30);
     /// <summary>After a refused or unanswered promotion the next try waits this long.</summary>
     private static readonly TimeSpan RetryAfterFailure = TimeSpan.FromMinutes(10);
-    /// <summary>If this instance is still running this long after the agent accepted, it stays.</summary>
-    private static readonly TimeSpan PendingTimeout = TimeSpan.FromSeconds(60);
     private static readonly string _logFile = LogHelper.GetPath("nortarel-p2p.log");
 
     private static DispatcherTimer? _timer;
     private static DateTime _nextAttemptUtc;
-    private static DateTime _pendingSinceUtc;
     private static volatile bool _pending;
 
     public static bool IsPromotionPending => _pending;
@@ -39,22 +37,15 @@ internal static class SystemPromotionService
     private static void Tick(Func<bool> isIdle, Func<bool> isMinimized)
     {
         var now = DateTime.UtcNow;
-        if (_pending)
-        {
-            if (now - _pendingSinceUtc < PendingTimeout) return;
-            _pending = false;
-            _nextAttemptUtc = now + RetryAfterFailure;
-            LogHelper.Write(_logFile, "SYSTEM promotion: no replacement arrived; staying as user");
-            return;
-        }
-        if (now < _nextAttemptUtc || !isIdle() || !isMinimized()) return;
+        if (_pending || now < _nextAttemptUtc || !isIdle() || !isMinimized()) return;
 
         _pending = true;
-        _pendingSinceUtc = now;
         StartupOptions.MarkForNextStart();
         if (Program.RequestRelaunchAsSystem())
         {
-            LogHelper.Write(_logFile, "SYSTEM promotion requested from the helper agent");
+            LogHelper.Write(_logFile, "SYSTEM promotion accepted by the helper agent; shutting down this instance");
+            _timer?.Stop();
+            System.Windows.Application.Current?.Shutdown();
             return;
         }
         _pending = false;
