@@ -55,8 +55,8 @@ internal sealed class LicenseService
     /// <summary>Why there is no valid licence, as the server or the network failure put it.</summary>
     public string? Error { get; private set; }
 
-    /// <summary>Connecting to other PCs needs a valid licence; a check in progress blocks nothing.</summary>
-    public bool IsConnectionBlocked => !_isChecking && !_isValid;
+    /// <summary>Connecting to other PCs needs a valid licence; a check in progress keeps the last answer.</summary>
+    public bool IsConnectionBlocked => !_isValid;
 
     public string? CanonicalPeerId { get; private set; }
     public bool IdentityResetRequired { get; private set; }
