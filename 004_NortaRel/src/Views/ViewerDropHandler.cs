@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using NortaRel.Core;
-using NortaRel.Helpers;
 using NortaRel.Services;
 using Services = NortaRel.Services;
 

@@ -150,7 +150,7 @@ namespace NortaRel.Views
             _visualProbeReg = _peer.RegisterMessageHandler("visual_probe_request", OnVisualProbeRequest);
             // The host may ask for session state at any time; the reply is sent without awaiting
             // it.
-            _sessionStateRequestReg = _peer.RegisterMessageHandler("session_state_request", _ =>
+            _sessionStateRequestReg = _peer.RegisterMessageHandler("session_state_request", request =>
             {
                 _qualityTelemetry.Event("session_state_request_received");
                 _ = SendSessionStateAsync("host_request");
@@ -158,7 +158,11 @@ namespace NortaRel.Views
 
             _peer.PeerDisconnected += OnPeerDisconnected;
             _peer.IceRestartCompleted += OnIceRestartCompleted;
-            _pingClient = new PingClient(_peer, _peer.UpdateControlRtt);
+            _pingClient = new PingClient(_peer, rtt =>
+            {
+                Interlocked.Exchange(ref _lastPongTick, Environment.TickCount64);
+                _peer.UpdateControlRtt(rtt);
+            });
             _pingClient.Start();
             NetworkChangeWatcher.NetworkChanged += OnNetworkChanged;
             _pingUiTimer = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromMilliseconds(500) };
@@ -273,14 +277,14 @@ namespace NortaRel.Views
                 string closeIceProtocol = closeProtocol;
                 var livenessSnap = _peer.GetTransportLivenessSnapshot();
                 bool manualCloseDeadUdpVideo = TransportEscalationPolicy.IsManualCloseOfDeadUdpVideo(
-                    iceProtocol: closeIceProtocol,
+                    protocol: closeIceProtocol,
                     minimized: _isMinimized,
-                    sessionElapsedMs: Math.Max(0, nowCloseMs - _sessionStartedTick),
-                    rxRtpPackets: closeVideoSnap.RxRtpPackets,
-                    framesRendered: closeRendered,
-                    renderAgeMs: renderAgeClose,
-                    frameAgeMs: closeVideoSnap.RxLastFrameAgeMs,
-                    rxMissingEstimated: Math.Max(0, _peer.RxMissingEstimatedTotal - _streamRxMissingBaseline),
+                    sessionAgeMs: Math.Max(0, nowCloseMs - _sessionStartedTick),
+                    receivedRtpPackets: closeVideoSnap.RxRtpPackets,
+                    renderedFrames: closeRendered,
+                    lastRenderedAgeMs: renderAgeClose,
+                    lastReconstructedAgeMs: closeVideoSnap.RxLastFrameAgeMs,
+                    missingPackets: Math.Max(0, _peer.RxMissingEstimatedTotal - _streamRxMissingBaseline),
                     inboundRtpAgeMs: livenessSnap.InboundRtpAgeMs);
                 if (manualCloseDeadUdpVideo)
                 {

@@ -39,6 +39,7 @@ namespace NortaRel.Views
             // fire again for the new stream.
             var streamFrame = Interlocked.Increment(ref _streamReceivedFrames);
             var tick = Environment.TickCount64;
+            Interlocked.Exchange(ref _lastReceiveTickValue, tick);
             if (streamFrame == 1L)
             {
                 Interlocked.Exchange(ref _tcpStartupNoRtpRetryConsumed, 0);
@@ -184,9 +185,9 @@ namespace NortaRel.Views
                     var requestTick = Environment.TickCount64;
                     var previousControlRequest = Volatile.Read(ref _lastControlKeyframeRequestTick);
                     if (KeyframeEscalationPolicy.ShouldUseControlChannel(
-                        failureCode: 1,
-                        isWebRtcEstablished: _peer.IsEstablished,
-                        sinceLastControlRequestMs: previousControlRequest > 0
+                        rtcpAttemptsSinceDecode: 1,
+                        controlChannelOpen: _peer.IsEstablished,
+                        msSinceLastControlRequest: previousControlRequest > 0
                             ? Math.Max(0L, requestTick - previousControlRequest)
                             : -1L))
                     {
@@ -285,6 +286,7 @@ namespace NortaRel.Views
                 lock (_stallPliLock) _stallPliBackoff.Reset();
                 Interlocked.Exchange(ref _stallReconnectRequested, 0);
             }
+            Interlocked.Exchange(ref _firstFrameDecoded, 1);
             MarkNetworkTransitionDecode();
             if (!_videoOkSent)
             {

@@ -53,14 +53,14 @@ namespace NortaRel.Views
                         startupTiming.ControlChannelOpenedMs,
                         startupTiming.FirstVideoRtpMs,
                         Volatile.Read(ref _firstDecodedAttemptMs),
-                        streamPlayable: 0,
+                        StreamRenderedFrames: 0,
                         startupStage,
                         startupStageElapsedMs,
                         startupLiveness.InboundRtpAgeMs,
                         startupLiveness.InboundDataAgeMs,
                         _peer.GetVideoTransportDiagnosticSnapshot().RxLastFrameAgeMs,
                         Math.Max(0, _peer.RxMissingEstimatedTotal - _streamRxMissingBaseline),
-                        preferUdpTransport: string.Equals(
+                        IsUdpPath: string.Equals(
                             _peer.GetActiveIceProtocol(),
                             "udp",
                             StringComparison.OrdinalIgnoreCase),
@@ -408,8 +408,8 @@ namespace NortaRel.Views
                         ReportVideoPipelineTelemetry(
                             "watchdog_action",
                             decoderEvent.Replace(' ', '_'),
-                            action: "stall_decoder_restart",
-                            lastDecodedRtpTimestamp: Volatile.Read(ref _lastDecodedRtpTimestamp));
+                            stage: "stall_decoder_restart",
+                            rtpTimestamp: Volatile.Read(ref _lastDecodedRtpTimestamp));
                     }
                     return;
                 }
@@ -469,7 +469,7 @@ namespace NortaRel.Views
                         ReportVideoPipelineTelemetry(
                             "watchdog_action",
                             "producer_recovery_before_reconnect",
-                            action: "stall_producer_recovery");
+                            stage: "stall_producer_recovery");
                     }
                     return;
                 }
@@ -503,8 +503,8 @@ namespace NortaRel.Views
                         ReportVideoPipelineTelemetry(
                             "watchdog_action",
                             "video_stalled_reconnect",
-                            action: "stall_reconnect",
-                            lastDecodedRtpTimestamp: Volatile.Read(ref _lastDecodedRtpTimestamp));
+                            stage: "stall_reconnect",
+                            rtpTimestamp: Volatile.Read(ref _lastDecodedRtpTimestamp));
                         AnomalyTelemetryRecorder.Trigger(
                             "video_stall_pre_reconnect",
                             telemetryContext,
@@ -562,8 +562,8 @@ namespace NortaRel.Views
                     ReportVideoPipelineTelemetry(
                         "watchdog_action",
                         "flush_and_pli",
-                        action: "stall_pli",
-                        lastDecodedRtpTimestamp: Volatile.Read(ref _lastDecodedRtpTimestamp));
+                        stage: "stall_pli",
+                        rtpTimestamp: Volatile.Read(ref _lastDecodedRtpTimestamp));
                     // The flush is skipped if a frame decoded since sampling. The decoder lock
                     // keeps it from racing the decode thread.
                     lock (_decoderLock)
@@ -625,8 +625,8 @@ namespace NortaRel.Views
             ReportVideoPipelineTelemetry(
                 "watchdog_action",
                 $"keyframe_via_control_after_{rtcpAttempts}_pli",
-                action: "stall_keyframe_escalation",
-                lastDecodedRtpTimestamp: Volatile.Read(ref _lastDecodedRtpTimestamp));
+                stage: "stall_keyframe_escalation",
+                rtpTimestamp: Volatile.Read(ref _lastDecodedRtpTimestamp));
             _ = _peer.SendJsonAsync(new
             {
                 type = "video_keyframe_request",

@@ -20,7 +20,6 @@ using NortaRel.Core;
 using NortaRel.Media;
 using NortaRel.Network;
 using NortaRel.Services;
-using Vortice.Direct3D9;
 
 namespace NortaRel.Views
 {
@@ -246,10 +245,11 @@ namespace NortaRel.Views
                     return;
                 }
 
-                int left = root.GetProperty("left").GetInt32();
-                int top = root.GetProperty("top").GetInt32();
-                int right = root.GetProperty("right").GetInt32();
-                int bottom = root.GetProperty("bottom").GetInt32();
+                // The host sends x/y/w/h, where w and h carry the right and bottom edges.
+                int left = root.GetProperty("x").GetInt32();
+                int top = root.GetProperty("y").GetInt32();
+                int right = root.GetProperty("w").GetInt32();
+                int bottom = root.GetProperty("h").GetInt32();
                 // Clamping to ±100000 keeps right - left and bottom - top within int range.
                 left = Math.Clamp(left, -100000, 100000);
                 top = Math.Clamp(top, -100000, 100000);
@@ -427,11 +427,11 @@ namespace NortaRel.Views
                     ? shapeElement.GetString()
                     : null;
                 if (!RemoteCursorShapeProtocol.TryParse(shapeText, out var shape))
-                    shape = RemoteCursorShapeKind.Unknown;
+                    shape = RemoteCursorShapeKind.Arrow;
                 int shapeForInterlocked = (int)shape;
                 // Exchange both stores the new shape and detects repeats. A repeated shape returns
                 // with no telemetry and no UI change. An unparsable or missing shape becomes
-                // Unknown and shows the arrow.
+                // Arrow.
                 int previousShape = Interlocked.Exchange(ref _lastRemoteCursorShape, shapeForInterlocked);
                 if (previousShape == shapeForInterlocked)
                     return;
@@ -441,7 +441,7 @@ namespace NortaRel.Views
                     RemoteCursorShapeKind.IBeam => Cursors.IBeam,
                     RemoteCursorShapeKind.Wait => Cursors.Wait,
                     RemoteCursorShapeKind.Cross => Cursors.Cross,
-                    RemoteCursorShapeKind.Up => Cursors.UpArrow,
+                    RemoteCursorShapeKind.UpArrow => Cursors.UpArrow,
                     RemoteCursorShapeKind.SizeNWSE => Cursors.SizeNWSE,
                     RemoteCursorShapeKind.SizeNESW => Cursors.SizeNESW,
                     RemoteCursorShapeKind.SizeWE => Cursors.SizeWE,
@@ -451,7 +451,7 @@ namespace NortaRel.Views
                     RemoteCursorShapeKind.Hand => Cursors.Hand,
                     RemoteCursorShapeKind.AppStarting => Cursors.AppStarting,
                     RemoteCursorShapeKind.Help => Cursors.Help,
-                    RemoteCursorShapeKind.None => Cursors.None,
+                    RemoteCursorShapeKind.Hidden => Cursors.None,
                     _ => Cursors.Arrow
                 };
                 _qualityTelemetry.Event(

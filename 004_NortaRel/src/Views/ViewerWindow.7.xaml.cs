@@ -217,6 +217,20 @@ public partial class ViewerWindow : Window
         public int Attempts { get; set; }
         public bool Emitted { get; set; }
         public string Outcome { get; set; } = "observing";
+        // Set by the network-change probation: whether input was idled and resumed, whether a
+        // keyframe was asked for, the relay escape, and the ticks of each phase it reached.
+        public bool InputIdleSent { get; set; }
+        public bool ResumeSent { get; set; }
+        public bool KeyframeSent { get; set; }
+        public bool RelayFallbackAttempted { get; set; }
+        public List<string> ProbeResults { get; } = new();
+        public long RelayEntryMs { get; set; }
+        public long RouteValidatedMs { get; set; }
+        public long ControlValidatedMs { get; set; }
+        public long ReadyMs { get; set; }
+        public long StaleMs { get; set; }
+        public long TerminalMs { get; set; }
+        public string TerminalReason { get; set; } = string.Empty;
     }
 
     private static readonly int[] s_reconnectDelaysMs = SessionTuning.ReconnectDelaysMs;

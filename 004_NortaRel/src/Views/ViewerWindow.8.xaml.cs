@@ -6,12 +6,8 @@ using System.Windows;
 using Microsoft.Win32;
 using SIPSorcery.Net;
 using NortaRel.Core;
-using NortaRel.Media.Capture;
-using NortaRel.Media.Input;
 using NortaRel.Media.Video;
-using NortaRel.Network.Services;
 using NortaRel.Services;
-using NortaRel.ViewModels;
 using Clipboard = System.Windows.Clipboard;
 using Brushes = System.Windows.Media.Brushes;
 using Key = System.Windows.Input.Key;
@@ -52,28 +48,6 @@ public partial class ViewerWindow : Window
         int SourceWidth,
         int SourceHeight,
         long ReceivedTick);
-
-    private sealed partial record VisualProbeReport(
-        uint RtpTimestamp,
-        string Health,
-        bool Rendered,
-        bool RenderDropped,
-        bool RenderFailed,
-        string? RenderFailureReason,
-        VisualFrameComparison DecodeComparison,
-        VisualFrameComparison RenderComparison,
-        VisualFrameComparison CopyComparison,
-        double DecodeMs,
-        double RenderMs,
-        int SourceStride,
-        int TargetStride,
-        int Width,
-        int Height,
-        int SourceWidth,
-        int SourceHeight,
-        bool DimensionMismatch,
-        long DecodeToRenderMs,
-        long WaitMs);
 
     /// <summary>
     /// Immutable snapshot of one frame-rate and bandwidth reading, tied to the window that produced

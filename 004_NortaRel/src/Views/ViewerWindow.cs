@@ -199,15 +199,16 @@ public partial class ViewerWindow : Window
         if (!RuntimeDiagnostics.DetailedTelemetryEnabled) return;
         try
         {
-            // A probe without a valid unsigned rtp_ts cannot be matched to a frame, so it is
+            // The host sends the probe as rtp_timestamp, payload, dark_percent and gray_percent. A
+            // probe without a valid unsigned rtp_timestamp cannot be matched to a frame, so it is
             // dropped without telemetry.
-            if (!root.TryGetProperty("rtp_ts", out var tsElement) || !tsElement.TryGetUInt32(out var rtpTimestamp))
+            if (!root.TryGetProperty("rtp_timestamp", out var tsElement) || !tsElement.TryGetUInt32(out var rtpTimestamp))
             {
                 return;
             }
-            var cells = root.TryGetProperty("cells", out var cellsElement) ? cellsElement.GetString() ?? "" : "";
-            int dark = root.TryGetProperty("dark_pct", out var darkElement) && darkElement.TryGetInt32(out var darkValue) ? darkValue : 0;
-            int gray = root.TryGetProperty("gray_pct", out var grayElement) && grayElement.TryGetInt32(out var grayValue) ? grayValue : 0;
+            var cells = root.TryGetProperty("payload", out var cellsElement) ? cellsElement.GetString() ?? "" : "";
+            int dark = root.TryGetProperty("dark_percent", out var darkElement) && darkElement.TryGetInt32(out var darkValue) ? darkValue : 0;
+            int gray = root.TryGetProperty("gray_percent", out var grayElement) && grayElement.TryGetInt32(out var grayValue) ? grayValue : 0;
             int edge = root.TryGetProperty("edge", out var edgeElement) && edgeElement.TryGetInt32(out var edgeValue) ? edgeValue : 0;
             int sourceWidth = root.TryGetProperty("width", out var widthElement) && widthElement.TryGetInt32(out var widthValue) ? widthValue : 0;
             int sourceHeight = root.TryGetProperty("height", out var heightElement) && heightElement.TryGetInt32(out var heightValue) ? heightValue : 0;

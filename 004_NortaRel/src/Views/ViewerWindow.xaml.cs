@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using NortaRel.Services;
 using NortaRel.Core;
 using NortaRel.Media.Video;
-using NortaRel.Network.Messages;
 using NortaRel.Network.Signaling;
 using BitmapSource  = System.Windows.Media.Imaging.BitmapSource;
 using WriteableBitmap = System.Windows.Media.Imaging.WriteableBitmap;
@@ -144,7 +143,7 @@ namespace NortaRel.Views
         // thread context, so Interlocked would be overkill; the _renderQueued bool provides a
         // synchronization point — if true, ApplyPendingRender is already queued/running and will
         // consume the latest pending value. If false, OnDecodedFrame posts a new closure.
-        private PendingRenderFrame? _pendingRenderFrame;
+        private PendingRenderFrame _pendingRenderFrame;
         /// <summary>
         /// Plain bool with no Interlocked. It is safe only while both the writer and the reader
         /// stay on the UI dispatcher, as the comment above requires.
@@ -379,11 +378,8 @@ namespace NortaRel.Views
             ReportVideoPipelineTelemetry(
                 "watchdog_action",
                 reason.Replace(' ', '_'),
-                failures: 0,
-                concealed: 0,
-                queued: 0,
-                action: "idr_decode_failure_restart",
-                decodingTimestamp: rtpTimestamp);
+                stage: "idr_decode_failure_restart",
+                rtpTimestamp: rtpTimestamp);
 
             // True means the restart policy ran, even if RestartInSoftware itself failed. The
             // success flag in the reason string carries that outcome.
