@@ -53,7 +53,7 @@ namespace NortaRel.Views
             overlay.Visibility = Visibility.Collapsed;
         }
 
-        public async Task OnDropAsync(DragEventArgs e, UIElement overlay)
+        public async Task OnDropAsync(DragEventArgs e, UIElement? overlay = null)
         {
             if (overlay != null)
                 overlay.Visibility = Visibility.Collapsed;

@@ -309,7 +309,7 @@ namespace NortaRel.Views
                 long minimizedTotal = Interlocked.Read(ref _minimizedTotalMs) +
                                       (minimizedAtClose > 0 ? Math.Max(0, Environment.TickCount64 - minimizedAtClose) : 0);
                 var inputTelemetry = _inputSender.GetTelemetrySnapshot();
-                AudioPlaybackTelemetrySnapshot audioTelemetry = _peer.AudioPlaybackTelemetry;
+                AudioPlaybackTelemetrySnapshot audioTelemetry = _peer.AudioPlaybackTelemetry ?? default;
                 _qualityTelemetry.Event("session_summary",
                     $"duration_ms={Math.Max(0, Environment.TickCount64 - _sessionStartedTick)} minimized_ms={minimizedTotal} " +
                     $"network_changes={Interlocked.Read(ref _networkChangeCount)} reconnects={Interlocked.Read(ref _reconnectCount)} " +
@@ -338,7 +338,7 @@ namespace NortaRel.Views
                 // after the final one.
                 try { _pipelineTelemetryTimer?.Dispose(); } catch (ObjectDisposedException) { }
                 _pipelineTelemetryTimer = null;
-                ReportVideoPipelineTelemetry("session_end", "", reason: "viewer_closed");
+                ReportVideoPipelineTelemetry("session_end", "viewer_closed");
                 // The frame source is detached before the worker is stopped, so no new compressed
                 // frames are queued while it shuts down. The join is bounded at one second.
                 _peer.VideoFrameReceived -= OnVideoFrame;

@@ -33,7 +33,7 @@ public partial class ViewerWindow
         Interlocked.Read(ref _visualProbeWarnings); Interlocked.Read(ref _visualProbeFailures);
         Interlocked.Read(ref _visualRenderDrops);
         var hardware = HardwareUsageSnapshot.Unknown;
-        var audio = _peer.AudioPlaybackTelemetry;
+        var audio = _peer.AudioPlaybackTelemetry ?? default;
         var bufferPool = FrameBufferPool.GetTelemetrySnapshot();
         // The decoder reference is read under the lock because prewarm can install one
         // concurrently. The snapshot is taken outside the lock, and default is used when there is
