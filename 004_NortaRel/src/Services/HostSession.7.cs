@@ -5,12 +5,9 @@ using System.Security.Principal;
 using System.Windows;
 using NortaRel.Core;
 using NortaRel.Media.Audio;
-using NortaRel.Media.Input;
 using NortaRel.Media.Video;
 using NortaRel.Network.Congestion;
-using NortaRel.Network.Relay;
 using NortaRel.Network.Signaling;
-using NortaRel.Network.Webrtc;
 using NortaRel.Views;
 
 namespace NortaRel.Services;
