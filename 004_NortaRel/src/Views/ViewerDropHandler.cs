@@ -66,6 +66,16 @@ namespace NortaRel.Views
             if (e.Data.GetData(DataFormats.FileDrop) is not string[] paths || paths.Length == 0)
                 return;
 
+            await SendPathsAsync(paths);
+        }
+
+        /// <summary>
+        /// Uploads the given files and folders to <paramref name="targetPath"/> on the host, or to
+        /// the host's active folder when none is given (the drop and the file manager both end
+        /// here).
+        /// </summary>
+        public async Task SendPathsAsync(string[] paths, string? targetPath = null)
+        {
             // Coleta todos os arquivos — expande pastas recursivamente preservando a estrutura
             var files = new List<(string localPath, string relativeName)>();
             foreach (var path in paths)
@@ -98,7 +108,7 @@ namespace NortaRel.Views
             _setStatus(string.Format(Strings.DropSendingFiles, files.Count));
 
             // Pede ao host a pasta ativa dele; sem resposta, usa a área de trabalho.
-            string targetPath = await GetRemoteActiveFolderPath();
+            targetPath ??= await GetRemoteActiveFolderPath();
             // The folder name is used only in the final status text. For a drive root, GetFileName
             // returns an empty string, so the full path is shown instead.
             var folderName = Path.GetFileName(targetPath);
@@ -241,7 +251,7 @@ namespace NortaRel.Views
                 files.Add((item.FullPath, item.RelativePath));
         }
 
-        private async Task<string> GetRemoteActiveFolderPath()
+        internal async Task<string> GetRemoteActiveFolderPath()
         {
             // Asynchronous continuations keep the awaiting code from running inline inside the
             // peer's message handler. The registration is disposed on return, so late replies are
