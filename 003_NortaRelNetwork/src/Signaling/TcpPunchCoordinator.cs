@@ -187,9 +187,11 @@ internal static class TcpPunchCoordinator
                       $"observed={plan.OwnObservedIp}:{plan.OwnObservedPort} plan_ms={planMs}");
 
             // Phase 3: wait for the start time on this clock, and for the caller's fallback delay.
+            // The plan left the server at ServerNowMs; both sides read it after about the same
+            // transit, so the offsets are taken from its arrival.
             phase.Restart();
-            long startInMs = plan.StartAtMs - plan.ServerNowMs - planMs;
-            long expiresInMs = plan.ExpiresAtMs - plan.ServerNowMs - planMs;
+            long startInMs = plan.StartAtMs - plan.ServerNowMs;
+            long expiresInMs = plan.ExpiresAtMs - plan.ServerNowMs;
             var start = Task.Delay(TimeSpan.FromMilliseconds(Math.Max(0, startInMs)), ct);
             await Task.WhenAll(start, fallbackDelay).ConfigureAwait(false);
             syncMs = (int)phase.ElapsedMilliseconds;
