@@ -107,7 +107,8 @@ internal static class TcpPunchCoordinator
         if (config is null)
             return Fail("no_config", Phases());
 
-        // A listener behind a router that maps ports asks for the mapping while it registers.
+        // The ICE TCP port is mapped on the router while this side registers, so the origin can
+        // plan it as a listener the peer reaches directly.
         Task<NatPortMapping.Result>? mapping = localPort > 0 && !avoidListener
             ? NatPortMapping.TryOpenTcpAsync(localPort, ct)
             : null;
@@ -119,21 +120,20 @@ internal static class TcpPunchCoordinator
         {
             (origin, originPort) = await ConnectOriginAsync(config.Value, bindAddress, localPort, ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is SocketException or IOException or System.Security.Authentication.AuthenticationException
+        catch (Exception ex) when (ex is SocketException or IOException or FormatException
+                                       or System.Security.Authentication.AuthenticationException
                                    || (ex is OperationCanceledException && !ct.IsCancellationRequested))
         {
             registerMs = (int)phase.ElapsedMilliseconds;
-            return Fail("register_" + Describe(ex), Phases());
+            // A mapping made meanwhile goes back with the result, so the caller can release it.
+            var failedMap = await AwaitMappingAsync(mapping).ConfigureAwait(false);
+            return Fail("register_" + Describe(ex), Phases(), map: failedMap,
+                mappedPort: failedMap is { AnySuccess: true } ? localPort : 0);
         }
 
-        NatPortMapping.Result? natMap = null;
         using (origin)
         {
-            if (mapping is not null)
-            {
-                try { natMap = await mapping.ConfigureAwait(false); }
-                catch (Exception ex) when (ex is not OperationCanceledException) { natMap = null; }
-            }
+            var natMap = await AwaitMappingAsync(mapping).ConfigureAwait(false);
             int mappedPort = natMap is { AnySuccess: true } ? localPort : 0;
             var register = new
             {
@@ -234,6 +234,13 @@ internal static class TcpPunchCoordinator
         }
     }
 
+    private static async Task<NatPortMapping.Result?> AwaitMappingAsync(Task<NatPortMapping.Result>? mapping)
+    {
+        if (mapping is null) return null;
+        try { return await mapping.ConfigureAwait(false); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { return null; }
+    }
+
     private static async Task<TcpPunchConfig?> GetConfigAsync(CancellationToken ct)
     {
         try
@@ -287,10 +294,14 @@ internal static class TcpPunchCoordinator
         if (!mapped)
         {
             // The SYN is expected to fail; it only creates the NAT state the dialer comes in on.
-            using var opener = NewBoundSocket(SameFamily(bindAddress, peer.Address), ((IPEndPoint)listener.LocalEndPoint!).Port);
+            // A system that will not share the listening port gets no SYN.
             using var openCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             openCts.CancelAfter(200);
-            try { await opener.ConnectAsync(peer, openCts.Token).ConfigureAwait(false); }
+            try
+            {
+                using var opener = NewBoundSocket(SameFamily(bindAddress, peer.Address), ((IPEndPoint)listener.LocalEndPoint!).Port);
+                await opener.ConnectAsync(peer, openCts.Token).ConfigureAwait(false);
+            }
             catch (Exception ex) when (ex is SocketException || (ex is OperationCanceledException && !ct.IsCancellationRequested)) { }
         }
         using var acceptCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
