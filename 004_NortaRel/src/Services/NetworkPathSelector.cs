@@ -13,6 +13,13 @@ internal static class NetworkPathSelector
 {
     private static int _startupWarmupStarted;
 
+    /// <summary>
+    /// The STUN re-measurement Rank starts after ranking (tests replace it so no probe leaves the
+    /// machine).
+    /// </summary>
+    internal static Func<IEnumerable<IPAddress>, Task> RefreshProbes { get; set; } =
+        addresses => InterfaceStunProbe.RefreshAsync(addresses);
+
     /// <summary>Mede STUN por NIC (RTT) uma vez no arranque.</summary>
     public static async Task WarmupAsync(CancellationToken ct = default)
     {
@@ -172,7 +179,7 @@ internal static class NetworkPathSelector
 
         // Fire-and-forget re-measurement. This ranking has already used the older cached RTTs, so
         // the new values only affect later calls.
-        _ = InterfaceStunProbe.RefreshAsync(scored.Select(x => x.Address));
+        _ = RefreshProbes(scored.Select(x => x.Address));
         var active = hasPhysicalRoutable ? scored.Where(x => !x.IsVirtual) : scored;
 
         // A VPN or tunnel adapter counts as active only if it has a gateway or was chosen by the
