@@ -28,8 +28,8 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     internal const int DisconnectedGraceMs = 5000;
     internal const int InputWatchdogIntervalMs = 3000;
     internal const int InputWatchdogMaxRestarts = 3;
-    /// <summary>Send timeout for keyframe packets on the direct TCP path.</summary>
-    internal const int KeyframePacketTtlMs = 600;
+    /// <summary>Longest a keyframe's packets may wait to be sent: the keyframe encode deadline.</summary>
+    internal const int KeyframePacketTtlMs = FrameDeadlinePolicy.EncodedKeyframeDeadlineMs;
     private const int SentNalDiagnosticCapacity = 1024;
     private const int TxFrameDiagnosticCapacity = 256;
     private const int RxFrameStatePoolCapacity = 64;

@@ -11,9 +11,6 @@ namespace NortaRel.Services;
 /// </summary>
 internal sealed partial class PeerService
 {
-    /// <summary>Queue age a delta frame's packets may reach before the pacer drops them.</summary>
-    private const int DeltaFramePacketTtlMs = 250;
-
     /// <summary>
     /// Packetizes one Annex-B frame (payload type 100) and queues it on the pacer as one atomic
     /// frame. Returns the frame's RTP timestamp, or null when the frame was not admitted (the
@@ -39,6 +36,20 @@ internal sealed partial class PeerService
             int expected = 0;
             for (int i = 0; i < nalCount; i++)
                 expected += ExpectedRtpPacketsForNal(ranges[i].Length);
+            // With frame deadlines on, a frame past its encode deadline is not packetized and the
+            // packets live only for what remains of it; otherwise the pacer's default age applies.
+            int ttl = 0;
+            if (VideoFrameDeadlinesActive && captureStartedTicks > 0)
+            {
+                long now = Stopwatch.GetTimestamp();
+                ttl = FrameDeadlinePolicy.RemainingPacketTtlMs(captureStartedTicks, now, isKeyframe,
+                    isKeyframe ? KeyframePacketTtlMs : FrameDeadlinePolicy.EncodedNormalDeadlineMs, Stopwatch.Frequency);
+                if (ttl <= 0)
+                {
+                    RecordVideoPrePacketizationDrop(VideoFrameDropReason.DeadlineExpired, isKeyframe, expected, FrameAgeMs(captureStartedTicks));
+                    return null;
+                }
+            }
             packets = ArrayPool<PacedPacket>.Shared.Rent(Math.Max(1, expected));
 
             lock (_videoSendLock)
@@ -56,7 +67,6 @@ internal sealed partial class PeerService
                     _txSeqInit = true;
                 }
                 ushort firstSeq = _txSeqNum;
-                int ttl = isKeyframe ? KeyframePacketTtlMs : DeltaFramePacketTtlMs;
                 for (int i = 0; i < nalCount; i++)
                 {
                     int before = built;
