@@ -304,6 +304,13 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     public string LastTcpPunchReason => Volatile.Read(ref _lastTcpPunchReason) ?? string.Empty;
     public int LastTcpPunchAttempt => Volatile.Read(ref _lastTcpPunchAttempt);
     public int LastTcpPunchElapsedMs => Volatile.Read(ref _lastTcpPunchElapsedMs);
+    public int LastTcpPunchLocalPort => Volatile.Read(ref _lastTcpPunchLocalPort);
+    public int LastTcpPunchPeerPort => Volatile.Read(ref _lastTcpPunchPeerPort);
+    public int LastTcpPunchPublicPort => Volatile.Read(ref _lastTcpPunchPublicPort);
+    public int LastTcpPunchRegisterMs => Volatile.Read(ref _lastTcpPunchRegisterMs);
+    public int LastTcpPunchPlanMs => Volatile.Read(ref _lastTcpPunchPlanMs);
+    public int LastTcpPunchSyncMs => Volatile.Read(ref _lastTcpPunchSyncMs);
+    public int LastTcpPunchSocketMs => Volatile.Read(ref _lastTcpPunchSocketMs);
     /// <summary>Nonzero when the punch plan came from a route the server declared stale.</summary>
     public int LastTcpPunchOrigin { get; private set; }
     public long TxIncompleteFrames => Interlocked.Read(ref _txIncompleteFrames);
@@ -313,6 +320,12 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     public long RxMarkerAnomaliesTotal => Interlocked.Read(ref _rxMarkerAnomaliesTotal);
     public long RxReorderDroppedTotal => Interlocked.Read(ref _rxReorderDroppedTotal);
     public long RxAbandonedFramesTotal => Interlocked.Read(ref _rxAbandonedFramesTotal);
+    public long LastRxAbandonedFrameTick => Interlocked.Read(ref _lastRxAbandonedFrameTick);
+    public long LastRxMarkerAnomalyTick => Interlocked.Read(ref _lastRxMarkerAnomalyTick);
+    public long RxNackRequestsTotal => Interlocked.Read(ref _nackSender.TotalNacksSent);
+    public long RxNackRecoveredTotal => Interlocked.Read(ref _nackSender.TotalRecovered);
+    public int RxNackPendingPackets => _nackSender.MissingCount;
+    public string GetIceConnectionState() => _pc?.iceConnectionState.ToString() ?? "none";
     internal AudioCaptureTelemetrySnapshot? AudioCaptureTelemetry => AudioCapture?.GetTelemetrySnapshot();
     internal AudioPlaybackTelemetrySnapshot? AudioPlaybackTelemetry => _audioPlaybackRecovery?.Current?.GetTelemetrySnapshot();
     private IAudioSource? AudioCapture => _audioCaptureRecovery?.Current;
