@@ -554,7 +554,10 @@ internal sealed partial class PeerService
 
     /// <summary>
     /// Restarts ICE on the live PC and waits for it to report connected again, up to the restart
-    /// timeout. One restart runs at a time; the outcome is published to IceRestartCompleted.
+    /// timeout. The offerer sends the restart offer on the control channel ("ice_restart_offer")
+    /// and applies the answer the peer sends back; the answerer restarts only when that offer
+    /// arrives, so here it waits for the offerer. One restart runs at a time; the outcome is
+    /// published to IceRestartCompleted.
     /// </summary>
     private async Task<bool> TryRecoverIceInPlaceAsync(
         RTCPeerConnection pc, int epoch, ConnectionAttemptTrace trace,
@@ -573,34 +576,128 @@ internal sealed partial class PeerService
         Interlocked.Increment(ref _iceRestartAttempts);
         var started = Environment.TickCount64;
         var connected = GetOrCreateIceRestartConnectedSignal();
+        var answered = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         bool success = false;
+        string outcomeReason = reason;
         try
         {
             trace.Event("ice_restart_start", $"generation={generation} role={role} reason={reason}");
-            pc.restartIce();
             var lifetime = _iceRestartLifetimeCts?.Token ?? CancellationToken.None;
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct, lifetime);
             timeout.CancelAfter(CurrentIceRestartTimeoutMs);
-            if (pc.connectionState == RTCPeerConnectionState.connected)
-                connected.TrySetResult(true);
+            if (_isOffererRole)
+            {
+                Volatile.Write(ref _iceRestartAnswerTcs, answered);
+                pc.restartIce();
+                var offer = pc.createOffer(new RTCOfferOptions { iceRestart = true });
+                await pc.setLocalDescription(offer).ConfigureAwait(false);
+                if (!TrySendJson(new { type = "ice_restart_offer", generation, sdp = offer.sdp }))
+                {
+                    outcomeReason = "restart_offer_send_failed";
+                    return Finish(false);
+                }
+                var answerSdp = await answered.Task.WaitAsync(timeout.Token).ConfigureAwait(false);
+                var res = pc.setRemoteDescription(new RTCSessionDescriptionInit
+                {
+                    type = RTCSdpType.answer,
+                    sdp = SdpCandidateFilter.EnforceP2pOnly(answerSdp, Log),
+                });
+                if (res != SetDescriptionResultEnum.OK)
+                {
+                    outcomeReason = "restart_answer_rejected";
+                    return Finish(false);
+                }
+                // A PC that never left connected raises no new connected event.
+                if (pc.connectionState == RTCPeerConnectionState.connected)
+                    connected.TrySetResult(true);
+            }
             success = await connected.Task.WaitAsync(timeout.Token).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) { success = false; }
+        catch (OperationCanceledException) { success = false; outcomeReason = "timeout"; }
         catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException)
         {
             Log("ICE restart ERR: " + ex.Message);
             success = false;
+            outcomeReason = "error";
         }
-        finally
+        return Finish(success);
+
+        bool Finish(bool ok)
         {
+            Interlocked.CompareExchange(ref _iceRestartAnswerTcs, null, answered);
             ClearIceRestartConnectedSignal(connected);
             Volatile.Write(ref _iceRestartInProgress, 0);
+            if (ok) Interlocked.Increment(ref _iceRestartSuccesses);
+            var elapsed = (int)Math.Min(int.MaxValue, Environment.TickCount64 - started);
+            trace.Event("ice_restart_end", $"generation={generation} success={(ok ? 1 : 0)} elapsed_ms={elapsed} reason={outcomeReason}");
+            PublishIceRestartCompleted(ok, generation, role, ok ? reason : outcomeReason, elapsed, epoch, routeOutcome);
+            return ok;
         }
-        if (success) Interlocked.Increment(ref _iceRestartSuccesses);
-        var elapsed = (int)Math.Min(int.MaxValue, Environment.TickCount64 - started);
-        trace.Event("ice_restart_end", $"generation={generation} success={(success ? 1 : 0)} elapsed_ms={elapsed}");
-        PublishIceRestartCompleted(success, generation, role, reason, elapsed, epoch, routeOutcome);
-        return success;
+    }
+
+    private TaskCompletionSource<string>? _iceRestartAnswerTcs;
+
+    /// <summary>
+    /// On the answerer, a restart the offerer led ends when the PC is connected again; that
+    /// outcome also answers a route migration this side asked for.
+    /// </summary>
+    private async Task AwaitPeerLedRestartAsync(RTCPeerConnection pc, int generation, int epoch, long started)
+    {
+        var connected = GetOrCreateIceRestartConnectedSignal();
+        if (pc.connectionState == RTCPeerConnectionState.connected)
+            connected.TrySetResult(true);
+        bool ok;
+        try { ok = await connected.Task.WaitAsync(TimeSpan.FromMilliseconds(CurrentIceRestartTimeoutMs)).ConfigureAwait(false); }
+        catch (TimeoutException) { ok = false; }
+        finally { ClearIceRestartConnectedSignal(connected); }
+        var route = Volatile.Read(ref _routeMigrationOutcomeTcs);
+        PublishIceRestartCompleted(ok, generation, "answerer", ok ? "peer_restart" : "peer_restart_timeout",
+            (int)Math.Min(int.MaxValue, Environment.TickCount64 - started), epoch,
+            route is { Task.IsCompleted: false } ? route : null);
+    }
+
+    /// <summary>
+    /// The peer's side of a restart: the answerer applies the restart offer and sends its answer;
+    /// the offerer hands the answer to the waiting restart.
+    /// </summary>
+    private void HandleIceRestartMessage(System.Text.Json.JsonElement root, bool isOffer)
+    {
+        if (!root.TryGetProperty("sdp", out var sdpElement) || sdpElement.GetString() is not { Length: > 0 } sdp)
+            return;
+        if (!isOffer)
+        {
+            Volatile.Read(ref _iceRestartAnswerTcs)?.TrySetResult(sdp);
+            return;
+        }
+        var pc = _pc;
+        if (pc is null || _isOffererRole) return;
+        int generation = root.TryGetProperty("generation", out var g) && g.TryGetInt32(out var v) ? v : 0;
+        int epoch = CurrentSessionEpoch;
+        long started = Environment.TickCount64;
+        try
+        {
+            var res = pc.setRemoteDescription(new RTCSessionDescriptionInit
+            {
+                type = RTCSdpType.offer,
+                sdp = SdpCandidateFilter.EnforceP2pOnly(sdp, Log),
+            });
+            if (res != SetDescriptionResultEnum.OK)
+            {
+                Log($"ICE restart offer rejected: {res}");
+                return;
+            }
+            var answer = pc.createAnswer(null);
+            _ = pc.setLocalDescription(answer).ContinueWith(_ =>
+            {
+                var sent = TrySendJson(new { type = "ice_restart_answer", generation, sdp = answer.sdp });
+                _activeConnectionTrace?.Event("ice_restart_answered", $"generation={generation} sent={(sent ? 1 : 0)}");
+                _ = AwaitPeerLedRestartAsync(pc, generation, epoch, started);
+            }, TaskScheduler.Default);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or ObjectDisposedException)
+        {
+            Log("ICE restart offer ERR: " + ex.Message);
+        }
     }
 
     /// <summary>

@@ -36,6 +36,13 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
 
     private static void Log(string msg) => LogHelper.Write(LogHelper.GetPath("peer-debug.log"), msg);
 
+    public PeerService()
+    {
+        // The restart offer and answer travel on the control channel like any other message.
+        RegisterMessageHandler("ice_restart_offer", root => HandleIceRestartMessage(root, isOffer: true));
+        RegisterMessageHandler("ice_restart_answer", root => HandleIceRestartMessage(root, isOffer: false));
+    }
+
     // ── Events ─────────────────────────────────────────────────────────────
     public event Action? PeerDisconnected;
     /// <summary>A reconstructed frame in a pooled buffer: buffer, length, RTP timestamp.</summary>
@@ -466,6 +473,8 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
         DisableAudioCapture();
         DisableAudioPlayback();
         CloseConnection("dispose");
+        _twccFeedbackTimer?.Dispose();
+        _twccFeedbackTimer = null;
         _iceRestartLifetimeCts?.Dispose();
         _iceRestartLifetimeCts = null;
     }
