@@ -84,8 +84,7 @@ internal sealed partial class HostSession : IDisposable
         Volatile.Write(ref _latestTwccLossFraction, 0d);
         Volatile.Write(ref _latestTwccReceivedCount, 0);
         Volatile.Write(ref _latestTwccLostCount, 0);
-        // Clears the congestion window to match congestionWindowKnown: false in the controller
-        // reset below.
+        // Clears the congestion window; the controller reset below starts its own window afresh.
         _peer.SetVideoCongestionWindowBytes(0L);
 
         lock (_adaptiveKeyframeRecoveryLock)
@@ -105,15 +104,15 @@ internal sealed partial class HostSession : IDisposable
         _capture.SetLanPath(false);
         _capture.SetTcpPath(TcpPathAdaptationPolicy.IsTcpProtocol(
             _peer.GetActiveIceProtocol()));
-        _peer.SetPacingProfile(false, preferTcpPath: true);
+        _peer.SetPacingProfile(false, strictCeiling: true);
         AdaptiveSessionDecision resetDecision;
         lock (_controllerLock)
         {
             resetDecision = _sessionController.ResetForTransportRecovery(
-                congestionWindowKnown: false,
-                maximumSupportedFps: _capture.MaximumFps,
-                perceptualReferenceTick: Environment.TickCount64,
-                currentTransportBitrateBps: currentTransportBitrate);
+                isLan: false,
+                maximumFps: _capture.MaximumFps,
+                nowMs: Environment.TickCount64,
+                previousBitrateBps: currentTransportBitrate);
         }
         lock (_adaptiveDecisionLock)
         {
@@ -123,7 +122,7 @@ internal sealed partial class HostSession : IDisposable
 
         // Targets are applied before the keyframe request so the recovery keyframe is encoded at
         // the reset budget.
-        ApplyUnifiedMediaTargets(resetDecision, "transport-recovered", publishLockedRate: true);
+        ApplyUnifiedMediaTargets(resetDecision, "transport-recovered", force: true);
         // Marks startup refinement as already used, so TryRequestStartupVisualRefinement will not
         // ask for a second keyframe right after this recovery one.
         Interlocked.Exchange(ref _startupRefinementRequested, 1);
@@ -287,19 +286,19 @@ internal sealed partial class HostSession : IDisposable
         if (!force && now - last < 33) return;
         Interlocked.Exchange(ref _lastWindowDragHintPollTick, now);
 
-        var offset = _capture.ScreenOffset();
-        var size = _capture.ScreenSize();
+        var (offsetX, offsetY) = _capture.ScreenOffset();
+        var (width, height) = _capture.ScreenSize();
         if (RemoteWindowInteractionReader.TryRead(absoluteX, absoluteY, out var snapshot))
         {
             // Window bounds are shifted into capture-relative coordinates, e.g. left 2000 with
             // offset x 1920 becomes 80.
-            int left = snapshot.Left - offset.x;
-            int top = snapshot.Top - offset.y;
-            int right = snapshot.Right - offset.x;
-            int bottom = snapshot.Bottom - offset.y;
+            int left = snapshot.Left - offsetX;
+            int top = snapshot.Top - offsetY;
+            int right = snapshot.Right - offsetX;
+            int bottom = snapshot.Bottom - offsetY;
             // Sent only if the window rectangle overlaps the captured area at all.
             bool visibleOnCapture = right > 0 && bottom > 0
-                && left < size.w && top < size.h;
+                && left < width && top < height;
             if (visibleOnCapture)
             {
                 string mode = RemoteWindowDragProtocol.ToWireValue(snapshot.Mode);

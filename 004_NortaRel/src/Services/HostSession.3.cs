@@ -16,7 +16,7 @@ internal sealed partial class HostSession : IDisposable
     private void StreamLoop(CancellationToken ct)
     {
         using var realtimeThread = RealtimeThreadScope.Enter("Capture",
-            RealtimeThreadPriority.RealtimeMedia, Log);
+            RealtimeThreadPriority.High, Log);
         using var displayAwake = DisplayAwakeScope.Enter(Log);
     // If the priority cannot be raised, the loop still runs at the default priority.
     try { Thread.CurrentThread.Priority = ThreadPriority.AboveNormal; } catch (InvalidOperationException) { }
@@ -529,7 +529,7 @@ internal sealed partial class HostSession : IDisposable
                                 lastVideoAdmissionSw.ElapsedMilliseconds >= 6500 &&
                                 !CaptureStallOverridePolicy.IsSilenceExplainedByTransport(
                                     MillisecondsSinceLastVideoAdmissionBlock(),
-                                    transportStallThresholdMs: 6500) &&
+                                    stallThresholdMs: 6500) &&
                                 lastCaptureRecoverySw.ElapsedMilliseconds >= hostStallCooldownMs)
                             {
                                 hostRecoveryAttempts++;
@@ -549,7 +549,7 @@ internal sealed partial class HostSession : IDisposable
                                     // The escalation policy may force a backend reinit first;
                                     // TryRecoverCaptureStall is always attempted afterward.
                                     if (CaptureRecoveryEscalationPolicy.ActionForAttempt(hostRecoveryAttempts) ==
-                                        CaptureRecoveryAction.EscalateBackend)
+                                        CaptureRecoveryAction.ForceBackendSwitch)
                                     {
                                         Log($"StreamLoop: escalada de stall — forcando troca de backend (tentativa {hostRecoveryAttempts})");
                                         _capture.TryReinitGdi($"stall_escalation_attempt_{hostRecoveryAttempts}");
@@ -600,8 +600,8 @@ internal sealed partial class HostSession : IDisposable
                             double outKbps = dBytes * 8.0 / elapsed / 1000.0;
                             var hardware = _hardwareUsage.Latest;
                             AccumulateQualityBucket(_capture.TargetFps, Environment.TickCount64);
-                            var audioCapture = _peer.AudioCaptureTelemetry;
-                            var audioPlayback = _peer.AudioPlaybackTelemetry;
+                            var audioCapture = _peer.AudioCaptureTelemetry ?? default;
+                            var audioPlayback = _peer.AudioPlaybackTelemetry ?? default;
                             var framePool = FrameBufferPool.GetTelemetrySnapshot();
                             var rtpPool = NortaRel.Media.Rtp.RtpPayloadPool.Shared.Stats;
                             var latency = _peer.CaptureToRenderLatency;
@@ -742,13 +742,14 @@ internal sealed partial class HostSession : IDisposable
                                 adaptiveDecision.ModeratePressure ? "network_pressure_observing" :
                                 controlReason == "waiting-clean-evidence" ? "feedback_or_queue_not_clean" :
                                 controlReason == "route-warmup" ? "route_warmup" : "none";
+                            var (sourceWidth, sourceHeight) = _capture.ScreenSize();
                             _qualityTelemetry.Event("host_sample",
                                 $"actual_fps={SessionQualityTelemetry.F(fps2s)} target_fps={_capture.TargetFps} " +
                                 $"source_change_fps={SessionQualityTelemetry.F(_capture.LastSourceChangeFps)} " +
                                 $"rate_control_fps={_capture.EncoderRateControlFps} nominal_rc_kbps={_capture.EncoderRateControlBitrate / 1000} " +
                                 $"output_kbps={SessionQualityTelemetry.F(outKbps, "F0")} network_kbps={_currentBitrate / 1000} " +
                                 $"encoder_kbps={_capture.EffectiveEncoderBitrate / 1000} cap={dCap} sent={dSent} empty={dEmpty} " +
-                                $"source_width={_capture.ScreenSize().Width} source_height={_capture.ScreenSize().Height} " +
+                                $"source_width={sourceWidth} source_height={sourceHeight} " +
                                 $"encoded_width={_capture.EncodedWidth} encoded_height={_capture.EncodedHeight} " +
                                 $"content_width={_capture.EncodedContentWidth} content_height={_capture.EncodedContentHeight} " +
                                 $"content_x={_capture.EncodedContentOffsetX} content_y={_capture.EncodedContentOffsetY} " +

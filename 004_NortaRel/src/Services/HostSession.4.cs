@@ -17,9 +17,9 @@ internal sealed partial class HostSession : IDisposable
                 !tsEl.TryGetUInt32(out var rtpTs))
                 return;
 
-            // A viewer_hash that is present but not a string makes GetString throw
+            // A hash that is present but not a string makes GetString throw
             // InvalidOperationException, which the catch below logs.
-            string hash = root.TryGetProperty("viewer_hash", out var hEl)
+            string hash = root.TryGetProperty("hash", out var hEl)
                 ? hEl.GetString() ?? string.Empty
                 : string.Empty;
 
@@ -46,35 +46,35 @@ internal sealed partial class HostSession : IDisposable
 
             // Constrói os diagnostics do viewer a partir dos valores capturados.
             var viewerSide = new VideoFrameTransportDiagnostics(
-                rtpTimestamp: rtpTs,
-                firstSequence: (ushort)vAcceptedSeqFirst,
-                lastSequence:  (ushort)vAcceptedSeqLast,
-                udpDatagrams:  vAcceptedPackets,
-                stalePackets:  0,
-                invalidPackets: 0,
-                duplicatePackets: 0,
-                lateDropped: 1,
-                ageMs: 0);
+                RtpTimestamp: rtpTs,
+                FirstSequence: (ushort)vAcceptedSeqFirst,
+                LastSequence:  (ushort)vAcceptedSeqLast,
+                PacketCount:   vAcceptedPackets,
+                PayloadBytes:  0,
+                MissingEstimated: 0,
+                OutOfOrderCount: 0,
+                MarkerCount: 1,
+                ArrivalSpanMs: 0);
 
             // The viewer reports only sequence range and packet counts. The remaining transport
             // fields are filled with fixed values.
             var viewerDeliveredSide = new VideoFrameTransportDiagnostics(
-                rtpTimestamp: rtpTs,
-                firstSequence: (ushort)vDeliveredSeqFirst,
-                lastSequence:  (ushort)vDeliveredSeqLast,
-                udpDatagrams:  vDeliveredPackets,
-                stalePackets:  0,
-                invalidPackets: 0,
-                duplicatePackets: 0,
-                lateDropped: 1,
-                ageMs: 0);
+                RtpTimestamp: rtpTs,
+                FirstSequence: (ushort)vDeliveredSeqFirst,
+                LastSequence:  (ushort)vDeliveredSeqLast,
+                PacketCount:   vDeliveredPackets,
+                PayloadBytes:  0,
+                MissingEstimated: 0,
+                OutOfOrderCount: 0,
+                MarkerCount: 1,
+                ArrivalSpanMs: 0);
 
             var viewerPipeDiag = new VideoFramePipelineDiagnostics(
                 viewerSide,
                 viewerDeliveredSide,
-                securityRejectedPackets: vSecurityRejects,
-                aggregationDropped: 0,
-                decodeErrors: 0);
+                SecurityRejectCount: vSecurityRejects,
+                SecurityLastError: 0,
+                InterFrameMissingCount: 0);
 
             string verdict = VideoFrameIntegrityClassifier.Classify(
                 found, h, viewerHash, viewerPipeDiag);
@@ -112,7 +112,7 @@ internal sealed partial class HostSession : IDisposable
             // Responde ao viewer com tudo que ele precisa para logar localmente.
             _ = _peer.SendJsonAsync(new
             {
-                t = "video_diag_response",
+                type = "video_diag_response",
                 rtp_ts = rtpTs,
                 verdict,
                 found,

@@ -274,8 +274,8 @@ internal sealed partial class HostSession : IDisposable
         {
         }
 
-        // With no usable components field, the restore covers the Safe profile.
-        SessionVideoFallbackComponents completed = SessionVideoFallbackComponents.Safe;
+        // With no usable components field, the restore covers the ProductionSafe profile.
+        SessionVideoFallbackComponents completed = SessionVideoFallbackComponents.ProductionSafe;
         try
         {
             if (root.TryGetProperty("components", out var c) && c.TryGetInt32(out int value))
@@ -327,7 +327,7 @@ internal sealed partial class HostSession : IDisposable
                 : -1L;
             Log($"Keyframe pedido pelo canal de controle: reason={reason} stalled_ms={stalledMs}");
             _qualityTelemetry.Event("keyframe_request_via_control", $"reason={reason.Replace(' ', '_')} stalled_ms={stalledMs}");
-            ReportVideoPipelineTelemetry("idr_state", "control_channel_" + reason, outcome: "keyframe_request_via_control");
+            ReportVideoPipelineTelemetry("idr_state", "control_channel_" + reason, stage: "keyframe_request_via_control");
             OnKeyframeRequested();
         }
         catch (InvalidOperationException ex)
@@ -576,22 +576,23 @@ internal sealed partial class HostSession : IDisposable
             $"source={sourceWidth}x{sourceHeight} stream={encodedWidth}x{encodedHeight} " +
             $"content={encodedContentWidth}x{encodedContentHeight}+" +
             $"{encodedContentOffsetX}+{encodedContentOffsetY}");
-        // width/height carry the same stream size as streamWidth/streamHeight; the content
+        // width/height carry the same stream size as stream_width/stream_height; the content
         // rectangle is the part of the stream holding picture, e.g. content 1920x1080 at +0+0
-        // inside a 1920x1088 stream.
+        // inside a 1920x1088 stream. The viewer reads these snake_case names, as in the
+        // protocol's other messages.
         _peer.SendJsonAsync(new
         {
             type = "screen_config",
             width = encodedWidth,
             height = encodedHeight,
-            sourceWidth,
-            sourceHeight,
-            streamWidth = encodedWidth,
-            streamHeight = encodedHeight,
-            contentOffsetX = encodedContentOffsetX,
-            contentOffsetY = encodedContentOffsetY,
-            contentWidth = encodedContentWidth,
-            contentHeight = encodedContentHeight,
+            source_width = sourceWidth,
+            source_height = sourceHeight,
+            stream_width = encodedWidth,
+            stream_height = encodedHeight,
+            content_x = encodedContentOffsetX,
+            content_y = encodedContentOffsetY,
+            content_width = encodedContentWidth,
+            content_height = encodedContentHeight,
             legacyViewers = true,
             configurationVersion = _capture.ScreenConfigurationVersion
         });

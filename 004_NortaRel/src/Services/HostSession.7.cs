@@ -17,10 +17,11 @@ internal sealed partial class HostSession : IDisposable
     private static readonly string _logFile = LogHelper.GetPath("nortarel-p2p.log");
 
     /// <summary>
-    /// Drained means bytes in flight plus pacer-queued bytes fit within max(3600, window/4) and
-    /// pacer delay is at most 35 ms. Negative counters are clamped to zero first.
+    /// LocalTransportDrained means bytes in flight plus pacer-queued bytes fit within
+    /// max(3600, window/4) and pacer delay is at most 35 ms. Negative counters are clamped to zero
+    /// first.
     /// </summary>
-    private (bool Drained, double QueueDelayMs, long QueuedBytes, long BytesInFlight, long CongestionWindowBytes, double WindowFill) GetPostIdrTransportDrainSnapshot()
+    private (bool LocalTransportDrained, double PacerMs, long PacerQueuedBytes, long InflightBytes, long CongestionWindowBytes, double WindowFillRatio) GetPostIdrTransportDrainSnapshot()
     {
         double queueDelayMs = _peer.VideoPacerQueueDelayMs;
         long queuedBytes = Math.Max(0L, _peer.VideoPacerQueuedBytes);
@@ -217,8 +218,8 @@ internal sealed partial class HostSession : IDisposable
         AccumulateQualityBucket(_capture.TargetFps, Environment.TickCount64);
         // Audio and latency snapshots are taken before audio capture and playback are disabled
         // below.
-        AudioCaptureTelemetrySnapshot audioCapture = _peer.AudioCaptureTelemetry;
-        AudioPlaybackTelemetrySnapshot audioPlayback = _peer.AudioPlaybackTelemetry;
+        AudioCaptureTelemetrySnapshot audioCapture = _peer.AudioCaptureTelemetry ?? default;
+        AudioPlaybackTelemetrySnapshot audioPlayback = _peer.AudioPlaybackTelemetry ?? default;
         TelemetryDistributionSnapshot captureToRender = _peer.CaptureToRenderLatency;
         _qualityTelemetry.Event(
             "session_end",

@@ -76,7 +76,7 @@ internal sealed partial class HostSession : IDisposable
     private readonly object _pressedInputLock = new();
     private readonly object _inputReceiveGate = new();
     private readonly InputPointerOrderState _pointerOrder = new();
-    private readonly Dictionary<string, (long Version, bool Pressed)> _inputStateVersions = new();
+    private readonly Dictionary<string, (long Version, bool WasPressed)> _inputStateVersions = new();
     private readonly HashSet<byte> _pressedKeys = new();
     private long _lastReportCap, _lastReportSent, _lastReportEmpty, _lastReportSentBytes;
     /// <summary>
@@ -95,9 +95,10 @@ internal sealed partial class HostSession : IDisposable
     private readonly ConcurrentDictionary<long, CachedInputAck> _recentInputAcks = new();
     private readonly HostMediaProgressPolicy _hostMediaProgressPolicy = new();
     /// <summary>
-    /// The controller starts at 60 fps and does not probe link speed at startup.
+    /// The controller starts at 60 fps in free-bandwidth mode: at its 12 Mbps ceiling, without a
+    /// startup probe ramp.
     /// </summary>
-    private readonly RealtimeNetworkController _sessionController = new(probeSpeedOnStart: false, initialFps: 60);
+    private readonly RealtimeNetworkController _sessionController = new(initialMaximumFps: 60, freeBandwidthMode: true);
     private readonly VisualRefinementHealthPolicy _visualRefinementHealth = new();
     /// <summary>
     /// The session starts at 12 Mbps for network, pacer and encoder until the first decision is
@@ -191,7 +192,7 @@ internal sealed partial class HostSession : IDisposable
     private long _recoveryKeyframesTracked;
     private long _pliCoalescedByTransportRecovery;
     private int _adaptiveRetryPreparationRequested;
-    private AdaptiveSessionDecision? _lastAdaptiveDecision;
+    private AdaptiveSessionDecision _lastAdaptiveDecision;
     private long _lastAdaptiveDecisionTick;
     private int _lastAdaptivePeerEpoch;
     private bool _lastTransportEstablished;
@@ -231,7 +232,7 @@ internal sealed partial class HostSession : IDisposable
         AdaptiveSessionDecision startupDecision;
         // The controller is only touched under _controllerLock, including this first reset.
         lock (_controllerLock) startupDecision = _sessionController.ResetForPathChange(false, _capture.MaximumFps, Environment.TickCount64);
-        _peer.SetPacingProfile(false, enabled: true);
+        _peer.SetPacingProfile(false, strictCeiling: true);
         // force: true is needed because the startup decision may equal the 12 Mbps values the
         // fields start with. Without it the change check would return early, and the capture and
         // pacer would never receive any targets.
@@ -533,7 +534,7 @@ internal sealed partial class HostSession : IDisposable
             // Um teto de caminho não pode invadir a meta de uma sessão já ancorada.
             _capture.SetLanPath(false);
             _capture.SetTcpPath(tcpPath);
-            _peer.SetPacingProfile(false, enabled: true);
+            _peer.SetPacingProfile(false, strictCeiling: true);
 
             Log($"Direct P2P path confirmed: ICE '{iceType ?? "?"}' over {iceProtocol ?? "?"} - unified media policy preserved");
             _qualityTelemetry.Event("path_confirmed",
