@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using NortaRel.Core;
-using NortaRel.Media.Rtp;
 
 namespace NortaRel.Services;
 
@@ -21,12 +20,6 @@ internal sealed partial class PeerService
 
     // ── Receive statistics ─────────────────────────────────────────────────
 
-    public long RxNackRequestsTotal => Interlocked.Read(ref _nackSender.TotalNacksSent);
-    public long RxNackRecoveredTotal => Interlocked.Read(ref _nackSender.TotalRecovered);
-    public int RxNackPendingPackets => _nackSender.MissingCount;
-    public long LastRxMarkerAnomalyTick => Interlocked.Read(ref _lastRxMarkerAnomalyTick);
-    public long LastRxAbandonedFrameTick => Interlocked.Read(ref _lastRxAbandonedFrameTick);
-
     /// <summary>True when this session's video receive path was set up with RFC 4588 RTX.</summary>
     public bool VideoRtxConfigured => Volatile.Read(ref _rtxReceiveBridge) is not null;
 
@@ -36,9 +29,6 @@ internal sealed partial class PeerService
     /// </summary>
     public bool TryTakeReceivedVideoFrameDiagnostics(uint rtpTimestamp, out VideoFramePipelineDiagnostics diagnostics)
         => _completedRxVideoFrames.TryGetValue(rtpTimestamp, out diagnostics!);
-
-    /// <summary>The ICE connection state by name, "none" without a peer connection.</summary>
-    public string GetIceConnectionState() => _pc?.iceConnectionState.ToString() ?? "none";
 
     /// <summary>
     /// The connection path for the status bar: TCP, UDP on the LAN, UDP through STUN, or direct
