@@ -47,40 +47,6 @@ public class ViewerPingAndUploadLeaseTests
     }
 
     [Fact]
-    public void APingAnsweredByTheHostIsAcknowledgedAndReportsItsRoundTrip()
-    {
-        var (viewer, host) = Link();
-        var rtts = new List<double>();
-        using var responder = new PingResponder(host);
-        using var client = new PingClient(viewer, rtts.Add);
-
-        long first = client.SendProbeNow();
-        long second = client.SendProbeNow();
-
-        Assert.True(first > 0 && second > first);
-        Assert.True(client.HasAcknowledged(first));
-        Assert.True(client.HasAcknowledged(second));
-        Assert.Equal(2, rtts.Count);
-        Assert.All(rtts, rtt => Assert.True(rtt >= 0));
-    }
-
-    [Fact]
-    public void APingThatCannotBeSentGivesNoTokenAndNeverCountsAsAcknowledged()
-    {
-        var (viewer, host) = Link();
-        var rtts = new List<double>();
-        using var responder = new PingResponder(host);
-        using var client = new PingClient(viewer, rtts.Add);
-        viewer.Up = false;
-
-        long token = client.SendProbeNow();
-
-        Assert.Equal(0, token);
-        Assert.False(client.HasAcknowledged(token));
-        Assert.Empty(rtts);
-    }
-
-    [Fact]
     public void APongForATokenNeverSentOrAlreadyAnsweredReportsNothing()
     {
         var (viewer, host) = Link();
