@@ -26,9 +26,11 @@ namespace NortaRel.Network.Signaling;
 /// the peer's endpoint, a start time on the server clock, the mode and this side's role;</item>
 /// <item>sync: both sides wait for the start time (and for the caller's fallback delay, unless ICE
 /// connects first, which ends the punch);</item>
-/// <item>socket: "sequential" mode has the listener accept while the dialer connects after
-/// DialerDelayMs; otherwise both connect at once from the same port. The first socket that
-/// connects and proves the session's AuthToken in both directions wins.</item>
+/// <item>socket: "sequential" mode has the listener accept (only the planned peer's address, within
+/// <see cref="TcpPunchAdoptionPolicy.ListenerAcceptWindowMs"/>) while the dialer connects after
+/// DialerDelayMs; otherwise both connect at once from the same port. The socket is kept only if
+/// it proves the session's AuthToken in both directions; the result's reason tells whether it was
+/// "accepted" or "connected".</item>
 /// </list>
 /// On success the public endpoint of the punched port goes to the peer as a passive TCP
 /// candidate, so ICE nominates the path while its traversal window is open.
@@ -108,9 +110,11 @@ internal static class TcpPunchCoordinator
             return Fail("no_config", Phases());
 
         // The ICE TCP port is mapped on the router while this side registers, so the origin can
-        // plan it as a listener the peer reaches directly.
+        // plan it as a listener the peer reaches directly. The request gets a fixed budget.
+        using var mappingBudget = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        mappingBudget.CancelAfter(TcpPunchAdoptionPolicy.PunchPortMappingBudgetMs);
         Task<NatPortMapping.Result>? mapping = localPort > 0 && !avoidListener
-            ? NatPortMapping.TryOpenTcpAsync(localPort, ct)
+            ? NatPortMapping.TryOpenTcpAsync(localPort, mappingBudget.Token)
             : null;
 
         var bindAddress = route.PreferredBindAddress ?? IPAddress.Any;
@@ -126,14 +130,14 @@ internal static class TcpPunchCoordinator
         {
             registerMs = (int)phase.ElapsedMilliseconds;
             // A mapping made meanwhile goes back with the result, so the caller can release it.
-            var failedMap = await AwaitMappingAsync(mapping).ConfigureAwait(false);
+            var failedMap = await AwaitMappingAsync(mapping, ct).ConfigureAwait(false);
             return Fail("register_" + Describe(ex), Phases(), map: failedMap,
                 mappedPort: failedMap is { AnySuccess: true } ? localPort : 0);
         }
 
         using (origin)
         {
-            var natMap = await AwaitMappingAsync(mapping).ConfigureAwait(false);
+            var natMap = await AwaitMappingAsync(mapping, ct).ConfigureAwait(false);
             int mappedPort = natMap is { AnySuccess: true } ? localPort : 0;
             var register = new
             {
@@ -203,11 +207,14 @@ internal static class TcpPunchCoordinator
             phase.Restart();
             var peer = new IPEndPoint(peerIp, plan.PeerPort);
             var deadline = Environment.TickCount64 + Math.Max(ConnectAttemptMs, expiresInMs - syncMs);
+            bool listens = plan.IsSequential && plan.PunchRole == TcpPunchAdoptionPolicy.PunchRoleListener;
+            string socketOrigin = listens ? TcpPunchAdoptionPolicy.OriginAccepted : TcpPunchAdoptionPolicy.OriginConnected;
             Socket? socket;
             try
             {
-                socket = plan.IsSequential && plan.PunchRole == "listener"
-                    ? await ListenAsync(bindAddress, plan.LocalPort, peer, plan.ListenerMapped, deadline, ct).ConfigureAwait(false)
+                socket = listens
+                    ? await ListenAsync(bindAddress, plan.LocalPort, peer, plan.ListenerMapped,
+                        Math.Min(deadline, Environment.TickCount64 + TcpPunchAdoptionPolicy.ListenerAcceptWindowMs), ct).ConfigureAwait(false)
                     : await DialAsync(bindAddress, plan.LocalPort, peer, plan.IsSequential ? plan.DialerDelayMs : 0, deadline, ct).ConfigureAwait(false);
             }
             catch (SocketException ex)
@@ -222,22 +229,26 @@ internal static class TcpPunchCoordinator
                 if (!await AuthenticateAsync(socket, plan.AuthToken, ct).ConfigureAwait(false))
                     return Fail("auth_failed", Phases((int)phase.ElapsedMilliseconds), plan.Mode, natMap, mappedPort);
                 int socketMs = (int)phase.ElapsedMilliseconds;
+                // The hole settles once before this socket closes and ICE takes the path over.
+                await Task.Delay(TcpPunchAdoptionPolicy.HoleOpenSettleMs, ct).ConfigureAwait(false);
                 string local = socket.LocalEndPoint?.ToString() ?? "";
                 string remote = socket.RemoteEndPoint?.ToString() ?? peer.ToString();
                 string observed = plan.OwnObservedPort > 0 ? plan.OwnObservedIp + ":" + plan.OwnObservedPort : "";
                 await AnnounceAsync(candidateUploadPath, plan, localPort).ConfigureAwait(false);
                 onMessage($"connection_event tcp_punch_connected local={local} peer={remote} socket_ms={socketMs}");
                 Log($"TCP punch OK role={role} mode={plan.Mode} local={local} peer={remote} public={observed} attempt={attempt}");
-                return new TcpPunchResult(true, "connected", (int)total.ElapsedMilliseconds, local, observed, remote,
+                return new TcpPunchResult(true, socketOrigin, (int)total.ElapsedMilliseconds, local, observed, remote,
                     Phases(socketMs), natMap, mappedPort, attempt, plan.Mode);
             }
         }
     }
 
-    private static async Task<NatPortMapping.Result?> AwaitMappingAsync(Task<NatPortMapping.Result>? mapping)
+    /// <summary>The router mapping, or null when it failed or ran out of its budget.</summary>
+    private static async Task<NatPortMapping.Result?> AwaitMappingAsync(Task<NatPortMapping.Result>? mapping, CancellationToken ct)
     {
         if (mapping is null) return null;
         try { return await mapping.ConfigureAwait(false); }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested) { return null; }
         catch (Exception ex) when (ex is not OperationCanceledException) { return null; }
     }
 
@@ -308,7 +319,15 @@ internal static class TcpPunchCoordinator
         acceptCts.CancelAfter(TimeSpan.FromMilliseconds(Math.Max(1, deadline - Environment.TickCount64)));
         try
         {
-            return await listener.AcceptAsync(acceptCts.Token).ConfigureAwait(false);
+            while (true)
+            {
+                var accepted = await listener.AcceptAsync(acceptCts.Token).ConfigureAwait(false);
+                // Only the designated dialer is taken; anything else reaching the port is dropped.
+                var from = ((IPEndPoint)accepted.RemoteEndPoint!).Address;
+                if (TcpPunchAdoptionPolicy.ListenerAcceptsPeer(Normalize(peer.Address), Normalize(from)))
+                    return accepted;
+                accepted.Dispose();
+            }
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
@@ -393,6 +412,9 @@ internal static class TcpPunchCoordinator
 
     private static IPAddress SameFamily(IPAddress bindAddress, IPAddress peer)
         => bindAddress.AddressFamily == peer.AddressFamily ? bindAddress : AnyOf(peer);
+
+    private static string Normalize(IPAddress address)
+        => (address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address).ToString();
 
     private static IPAddress AnyOf(IPAddress address)
         => address.AddressFamily == AddressFamily.InterNetworkV6 ? IPAddress.IPv6Any : IPAddress.Any;

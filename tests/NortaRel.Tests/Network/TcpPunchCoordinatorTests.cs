@@ -135,7 +135,7 @@ public class TcpPunchCoordinatorTests
 
         var result = await Punch();
 
-        Assert.True(result.Success, result.Reason);
+        Assert.Equal((true, "accepted"), (result.Success, result.Reason));
         Assert.Equal("session-token", await dialed.Task.WaitAsync(TimeSpan.FromSeconds(5)));
     }
 
