@@ -2,16 +2,16 @@ using System;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Threading;
 using NortaRel.Core;
+using NortaRel.Network.Nat;
 
 namespace NortaRel.Services;
 
 /// <summary>
 /// Raises <see cref="NetworkChanged"/> when this machine's network really changed: interface
 /// addresses or gateways differ from before. Windows sends bursts of address notifications (and
-/// some that change nothing), so they are collected for a short quiet period and compared with the
-/// previous snapshot first. Watching starts with the first subscriber.
+/// some that change nothing), so they are debounced and compared with the previous snapshot
+/// first. Watching starts with the first subscriber.
 /// </summary>
 internal static class NetworkChangeWatcher
 {
@@ -19,8 +19,7 @@ internal static class NetworkChangeWatcher
     private static readonly string _logFile = LogHelper.GetPath("peer-debug.log");
     private static readonly object Gate = new();
     private static Action? _networkChanged;
-    private static Timer? _debounce;
-    private static bool _hooked;
+    private static Debouncer? _debouncer;
     private static string _lastSignature = "";
 
     public static event Action? NetworkChanged
@@ -30,12 +29,12 @@ internal static class NetworkChangeWatcher
             lock (Gate)
             {
                 _networkChanged += value;
-                if (_hooked) return;
-                _hooked = true;
-                _lastSignature = LocalSignature(includeIPv6: true);
-                _debounce = new Timer(_ => Evaluate(), null, Timeout.Infinite, Timeout.Infinite);
-                NetworkChange.NetworkAddressChanged += OnSystemChange;
-                NetworkChange.NetworkAvailabilityChanged += OnSystemChange;
+                if (_debouncer != null) return;
+                _lastSignature = LocalSignature();
+                _debouncer = new Debouncer(DebounceMs, Evaluate,
+                    ex => LogHelper.Write(_logFile, "Network change handler ERR: " + ex.Message));
+                NetworkChange.NetworkAddressChanged += (_, _) => _debouncer.Poke();
+                NetworkChange.NetworkAvailabilityChanged += (_, _) => _debouncer.Poke();
             }
         }
         remove
@@ -46,18 +45,22 @@ internal static class NetworkChangeWatcher
     }
 
     /// <summary>
-    /// A key for the route between this network and the remote's: the local gateways and IPv4
-    /// addresses plus the remote's public address. Transport history is kept per key, so what
-    /// was learned on one network is not applied on another. IPv6 addresses are left out: their
-    /// temporary addresses rotate without the network changing.
+    /// A key for the route between this network and the remote's
+    /// (<see cref="NetworkFingerprintPolicy.TransportContext"/>): the local IPv4 route plus what the
+    /// directory says of the remote. Transport history is kept per key, so what was learned on one
+    /// network is not applied on another.
     /// </summary>
     public static string GetTransportContext(PeerInfo? remote)
-        => LocalSignature(includeIPv6: false) + "|remote=" + (remote?.PublicIp ?? "");
-
-    private static void OnSystemChange(object? sender, EventArgs e)
     {
-        lock (Gate)
-            _debounce?.Change(DebounceMs, Timeout.Infinite);
+        var preferred = NatGatewaySelector.GetPreferredIPv4();
+        string localRoute = preferred?.LocalAddress.ToString() ?? "";
+        return NetworkFingerprintPolicy.TransportContext(
+            localRoute,
+            remote?.PublicIp ?? "",
+            remote?.LocalIp ?? "",
+            remote?.NatType ?? "",
+            remote?.NatMapping ?? "",
+            remote?.NatFiltering ?? "");
     }
 
     private static void Evaluate()
@@ -65,7 +68,7 @@ internal static class NetworkChangeWatcher
         Action? handlers;
         lock (Gate)
         {
-            var signature = LocalSignature(includeIPv6: true);
+            var signature = LocalSignature();
             if (string.Equals(signature, _lastSignature, StringComparison.Ordinal))
                 return;
             LogHelper.Write(_logFile, $"Network change: {_lastSignature} -> {signature}");
@@ -75,8 +78,8 @@ internal static class NetworkChangeWatcher
         handlers?.Invoke();
     }
 
-    /// <summary>Up, non-loopback interfaces' gateways and unicast addresses, sorted.</summary>
-    private static string LocalSignature(bool includeIPv6)
+    /// <summary>Up, non-loopback interfaces' gateways and unicast addresses (not IPv6 link-local), sorted.</summary>
+    private static string LocalSignature()
     {
         try
         {
@@ -88,7 +91,7 @@ internal static class NetworkChangeWatcher
                     return props.GatewayAddresses.Select(g => "gw=" + g.Address)
                         .Concat(props.UnicastAddresses
                             .Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork
-                                        || (includeIPv6 && u.Address.AddressFamily == AddressFamily.InterNetworkV6 && !u.Address.IsIPv6LinkLocal))
+                                        || (u.Address.AddressFamily == AddressFamily.InterNetworkV6 && !u.Address.IsIPv6LinkLocal))
                             .Select(u => "ip=" + u.Address));
                 })
                 .Distinct()
