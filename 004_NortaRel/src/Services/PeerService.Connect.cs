@@ -531,14 +531,14 @@ internal sealed partial class PeerService
             punchEpoch = CurrentSessionEpoch,
             pcLocal = pc,
         };
-        var task = runner.RunTcpPunchAsync();
+        var task = Task.Run(runner.RunTcpPunchAsync);
         Volatile.Write(ref _tcpPunchTask, task);
         _ = task.ContinueWith(_ => punchCts.Dispose(), TaskScheduler.Default);
 
         var udpCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
         Interlocked.Exchange(ref _udpPunchCts, udpCts)?.Cancel();
         var udp = new UdpPunchRunner { signalingId = signalingId, role = role, channel = channel, trace = trace, cts = udpCts };
-        _ = udp.RunUdpPunchAsync();
+        _ = Task.Run(udp.RunUdpPunchAsync);
     }
 
     /// <summary>Stops the UDP punch once the direct path is confirmed.</summary>
