@@ -18,7 +18,6 @@ namespace NortaRel.Services;
 /// </summary>
 internal sealed partial class PeerService
 {
-    private PeerInfo? _myInfo;
     private string? _lastConnectId;
     private Func<string, CancellationToken, Task<bool>>? _lastOnOfferPosted;
     private Func<CancellationToken, Task<PeerInfo?>>? _lastLookup;
@@ -61,7 +60,6 @@ internal sealed partial class PeerService
             {
                 PublicEndpointV4 = mapped.ToString(),
             };
-            _myInfo = info;
             Log($"InitAsync: public={mapped} local={local}");
             return info;
         }
@@ -73,7 +71,8 @@ internal sealed partial class PeerService
     }
 
     /// <summary>
-    /// RFC 5389 binding request; returns the XOR-MAPPED-ADDRESS (or MAPPED-ADDRESS) of the reply.
+    /// RFC 5389 binding request; returns the XOR-MAPPED-ADDRESS (or MAPPED-ADDRESS) of the reply,
+    /// or null when no reply for this transaction came before <paramref name="ct"/> ended.
     /// </summary>
     internal static async Task<IPEndPoint?> StunBindingAsync(Socket socket, IPEndPoint server, CancellationToken ct)
     {
@@ -91,7 +90,12 @@ internal sealed partial class PeerService
             wait.CancelAfter(800);
             SocketReceiveFromResult received;
             try { received = await socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), wait.Token).ConfigureAwait(false); }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { continue; }
+            catch (OperationCanceledException)
+            {
+                // No reply within this try: send again, unless the whole wait is over.
+                if (ct.IsCancellationRequested) return null;
+                continue;
+            }
             var reply = buffer.AsSpan(0, received.ReceivedBytes);
             // A success response (0x0101) for our transaction id.
             if (reply.Length < 20 || BinaryPrimitives.ReadUInt16BigEndian(reply) != 0x0101
@@ -360,8 +364,10 @@ internal sealed partial class PeerService
         WireIceStateHandlers(pc, terminalTcs, trace);
         WireConnectionStateHandler(pc, terminalTcs, trace);
         pc.ondatachannel += OnRemoteDataChannel;
-        // Disconnect callbacks are live again for the new connection.
+        // Disconnect callbacks are live again for the new connection, and its watchdog has its
+        // own restart budget.
         Interlocked.Exchange(ref _suppressDisconnectCallbacks, 0);
+        Volatile.Write(ref _dataChannelRestartAttempts, 0);
         return pc;
     }
 
