@@ -504,12 +504,14 @@ internal sealed partial class PeerService
 
     // ── NAT mapping and punch ──────────────────────────────────────────────
 
-    /// <summary>UDP mapping always; TCP mapping too when the TCP transport is preferred.</summary>
+    /// <summary>
+    /// Maps the ICE UDP port and the direct TCP port on the router; each task ends on its own when
+    /// its port is absent or no mapping protocol answers.
+    /// </summary>
     private void StartNatMappedCandidateTasks(string remoteUploadPath, ConnectionAttemptTrace trace, CancellationToken ct)
     {
         StartNatMappedCandidateTask(remoteUploadPath, trace, tcp: false, ct);
-        if (PreferTcpTransport || Volatile.Read(ref _tcpPunchFallbackDelayMs) > 0)
-            StartNatMappedCandidateTask(remoteUploadPath, trace, tcp: true, ct);
+        StartNatMappedCandidateTask(remoteUploadPath, trace, tcp: true, ct);
     }
 
     /// <summary>
