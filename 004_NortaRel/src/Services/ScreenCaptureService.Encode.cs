@@ -54,7 +54,8 @@ internal sealed partial class ScreenCaptureService
     private int _lastVisualSignatureWidth, _lastVisualSignatureHeight;
 
     private long _asyncEncodedFrames;
-    private long _asyncStartedTick = Environment.TickCount64;
+    /// <summary>First staging submission; the bootstrap policy observes the worker from there.</summary>
+    private long _asyncStartedTick;
     private long _asyncFallbackTick;
     private int _stagingFallbackRaised;
     private long _stagingEarlySubmissions;
@@ -204,7 +205,6 @@ internal sealed partial class ScreenCaptureService
     {
         _pipeline = new AsyncRawVideoPipeline(_encoderLock, () => _encoder, _metrics, MapStaging, UnmapStaging);
         _pipeline.EncodedFrameReady += OnPipelineEncodedFrameReady;
-        Interlocked.Exchange(ref _asyncStartedTick, Environment.TickCount64);
     }
 
     private void OnPipelineEncodedFrameReady() => EncodedFrameReady?.Invoke();
@@ -468,44 +468,41 @@ internal sealed partial class ScreenCaptureService
     }
 
     /// <summary>
-    /// One StreamLoop step: hands back an encoded frame when one is ready, otherwise captures the
-    /// desktop (DXGI, or GDI) and submits it. The async path returns its output on a later call
-    /// (EncodedFrameReady wakes the loop); the synchronous and GDI paths return it at once.
-    /// wasKeyframe tells whether the frame handed back is an IDR.
+    /// Takes the oldest frame the async pipeline has encoded (see
+    /// <see cref="TryPeekReadyEncodedFrame"/>); its capture time and visual signature become the
+    /// Last* values the sender reads.
     /// </summary>
-    public PooledEncodedVideoFrame? CaptureFrame(out bool wasKeyframe)
-    {
-        wasKeyframe = false;
-        lock (_captureLock)
-        {
-            if (_disposed != 0)
-                return null;
-            UpdateStatisticsLocked();
-            EvaluateAsyncFallbackLocked();
-
-            var frame = TryDequeueLocked();
-            if (frame == null)
-            {
-                frame = CaptureAndSubmitLocked();
-                frame ??= TryDequeueLocked();
-            }
-            if (frame != null)
-            {
-                wasKeyframe = frame.IsKey;
-                ObserveHealthyCaptureForRecovery();
-            }
-            return frame;
-        }
-    }
-
-    private PooledEncodedVideoFrame? TryDequeueLocked()
+    public PooledEncodedVideoFrame? TryDequeueReadyEncodedFrame()
     {
         var pipeline = _pipeline;
         if (pipeline == null || !pipeline.TryDequeue(out var encoded))
             return null;
         Interlocked.Increment(ref _asyncEncodedFrames);
         RecordEncodedFrame(encoded);
+        ObserveHealthyCaptureForRecovery();
         return encoded.Frame;
+    }
+
+    /// <summary>
+    /// One capture step of the StreamLoop: the desktop is captured (DXGI, or GDI) and submitted.
+    /// The async path hands its output over later through <see cref="TryDequeueReadyEncodedFrame"/>
+    /// (EncodedFrameReady wakes the loop); the synchronous and GDI paths return the frame at once.
+    /// keyframeRequest makes an unchanged desktop be encoded as well, so a keyframe still pending
+    /// in the pipeline or encoder is produced on a static screen.
+    /// </summary>
+    public PooledEncodedVideoFrame? CaptureFrame(bool keyframeRequest)
+    {
+        lock (_captureLock)
+        {
+            if (_disposed != 0)
+                return null;
+            UpdateStatisticsLocked();
+            EvaluateAsyncFallbackLocked();
+            var frame = CaptureAndSubmitLocked(keyframeRequest);
+            if (frame != null)
+                ObserveHealthyCaptureForRecovery();
+            return frame;
+        }
     }
 
     private void RecordEncodedFrame(AsyncRawVideoPipeline.EncodedFrame encoded)
@@ -519,15 +516,17 @@ internal sealed partial class ScreenCaptureService
         }
     }
 
-    private PooledEncodedVideoFrame? CaptureAndSubmitLocked()
+    private PooledEncodedVideoFrame? CaptureAndSubmitLocked(bool keyframeRequest)
     {
         if (_accessLostHeld)
             TryRestoreAfterAccessLostLocked();
 
         if (!_dxgiAvailable || _duplication == null)
         {
+            if (EnsureEncoderLocked(_captureWidth, _captureHeight) == null)
+                return null;
             ApplyPendingKeyframeLocked(_captureWidth, _captureHeight);
-            return EnsureEncoderLocked(_captureWidth, _captureHeight) == null ? null : CaptureGdiLocked();
+            return CaptureGdiLocked();
         }
 
         var outcome = AcquireDxgiLocked(out long acquireTicks, out long captureTimestamp);
@@ -537,7 +536,7 @@ internal sealed partial class ScreenCaptureService
         {
             ObserveActivityNoChange();
             // An unchanged desktop is encoded only when a keyframe is due.
-            if (!_hasLastFrame || !KeyframeArmed)
+            if (!_hasLastFrame || !(keyframeRequest || KeyframeArmed))
             {
                 _metrics.RecordUnchangedFrameSkipped();
                 return null;
@@ -612,6 +611,7 @@ internal sealed partial class ScreenCaptureService
         if (pipeline.EnqueueStaging(slot, _captureWidth, _captureHeight, pts, captureTimestamp, acquireTicks, copyTicks))
         {
             Interlocked.Increment(ref _stagingEarlySubmissions);
+            Interlocked.CompareExchange(ref _asyncStartedTick, Environment.TickCount64, 0);
             _lastSubmittedSlot = slot;
         }
         return null;
@@ -678,14 +678,19 @@ internal sealed partial class ScreenCaptureService
             return;
         if (pipeline.StagingRingDisabled && Interlocked.Exchange(ref _stagingFallbackRaised, 1) == 0)
         {
+            // Slot 0 serves the synchronous path: the worker must be done with the ring.
+            pipeline.ResetAndWait();
+            _lastSubmittedSlot = -1;
+            ArmKeyframeLocked(visualRefresh: false, startupRefinement: false);
             Log("Staging ring disabled by readback failures; continuing synchronously");
             StagingRingFallbackActivated?.Invoke($"staging_readback_failures_{pipeline.StagingReadbackFailures}");
         }
-        if (!AsyncCaptureActive || !_dxgiAvailable)
+        long asyncStarted = Interlocked.Read(ref _asyncStartedTick);
+        if (!AsyncCaptureActive || !_dxgiAvailable || asyncStarted == 0)
             return;
         var health = pipeline.GetHealthSnapshot();
         var decision = AsyncCaptureBootstrapPolicy.Evaluate(new AsyncCaptureBootstrapSample(
-            Environment.TickCount64 - Interlocked.Read(ref _asyncStartedTick),
+            Environment.TickCount64 - asyncStarted,
             AsyncEncodedFrames,
             health.WorkerFramesStarted,
             health.WorkerFramesCompleted,

@@ -29,6 +29,8 @@ internal sealed partial class ScreenCaptureService : IDisposable
     /// geometry and the monitor selection; the StreamLoop thread holds it while capturing.
     /// </summary>
     private readonly object _captureLock = new();
+    /// <summary>Guards the captured geometry alone, so input mapping never waits on a capture.</summary>
+    private readonly object _geometryLock = new();
     private readonly VideoPipelineMetrics _metrics = new();
     private List<MonitorInfo> _monitors = new();
     private int _selectedIndex;
@@ -68,13 +70,13 @@ internal sealed partial class ScreenCaptureService : IDisposable
     /// <summary>Source size of the captured monitor.</summary>
     public (int w, int h) ScreenSize()
     {
-        lock (_captureLock) return (_captureWidth, _captureHeight);
+        lock (_geometryLock) return (_captureWidth, _captureHeight);
     }
 
     /// <summary>Position of the captured monitor on the virtual desktop.</summary>
     public (int x, int y) ScreenOffset()
     {
-        lock (_captureLock) return (_captureLeft, _captureTop);
+        lock (_geometryLock) return (_captureLeft, _captureTop);
     }
 
     /// <summary>Advances whenever the captured geometry changes.</summary>
@@ -133,12 +135,15 @@ internal sealed partial class ScreenCaptureService : IDisposable
     /// </summary>
     private void SetCaptureGeometryLocked(int left, int top, int width, int height)
     {
-        if (left == _captureLeft && top == _captureTop && width == _captureWidth && height == _captureHeight)
-            return;
-        _captureLeft = left;
-        _captureTop = top;
-        _captureWidth = width;
-        _captureHeight = height;
+        lock (_geometryLock)
+        {
+            if (left == _captureLeft && top == _captureTop && width == _captureWidth && height == _captureHeight)
+                return;
+            _captureLeft = left;
+            _captureTop = top;
+            _captureWidth = width;
+            _captureHeight = height;
+        }
         Interlocked.Increment(ref _screenConfigurationVersion);
     }
 
