@@ -25,6 +25,7 @@ internal sealed partial class ScreenCaptureService
     private HwEncoder? _encoder;
     private AsyncRawVideoPipeline? _pipeline;
     private int _lastSubmittedSlot = -1;
+    private long _lastPts = -1;
 
     private int _targetFps = H264EncoderProfile.DefaultNominalFps;
     private int _effectiveEncoderBitrate = H264EncoderProfile.DefaultBitrateBps;
@@ -607,7 +608,7 @@ internal sealed partial class ScreenCaptureService
             _context.Flush();
         }
         long copyTicks = Stopwatch.GetTimestamp() - copyStart;
-        long pts = captureTimestamp * 1000 / Stopwatch.Frequency;
+        long pts = NextPts(captureTimestamp);
         if (pipeline.EnqueueStaging(slot, _captureWidth, _captureHeight, pts, captureTimestamp, acquireTicks, copyTicks))
         {
             Interlocked.Increment(ref _stagingEarlySubmissions);
@@ -651,6 +652,17 @@ internal sealed partial class ScreenCaptureService
         }
     }
 
+    /// <summary>
+    /// Millisecond pts (the encoder's time base) from the capture time, kept strictly increasing
+    /// for two frames within one millisecond.
+    /// </summary>
+    private long NextPts(long captureTimestamp)
+    {
+        long pts = Math.Max(captureTimestamp * 1000 / Stopwatch.Frequency, _lastPts + 1);
+        _lastPts = pts;
+        return pts;
+    }
+
     /// <summary>Encodes a mapped BGRA image at once through the pipeline's direct path.</summary>
     private PooledEncodedVideoFrame? EncodeMappedLocked(IntPtr data, int rowPitch, int width, int height,
         long captureTimestamp, long acquireTicks, long copyTicks, long mapTicks)
@@ -658,7 +670,7 @@ internal sealed partial class ScreenCaptureService
         var pipeline = _pipeline;
         if (pipeline == null || EnsureEncoderLocked(width, height) == null)
             return null;
-        long pts = captureTimestamp * 1000 / Stopwatch.Frequency;
+        long pts = NextPts(captureTimestamp);
         if (!pipeline.TryEncodeMappedDirect(data, rowPitch, width, height, pts, captureTimestamp,
                 acquireTicks, copyTicks, mapTicks, out var encoded))
             return null;
