@@ -26,6 +26,9 @@ internal sealed partial class ScreenCaptureService
     private AsyncRawVideoPipeline? _pipeline;
     private int _lastSubmittedSlot = -1;
     private long _lastPts = -1;
+    /// <summary>The last-frame texture holds a desktop change not yet submitted for encoding.</summary>
+    private bool _unsentChange;
+    private long _lastSubmitTimestamp;
 
     private int _targetFps = H264EncoderProfile.DefaultNominalFps;
     private int _effectiveEncoderBitrate = H264EncoderProfile.DefaultBitrateBps;
@@ -99,7 +102,14 @@ internal sealed partial class ScreenCaptureService
     private FixedVideoCanvasLayout Layout()
     {
         var (w, h) = ScreenSize();
-        return w > 0 && h > 0 ? FixedVideoCanvas.Calculate(w, h) : default;
+        try
+        {
+            return w > 0 && h > 0 ? FixedVideoCanvas.Calculate(w, h) : default;
+        }
+        catch (ArgumentOutOfRangeException)
+        {
+            return default;
+        }
     }
 
     public long LastFrameCaptureTimestampTicks => Interlocked.Read(ref _lastFrameCaptureTimestampTicks);
@@ -252,9 +262,22 @@ internal sealed partial class ScreenCaptureService
         {
             _encoder?.Dispose();
             _encoder = null;
+            if (width <= 0 || height <= 0)
+                return null;
             var encoder = new HwEncoder();
             int threads = H264EncoderProfile.RecommendedThreadCount(Environment.ProcessorCount);
-            if (!encoder.TryInit(width, height, AVPixelFormat.AV_PIX_FMT_BGRA, threads, null, TargetFps))
+            bool opened;
+            try
+            {
+                opened = encoder.TryInit(width, height, AVPixelFormat.AV_PIX_FMT_BGRA, threads, null, TargetFps);
+            }
+            catch (ArgumentOutOfRangeException ex)
+            {
+                // The fixed canvas refuses sources past its safe encoder size.
+                Log($"Encoder refused {width}x{height}: {ex.Message}");
+                opened = false;
+            }
+            if (!opened)
             {
                 encoder.Dispose();
                 Log($"Encoder init failed for {width}x{height}");
@@ -488,8 +511,9 @@ internal sealed partial class ScreenCaptureService
     /// One capture step of the StreamLoop: the desktop is captured (DXGI, or GDI) and submitted.
     /// The async path hands its output over later through <see cref="TryDequeueReadyEncodedFrame"/>
     /// (EncodedFrameReady wakes the loop); the synchronous and GDI paths return the frame at once.
-    /// keyframeRequest makes an unchanged desktop be encoded as well, so a keyframe still pending
-    /// in the pipeline or encoder is produced on a static screen.
+    /// DXGI changes are encoded at most at <see cref="TargetFps"/>; keyframeRequest makes an
+    /// unchanged desktop be encoded as well, so a keyframe still pending in the pipeline or
+    /// encoder is produced on a static screen.
     /// </summary>
     public PooledEncodedVideoFrame? CaptureFrame(bool keyframeRequest)
     {
@@ -533,24 +557,50 @@ internal sealed partial class ScreenCaptureService
         var outcome = AcquireDxgiLocked(out long acquireTicks, out long captureTimestamp);
         if (outcome == AcquireOutcome.Failed)
             return null;
-        if (outcome == AcquireOutcome.NoChange)
+        if (outcome == AcquireOutcome.NewImage)
+        {
+            _unsentChange = true;
+        }
+        else
         {
             ObserveActivityNoChange();
+            // The held image is re-encoded now, so it is stamped now.
+            captureTimestamp = Stopwatch.GetTimestamp();
+        }
+        if (!_hasLastFrame)
+            return null;
+
+        if (!(keyframeRequest || KeyframeArmed))
+        {
             // An unchanged desktop is encoded only when a keyframe is due.
-            if (!_hasLastFrame || !(keyframeRequest || KeyframeArmed))
+            if (!_unsentChange)
             {
                 _metrics.RecordUnchangedFrameSkipped();
                 return null;
             }
-            captureTimestamp = Stopwatch.GetTimestamp();
+            // Changes faster than the target rate wait in the last-frame texture; the newest one
+            // is encoded once the interval has passed.
+            if (Stopwatch.GetTimestamp() - _lastSubmitTimestamp < Stopwatch.Frequency / Math.Max(1, TargetFps))
+            {
+                if (outcome == AcquireOutcome.NewImage)
+                    _metrics.RecordFpsGateDrop();
+                return null;
+            }
         }
 
         if (EnsureEncoderLocked(_captureWidth, _captureHeight) == null)
             return null;
         ApplyPendingKeyframeLocked(_captureWidth, _captureHeight);
-        return AsyncCaptureActive && _pipeline!.StagingRingAvailable
+        PooledEncodedVideoFrame? frame = null;
+        bool submitted = AsyncCaptureActive && _pipeline!.StagingRingAvailable
             ? SubmitStagingLocked(acquireTicks, captureTimestamp)
-            : EncodeStagingSynchronouslyLocked(acquireTicks, captureTimestamp);
+            : (frame = EncodeStagingSynchronouslyLocked(acquireTicks, captureTimestamp)) != null;
+        if (submitted)
+        {
+            _unsentChange = false;
+            _lastSubmitTimestamp = Stopwatch.GetTimestamp();
+        }
+        return frame;
     }
 
     private bool KeyframeArmed
@@ -592,14 +642,11 @@ internal sealed partial class ScreenCaptureService
     /// Async path: the last frame is copied into a free staging slot and queued; the worker maps
     /// it once the GPU copy has finished.
     /// </summary>
-    private PooledEncodedVideoFrame? SubmitStagingLocked(long acquireTicks, long captureTimestamp)
+    private bool SubmitStagingLocked(long acquireTicks, long captureTimestamp)
     {
         var pipeline = _pipeline!;
         if (!pipeline.TryAcquireStagingSlot(_lastSubmittedSlot, out int slot))
-        {
-            _metrics.RecordFpsGateDrop();
-            return null;
-        }
+            return false;
         long copyStart = Stopwatch.GetTimestamp();
         lock (_contextLock)
         {
@@ -609,13 +656,12 @@ internal sealed partial class ScreenCaptureService
         }
         long copyTicks = Stopwatch.GetTimestamp() - copyStart;
         long pts = NextPts(captureTimestamp);
-        if (pipeline.EnqueueStaging(slot, _captureWidth, _captureHeight, pts, captureTimestamp, acquireTicks, copyTicks))
-        {
-            Interlocked.Increment(ref _stagingEarlySubmissions);
-            Interlocked.CompareExchange(ref _asyncStartedTick, Environment.TickCount64, 0);
-            _lastSubmittedSlot = slot;
-        }
-        return null;
+        if (!pipeline.EnqueueStaging(slot, _captureWidth, _captureHeight, pts, captureTimestamp, acquireTicks, copyTicks))
+            return false;
+        Interlocked.Increment(ref _stagingEarlySubmissions);
+        Interlocked.CompareExchange(ref _asyncStartedTick, Environment.TickCount64, 0);
+        _lastSubmittedSlot = slot;
+        return true;
     }
 
     /// <summary>
