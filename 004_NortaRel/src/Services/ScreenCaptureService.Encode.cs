@@ -548,10 +548,17 @@ internal sealed partial class ScreenCaptureService
 
         if (!_dxgiAvailable || _duplication == null)
         {
+            // GDI has no change signal: it is read once per target interval.
+            if (!(keyframeRequest || KeyframeArmed) &&
+                Stopwatch.GetTimestamp() - _lastSubmitTimestamp < Stopwatch.Frequency / Math.Max(1, TargetFps))
+                return null;
             if (EnsureEncoderLocked(_captureWidth, _captureHeight) == null)
                 return null;
             ApplyPendingKeyframeLocked(_captureWidth, _captureHeight);
-            return CaptureGdiLocked();
+            var gdiFrame = CaptureGdiLocked();
+            if (gdiFrame != null)
+                _lastSubmitTimestamp = Stopwatch.GetTimestamp();
+            return gdiFrame;
         }
 
         var outcome = AcquireDxgiLocked(out long acquireTicks, out long captureTimestamp);
