@@ -25,6 +25,10 @@ internal sealed partial class ScreenCaptureService
     private HwEncoder? _encoder;
     private AsyncRawVideoPipeline? _pipeline;
     private int _lastSubmittedSlot = -1;
+    private long _lastPts = -1;
+    /// <summary>The last-frame texture holds a desktop change not yet submitted for encoding.</summary>
+    private bool _unsentChange;
+    private long _lastSubmitTimestamp;
 
     private int _targetFps = H264EncoderProfile.DefaultNominalFps;
     private int _effectiveEncoderBitrate = H264EncoderProfile.DefaultBitrateBps;
@@ -54,7 +58,8 @@ internal sealed partial class ScreenCaptureService
     private int _lastVisualSignatureWidth, _lastVisualSignatureHeight;
 
     private long _asyncEncodedFrames;
-    private long _asyncStartedTick = Environment.TickCount64;
+    /// <summary>First staging submission; the bootstrap policy observes the worker from there.</summary>
+    private long _asyncStartedTick;
     private long _asyncFallbackTick;
     private int _stagingFallbackRaised;
     private long _stagingEarlySubmissions;
@@ -97,7 +102,14 @@ internal sealed partial class ScreenCaptureService
     private FixedVideoCanvasLayout Layout()
     {
         var (w, h) = ScreenSize();
-        return w > 0 && h > 0 ? FixedVideoCanvas.Calculate(w, h) : default;
+        try
+        {
+            return w > 0 && h > 0 ? FixedVideoCanvas.Calculate(w, h) : default;
+        }
+        catch (ArgumentOutOfRangeException)
+        {
+            return default;
+        }
     }
 
     public long LastFrameCaptureTimestampTicks => Interlocked.Read(ref _lastFrameCaptureTimestampTicks);
@@ -204,7 +216,6 @@ internal sealed partial class ScreenCaptureService
     {
         _pipeline = new AsyncRawVideoPipeline(_encoderLock, () => _encoder, _metrics, MapStaging, UnmapStaging);
         _pipeline.EncodedFrameReady += OnPipelineEncodedFrameReady;
-        Interlocked.Exchange(ref _asyncStartedTick, Environment.TickCount64);
     }
 
     private void OnPipelineEncodedFrameReady() => EncodedFrameReady?.Invoke();
@@ -251,9 +262,22 @@ internal sealed partial class ScreenCaptureService
         {
             _encoder?.Dispose();
             _encoder = null;
+            if (width <= 0 || height <= 0)
+                return null;
             var encoder = new HwEncoder();
             int threads = H264EncoderProfile.RecommendedThreadCount(Environment.ProcessorCount);
-            if (!encoder.TryInit(width, height, AVPixelFormat.AV_PIX_FMT_BGRA, threads, null, TargetFps))
+            bool opened;
+            try
+            {
+                opened = encoder.TryInit(width, height, AVPixelFormat.AV_PIX_FMT_BGRA, threads, null, TargetFps);
+            }
+            catch (ArgumentOutOfRangeException ex)
+            {
+                // The fixed canvas refuses sources past its safe encoder size.
+                Log($"Encoder refused {width}x{height}: {ex.Message}");
+                opened = false;
+            }
+            if (!opened)
             {
                 encoder.Dispose();
                 Log($"Encoder init failed for {width}x{height}");
@@ -468,44 +492,42 @@ internal sealed partial class ScreenCaptureService
     }
 
     /// <summary>
-    /// One StreamLoop step: hands back an encoded frame when one is ready, otherwise captures the
-    /// desktop (DXGI, or GDI) and submits it. The async path returns its output on a later call
-    /// (EncodedFrameReady wakes the loop); the synchronous and GDI paths return it at once.
-    /// wasKeyframe tells whether the frame handed back is an IDR.
+    /// Takes the oldest frame the async pipeline has encoded (see
+    /// <see cref="TryPeekReadyEncodedFrame"/>); its capture time and visual signature become the
+    /// Last* values the sender reads.
     /// </summary>
-    public PooledEncodedVideoFrame? CaptureFrame(out bool wasKeyframe)
-    {
-        wasKeyframe = false;
-        lock (_captureLock)
-        {
-            if (_disposed != 0)
-                return null;
-            UpdateStatisticsLocked();
-            EvaluateAsyncFallbackLocked();
-
-            var frame = TryDequeueLocked();
-            if (frame == null)
-            {
-                frame = CaptureAndSubmitLocked();
-                frame ??= TryDequeueLocked();
-            }
-            if (frame != null)
-            {
-                wasKeyframe = frame.IsKey;
-                ObserveHealthyCaptureForRecovery();
-            }
-            return frame;
-        }
-    }
-
-    private PooledEncodedVideoFrame? TryDequeueLocked()
+    public PooledEncodedVideoFrame? TryDequeueReadyEncodedFrame()
     {
         var pipeline = _pipeline;
         if (pipeline == null || !pipeline.TryDequeue(out var encoded))
             return null;
         Interlocked.Increment(ref _asyncEncodedFrames);
         RecordEncodedFrame(encoded);
+        ObserveHealthyCaptureForRecovery();
         return encoded.Frame;
+    }
+
+    /// <summary>
+    /// One capture step of the StreamLoop: the desktop is captured (DXGI, or GDI) and submitted.
+    /// The async path hands its output over later through <see cref="TryDequeueReadyEncodedFrame"/>
+    /// (EncodedFrameReady wakes the loop); the synchronous and GDI paths return the frame at once.
+    /// DXGI changes are encoded at most at <see cref="TargetFps"/>; keyframeRequest makes an
+    /// unchanged desktop be encoded as well, so a keyframe still pending in the pipeline or
+    /// encoder is produced on a static screen.
+    /// </summary>
+    public PooledEncodedVideoFrame? CaptureFrame(bool keyframeRequest)
+    {
+        lock (_captureLock)
+        {
+            if (_disposed != 0)
+                return null;
+            UpdateStatisticsLocked();
+            EvaluateAsyncFallbackLocked();
+            var frame = CaptureAndSubmitLocked(keyframeRequest);
+            if (frame != null)
+                ObserveHealthyCaptureForRecovery();
+            return frame;
+        }
     }
 
     private void RecordEncodedFrame(AsyncRawVideoPipeline.EncodedFrame encoded)
@@ -519,38 +541,73 @@ internal sealed partial class ScreenCaptureService
         }
     }
 
-    private PooledEncodedVideoFrame? CaptureAndSubmitLocked()
+    private PooledEncodedVideoFrame? CaptureAndSubmitLocked(bool keyframeRequest)
     {
         if (_accessLostHeld)
             TryRestoreAfterAccessLostLocked();
 
         if (!_dxgiAvailable || _duplication == null)
         {
+            // GDI has no change signal: it is read once per target interval.
+            if (!(keyframeRequest || KeyframeArmed) &&
+                Stopwatch.GetTimestamp() - _lastSubmitTimestamp < Stopwatch.Frequency / Math.Max(1, TargetFps))
+                return null;
+            if (EnsureEncoderLocked(_captureWidth, _captureHeight) == null)
+                return null;
             ApplyPendingKeyframeLocked(_captureWidth, _captureHeight);
-            return EnsureEncoderLocked(_captureWidth, _captureHeight) == null ? null : CaptureGdiLocked();
+            var gdiFrame = CaptureGdiLocked();
+            if (gdiFrame != null)
+                _lastSubmitTimestamp = Stopwatch.GetTimestamp();
+            return gdiFrame;
         }
 
         var outcome = AcquireDxgiLocked(out long acquireTicks, out long captureTimestamp);
         if (outcome == AcquireOutcome.Failed)
             return null;
-        if (outcome == AcquireOutcome.NoChange)
+        if (outcome == AcquireOutcome.NewImage)
+        {
+            _unsentChange = true;
+        }
+        else
         {
             ObserveActivityNoChange();
+            // The held image is re-encoded now, so it is stamped now.
+            captureTimestamp = Stopwatch.GetTimestamp();
+        }
+        if (!_hasLastFrame)
+            return null;
+
+        if (!(keyframeRequest || KeyframeArmed))
+        {
             // An unchanged desktop is encoded only when a keyframe is due.
-            if (!_hasLastFrame || !KeyframeArmed)
+            if (!_unsentChange)
             {
                 _metrics.RecordUnchangedFrameSkipped();
                 return null;
             }
-            captureTimestamp = Stopwatch.GetTimestamp();
+            // Changes faster than the target rate wait in the last-frame texture; the newest one
+            // is encoded once the interval has passed.
+            if (Stopwatch.GetTimestamp() - _lastSubmitTimestamp < Stopwatch.Frequency / Math.Max(1, TargetFps))
+            {
+                if (outcome == AcquireOutcome.NewImage)
+                    _metrics.RecordFpsGateDrop();
+                return null;
+            }
         }
 
         if (EnsureEncoderLocked(_captureWidth, _captureHeight) == null)
             return null;
         ApplyPendingKeyframeLocked(_captureWidth, _captureHeight);
-        return AsyncCaptureActive && _pipeline!.StagingRingAvailable
+        PooledEncodedVideoFrame? frame = null;
+        bool submitted = AsyncCaptureActive && _pipeline!.StagingRingAvailable
             ? SubmitStagingLocked(acquireTicks, captureTimestamp)
-            : EncodeStagingSynchronouslyLocked(acquireTicks, captureTimestamp);
+            : (frame = EncodeStagingSynchronouslyLocked(acquireTicks, captureTimestamp)) != null;
+        if (submitted)
+        {
+            _unsentChange = false;
+            _lastSubmitTimestamp = Stopwatch.GetTimestamp();
+        }
+        return frame;
     }
 
     private bool KeyframeArmed
@@ -592,14 +649,11 @@ internal sealed partial class ScreenCaptureService
     /// Async path: the last frame is copied into a free staging slot and queued; the worker maps
     /// it once the GPU copy has finished.
     /// </summary>
-    private PooledEncodedVideoFrame? SubmitStagingLocked(long acquireTicks, long captureTimestamp)
+    private bool SubmitStagingLocked(long acquireTicks, long captureTimestamp)
     {
         var pipeline = _pipeline!;
         if (!pipeline.TryAcquireStagingSlot(_lastSubmittedSlot, out int slot))
-        {
-            _metrics.RecordFpsGateDrop();
-            return null;
-        }
+            return false;
         long copyStart = Stopwatch.GetTimestamp();
         lock (_contextLock)
         {
@@ -608,13 +662,13 @@ internal sealed partial class ScreenCaptureService
             _context.Flush();
         }
         long copyTicks = Stopwatch.GetTimestamp() - copyStart;
-        long pts = captureTimestamp * 1000 / Stopwatch.Frequency;
-        if (pipeline.EnqueueStaging(slot, _captureWidth, _captureHeight, pts, captureTimestamp, acquireTicks, copyTicks))
-        {
-            Interlocked.Increment(ref _stagingEarlySubmissions);
-            _lastSubmittedSlot = slot;
-        }
-        return null;
+        long pts = NextPts(captureTimestamp);
+        if (!pipeline.EnqueueStaging(slot, _captureWidth, _captureHeight, pts, captureTimestamp, acquireTicks, copyTicks))
+            return false;
+        Interlocked.Increment(ref _stagingEarlySubmissions);
+        Interlocked.CompareExchange(ref _asyncStartedTick, Environment.TickCount64, 0);
+        _lastSubmittedSlot = slot;
+        return true;
     }
 
     /// <summary>
@@ -651,6 +705,17 @@ internal sealed partial class ScreenCaptureService
         }
     }
 
+    /// <summary>
+    /// Millisecond pts (the encoder's time base) from the capture time, kept strictly increasing
+    /// for two frames within one millisecond.
+    /// </summary>
+    private long NextPts(long captureTimestamp)
+    {
+        long pts = Math.Max(captureTimestamp * 1000 / Stopwatch.Frequency, _lastPts + 1);
+        _lastPts = pts;
+        return pts;
+    }
+
     /// <summary>Encodes a mapped BGRA image at once through the pipeline's direct path.</summary>
     private PooledEncodedVideoFrame? EncodeMappedLocked(IntPtr data, int rowPitch, int width, int height,
         long captureTimestamp, long acquireTicks, long copyTicks, long mapTicks)
@@ -658,7 +723,7 @@ internal sealed partial class ScreenCaptureService
         var pipeline = _pipeline;
         if (pipeline == null || EnsureEncoderLocked(width, height) == null)
             return null;
-        long pts = captureTimestamp * 1000 / Stopwatch.Frequency;
+        long pts = NextPts(captureTimestamp);
         if (!pipeline.TryEncodeMappedDirect(data, rowPitch, width, height, pts, captureTimestamp,
                 acquireTicks, copyTicks, mapTicks, out var encoded))
             return null;
@@ -678,14 +743,19 @@ internal sealed partial class ScreenCaptureService
             return;
         if (pipeline.StagingRingDisabled && Interlocked.Exchange(ref _stagingFallbackRaised, 1) == 0)
         {
+            // Slot 0 serves the synchronous path: the worker must be done with the ring.
+            pipeline.ResetAndWait();
+            _lastSubmittedSlot = -1;
+            ArmKeyframeLocked(visualRefresh: false, startupRefinement: false);
             Log("Staging ring disabled by readback failures; continuing synchronously");
             StagingRingFallbackActivated?.Invoke($"staging_readback_failures_{pipeline.StagingReadbackFailures}");
         }
-        if (!AsyncCaptureActive || !_dxgiAvailable)
+        long asyncStarted = Interlocked.Read(ref _asyncStartedTick);
+        if (!AsyncCaptureActive || !_dxgiAvailable || asyncStarted == 0)
             return;
         var health = pipeline.GetHealthSnapshot();
         var decision = AsyncCaptureBootstrapPolicy.Evaluate(new AsyncCaptureBootstrapSample(
-            Environment.TickCount64 - Interlocked.Read(ref _asyncStartedTick),
+            Environment.TickCount64 - asyncStarted,
             AsyncEncodedFrames,
             health.WorkerFramesStarted,
             health.WorkerFramesCompleted,
