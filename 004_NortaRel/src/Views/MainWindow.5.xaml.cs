@@ -48,8 +48,8 @@ namespace NortaRel.Views
 
             switch (gateDecision)
             {
-                case ConnectAttemptGate.Decision.BusyDifferentPeer:
-                case ConnectAttemptGate.Decision.BusyOutgoing:
+                case ConnectAttemptGate.Decision.IgnoreDuplicate:
+                case ConnectAttemptGate.Decision.RejectBusy:
                     return;
                 case ConnectAttemptGate.Decision.TakeOver:
                     Log($"Connect takeover: cancelando tentativa em curso ({host._connectingPeerId}) para conectar em {peerId}");
@@ -103,7 +103,24 @@ namespace NortaRel.Views
                     // each DC type.
                     var hostSupportsDedicatedInputMove = VersionComparer.Compare(remoteAppVersion, "2.38.3") >= 0;
                     var hostSupportsDedicatedFile = VersionComparer.Compare(remoteAppVersion, "2.38.52") >= 0;
-                    session = host.CreateViewerSession(connUuidEarly);
+                    // Each generation gets its own session and transport under its own connection id;
+                    // the logical session id and the channel support stay those of this flow.
+                    ViewerSession CreateViewerSession(string attemptConnId) =>
+                        new ViewerSession(capturedPeerId, peerHostname, _http, _identity.Id, DIRECTORY_BASE, Log)
+                        {
+                            Peer =
+                            {
+                                EnableDedicatedInputMoveChannel = hostSupportsDedicatedInputMove,
+                                EnableDedicatedFileChannel = hostSupportsDedicatedFile,
+                                // Chave estavel (peerId) para decidir se um offer novo do host
+                                // e renegociacao do MESMO viewer ou de um viewer diferente.
+                                RemoteProfileKey = capturedPeerId
+                            },
+                            FromId = attemptConnId,
+                            ToId = capturedPeerId,
+                            ConnUuid = logicalSessionUuid
+                        };
+                    session = CreateViewerSession(connUuidEarly);
                     Log($"Dedicated input DC {(hostSupportsDedicatedInputMove ? "ON" : "OFF")}; file DC {(hostSupportsDedicatedFile ? "ON" : "OFF")} (host_version={remoteAppVersion ?? "?"})");
                     // Adaptive DC timeout: if we already know this peer, give proportionally
                     // more time based on their last observed connect duration.
@@ -115,7 +132,7 @@ namespace NortaRel.Views
 
                     // Used both to refresh the remote before each retry and by the transport while
                     // it connects.
-                    Task<PeerInfo?> LookupPeerInfoAsync(CancellationToken token) => host.ResolvePeerInfoAsync(token);
+                    Task<PeerInfo?> LookupPeerInfoAsync(CancellationToken token) => host.ResolvePeerInfoAsync(capturedPeerId, token);
 
                     // Retry ate 6 vezes em modo viewer-only.
                     established = false;
@@ -177,8 +194,7 @@ namespace NortaRel.Views
                         remote.HasPublicIpv6,
                         shouldPreferTcp,
                         learnedTransportProfile.HedgeDelayMs,
-                        learnedTransportProfile.PreferredFamily,
-                        learnedTransportProfile.ProtectHealthyUdp);
+                        learnedTransportProfile.PreferredFamily);
                     shouldPreferTcp = netcheckDecision.PreferTcp;
                     var adaptiveTcpHedgeDelayMs = netcheckDecision.HedgeDelayMs;
                     var adaptiveTransportFamily = netcheckDecision.PreferredFamily;
@@ -186,8 +202,7 @@ namespace NortaRel.Views
                     var tcpPunchRaceFirst = TcpPunchAttemptOrderPolicy.ShouldPreferRace(
                         tcpPunchRacePreferred,
                         learnedTransportProfile.TcpSamples,
-                        learnedTransportProfile.TcpMedianMs,
-                        learnedTransportProfile.LatestTcpFailed);
+                        learnedTransportProfile.TcpMedianMs);
                     Log($"P2P netcheck {peerId}: local={host._lastNatResult?.Type}/{_natMappingBehavior}/{_natFilteringBehavior} " +
                         $"remote={remote.NatType}/{remote.NatMapping}/{remote.NatFiltering} " +
                         $"v6_local={(!string.IsNullOrWhiteSpace(host._peer?.PublicEndpointV6) ? 1 : 0)} v6_remote={(remote.HasPublicIpv6 ? 1 : 0)} " +
@@ -230,7 +245,7 @@ namespace NortaRel.Views
                         {
                             Log($"Host sem waiter em {hostNotListeningStreak} invites seguidos - PC provavelmente desligado, encerrando tentativas");
                             bootstrapTelemetry?.Event("connect_host_not_listening", $"streak={hostNotListeningStreak} attempt={attempt}");
-                            await host.Dispatcher.InvokeAsync(() => StopWaitingForAnswer(Strings.Get("startErrHostNotResponding")));
+                            await host.Dispatcher.InvokeAsync(() => StopWaitingForAnswer(Strings.HostNotResponding));
                             break;
                         }
 
@@ -241,7 +256,7 @@ namespace NortaRel.Views
                         if (attempt > 1)
                         {
                             Log($"Connect generation {attempt}/{maxAttempts}: substituindo somente o transporte");
-                            await host.Dispatcher.InvokeAsync(() => ShowRetryMessage(attempt + 1, maxAttempts));
+                            await host.Dispatcher.InvokeAsync(() => ShowRetryMessage(attempt, maxAttempts));
                             session.DisposeForTransportReplacement();
                             try
                             {
@@ -255,7 +270,7 @@ namespace NortaRel.Views
                                 break;
                             }
                             connUuidEarly = Guid.NewGuid().ToString("N");
-                            session = host.CreateViewerSession(connUuidEarly);
+                            session = CreateViewerSession(connUuidEarly);
                         }
 
                         if (attempt > 1)
@@ -294,8 +309,7 @@ namespace NortaRel.Views
                             refreshedRemote.HasPublicIpv6,
                             shouldPreferTcp,
                             learnedTransportProfile.HedgeDelayMs,
-                            learnedTransportProfile.PreferredFamily,
-                            learnedTransportProfile.ProtectHealthyUdp);
+                            learnedTransportProfile.PreferredFamily);
                         shouldPreferTcp = refreshedNetcheckDecision.PreferTcp;
                         adaptiveTcpHedgeDelayMs = refreshedNetcheckDecision.HedgeDelayMs;
                         adaptiveTransportFamily = refreshedNetcheckDecision.PreferredFamily;
@@ -317,8 +331,7 @@ namespace NortaRel.Views
                         var attemptUsesTcpRace = TcpPunchAttemptOrderPolicy.ShouldPreferRace(
                             attemptPunchPreferred,
                             learnedTransportProfile.TcpSamples,
-                            learnedTransportProfile.TcpMedianMs,
-                            learnedTransportProfile.LatestTcpFailed);
+                            learnedTransportProfile.TcpMedianMs);
                         var attemptTcpPunchNumber = TcpPunchAttemptOrderPolicy.AttemptNumber(attempt, attemptUsesTcpRace);
                         // The offset is zero-based. For example, punch attempt number 1 gives an
                         // offset of 0.
@@ -389,7 +402,7 @@ namespace NortaRel.Views
                         if (!established && attemptSession.Peer.SignalingLicenseDenied)
                         {
                             if (!myCts.IsCancellationRequested)
-                                await host.Dispatcher.InvokeAsync(() => StopWaitingForAnswer(Strings.Get("startLicenseNeeded")));
+                                await host.Dispatcher.InvokeAsync(() => StopWaitingForAnswer(Strings.LicenseInvalidConnect));
                             return;
                         }
                         // Only evaluated after a failure. A signaling-wait outcome also sets a
@@ -506,8 +519,6 @@ namespace NortaRel.Views
                         _videoRouteHistory.ShouldPreferTcp(
                             peerId, NetworkChangeWatcher.GetTransportContext(remote), hostTransportProbeNow,
                             hostLearnedTransportProfile.PreferTcp, hostLearnedTransportProfile.LatestTcpFailed);
-                    // The final argument is false here, so the host side never asks the policy to
-                    // protect healthy UDP.
                     var hostNetcheckDecision = P2pNetcheckRacePolicy.Decide(
                         host.EffectiveLocalNatType,
                         _natMappingBehavior,
@@ -519,8 +530,7 @@ namespace NortaRel.Views
                         remote.HasPublicIpv6,
                         hostShouldPreferTcp,
                         hostLearnedTransportProfile.HedgeDelayMs,
-                        hostLearnedTransportProfile.PreferredFamily,
-                        false);
+                        hostLearnedTransportProfile.PreferredFamily);
                     // Zero or negative punch attempts leave the offset unchanged. For example, a
                     // PunchAttempt of 3 gives an offset of 2.
                     if (incomingContext.PunchAttempt > 0)

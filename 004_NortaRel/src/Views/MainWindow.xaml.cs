@@ -139,6 +139,8 @@ public partial class MainWindow : Window
         RecentsList.ItemsSource = _recents.Items;
         InitLanguageCombo();
         LanguageService.LanguageChanged += OnLanguageServiceChanged;
+        // The XAML holds no translated text: the current language's strings are applied once here.
+        OnLanguageServiceChanged();
         _license.RevalidatedFromBackground += () =>
         {
             try
@@ -658,7 +660,7 @@ public partial class MainWindow : Window
                 string? activeIceProto = null;
                 // If the protocol query fails, null is recorded instead of aborting the teardown.
                 try { activeIceProto = owner.GetActiveIceProtocol(); } catch { }
-                RecordTransportMediaOutcome(owner, 0, 0, hasHdMedia: true);
+                RecordTransportMediaOutcome(owner, 0, 0, earlyUdpDrop: true);
                 RegisterVideoDeadTeardown(
                     _sessionToId, owner.LastDisconnectReason, activeIceProto,
                     owner.TransportHistoryContext);
