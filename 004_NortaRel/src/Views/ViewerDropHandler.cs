@@ -10,7 +10,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using NortaRel.Core;
-using NortaRel.Helpers;
 using NortaRel.Services;
 using Services = NortaRel.Services;
 
@@ -54,7 +53,7 @@ namespace NortaRel.Views
             overlay.Visibility = Visibility.Collapsed;
         }
 
-        public async Task OnDropAsync(DragEventArgs e, UIElement overlay)
+        public async Task OnDropAsync(DragEventArgs e, UIElement? overlay = null)
         {
             if (overlay != null)
                 overlay.Visibility = Visibility.Collapsed;
