@@ -52,7 +52,8 @@ internal sealed partial class HostSession : IDisposable
     /// The next encoded frame to send, or null when there is none or the transport cannot take it
     /// now. A frame the capture pipeline has already encoded is drained when the ready-frame drain
     /// policy allows; a stale one is replaced by a recovery keyframe. Otherwise one frame is
-    /// captured when the peer admits a frame of <paramref name="admissionBytes"/>.
+    /// captured when the peer admits a frame of <paramref name="admissionBytes"/> (a keyframe when
+    /// <paramref name="keyframeRequest"/>).
     /// </summary>
     private PooledEncodedVideoFrame? AcquireVideoFrameForTransport(int admissionBytes, bool keyframeRequest, out bool wasKeyframe)
     {
@@ -83,12 +84,12 @@ internal sealed partial class HostSession : IDisposable
                 }
                 return null;
             }
-            var readyFrame = _capture.TryDequeueReadyEncodedFrame();
+            // CaptureFrame hands back the ready frame before it captures anything new.
+            var readyFrame = _capture.CaptureFrame(out wasKeyframe);
             if (readyFrame == null) return null;
             Interlocked.Increment(ref _readyEncodedFramesDrained);
             if (string.Equals(decision.Reason, "drain-urgent-frame", StringComparison.Ordinal))
                 Interlocked.Increment(ref _readyEncodedUrgentDrains);
-            wasKeyframe = readyFrame.IsKey;
             return readyFrame;
         }
 
@@ -98,9 +99,7 @@ internal sealed partial class HostSession : IDisposable
             Interlocked.Exchange(ref _lastVideoAdmissionBlockedMs, now);
             return null;
         }
-        var frame = _capture.CaptureFrame(keyframeRequest);
-        wasKeyframe = frame?.IsKey ?? false;
-        return frame;
+        return _capture.CaptureFrame(out wasKeyframe);
     }
 
     // ── Screen configuration presentation ────────────────────────────────
