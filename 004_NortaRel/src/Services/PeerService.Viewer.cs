@@ -125,6 +125,19 @@ internal sealed partial class PeerService
         Log($"Described transport: {(profileJson is null ? "cleared" : DescribedTransportPolicy.DescribeRouteFamilies(profileJson))}");
     }
 
+    /// <summary>
+    /// A new session starts from the profile remembered for its remote, if one is; true when one
+    /// was taken.
+    /// </summary>
+    public bool RestoreRememberedDescribedTransport()
+    {
+        var remote = RemoteSessionId;
+        if (remote.Length == 0 || !s_describedTransportByRemote.TryGetValue(remote, out var profileJson))
+            return false;
+        SetDescribedTransportProfile(profileJson);
+        return true;
+    }
+
     /// <summary>Forgets the profile remembered for a remote, so its next session does not reuse it.</summary>
     public void RemoveRendezvousDescribedTransport(string remoteId)
     {

@@ -24,7 +24,7 @@ namespace NortaRel.Views
             PeerInfo remote,
             string? remoteAppVersion = null,
             IncomingConnectContext? incomingContext = null,
-            BootstrapTelemetry? bootstrapTelemetry = null)
+            SessionQualityTelemetry? bootstrapTelemetry = null)
         {
             var host = this;
 
@@ -105,8 +105,9 @@ namespace NortaRel.Views
                     var hostSupportsDedicatedFile = VersionComparer.Compare(remoteAppVersion, "2.38.52") >= 0;
                     // Each generation gets its own session and transport under its own connection id;
                     // the logical session id and the channel support stay those of this flow.
-                    ViewerSession CreateViewerSession(string attemptConnId) =>
-                        new ViewerSession(capturedPeerId, peerHostname, _http, _identity.Id, DIRECTORY_BASE, Log)
+                    ViewerSession CreateViewerSession(string attemptConnId)
+                    {
+                        var created = new ViewerSession(capturedPeerId, peerHostname, _http, _identity.Id, DIRECTORY_BASE, Log)
                         {
                             Peer =
                             {
@@ -120,6 +121,11 @@ namespace NortaRel.Views
                             ToId = capturedPeerId,
                             ConnUuid = logicalSessionUuid
                         };
+                        // A described transport the viewer fell back to is taken up by the next session.
+                        if (s_describedTransportMemoryForNextSession.TryRemove(capturedPeerId, out _))
+                            created.Peer.RestoreRememberedDescribedTransport();
+                        return created;
+                    }
                     session = CreateViewerSession(connUuidEarly);
                     Log($"Dedicated input DC {(hostSupportsDedicatedInputMove ? "ON" : "OFF")}; file DC {(hostSupportsDedicatedFile ? "ON" : "OFF")} (host_version={remoteAppVersion ?? "?"})");
                     // Adaptive DC timeout: if we already know this peer, give proportionally

@@ -87,15 +87,14 @@ public partial class MainWindow
             ForceClearConnectingState("zombie");
         if (_onConnectBusy) return;
         _onConnectBusy = true;
-        var bootstrapTelemetry = new BootstrapTelemetry("viewer", peerId);
+        // One telemetry session follows the connect from the lookup to the end of the flow.
+        var bootstrapTelemetry = new SessionQualityTelemetry("connect", "");
         PeerInfo remote;
         DirectoryEntry entry;
         try
         {
             StatusText.Text = string.Format(Strings.Get("SearchingId"), peerId);
-            bootstrapTelemetry.Event("directory_lookup_start", "remote_id=" + peerId);
-            using var resp = await LookupWaitingForMaintenanceAsync(peerId, bootstrapTelemetry.Session);
-            bootstrapTelemetry.Event("directory_lookup_end", $"http_status={(int)resp.StatusCode}");
+            using var resp = await LookupWaitingForMaintenanceAsync(peerId, bootstrapTelemetry);
             // Cleared when the attempt was cancelled (an update started) during the lookup.
             if (!_onConnectBusy) return;
             if (resp.StatusCode == HttpStatusCode.NotFound)

@@ -198,6 +198,21 @@ public partial class MainWindow
         }
     }
 
+    // Remotes whose next viewer session starts from the described transport remembered for them.
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, byte> s_describedTransportMemoryForNextSession =
+        new(StringComparer.Ordinal);
+
+    /// <summary>
+    /// The viewer fell back to another described route for this remote: the next session to it
+    /// starts from the described transport then remembered, not from a fresh one.
+    /// </summary>
+    internal static void UseDescribedTransportMemoryForNextSessionStatic(string remoteId)
+    {
+        if (string.IsNullOrEmpty(remoteId)) return;
+        s_describedTransportMemoryForNextSession[remoteId] = 0;
+        Log($"Described transport memory armed for the next session to {remoteId}");
+    }
+
     /// <summary>The route history key of a peer on a network context.</summary>
     internal static string RouteHistoryKey(string peerId, string? networkContext)
         => TransportRouteHistory.Key(peerId, networkContext);

@@ -12,7 +12,6 @@ using NortaRel.Network;
 using System.Security.Cryptography;
 using NortaRel.Network.Nat;
 using NortaRel.Media.Video;
-using NortaRel.Media.Capture;
 using System.Runtime.InteropServices;
 
 namespace NortaRel.Views;
