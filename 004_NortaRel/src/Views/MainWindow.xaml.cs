@@ -300,8 +300,8 @@ public partial class MainWindow : Window
 
         _ = Task.Run(DetectAndShowNatAsync);
 
-        // Prime the STUN mapping pool in the background.
-        _ = Task.Run(() => NatPortMapping.WarmupAsync());
+        // Prime the router's port-mapping discovery in the background.
+        _ = Task.Run(() => UPnPService.WarmupDiscoveryAsync());
 
         _ = Task.Run(() => NetworkPathSelector.WarmupAsync());
 
