@@ -470,7 +470,7 @@ namespace NortaRel.Services
         /// literals, so the string "true" fails. TryGetProperty throws when descriptor is not a
         /// JSON object, so callers must pass an object.
         /// </summary>
-        private static bool VideoDescriptorMatchesContract(JsonElement descriptor, out string mismatch)
+        internal static bool VideoDescriptorMatchesContract(JsonElement descriptor, out string mismatch)
         {
             bool MatchString(string property, string expected)
             {
