@@ -84,12 +84,12 @@ internal sealed partial class HostSession : IDisposable
                 }
                 return null;
             }
-            // CaptureFrame hands back the ready frame before it captures anything new.
-            var readyFrame = _capture.CaptureFrame(out wasKeyframe);
+            var readyFrame = _capture.TryDequeueReadyEncodedFrame();
             if (readyFrame == null) return null;
             Interlocked.Increment(ref _readyEncodedFramesDrained);
             if (string.Equals(decision.Reason, "drain-urgent-frame", StringComparison.Ordinal))
                 Interlocked.Increment(ref _readyEncodedUrgentDrains);
+            wasKeyframe = readyFrame.IsKey;
             return readyFrame;
         }
 
@@ -99,7 +99,9 @@ internal sealed partial class HostSession : IDisposable
             Interlocked.Exchange(ref _lastVideoAdmissionBlockedMs, now);
             return null;
         }
-        return _capture.CaptureFrame(out wasKeyframe);
+        var frame = _capture.CaptureFrame(keyframeRequest);
+        wasKeyframe = frame?.IsKey ?? false;
+        return frame;
     }
 
     // ── Screen configuration presentation ────────────────────────────────
