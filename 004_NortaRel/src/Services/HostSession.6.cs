@@ -206,7 +206,7 @@ internal sealed partial class HostSession : IDisposable
         int? wire = null;
         try
         {
-            if (root.TryGetProperty("components", out var c) && c.TryGetInt32(out int value))
+            if (root.TryGetProperty("mask", out var c) && c.TryGetInt32(out int value))
             {
                 wire = value;
             }
@@ -274,11 +274,11 @@ internal sealed partial class HostSession : IDisposable
         {
         }
 
-        // With no usable components field, the restore covers the ProductionSafe profile.
+        // With no usable mask field, the restore covers the ProductionSafe profile.
         SessionVideoFallbackComponents completed = SessionVideoFallbackComponents.ProductionSafe;
         try
         {
-            if (root.TryGetProperty("components", out var c) && c.TryGetInt32(out int value))
+            if (root.TryGetProperty("mask", out var c) && c.TryGetInt32(out int value))
             {
                 completed = SessionVideoFallbackProfile.Normalize(value);
             }
