@@ -260,6 +260,9 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     // ── Settings the windows give before connecting ────────────────────────
     /// <summary>Stable key of the remote peer (its ID); histories are kept under it.</summary>
     public string? RemoteProfileKey { get; set; }
+    /// <summary>The directory's connection id and generation of the invite this host answers.</summary>
+    public string ConnectionLogUuid { get; set; } = string.Empty;
+    public int ConnectionLogGeneration { get; set; }
     public bool EnableDedicatedInputMoveChannel { get; set; } = true;
     public bool EnableDedicatedFileChannel { get; set; } = true;
     public bool PreferTcpTransport { get; set; }

@@ -213,7 +213,7 @@ public partial class MainWindow : Window
                 ["pairs_ok_tcp"] = diag.PairsSucceededTcp,
                 ["calm_pacing"] = peer.UseCalmIcePacing ? 1 : 0,
                 ["prefer_tcp"] = peer.PreferTcpTransport ? 1 : 0,
-                ["sticky_port"] = peer.StickyPortResult,
+                ["sticky_port"] = peer.StickyPortResult == "none" ? 0 : 1,
                 ["tcp_punch_attempts"] = peer.TcpPunchAttempts,
                 ["tcp_punch_successes"] = peer.TcpPunchSuccesses,
                 ["tcp_punch_elapsed_ms"] = peer.LastTcpPunchElapsedMs,
