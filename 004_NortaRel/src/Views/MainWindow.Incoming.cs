@@ -28,7 +28,7 @@ public partial class MainWindow
         {
             using var loopCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             Interlocked.Exchange(ref _inviteLoopActivityTick, Environment.TickCount64);
-            var loop = Task.Run(() => InviteLoopAsync(loopCts.Token));
+            var loop = Task.Run(() => InviteLoopAsync(loopCts.Token, ct));
             try
             {
                 while (!loop.IsCompleted)
@@ -60,16 +60,17 @@ public partial class MainWindow
 
     /// <summary>
     /// Long-polls the signalling server for invites to this PC and hands each one on without
-    /// waiting for its accept, so a newer invite (a retrying viewer) is seen at once.
+    /// waiting for its accept, so a newer invite (a retrying viewer) is seen at once. An accept
+    /// runs on <paramref name="appCt"/>: a restart of the waiter does not cancel it.
     /// </summary>
-    private async Task InviteLoopAsync(CancellationToken ct)
+    private async Task InviteLoopAsync(CancellationToken ct, CancellationToken appCt)
     {
         while (!ct.IsCancellationRequested)
         {
             Interlocked.Exchange(ref _inviteLoopActivityTick, Environment.TickCount64);
             var invite = await WaitForInviteAsync(ct).ConfigureAwait(false);
             if (invite == null) continue;
-            _ = Task.Run(() => SafeRun.SafeAsync(() => HandleIncomingInviteAsync(invite, ct)));
+            _ = Task.Run(() => SafeRun.SafeAsync(() => HandleIncomingInviteAsync(invite, appCt)));
         }
     }
 
