@@ -490,7 +490,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// An invite the directory hands this PC: the caller's signalling id (the key its offer was
-    /// posted under), its peer id, its directory entry and the connection it belongs to.
+    /// posted under), its peer id (from_uuid as the caller's SignalingClient posts it), its
+    /// directory entry and the connection it belongs to.
     /// </summary>
     private sealed partial class InvitePayload
     {
@@ -498,6 +499,7 @@ public partial class MainWindow : Window
         [JsonPropertyName("hostname")] public string? hostname { get; set; }
         [JsonPropertyName("from_id")]            public string from_id { get; set; } = "";
         [JsonPropertyName("peer_id")]            public string peer_id { get; set; } = "";
+        [JsonPropertyName("from_uuid")]          public string? from_uuid { get; set; }
         [JsonPropertyName("public_ip")]          public string public_ip { get; set; } = "";
         [JsonPropertyName("public_port")]        public int public_port { get; set; }
         [JsonPropertyName("local_ip")]           public string? local_ip { get; set; }

@@ -114,7 +114,9 @@ public partial class MainWindow
     private async Task HandleIncomingInviteAsync(InvitePayload invite, CancellationToken ct)
     {
         var callerSignalingId = invite.from_id;
-        var remotePeerId = string.IsNullOrWhiteSpace(invite.peer_id) ? callerSignalingId : invite.peer_id;
+        var remotePeerId = !string.IsNullOrWhiteSpace(invite.peer_id) ? invite.peer_id
+            : !string.IsNullOrWhiteSpace(invite.from_uuid) ? invite.from_uuid!
+            : callerSignalingId;
         Log($"Incoming invite from {remotePeerId} signaling={callerSignalingId} conn={invite.conn_uuid ?? "-"} " +
             $"gen={invite.generation} punch_attempt={invite.punch_attempt}");
         var sdpOffer = await FetchOfferAsync(callerSignalingId, ct).ConfigureAwait(false);
