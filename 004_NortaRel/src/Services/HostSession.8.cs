@@ -162,6 +162,17 @@ internal sealed partial class HostSession : IDisposable
                 }
             }
         }
+        // Bound inputs whose frame was never reported rendered expire the same way.
+        foreach (var entry in _inputRenderByRtp)
+        {
+            if (entry.Value.Length == 0 ||
+                (now - entry.Value[0].AppliedTicks) * 1000.0 / Stopwatch.Frequency <= InputRenderCorrelationPolicy.MaximumPendingAgeMs ||
+                !_inputRenderByRtp.TryRemove(entry.Key, out var stale))
+                continue;
+            foreach (var candidate in stale)
+                if (_inputRenderBySequence.TryRemove(candidate.Sequence, out _))
+                    Interlocked.Increment(ref _inputRenderExpired);
+        }
         if (bound == null) return;
         _inputRenderByRtp[rtpTimestamp] = bound.ToArray();
         foreach (var candidate in bound)
