@@ -48,7 +48,7 @@ internal sealed class ClipboardService : IDisposable
             if (System.Windows.Clipboard.ContainsText())
                 local = System.Windows.Clipboard.GetText();
         }
-        catch (Exception ex) when (ex is COMException or ExternalException or ThreadStateException)
+        catch (Exception ex) when (ex is ExternalException or ThreadStateException)
         {
             Log("Local clipboard read ERR: " + ex.Message);
         }
