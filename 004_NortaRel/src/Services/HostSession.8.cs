@@ -52,7 +52,8 @@ internal sealed partial class HostSession : IDisposable
     /// The next encoded frame to send, or null when there is none or the transport cannot take it
     /// now. A frame the capture pipeline has already encoded is drained when the ready-frame drain
     /// policy allows; a stale one is replaced by a recovery keyframe. Otherwise one frame is
-    /// captured when the peer admits a frame of <paramref name="admissionBytes"/>.
+    /// captured when the peer admits a frame of <paramref name="admissionBytes"/> (a keyframe when
+    /// <paramref name="keyframeRequest"/>).
     /// </summary>
     private PooledEncodedVideoFrame? AcquireVideoFrameForTransport(int admissionBytes, bool keyframeRequest, out bool wasKeyframe)
     {
@@ -160,6 +161,17 @@ internal sealed partial class HostSession : IDisposable
                     Interlocked.Increment(ref _inputRenderExpired);
                 }
             }
+        }
+        // Bound inputs whose frame was never reported rendered expire the same way.
+        foreach (var entry in _inputRenderByRtp)
+        {
+            if (entry.Value.Length == 0 ||
+                (now - entry.Value[0].AppliedTicks) * 1000.0 / Stopwatch.Frequency <= InputRenderCorrelationPolicy.MaximumPendingAgeMs ||
+                !_inputRenderByRtp.TryRemove(entry.Key, out var stale))
+                continue;
+            foreach (var candidate in stale)
+                if (_inputRenderBySequence.TryRemove(candidate.Sequence, out _))
+                    Interlocked.Increment(ref _inputRenderExpired);
         }
         if (bound == null) return;
         _inputRenderByRtp[rtpTimestamp] = bound.ToArray();

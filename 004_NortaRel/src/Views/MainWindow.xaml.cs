@@ -12,7 +12,6 @@ using NortaRel.Network;
 using System.Security.Cryptography;
 using NortaRel.Network.Nat;
 using NortaRel.Media.Video;
-using NortaRel.Media.Capture;
 using System.Runtime.InteropServices;
 
 namespace NortaRel.Views;
@@ -139,6 +138,8 @@ public partial class MainWindow : Window
         RecentsList.ItemsSource = _recents.Items;
         InitLanguageCombo();
         LanguageService.LanguageChanged += OnLanguageServiceChanged;
+        // The XAML holds no translated text: the current language's strings are applied once here.
+        OnLanguageServiceChanged();
         _license.RevalidatedFromBackground += () =>
         {
             try
@@ -299,8 +300,8 @@ public partial class MainWindow : Window
 
         _ = Task.Run(DetectAndShowNatAsync);
 
-        // Prime the STUN mapping pool in the background.
-        _ = Task.Run(() => NatPortMapping.WarmupAsync());
+        // Prime the router's port-mapping discovery in the background.
+        _ = Task.Run(() => UPnPService.WarmupDiscoveryAsync());
 
         _ = Task.Run(() => NetworkPathSelector.WarmupAsync());
 
@@ -658,7 +659,7 @@ public partial class MainWindow : Window
                 string? activeIceProto = null;
                 // If the protocol query fails, null is recorded instead of aborting the teardown.
                 try { activeIceProto = owner.GetActiveIceProtocol(); } catch { }
-                RecordTransportMediaOutcome(owner, 0, 0, hasHdMedia: true);
+                RecordTransportMediaOutcome(owner, 0, 0, earlyUdpDrop: true);
                 RegisterVideoDeadTeardown(
                     _sessionToId, owner.LastDisconnectReason, activeIceProto,
                     owner.TransportHistoryContext);
