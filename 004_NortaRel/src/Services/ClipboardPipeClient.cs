@@ -142,11 +142,11 @@ internal static class ClipboardPipeClient
     /// Clamped at 0. The result never exceeds the original int timeout, so the cast cannot
     /// overflow.
     /// </summary>
-    private static int Remaining(long deadline) =>
+    internal static int Remaining(long deadline) =>
         (int)Math.Max(0L, deadline - Environment.TickCount64);
 
     /// <summary>Aguarda uma Task até o orçamento restante; lança IOException em timeout.</summary>
-    private static void IoWait(Task t, long deadline, string label)
+    internal static void IoWait(Task t, long deadline, string label)
     {
         var wait = Remaining(deadline);
         try
@@ -215,7 +215,7 @@ internal static class ClipboardPipeClient
     /// Retorna número de bytes realmente lidos (pode ser menos se EOF
     /// ou timeout — caller verifica comparando com count).
     /// </summary>
-    private static int ReadExact(Stream s, byte[] buf, int count, long deadline)
+    internal static int ReadExact(Stream s, byte[] buf, int count, long deadline)
     {
         int off = 0;
         while (off < count)

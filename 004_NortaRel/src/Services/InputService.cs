@@ -178,13 +178,13 @@ internal static class InputService
             var hdr = BitConverter.GetBytes(body.Length);
             try
             {
-                IoWait(pipe.WriteAsync(hdr, 0, 4), deadline, "write header");
-                IoWait(pipe.WriteAsync(body, 0, body.Length), deadline, "write body");
-                IoWait(pipe.FlushAsync(), deadline, "flush");
+                ClipboardPipeClient.IoWait(pipe.WriteAsync(hdr, 0, 4), deadline, "write header");
+                ClipboardPipeClient.IoWait(pipe.WriteAsync(body, 0, body.Length), deadline, "write body");
+                ClipboardPipeClient.IoWait(pipe.FlushAsync(), deadline, "flush");
                 committed = true;
 
                 var lenBuf = new byte[4];
-                if (ReadExact(pipe, lenBuf, 4, deadline) < 4)
+                if (ClipboardPipeClient.ReadExact(pipe, lenBuf, 4, deadline) < 4)
                 {
                     Teardown();
                     return null;
@@ -200,7 +200,7 @@ internal static class InputService
                 if (len == 0) return "";
 
                 var resp = new byte[len];
-                if (ReadExact(pipe, resp, len, deadline) < len)
+                if (ClipboardPipeClient.ReadExact(pipe, resp, len, deadline) < len)
                 {
                     Teardown();
                     return null;
@@ -215,24 +215,6 @@ internal static class InputService
         finally
         {
             _sem.Release();
-        }
-    }
-
-    private static int Remaining(long deadline) =>
-        (int)Math.Max(0L, deadline - Environment.TickCount64);
-
-    /// <summary>Aguarda uma Task até o orçamento restante; lança IOException em timeout.</summary>
-    private static void IoWait(Task t, long deadline, string label)
-    {
-        var wait = Remaining(deadline);
-        try
-        {
-            if (wait <= 0 || !t.Wait(wait))
-                throw new IOException("input agent pipe timeout (" + label + ")");
-        }
-        catch (AggregateException agg) when (agg.InnerException != null)
-        {
-            throw agg.InnerException;
         }
     }
 
@@ -276,41 +258,5 @@ internal static class InputService
     {
         SafeRun.Safe(() => _pipe?.Dispose());
         _pipe = null;
-    }
-
-    /// <summary>
-    /// Reads exactly count bytes within the deadline and returns how many were read; fewer means
-    /// end of stream or timeout.
-    /// </summary>
-    private static int ReadExact(Stream s, byte[] buf, int count, long deadline)
-    {
-        int off = 0;
-        while (off < count)
-        {
-            var wait = Remaining(deadline);
-            if (wait <= 0) return off;
-
-            int n;
-            try
-            {
-                var t = s.ReadAsync(buf, off, count - off);
-                if (!t.Wait(wait)) return off;
-                n = t.Result;
-            }
-            catch (AggregateException ae) when (ae.InnerException is IOException or ObjectDisposedException or OperationCanceledException)
-            {
-                return off;
-            }
-            catch (IOException)
-            {
-                return off;
-            }
-            catch (ObjectDisposedException) { return off; }
-            catch (OperationCanceledException) { return off; }
-
-            if (n == 0) return off;
-            off += n;
-        }
-        return off;
     }
 }
