@@ -8,7 +8,7 @@ namespace NortaRel.Tests.Media;
 public class AudioTests
 {
     [Fact]
-    public void Jitter_target_rises_with_arrival_jitter_and_jumps_on_an_underrun()
+    public void JitterTargetRisesWithArrivalJitterAndJumpsOnAnUnderrun()
     {
         var jitter = new AdaptiveJitterController();
         long t = Stopwatch.GetTimestamp(), ms = Stopwatch.Frequency / 1000;
@@ -24,7 +24,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void Jitter_target_waits_for_enough_samples()
+    public void JitterTargetWaitsForEnoughSamples()
     {
         var jitter = new AdaptiveJitterController();
         long t = Stopwatch.GetTimestamp(), ms = Stopwatch.Frequency / 1000;
@@ -36,7 +36,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void Pcm_ring_buffer_keeps_the_newest_samples_across_the_wrap()
+    public void PcmRingBufferKeepsTheNewestSamplesAcrossTheWrap()
     {
         var ring = new PcmSampleRingBuffer(4);
         int overflows = 0;
@@ -51,7 +51,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void Opus_tone_decodes_through_the_reusable_decoder()
+    public void OpusToneDecodesThroughTheReusableDecoder()
     {
         var encoder = OpusCodecFactory.CreateEncoder(48000, 1, OpusApplication.OPUS_APPLICATION_AUDIO);
         var decoder = new ReusableOpusDecoder(48000, 1);
@@ -73,7 +73,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void Silence_policy_suspends_after_a_run_of_quiet_frames_only()
+    public void SilencePolicySuspendsAfterARunOfQuietFramesOnly()
     {
         var policy = new AudioSilenceSuspensionPolicy(peakThreshold: 4, silentFramesBeforeSuspend: 3);
         short[] quiet = [4, -4, 0], loud = [0, 5, 0];

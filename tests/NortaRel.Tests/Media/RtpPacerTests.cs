@@ -17,7 +17,7 @@ public class RtpPacerTests
         }).ToArray();
 
     [Fact]
-    public void Releases_priority_first_then_frame_packets_as_the_budget_allows()
+    public void ReleasesPriorityFirstThenFramePacketsAsTheBudgetAllows()
     {
         var sent = new List<ushort>();
         // 800 kbps pays 100 bytes per ms; each drain 5 ms apart adds 500 bytes.
@@ -44,7 +44,7 @@ public class RtpPacerTests
     [InlineData("seq")]
     [InlineData("timestamp")]
     [InlineData("rtx")]
-    public void Rejects_malformed_frames_whole(string fault)
+    public void RejectsMalformedFramesWhole(string fault)
     {
         using var pacer = new RtpPacer(800, _ => { });
         var f = Frame(1000, 10, 3, 100);
@@ -67,7 +67,7 @@ public class RtpPacerTests
     }
 
     [Fact]
-    public void Rejects_a_frame_that_does_not_fit_the_normal_queue()
+    public void RejectsAFrameThatDoesNotFitTheNormalQueue()
     {
         using var pacer = new RtpPacer(800, _ => { });
         Assert.True(pacer.TryEnqueueFrame(Frame(1, 0, 380, 10), 380, false));
@@ -77,7 +77,7 @@ public class RtpPacerTests
     }
 
     [Fact]
-    public void A_failed_send_abandons_the_queued_frames_and_reports_them()
+    public void AFailedSendAbandonsTheQueuedFramesAndReportsThem()
     {
         (uint Ts, int Packets)? failed = null;
         using var pacer = new RtpPacer(8000, _ => throw new SocketException((int)SocketError.HostUnreachable),
@@ -94,7 +94,7 @@ public class RtpPacerTests
     }
 
     [Fact]
-    public void A_pending_io_send_counts_as_sent()
+    public void APendingIoSendCountsAsSent()
     {
         using var pacer = new RtpPacer(8000, _ => throw new SocketException((int)SocketError.IOPending));
         pacer.TryEnqueueFrame(Frame(1000, 10, 2, 100), 2, false);
@@ -107,7 +107,7 @@ public class RtpPacerTests
     }
 
     [Fact]
-    public void A_stuck_frame_is_purged_and_reported()
+    public void AStuckFrameIsPurgedAndReported()
     {
         (uint Ts, int Packets)? failed = null;
         using var pacer = new RtpPacer(800, _ => { }, frameSendFailed: (ts, _, packets) => failed = (ts, packets));
@@ -121,7 +121,7 @@ public class RtpPacerTests
     }
 
     [Fact]
-    public void A_full_priority_queue_rejects_and_counts()
+    public void AFullPriorityQueueRejectsAndCounts()
     {
         using var pacer = new RtpPacer(800, _ => { });
         for (var i = 0; i < 96; i++)

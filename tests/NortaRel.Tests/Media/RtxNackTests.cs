@@ -5,7 +5,7 @@ namespace NortaRel.Tests.Media;
 public class RtxNackTests
 {
     [Fact]
-    public void Rtx_buffer_hands_back_a_copy_of_the_sent_packet_once_per_cooldown()
+    public void RtxBufferHandsBackACopyOfTheSentPacketOncePerCooldown()
     {
         var rtx = new RtxBuffer(new RtpPayloadPool());
         var payload = new byte[] { 1, 2, 3, 4 };
@@ -25,7 +25,7 @@ public class RtxNackTests
     }
 
     [Fact]
-    public void Rtx_buffer_does_not_answer_for_a_seq_whose_slot_was_reused()
+    public void RtxBufferDoesNotAnswerForASeqWhoseSlotWasReused()
     {
         var rtx = new RtxBuffer(new RtpPayloadPool());
         rtx.AddSentPacket(100, 1, 0, 96, new byte[10]);
@@ -38,7 +38,7 @@ public class RtxNackTests
     }
 
     [Fact]
-    public void Nack_sender_asks_for_the_gap_and_counts_late_arrivals()
+    public void NackSenderAsksForTheGapAndCountsLateArrivals()
     {
         var nack = new NackSender();
         Assert.Null(nack.OnPacketReceived(10));
@@ -51,7 +51,7 @@ public class RtxNackTests
     }
 
     [Fact]
-    public void Nack_sender_follows_the_wrap_and_ignores_huge_gaps()
+    public void NackSenderFollowsTheWrapAndIgnoresHugeGaps()
     {
         var nack = new NackSender();
         nack.OnPacketReceived(65534);

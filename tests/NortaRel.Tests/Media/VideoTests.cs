@@ -10,7 +10,7 @@ public class VideoTests
     private static byte[] Au(params byte[][] nals) => nals.SelectMany(n => n).ToArray();
 
     [Fact]
-    public void Annex_b_recovery_idr_needs_sps_pps_and_idr()
+    public void AnnexBRecoveryIdrNeedsSpsPpsAndIdr()
     {
         var full = Au(Sps, Pps, Idr);
         Assert.True(H264AnnexB.ContainsCompleteRecoveryIdr(full, 0, full.Length));
@@ -24,7 +24,7 @@ public class VideoTests
     }
 
     [Fact]
-    public void Keyframe_gate_holds_deltas_until_a_recovery_idr()
+    public void KeyframeGateHoldsDeltasUntilARecoveryIdr()
     {
         var gate = new KeyframeGate();
         gate.OnDecoderInitialized();
@@ -42,7 +42,7 @@ public class VideoTests
     }
 
     [Fact]
-    public void Frame_buffer_pool_counts_what_is_out_and_a_decoded_frame_gives_it_back()
+    public void FrameBufferPoolCountsWhatIsOutAndADecodedFrameGivesItBack()
     {
         var before = FrameBufferPool.GetTelemetrySnapshot();
         var pixels = FrameBufferPool.Rent(64 * 4 * 8);
@@ -57,7 +57,7 @@ public class VideoTests
     }
 
     [Fact]
-    public void Native_frame_pool_rounds_to_mebibytes_and_reuses_returned_blocks()
+    public void NativeFramePoolRoundsToMebibytesAndReusesReturnedBlocks()
     {
         var lease = NativeFrameBufferPool.Rent(1_500_000);
         Assert.Equal(2 * 1024 * 1024, lease.Capacity);

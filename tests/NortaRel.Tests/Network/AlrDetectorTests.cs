@@ -8,7 +8,7 @@ public class AlrDetectorTests
     private const int Drain150Ms = 12_188;
 
     [Fact]
-    public void Alr_StartsAbove400MsAndStopsBelow250Ms()
+    public void AlrStartsAbove400MsAndStopsBelow250Ms()
     {
         var alr = new AlrDetector();
         alr.SetEstimatedBitrate(1_000_000);
@@ -24,7 +24,7 @@ public class AlrDetectorTests
     }
 
     [Fact]
-    public void Alr_BudgetIsCappedAt500Ms()
+    public void AlrBudgetIsCappedAt500Ms()
     {
         var alr = new AlrDetector();
         alr.SetEstimatedBitrate(1_000_000);
@@ -35,7 +35,7 @@ public class AlrDetectorTests
     }
 
     [Fact]
-    public void Alr_IdleTimeBeforeAnEstimateIsNotCredited()
+    public void AlrIdleTimeBeforeAnEstimateIsNotCredited()
     {
         var alr = new AlrDetector();
         alr.OnBytesSent(0, 1_000);

@@ -17,7 +17,7 @@ public class NatMappedPublicAddressResolverTests
     ];
 
     [Fact]
-    public void Resolve_PrefersRouterThenPublicUdpSrflxThenStartupAddress()
+    public void ResolvePrefersRouterThenPublicUdpSrflxThenStartupAddress()
     {
         Assert.Equal((Public, "mapping"), NatMappedPublicAddressResolver.Resolve(Public, Candidates, null, false));
         Assert.Equal((IPAddress.Parse("198.51.100.4"), "ice_srflx"),
@@ -28,7 +28,7 @@ public class NatMappedPublicAddressResolverTests
     }
 
     [Fact]
-    public void Resolve_WhenRouterAddressIsRequired_IgnoresCandidatesAndStartupAddress()
+    public void ResolveWhenRouterAddressIsRequiredIgnoresCandidatesAndStartupAddress()
         => Assert.Equal((null, "none"),
             NatMappedPublicAddressResolver.Resolve(IPAddress.Parse("10.8.0.1"), Candidates, Public, true));
 }

@@ -13,7 +13,7 @@ public sealed class ReceiveBufferTests : IDisposable
     private string Target => Path.Combine(_dir, "file.bin");
 
     [Fact]
-    public void Chunks_InOrderWithMatchingHash_CommitToTheFinalPath()
+    public void ChunksInOrderWithMatchingHashCommitToTheFinalPath()
     {
         using var rx = new ReceiveBuffer(Target, _data.Length);
         rx.Write(0, _data, 0, 5);
@@ -27,7 +27,7 @@ public sealed class ReceiveBufferTests : IDisposable
     [Theory]
     [InlineData(11, "0000000000000000000000000000000000000000000000000000000000000000")]
     [InlineData(5, null)]
-    public void Finalize_WithWrongHashOrMissingBytes_LeavesNoFile(int written, string? sha)
+    public void FinalizeWithWrongHashOrMissingBytesLeavesNoFile(int written, string? sha)
     {
         using var rx = new ReceiveBuffer(Target, _data.Length);
         rx.Write(0, _data, 0, written);
@@ -39,7 +39,7 @@ public sealed class ReceiveBufferTests : IDisposable
     [Theory]
     [InlineData(1u, 4)]   // chunk out of order
     [InlineData(0u, 12)]  // more than the announced size
-    public void BadChunk_AbortsTheTransfer(uint index, int count)
+    public void BadChunkAbortsTheTransfer(uint index, int count)
     {
         using var rx = new ReceiveBuffer(Target, _data.Length);
 

@@ -7,7 +7,7 @@ namespace NortaRel.Tests.Network;
 public class Rfc4588RtxBridgeTests
 {
     [Fact]
-    public void Unwrap_RestoresOriginalSequencePayloadAndMediaSsrc()
+    public void UnwrapRestoresOriginalSequencePayloadAndMediaSsrc()
     {
         var bridge = new Rfc4588RtxBridge();
         bridge.ObserveMediaPacket(Packet(100, 299, 0x1111, 0x00));
@@ -25,7 +25,7 @@ public class Rfc4588RtxBridgeTests
     [InlineData(true, 100, 3, 0)]   // not the RTX payload type: passed over, not counted
     [InlineData(false, 101, 3, 1)]  // media SSRC not learned yet
     [InlineData(true, 101, 2, 1)]   // OSN with no payload after it
-    public void Unwrap_RejectsWhatItCannotRebuild(bool learnSsrc, int payloadType, int payloadLength, long invalid)
+    public void UnwrapRejectsWhatItCannotRebuild(bool learnSsrc, int payloadType, int payloadLength, long invalid)
     {
         var bridge = new Rfc4588RtxBridge();
         if (learnSsrc)

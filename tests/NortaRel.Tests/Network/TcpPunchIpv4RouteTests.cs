@@ -9,7 +9,7 @@ public class TcpPunchIpv4RouteTests
     [InlineData("192.168.1.5", "10.8.0.2", "vpn_system_route", null)]
     [InlineData("192.168.1.5", "192.168.1.5", "explicit", "192.168.1.5")]
     [InlineData(null, null, "auto", null)]
-    public void Select_LeavesVpnRoutesToTheSystem(string? physical, string? publicRoute, string mode, string? bind)
+    public void SelectLeavesVpnRoutesToTheSystem(string? physical, string? publicRoute, string mode, string? bind)
     {
         var route = TcpPunchIpv4Route.Select(
             physical is null ? null : IPAddress.Parse(physical),

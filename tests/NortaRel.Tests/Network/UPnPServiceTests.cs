@@ -16,7 +16,7 @@ public class UPnPServiceTests
     [Theory]
     [InlineData(200, true)]
     [InlineData(500, false)]
-    public async Task AddPortMapping_PostsSoapAndSucceedsOnlyOn2xx(int status, bool expected)
+    public async Task AddPortMappingPostsSoapAndSucceedsOnlyOn2xx(int status, bool expected)
     {
         using var listener = StartListener(out string baseUrl);
         var request = Task.Run(async () =>
@@ -43,7 +43,7 @@ public class UPnPServiceTests
     }
 
     [Fact]
-    public async Task DeviceDescription_LocationOffTheLanIsNeverFetched()
+    public async Task DeviceDescriptionLocationOffTheLanIsNeverFetched()
     {
         using var listener = StartListener(out string baseUrl);
         var request = listener.GetContextAsync();
@@ -59,7 +59,7 @@ public class UPnPServiceTests
     [InlineData("<NewExternalIPAddress>192.168.0.1</NewExternalIPAddress>", null)]
     [InlineData("<NewExternalIPAddress>100.64.1.1</NewExternalIPAddress>", null)]
     [InlineData("<NewExternalIPAddress>not-an-ip</NewExternalIPAddress>", null)]
-    public void ExternalIp_OnlyAPublicIPv4FromTheRouterIsKept(string xml, string? expected)
+    public void ExternalIpOnlyAPublicIPv4FromTheRouterIsKept(string xml, string? expected)
         => Assert.Equal(expected, UPnPService.ParseExternalIpAddress(xml)?.ToString());
 
     private static HttpListener StartListener(out string baseUrl)
