@@ -618,8 +618,8 @@ internal sealed partial class HostSession : IDisposable
         _peer.SendJsonAsync(new
         {
             type = "monitor_list",
-            current = idx,
-            list = monitors.Select(m => new
+            currentIndex = idx,
+            monitors = monitors.Select(m => new
             {
                 index = m.Index,
                 name = m.Name,

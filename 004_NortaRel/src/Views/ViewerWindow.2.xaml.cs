@@ -229,7 +229,7 @@ namespace NortaRel.Views
                         ReleaseRemotePressedInput("window_minimized");
                         
                         Log("WindowState: minimized - pausing video pipeline");
-                        _ = _peer.SendJsonAsync(new { type = "video_pause", enabled = true });
+                        _ = _peer.SendJsonAsync(new { type = "video_pause", paused = true });
                     }
                     else if (_isMinimized)
                     {
@@ -240,7 +240,7 @@ namespace NortaRel.Views
                         if (minimizedStarted > 0)
                             Interlocked.Add(ref _minimizedTotalMs, Math.Max(0, Environment.TickCount64 - minimizedStarted));
                         Log($"WindowState: {WindowState} - resuming, requesting keyframe");
-                        _ = _peer.SendJsonAsync(new { type = "video_pause", enabled = false });
+                        _ = _peer.SendJsonAsync(new { type = "video_pause", paused = false });
                         // A keyframe is requested on resume, since frames sent while paused were
                         // not decoded. The stall backoff and recovery state are reset so the
                         // minimized time is not treated as a stall.

@@ -501,7 +501,7 @@ namespace NortaRel.Views
                     if (nowTick - _lastRenderAckTick >= 100) // cap at ~10/s
                     {
                         _lastRenderAckTick = nowTick;
-                        _peer.SendJsonAsync(new { type = "video_rendered", ts = pending.RtpTimestamp });
+                        _peer.SendJsonAsync(new { type = "video_rendered", rtp_ts = pending.RtpTimestamp });
                     }
                 }
                 catch (Exception ex)
@@ -687,12 +687,12 @@ namespace NortaRel.Views
                 type = "viewer_capacity",
                 received_fps = Math.Round(Math.Max(0, receivedFps), 2),
                 rendered_fps = Math.Max(0, renderedFps),
-                pending_decode = pendingDecode,
-                decode_overflows = Interlocked.Read(ref _decodeQueueOverflows),
-                coalesced = Interlocked.Read(ref _renderCoalescedFrames),
-                avg_decode_ms = Math.Round(Math.Max(0, Volatile.Read(ref _viewerDecodeMsEma)), 2),
-                avg_render_ms = Math.Round(Math.Max(0, Volatile.Read(ref _viewerRenderMsEma)), 2),
-                avg_queue_ms = Math.Round(Math.Max(0, Volatile.Read(ref _viewerUiQueueMsEma)), 2),
+                decode_queue_depth = pendingDecode,
+                decode_queue_overflows = Interlocked.Read(ref _decodeQueueOverflows),
+                render_coalesced = Interlocked.Read(ref _renderCoalescedFrames),
+                decode_ms = Math.Round(Math.Max(0, Volatile.Read(ref _viewerDecodeMsEma)), 2),
+                render_ms = Math.Round(Math.Max(0, Volatile.Read(ref _viewerRenderMsEma)), 2),
+                ui_queue_ms = Math.Round(Math.Max(0, Volatile.Read(ref _viewerUiQueueMsEma)), 2),
                 minimized = _isMinimized
             });
         }

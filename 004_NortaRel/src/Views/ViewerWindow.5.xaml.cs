@@ -631,7 +631,7 @@ namespace NortaRel.Views
             {
                 type = "video_keyframe_request",
                 reason,
-                stalledMs,
+                stalled_ms = stalledMs,
                 rtcpAttempts,
                 appVersion = "2.40.159"
             });

@@ -162,7 +162,7 @@ public partial class ViewerWindow : Window
             {
                 _lastRenderAckTick = now;
                 // The send is not awaited, so rendering never waits on the network.
-                _peer.SendJsonAsync(new { type = "video_rendered", ts = pending.RtpTimestamp });
+                _peer.SendJsonAsync(new { type = "video_rendered", rtp_ts = pending.RtpTimestamp });
             }
         }
         catch (Exception ex)

@@ -104,11 +104,11 @@ public partial class ViewerWindow : Window
             var verdict = root.TryGetProperty("verdict", out var v) ? v.GetString() ?? "unknown" : "unknown";
             var hostHash = root.TryGetProperty("host_hash", out var hh) ? hh.GetString() ?? "" : "";
             var viewerHash = root.TryGetProperty("viewer_hash", out var vh) ? vh.GetString() ?? "" : "";
-            var expectedPackets = root.TryGetProperty("expected_packets", out var ep) && ep.TryGetInt32(out var epv) ? epv : 0;
-            var queuedPackets = root.TryGetProperty("queued_packets", out var qp) && qp.TryGetInt32(out var qpv) ? qpv : 0;
-            var acceptedPackets = root.TryGetProperty("accepted_packets", out var ap) && ap.TryGetInt32(out var apv) ? apv : 0;
-            var deliveredPackets = root.TryGetProperty("delivered_packets", out var dp) && dp.TryGetInt32(out var dpv) ? dpv : 0;
-            var securityRejects = root.TryGetProperty("security_rejects", out var sr) && sr.TryGetInt32(out var srv) ? srv : 0;
+            var expectedPackets = root.TryGetProperty("host_expected_packets", out var ep) && ep.TryGetInt32(out var epv) ? epv : 0;
+            var queuedPackets = root.TryGetProperty("host_queued_packets", out var qp) && qp.TryGetInt32(out var qpv) ? qpv : 0;
+            var acceptedPackets = root.TryGetProperty("viewer_accepted_packets", out var ap) && ap.TryGetInt32(out var apv) ? apv : 0;
+            var deliveredPackets = root.TryGetProperty("viewer_delivered_packets", out var dp) && dp.TryGetInt32(out var dpv) ? dpv : 0;
+            var securityRejects = root.TryGetProperty("viewer_security_rejects", out var sr) && sr.TryGetInt32(out var srv) ? srv : 0;
             _qualityTelemetry.Event(
                 "frame_integrity_verdict",
                 $"stream_epoch={Volatile.Read(ref _streamEpoch)} rtp_ts={rtpTimestamp} verdict={verdict} " +
@@ -129,8 +129,8 @@ public partial class ViewerWindow : Window
             await _peer.SendJsonAsync(new
             {
                 type = "client_info",
-                machine = Environment.MachineName,
-                version = Services.UpdateService.CurrentVersion,
+                hostname = Environment.MachineName,
+                app_version = Services.UpdateService.CurrentVersion,
                 pref_filter_ev_v1 = false,
                 probe_request_v1 = true,
                 frame_diag_request_v1 = true,
@@ -145,17 +145,17 @@ public partial class ViewerWindow : Window
                     all_pair_rounds = true,
                     roundtrip_count = true
                 },
-                model_v1 = new
+                video_stream_v1 = new
                 {
-                    video_codec = "libx264rgb",
-                    video_profile = "high444",
+                    codec = "libx264rgb",
+                    profile = "high444",
                     pixel_format = "bgr0",
-                    color_profile = "RGB 4:4:4",
-                    full_range = true,
-                    max_width = 8192,
-                    max_height = 8192,
-                    max_fps = 60,
-                    l10_mode = false
+                    color_format = "RGB 4:4:4",
+                    native_resolution = true,
+                    maximum_width = 8192,
+                    maximum_height = 8192,
+                    maximum_fps = 60,
+                    dynamic_resolution = false
                 },
                 rtx_v1 = SafeVideoFeaturePolicy.RtxEnabled && !TransportFallbackActive
             }).ConfigureAwait(false);
@@ -171,7 +171,7 @@ public partial class ViewerWindow : Window
                 {
                     type = "video_safe_mode",
                     reason = Volatile.Read(ref _sessionVideoFallbackReason),
-                    fallback_mask = (int)fallbackMask,
+                    mask = (int)fallbackMask,
                     capabilities = SessionVideoFallbackProfile.Describe(fallbackMask),
                     version = "2.40.159",
                     requested_by = "viewer_window"
