@@ -58,7 +58,7 @@ internal sealed partial class ScreenCaptureService : IDisposable
     public event Action<string>? AsyncCaptureFallbackActivated;
     public event Action<string>? StagingRingFallbackActivated;
 
-    /// <summary>(state, reason, attempt, durationMs); states are "restarting", "restored" and "failed".</summary>
+    /// <summary>(state, reason, attempt, durationMs); states are "lost", "restarting" and "restored", the ones the viewer shows.</summary>
     public event Action<string, string, int, long>? CaptureRecoveryStateChanged;
 
     public void SetTelemetrySessionId(string sessionId)
