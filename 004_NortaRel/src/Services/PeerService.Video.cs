@@ -174,8 +174,15 @@ internal sealed partial class PeerService
 
     // ── Audio playback wiring ──────────────────────────────────────────────
 
-    private void AttachAudioPlaybackHandlers(NortaRel.Media.Audio.AudioPlaybackService device) =>
+    /// <summary>
+    /// Runs before the device starts, also when the recovery rebuilds it, so the new device plays
+    /// at the kept <see cref="AudioPlaybackVolume"/>.
+    /// </summary>
+    private void AttachAudioPlaybackHandlers(NortaRel.Media.Audio.AudioPlaybackService device)
+    {
+        device.Volume = AudioPlaybackVolume;
         AudioPacketReceived += device.OnAudioPacket;
+    }
 
     private void DetachAudioPlaybackHandlers(NortaRel.Media.Audio.AudioPlaybackService device) =>
         AudioPacketReceived -= device.OnAudioPacket;

@@ -79,4 +79,18 @@ public class ViewerPingAndUploadLeaseTests
         Assert.NotNull(second);
         Assert.Null(peer.TryAcquireFileUploadLease());
     }
+
+    [Fact]
+    public void APlaybackDeviceTheRecoveryBuildsPlaysAtTheKeptVolume()
+    {
+        using var peer = new PeerService();
+        peer.AudioPlaybackVolume = 0.3f;
+        using var device = new NortaRel.Media.Audio.AudioPlaybackService();
+
+        // The recovery's prepare step, which runs before every (re)start of the device.
+        typeof(PeerService).GetMethod("AttachAudioPlaybackHandlers", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(peer, new object[] { device });
+
+        Assert.Equal(0.3f, device.Volume);
+    }
 }
