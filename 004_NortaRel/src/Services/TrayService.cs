@@ -1,6 +1,8 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using NortaRel.Core;
 
@@ -8,8 +10,9 @@ namespace NortaRel.Services;
 
 /// <summary>
 /// The notification-area icon (Shell_NotifyIcon) that keeps the program reachable while its main
-/// window is hidden: a click shows the window again. Before the process exits for an update the
-/// icon is removed (NIM_DELETE), and put back (NIM_ADD) if the exit is aborted.
+/// window is hidden: a click shows the window again, a right-click opens its menu (Open, Exit).
+/// Before the process exits for an update the icon is removed (NIM_DELETE), and put back (NIM_ADD)
+/// if the exit is aborted.
 /// </summary>
 internal sealed class TrayService : IDisposable
 {
@@ -33,6 +36,9 @@ internal sealed class TrayService : IDisposable
     {
         _owner = owner;
     }
+
+    /// <summary>Raised when Exit is chosen in the icon's menu: the owner closes for real.</summary>
+    public event Action? ExitRequested;
 
     /// <summary>Creates the message window and adds the icon; throws when the shell refuses it.</summary>
     public void Initialize()
@@ -87,11 +93,26 @@ internal sealed class TrayService : IDisposable
         if (msg == WM_APP_TRAY)
         {
             int mouse = unchecked((int)lParam.ToInt64()) & 0xFFFF;
-            if (mouse is WM_LBUTTONUP or WM_LBUTTONDBLCLK or WM_RBUTTONUP)
+            if (mouse is WM_LBUTTONUP or WM_LBUTTONDBLCLK)
                 SafeRun.Safe(ShowWindow);
+            else if (mouse == WM_RBUTTONUP)
+                SafeRun.Safe(ShowMenu);
             handled = true;
         }
         return IntPtr.Zero;
+    }
+
+    /// <summary>The icon's menu at the mouse, in the current language.</summary>
+    private void ShowMenu()
+    {
+        var menu = new ContextMenu { Placement = PlacementMode.MousePoint };
+        menu.Items.Add(DarkMenu.Item(Strings.Get("TrayOpen"), false, (_, _) => SafeRun.Safe(ShowWindow)));
+        menu.Items.Add(DarkMenu.Divider());
+        menu.Items.Add(DarkMenu.Item(Strings.Get("TrayExit"), false, (_, _) => ExitRequested?.Invoke()));
+        menu.IsOpen = true;
+        // The menu's own window takes the foreground, so a click elsewhere closes it.
+        if (PresentationSource.FromVisual(menu) is HwndSource popup)
+            SetForegroundWindow(popup.Handle);
     }
 
     private void LoadIcon()
@@ -172,4 +193,8 @@ internal sealed class TrayService : IDisposable
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool DestroyIcon(IntPtr hIcon);
+
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static extern bool SetForegroundWindow(IntPtr hWnd);
 }

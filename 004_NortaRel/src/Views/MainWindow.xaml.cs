@@ -327,6 +327,12 @@ public partial class MainWindow : Window
         try
         {
             _tray = new TrayService(this);
+            // The tray's Exit is the forced close OnClosing waits for: the app shuts down.
+            _tray.ExitRequested += () =>
+            {
+                _forceClose = true;
+                Application.Current.Shutdown();
+            };
             _tray.Initialize();
         }
         catch (Exception ex) { Log("Tray init failed: " + ex.GetType().Name + ": " + ex.Message); }
