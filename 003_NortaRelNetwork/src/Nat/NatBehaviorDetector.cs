@@ -9,8 +9,8 @@ namespace NortaRel.Network.Nat;
 /// address sees, compared with what its alternate IP (same port) and its alternate IP and port
 /// see. Filtering: whether the server's answers from its other IP and port, or from its other
 /// port only, get through (CHANGE-REQUEST). The test needs a server that names its other address;
-/// servers without one are skipped, and when none has it only the mapping across two servers is
-/// compared.
+/// servers without one are skipped, and when none has it only the mapping across two server
+/// addresses (those the configured server's name resolves to) is compared.
 /// </summary>
 internal static class NatBehaviorDetector
 {
@@ -52,7 +52,7 @@ internal static class NatBehaviorDetector
             try
             {
                 var addresses = await Dns.GetHostAddressesAsync(host, AddressFamily.InterNetwork, ct).ConfigureAwait(false);
-                if (addresses.Length > 0) servers.Add(new IPEndPoint(addresses[0], port));
+                servers.AddRange(addresses.Select(address => new IPEndPoint(address, port)));
             }
             catch (SocketException) { }
         }

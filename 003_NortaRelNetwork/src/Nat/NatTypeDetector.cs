@@ -7,17 +7,18 @@ namespace NortaRel.Network.Nat;
 
 /// <summary>
 /// Classic NAT type test over STUN, from one UDP socket: the mapping the first server sees (A), the
-/// mapping a second destination sees (B: the second server, or the first server's alternate
-/// address), and whether the first server's answer from its other address gets through
+/// mapping a second destination sees (B: another address of the server, or the first server's
+/// alternate address), and whether the first server's answer from its other address gets through
 /// (CHANGE-REQUEST). The last verdict is cached on disk so the next start shows it at once.
 /// </summary>
 internal static class NatTypeDetector
 {
-    /// <summary>The configured STUN server first; the second one only gives the second mapping.</summary>
+    /// <summary>
+    /// The configured STUN server; each address its name resolves to is a destination of its own.
+    /// </summary>
     internal static readonly (string Host, int Port)[] DefaultServers =
     [
         (AppConfig.StunServer, AppConfig.StunPort),
-        ("stun.l.google.com", 19302),
     ];
 
     private const int DefaultTimeoutMs = 1500;
@@ -34,7 +35,7 @@ internal static class NatTypeDetector
             try
             {
                 var addresses = await Dns.GetHostAddressesAsync(host, AddressFamily.InterNetwork, ct).ConfigureAwait(false);
-                if (addresses.Length > 0) servers.Add(new IPEndPoint(addresses[0], port));
+                servers.AddRange(addresses.Select(address => new IPEndPoint(address, port)));
             }
             catch (SocketException ex)
             {
@@ -81,15 +82,16 @@ internal static class NatTypeDetector
     }
 
     /// <summary>
-    /// No NAT: open when the changed answer arrives, else a symmetric firewall. Behind NAT: two
-    /// destinations seeing different mappings make it symmetric; with one mapping the changed
-    /// answer tells full cone from restricted, and without that test it is a cone of unknown
-    /// filtering. With no second mapping the type cannot be told.
+    /// No NAT: open when the changed answer arrives or the server cannot send one, a symmetric
+    /// firewall when it was sent and filtered. Behind NAT: two destinations seeing different
+    /// mappings make it symmetric; with one mapping the changed answer tells full cone from
+    /// restricted, and without that test it is a cone of unknown filtering. With no second mapping
+    /// the type cannot be told.
     /// </summary>
     internal static NatType Classify(bool notNatted, IPEndPoint mappedA, IPEndPoint? mappedB, bool changeSupported, bool changedAnswer)
     {
         if (notNatted)
-            return changedAnswer ? NatType.OpenInternet : NatType.SymmetricUdpFw;
+            return changedAnswer || !changeSupported ? NatType.OpenInternet : NatType.SymmetricUdpFw;
         if (mappedB == null)
             return NatType.Unknown;
         if (!mappedA.Equals(mappedB))

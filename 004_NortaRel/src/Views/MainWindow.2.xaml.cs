@@ -293,6 +293,8 @@ public partial class MainWindow : Window
         {
             Network.Nat.NatType.FullCone       => (Color.FromRgb(63, 185, 80),   Strings.NatCompatible),
             Network.Nat.NatType.Restricted      => (Color.FromRgb(63, 185, 80),   Strings.NatCompatible),
+            Network.Nat.NatType.ConeNat         => (Color.FromRgb(63, 185, 80),   Strings.NatCompatible),
+            Network.Nat.NatType.OpenInternet    => (Color.FromRgb(63, 185, 80),   Strings.NatCompatible),
             Network.Nat.NatType.Symmetric       => (Color.FromRgb(227, 179, 65),  Strings.NatSymmetric),
             Network.Nat.NatType.SymmetricUdpFw  => (Color.FromRgb(248, 81, 73),   Strings.NatUdpBlocked),
             _                                   => (Color.FromRgb(227, 179, 65),  Strings.NatUnknown),

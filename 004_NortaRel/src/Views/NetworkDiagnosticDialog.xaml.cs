@@ -164,6 +164,8 @@ namespace NortaRel.Views
         {
             global::NortaRel.Network.Nat.NatType.OpenInternet => Services.Strings.NatInterpOk,
             global::NortaRel.Network.Nat.NatType.ConeNat => Services.Strings.NatInterpOk,
+            global::NortaRel.Network.Nat.NatType.FullCone => Services.Strings.NatInterpOk,
+            global::NortaRel.Network.Nat.NatType.Restricted => Services.Strings.NatInterpOk,
             global::NortaRel.Network.Nat.NatType.Symmetric => Services.Strings.NatInterpSymmetric,
             global::NortaRel.Network.Nat.NatType.UdpBlocked => Services.Strings.NatInterpUdpBlocked,
             _ => Services.Strings.NatInterpUnknown

@@ -17,7 +17,8 @@ public class NatDetectionTests
     private static readonly IPAddress Public = IPAddress.Parse("203.0.113.7");
 
     [Theory]
-    [InlineData(true, false, false, false, nameof(NatType.SymmetricUdpFw), false)]
+    [InlineData(true, false, false, true, nameof(NatType.SymmetricUdpFw), false)]
+    [InlineData(true, false, false, false, nameof(NatType.OpenInternet), false)]
     [InlineData(false, false, false, false, nameof(NatType.Unknown), false)]
     public void NoNatWithoutChangedAnswerOrNoSecondMappingAreToldApart(bool notNatted, bool hasB, bool bDiffers, bool changeSupported, string expected, bool changedAnswer)
     {
