@@ -6,5 +6,5 @@ public static class BuildInfo
     /// A const is copied into referencing assemblies at compile time, so they must be rebuilt to
     /// see a change.
     /// </summary>
-    public const string Version = "2.40.155";
+    public const string Version = "2.40.159";
 }
