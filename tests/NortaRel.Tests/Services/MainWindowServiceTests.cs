@@ -136,6 +136,10 @@ public class MainWindowServiceTests
     }
 
     [Fact]
+    public void TheVersionShownIsTheOneTheUpdateCheckCompares()
+        => Assert.Equal(typeof(UpdateService).Assembly.GetName().Version!.ToString(3), UpdateService.CurrentVersion);
+
+    [Fact]
     public async Task UnreachableUpdateServerIsACheckFailure()
     {
         var update = new UpdateService(ClosedPortUrl());
