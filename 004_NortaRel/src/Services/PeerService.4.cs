@@ -279,6 +279,7 @@ sealed partial class PeerService : IDisposable, IPingTransport
         _fileDcEverOpened = false;
         _iceConnectedAtTicks = 0;
         _inputSendHitClosedChannel = false;
+        Volatile.Write(ref _answerFromInvite, null);
 
         // Novo epoch ANTES de criar outro PC/DC: invalida callbacks de sessões antigas.
         var sessionEpoch = Interlocked.Increment(ref _sessionEpoch);
@@ -428,10 +429,12 @@ sealed partial class PeerService : IDisposable, IPingTransport
 
             trace.Event("answer_wait_start", $"timeout_s={answerTimeoutSeconds}");
             string? answerSdp;
-            // Either a trickle stop or the caller's cancellation ends the poll.
+            // Either a trickle stop or the caller's cancellation ends the poll. An answer the
+            // invite step already received is taken instead: each offer's answer is waited once.
             using (var answerCts = CancellationTokenSource.CreateLinkedTokenSource(trickleToken, ct))
             {
-                answerSdp = await HttpSignaling.PollAnswerAsync(myId, answerTimeoutSeconds, answerCts.Token);
+                answerSdp = Interlocked.Exchange(ref _answerFromInvite, null)
+                    ?? await HttpSignaling.PollAnswerAsync(myId, answerTimeoutSeconds, answerCts.Token);
             }
             if (ct.IsCancellationRequested)
             {

@@ -22,6 +22,7 @@ internal sealed partial class PeerService
     private Func<string, CancellationToken, Task<bool>>? _lastOnOfferPosted;
     private Func<CancellationToken, Task<PeerInfo?>>? _lastLookup;
     private int _incomingTransportReady;
+    private string? _answerFromInvite;
 
     /// <summary>Set once the incoming warm-up finished; announced to the directory.</summary>
     public bool IncomingTransportReady => Volatile.Read(ref _incomingTransportReady) != 0;
@@ -205,6 +206,13 @@ internal sealed partial class PeerService
         return await ConnectOffererInternalAsync(connectionId, _lastOnOfferPosted, answerTimeoutSeconds,
             dataChannelOpenTimeoutMs, "reconnect", ct).ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// The answer to this side's offer that the invite step already received (the viewer's
+    /// session waits for it while its invite goes out): the offerer's answer wait takes it
+    /// instead of polling the server for it a second time.
+    /// </summary>
+    public void SetAnswerFromInvite(string sdp) => Volatile.Write(ref _answerFromInvite, sdp);
 
     /// <summary>Tears down the dead connection before the viewer reconnects.</summary>
     public Task PrepareForReconnectAsync()

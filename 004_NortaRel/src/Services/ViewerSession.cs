@@ -217,9 +217,11 @@ internal sealed class ViewerSession : IDisposable
 
     /// <summary>
     /// Polls the signaling server for the answer to this session's offer, one operation (a
-    /// one-second long poll) at a time, at most <paramref name="maxOps"/> of them. An answer goes
-    /// to the pending <see cref="WaitForAnswerAsync"/>, if one is registered. ok is true once an
-    /// answer arrived or the session's peer is established; ops is the number of polls made.
+    /// one-second long poll) at a time, at most <paramref name="maxOps"/> of them. An answer is
+    /// handed to <see cref="Peer"/> (<see cref="PeerService.SetAnswerFromInvite"/>), whose connect
+    /// applies it without a second poll, and to the pending <see cref="WaitForAnswerAsync"/>, if
+    /// one is registered. ok is true once an answer arrived or the session's peer is established;
+    /// ops is the number of polls made.
     /// </summary>
     public async Task<(bool ok, string? answerSdp, int ops)> PollSignalingAsync(int maxOps, CancellationToken ct)
     {
@@ -242,6 +244,8 @@ internal sealed class ViewerSession : IDisposable
             if (answer != null)
             {
                 _log($"answer recebida apos {ops} operacoes de signaling ({answer.Length}B)");
+                // The peer's answer wait takes it from here rather than polling for it again.
+                Peer.SetAnswerFromInvite(answer);
                 Volatile.Read(ref _pendingAnswer)?.TrySetResult(answer);
                 return (true, answer, ops);
             }

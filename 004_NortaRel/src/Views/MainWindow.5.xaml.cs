@@ -364,14 +364,23 @@ namespace NortaRel.Views
                             refreshedRemote, attemptConnId,
                             async (x, token) =>
                             {
-                                var chunks = await SignalingClient.ChunkSdpAsync(x, host._identity.Id, capturedPeerId, attemptConnId);
+                                // The invite carries the logical session, this generation and its
+                                // punch attempt, which the host takes for its own reports and punch.
+                                var chunks = await SignalingClient.ChunkSdpAsync(x, host._identity.Id, capturedPeerId, attemptConnId,
+                                    logicalSessionUuid, attemptGeneration, attemptTcpPunchNumber);
                                 try
                                 {
                                     // The answer wait is started before any chunk is sent, so an
                                     // answer that arrives during sending is not missed.
                                     var answerWait = attemptSession.WaitForAnswerAsync(answerTimeoutSeconds, token);
                                     foreach (var chunk in chunks)
-                                        await SignalingClient.SendCommandAsync(chunk);
+                                    {
+                                        var sent = await SignalingClient.SendCommandAsync(chunk);
+                                        // The server's word on the host's invite waiter feeds the
+                                        // host-presence streak the next generations are capped by.
+                                        if (sent.Accepted && chunk.Index == chunk.Count - 1)
+                                            hostNotListeningStreak = HostPresencePolicy.NextStreak(hostNotListeningStreak, sent.HostListening);
+                                    }
                                     // Any non-null answer counts as delivered.
                                     return await answerWait != null;
                                 }

@@ -88,7 +88,8 @@ public partial class MainWindow
             if (resp.StatusCode == HttpStatusCode.OK)
             {
                 var invite = await resp.Content.ReadFromJsonAsync<InvitePayload>(ct).ConfigureAwait(false);
-                if (invite != null && invite.Ok && !string.IsNullOrWhiteSpace(invite.from_id))
+                // The viewer's invite names no "ok"; its caller id is what makes it an invite.
+                if (invite != null && !string.IsNullOrWhiteSpace(invite.from_id))
                     return invite;
                 return null;
             }
