@@ -264,9 +264,9 @@ internal sealed class ViewerSession : IDisposable
         if (w is null) return false;
         try
         {
-            // A hidden or closed window counts as unavailable, so the caller starts a new
-            // connection.
-            if (!w.IsVisible) return false;
+            // A hidden or closed window, or one whose peer is no longer connected, counts as
+            // unavailable, so the caller starts a new connection.
+            if (!w.IsVisible || !Peer.IsEstablished) return false;
             if (w.WindowState == System.Windows.WindowState.Minimized)
                 w.WindowState = System.Windows.WindowState.Normal;
             w.Activate();
