@@ -267,18 +267,7 @@ sealed partial class PeerService : IDisposable, IPingTransport
     {
         // Flags and timestamps from a previous attempt are cleared before a new connection is
         // built, so they can't leak into this attempt's disconnect or liveness checks.
-        SignalingLicenseDenied = false;
-        LastSignalingHttpStatus = 0;
-        Interlocked.Exchange(ref _disconnectFired, 0);
-        _hasBeenConnected = false;
-        Interlocked.Exchange(ref _lastInboundRtpTicks, 0);
-        Interlocked.Exchange(ref _lastInboundDataTicks, 0);
-        Interlocked.Exchange(ref _lastPongTicks, 0);
-        Interlocked.Exchange(ref _lastProbeSentTicks, 0);
-        _dcEverOpened = false;
-        _fileDcEverOpened = false;
-        _iceConnectedAtTicks = 0;
-        _inputSendHitClosedChannel = false;
+        ResetAttemptState();
         Volatile.Write(ref _answerFromInvite, null);
 
         // Novo epoch ANTES de criar outro PC/DC: invalida callbacks de sessões antigas.

@@ -221,15 +221,13 @@ internal sealed partial class PeerService
         return Task.CompletedTask;
     }
 
-    // ── Answerer (host) ────────────────────────────────────────────────────
-
     /// <summary>
-    /// Answers <paramref name="sdpOffer"/> from <paramref name="callerId"/>: applies the offer,
-    /// posts the answer, trickles candidates and waits for the control channel the offerer opens.
+    /// Clears the flags and timestamps a previous attempt left, so they can't leak into a new
+    /// attempt's disconnect or liveness checks. Both the offerer and the answerer call it before
+    /// building the connection.
     /// </summary>
-    public async Task<bool> AcceptConnectionAsync(string sdpOffer, string callerId, PeerInfo? remote, CancellationToken ct)
+    private void ResetAttemptState()
     {
-        CloseConnection("new_attempt");
         SignalingLicenseDenied = false;
         LastSignalingHttpStatus = 0;
         Interlocked.Exchange(ref _disconnectFired, 0);
@@ -242,6 +240,18 @@ internal sealed partial class PeerService
         _fileDcEverOpened = false;
         _iceConnectedAtTicks = 0;
         _inputSendHitClosedChannel = false;
+    }
+
+    // ── Answerer (host) ────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Answers <paramref name="sdpOffer"/> from <paramref name="callerId"/>: applies the offer,
+    /// posts the answer, trickles candidates and waits for the control channel the offerer opens.
+    /// </summary>
+    public async Task<bool> AcceptConnectionAsync(string sdpOffer, string callerId, PeerInfo? remote, CancellationToken ct)
+    {
+        CloseConnection("new_attempt");
+        ResetAttemptState();
         _isOffererRole = false;
         _lastRemote = remote;
         UpdatePreferredLocalIPv4(remote);
