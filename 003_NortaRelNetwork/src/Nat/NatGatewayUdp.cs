@@ -39,6 +39,19 @@ internal static class NatGatewayUdp
     }
 
     /// <summary>
+    /// Runs <paramref name="map"/> from the preferred interface's address against port 5351 of
+    /// its gateway; with no gateway, a failed mapping named <paramref name="method"/>.
+    /// </summary>
+    internal static async Task<NatPortMapping.Result> MapOnGatewayAsync(
+        string method, Func<IPAddress, IPEndPoint, Task<NatPortMapping.Result>> map)
+    {
+        var gateway = GetGateway();
+        if (gateway is null)
+            return new NatPortMapping.Result(false, method, 0, null);
+        return await map(gateway.Value.Local, new IPEndPoint(gateway.Value.Gateway, ServerPort)).ConfigureAwait(false);
+    }
+
+    /// <summary>
     /// Sends <paramref name="request"/> to <paramref name="server"/> from <paramref name="local"/>
     /// and returns the first reply that <paramref name="accept"/> takes, or null after the last
     /// retransmission times out. Replies from any other address are ignored.

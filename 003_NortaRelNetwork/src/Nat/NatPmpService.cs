@@ -25,15 +25,10 @@ internal static class NatPmpService
     internal static Task<NatPortMapping.Result> TryMapTcpAsync(int localPort, int externalPort, int lifetimeSeconds, CancellationToken ct)
         => TryMapAsync(ProtocolType.Tcp, localPort, externalPort, lifetimeSeconds, ct);
 
-    private static async Task<NatPortMapping.Result> TryMapAsync(
+    private static Task<NatPortMapping.Result> TryMapAsync(
         ProtocolType protocol, int localPort, int externalPort, int lifetimeSeconds, CancellationToken ct)
-    {
-        var gateway = NatGatewayUdp.GetGateway();
-        if (gateway is null)
-            return new NatPortMapping.Result(false, "NAT-PMP", 0, null);
-        return await TryMapAsync(gateway.Value.Local, new IPEndPoint(gateway.Value.Gateway, NatGatewayUdp.ServerPort),
-            protocol, localPort, externalPort, lifetimeSeconds, ct).ConfigureAwait(false);
-    }
+        => NatGatewayUdp.MapOnGatewayAsync("NAT-PMP",
+            (local, server) => TryMapAsync(local, server, protocol, localPort, externalPort, lifetimeSeconds, ct));
 
     /// <summary>
     /// Sends a mapping request to <paramref name="server"/>; on success also asks for the public

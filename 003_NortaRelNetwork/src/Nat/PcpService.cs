@@ -32,15 +32,10 @@ internal static class PcpService
     internal static Task<NatPortMapping.Result> TryMapTcpAsync(int localPort, int externalPort, int lifetimeSeconds, CancellationToken ct)
         => TryMapAsync(ProtocolType.Tcp, localPort, externalPort, lifetimeSeconds, ct);
 
-    private static async Task<NatPortMapping.Result> TryMapAsync(
+    private static Task<NatPortMapping.Result> TryMapAsync(
         ProtocolType protocol, int localPort, int externalPort, int lifetimeSeconds, CancellationToken ct)
-    {
-        var gateway = NatGatewayUdp.GetGateway();
-        if (gateway is null)
-            return new NatPortMapping.Result(false, "PCP", 0, null);
-        return await TryMapAsync(gateway.Value.Local, new IPEndPoint(gateway.Value.Gateway, NatGatewayUdp.ServerPort),
-            protocol, localPort, externalPort, lifetimeSeconds, ct).ConfigureAwait(false);
-    }
+        => NatGatewayUdp.MapOnGatewayAsync("PCP",
+            (local, server) => TryMapAsync(local, server, protocol, localPort, externalPort, lifetimeSeconds, ct));
 
     /// <summary>Sends a MAP request to <paramref name="server"/> and reads the granted mapping.</summary>
     internal static async Task<NatPortMapping.Result> TryMapAsync(
