@@ -774,21 +774,15 @@ internal sealed partial class ScreenCaptureService
     }
 
     private void ObserveActivity(double changedFraction, int regionCount, int moveCount)
-    {
-        ContentActivity previous;
-        ContentActivityDecision decision;
-        QualityRefreshDecision refresh;
-        long now = Environment.TickCount64;
-        lock (_activity)
-        {
-            previous = _activity.Activity;
-            decision = _activity.Observe(changedFraction, regionCount, moveCount);
-            refresh = ObserveQualityRefreshLocked(previous, decision, now);
-        }
-        ApplyQualityRefresh(refresh, now);
-    }
+        => ObserveActivity(noChange: false, changedFraction, regionCount, moveCount);
 
-    private void ObserveActivityNoChange()
+    private void ObserveActivityNoChange() => ObserveActivity(noChange: true, 0, 0, 0);
+
+    /// <summary>
+    /// Feeds one capture to the activity classifier (a capture with no change when
+    /// <paramref name="noChange"/>) and applies the quality refresh it calls for.
+    /// </summary>
+    private void ObserveActivity(bool noChange, double changedFraction, int regionCount, int moveCount)
     {
         ContentActivity previous;
         ContentActivityDecision decision;
@@ -797,7 +791,7 @@ internal sealed partial class ScreenCaptureService
         lock (_activity)
         {
             previous = _activity.Activity;
-            decision = _activity.ObserveNoChange();
+            decision = noChange ? _activity.ObserveNoChange() : _activity.Observe(changedFraction, regionCount, moveCount);
             refresh = ObserveQualityRefreshLocked(previous, decision, now);
         }
         ApplyQualityRefresh(refresh, now);
