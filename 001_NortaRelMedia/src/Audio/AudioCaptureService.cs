@@ -4,7 +4,7 @@ namespace NortaRel.Media.Audio;
 /// Captures one source (the default microphone or loopback of the default playback device) and
 /// delivers it as 20 ms Opus frames.
 /// </summary>
-internal sealed class AudioCaptureService : IAudioSource
+internal sealed class AudioCaptureService : OpusCaptureSource
 {
     internal enum SourceType
     {
@@ -12,24 +12,9 @@ internal sealed class AudioCaptureService : IAudioSource
         SystemLoopback,
     }
 
-    private readonly OpusCaptureEncoder _encoder;
-
-    public event Action<uint, byte[]>? OnEncodedSample;
-
     internal AudioCaptureService(SourceType source)
+        : base(source != SourceType.Microphone, source == SourceType.Microphone,
+            source == SourceType.Microphone ? "mic" : "loopback")
     {
-        bool mic = source == SourceType.Microphone;
-        _encoder = new OpusCaptureEncoder(!mic, mic, mic ? "mic" : "loopback",
-            (units, frame) => OnEncodedSample?.Invoke(units, frame));
     }
-
-    public bool MicMuted { get => _encoder.MicMuted; set => _encoder.MicMuted = value; }
-
-    public void Start() => _encoder.Start();
-
-    public void Stop() => _encoder.Stop();
-
-    public AudioCaptureTelemetrySnapshot GetTelemetrySnapshot() => _encoder.GetTelemetrySnapshot();
-
-    public void Dispose() => _encoder.Dispose();
 }
