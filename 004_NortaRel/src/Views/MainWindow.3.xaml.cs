@@ -436,7 +436,7 @@ public partial class MainWindow : Window
         [JsonPropertyName("retry_after_ms")] public int? retry_after_ms { get; set; }
     }
 
-    private sealed class DirectoryEntry
+    private class DirectoryEntry
     {
         [JsonPropertyName("ok")] public bool Ok { get; set; }
         /// <summary>
@@ -491,26 +491,13 @@ public partial class MainWindow : Window
     /// <summary>
     /// An invite the directory hands this PC: the caller's signalling id (the key its offer was
     /// posted under), its peer id (from_uuid as the caller's SignalingClient posts it), its
-    /// directory entry and the connection it belongs to.
+    /// directory entry (the fields of <see cref="DirectoryEntry"/>) and the connection it belongs to.
     /// </summary>
-    private sealed partial class InvitePayload
+    private sealed partial class InvitePayload : DirectoryEntry
     {
-        [JsonPropertyName("ok")] public bool Ok { get; set; }
-        [JsonPropertyName("hostname")] public string? hostname { get; set; }
         [JsonPropertyName("from_id")]            public string from_id { get; set; } = "";
         [JsonPropertyName("peer_id")]            public string peer_id { get; set; } = "";
         [JsonPropertyName("from_uuid")]          public string? from_uuid { get; set; }
-        [JsonPropertyName("public_ip")]          public string public_ip { get; set; } = "";
-        [JsonPropertyName("public_port")]        public int public_port { get; set; }
-        [JsonPropertyName("local_ip")]           public string? local_ip { get; set; }
-        [JsonPropertyName("local_port")]         public int local_port { get; set; }
-        [JsonPropertyName("nat_type")]           public string? nat_type { get; set; }
-        [JsonPropertyName("nat_mapping")]        public string? nat_mapping { get; set; }
-        [JsonPropertyName("nat_filtering")]      public string? nat_filtering { get; set; }
-        [JsonPropertyName("nat_port_a")]         public int nat_port_a { get; set; }
-        [JsonPropertyName("nat_port_b")]         public int nat_port_b { get; set; }
-        [JsonPropertyName("public_endpoint_v4")] public string? public_endpoint_v4 { get; set; }
-        [JsonPropertyName("public_endpoint_v6")] public string? public_endpoint_v6 { get; set; }
         [JsonPropertyName("conn_uuid")]          public string? conn_uuid { get; set; }
         [JsonPropertyName("generation")]         public int generation { get; set; }
         [JsonPropertyName("punch_attempt")]      public int punch_attempt { get; set; }

@@ -141,16 +141,7 @@ public partial class MainWindow
         }
         var context = TakeIncomingContextAndClear();
         if (context == null) return;
-        var remote = new PeerInfo(invite.public_ip, invite.public_port, invite.local_ip ?? string.Empty, invite.local_port)
-        {
-            PublicEndpointV4 = invite.public_endpoint_v4 ?? "",
-            PublicEndpointV6 = invite.public_endpoint_v6 ?? "",
-            NatType = invite.nat_type ?? "",
-            NatMapping = invite.nat_mapping ?? "",
-            NatFiltering = invite.nat_filtering ?? "",
-            NatMappedPortPrimary = invite.nat_port_a,
-            NatMappedPortAlternate = invite.nat_port_b,
-        };
+        var remote = ToPeerInfo(invite);
         await ConnectToRemoteAsync(remotePeerId, invite.hostname ?? "", asViewer: false, remote,
             incomingContext: context).ConfigureAwait(false);
         // The host session reports its nominated path once it is up.
