@@ -65,7 +65,7 @@ internal sealed class LicenseService
     public bool LastIdentityMigrationPreservedLicense { get; private set; }
 
     /// <summary>Identifies the device and takes the licence state and P2P token from the answer.</summary>
-    public async Task<bool> IdentifyAsync(
+    public Task<bool> IdentifyAsync(
         string hardwareId,
         string machineName,
         string peerId,
@@ -73,44 +73,20 @@ internal sealed class LicenseService
         string installationId,
         int identityVersion,
         IReadOnlyList<string> machineProofsV2)
-    {
-        _isChecking = true;
-        try
-        {
-            var answer = await PostAsync(_identifyUrl, IdentityBody(hardwareId, machineName, peerId,
-                machineProofs, installationId, identityVersion, machineProofsV2)).ConfigureAwait(false);
-            ApplyLicence(answer);
-            ApplyToken(answer, peerId, hardwareId);
-            return _isValid;
-        }
-        finally
-        {
-            _isChecking = false;
-        }
-    }
+        => CheckAsync(_identifyUrl, IdentityBody(hardwareId, machineName, peerId,
+            machineProofs, installationId, identityVersion, machineProofsV2),
+            answer => ApplyToken(answer, peerId, hardwareId));
 
     /// <summary>Sends a licence key for this device; the server's answer becomes the licence state.</summary>
-    public async Task<bool> ActivateAsync(string licenseKey, string hardwareId, string machineName, string peerId)
-    {
-        _isChecking = true;
-        try
+    public Task<bool> ActivateAsync(string licenseKey, string hardwareId, string machineName, string peerId)
+        => CheckAsync(_validateUrl, new Dictionary<string, object?>
         {
-            var answer = await PostAsync(_validateUrl, new Dictionary<string, object?>
-            {
-                ["license_key"] = licenseKey?.Trim() ?? "",
-                ["hardware_id"] = hardwareId,
-                ["machine_name"] = machineName,
-                ["peer_id"] = peerId,
-                ["app_version"] = BuildInfo.Version,
-            }).ConfigureAwait(false);
-            ApplyLicence(answer);
-            return _isValid;
-        }
-        finally
-        {
-            _isChecking = false;
-        }
-    }
+            ["license_key"] = licenseKey?.Trim() ?? "",
+            ["hardware_id"] = hardwareId,
+            ["machine_name"] = machineName,
+            ["peer_id"] = peerId,
+            ["app_version"] = BuildInfo.Version,
+        });
 
     /// <summary>
     /// Asks identify for a fresh P2P token only; the licence state is left as it is. False when no
@@ -239,6 +215,26 @@ internal sealed class LicenseService
             catch (OperationCanceledException) { }
             catch (Exception ex) { Log("Activation watch failed: " + ex.GetType().Name + ": " + ex.Message); }
         });
+    }
+
+    /// <summary>
+    /// One licence check, with IsChecking set while it runs: the answer becomes the licence state,
+    /// then <paramref name="alsoApply"/> takes what else it carries. Returns IsValid.
+    /// </summary>
+    private async Task<bool> CheckAsync(string url, object body, Action<Answer>? alsoApply = null)
+    {
+        _isChecking = true;
+        try
+        {
+            var answer = await PostAsync(url, body).ConfigureAwait(false);
+            ApplyLicence(answer);
+            alsoApply?.Invoke(answer);
+            return _isValid;
+        }
+        finally
+        {
+            _isChecking = false;
+        }
     }
 
     private static Dictionary<string, object?> IdentityBody(
