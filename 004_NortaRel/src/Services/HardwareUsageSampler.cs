@@ -140,42 +140,24 @@ internal sealed class HardwareUsageSampler : IDisposable
         try
         {
             var byEngineType = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
-            using (var engines = new ManagementObjectSearcher(
-                       "root\\CIMV2",
-                       "SELECT Name, UtilizationPercentage FROM Win32_PerfFormattedData_GPUPerformanceCounters_GPUEngine"))
-            using (var results = engines.Get())
-            {
-                foreach (ManagementBaseObject engine in results)
+            ForEachOwnGpuRow(
+                "SELECT Name, UtilizationPercentage FROM Win32_PerfFormattedData_GPUPerformanceCounters_GPUEngine",
+                (engine, name) =>
                 {
-                    using (engine)
-                    {
-                        string name = engine["Name"] as string ?? string.Empty;
-                        if (!name.StartsWith(_gpuInstancePrefix, StringComparison.OrdinalIgnoreCase)) continue;
-                        int typeAt = name.IndexOf("engtype_", StringComparison.OrdinalIgnoreCase);
-                        string engineType = typeAt >= 0 ? name[typeAt..] : name;
-                        double utilization = Convert.ToDouble(engine["UtilizationPercentage"] ?? 0UL);
-                        byEngineType[engineType] = byEngineType.GetValueOrDefault(engineType) + utilization;
-                    }
-                }
-            }
+                    int typeAt = name.IndexOf("engtype_", StringComparison.OrdinalIgnoreCase);
+                    string engineType = typeAt >= 0 ? name[typeAt..] : name;
+                    double utilization = Convert.ToDouble(engine["UtilizationPercentage"] ?? 0UL);
+                    byEngineType[engineType] = byEngineType.GetValueOrDefault(engineType) + utilization;
+                });
 
             double dedicated = 0, shared = 0;
-            using (var memory = new ManagementObjectSearcher(
-                       "root\\CIMV2",
-                       "SELECT Name, DedicatedUsage, SharedUsage FROM Win32_PerfFormattedData_GPUPerformanceCounters_GPUProcessMemory"))
-            using (var results = memory.Get())
-            {
-                foreach (ManagementBaseObject adapter in results)
+            ForEachOwnGpuRow(
+                "SELECT Name, DedicatedUsage, SharedUsage FROM Win32_PerfFormattedData_GPUPerformanceCounters_GPUProcessMemory",
+                (adapter, _) =>
                 {
-                    using (adapter)
-                    {
-                        string name = adapter["Name"] as string ?? string.Empty;
-                        if (!name.StartsWith(_gpuInstancePrefix, StringComparison.OrdinalIgnoreCase)) continue;
-                        dedicated += Convert.ToDouble(adapter["DedicatedUsage"] ?? 0UL);
-                        shared += Convert.ToDouble(adapter["SharedUsage"] ?? 0UL);
-                    }
-                }
-            }
+                    dedicated += Convert.ToDouble(adapter["DedicatedUsage"] ?? 0UL);
+                    shared += Convert.ToDouble(adapter["SharedUsage"] ?? 0UL);
+                });
 
             double busiest = 0;
             foreach (double value in byEngineType.Values) busiest = Math.Max(busiest, value);
@@ -187,6 +169,25 @@ internal sealed class HardwareUsageSampler : IDisposable
             _gpuCountersSupported = false;
             LogHelper.Write(_logFile, "HardwareUsageSampler: GPU counters unavailable: " + ex.Message);
             return (-1, 0, 0);
+        }
+    }
+
+    /// <summary>
+    /// Runs <paramref name="read"/> on each row of the GPU counter query whose instance name
+    /// (passed along) belongs to this process; each row is disposed after it is read.
+    /// </summary>
+    private void ForEachOwnGpuRow(string query, Action<ManagementBaseObject, string> read)
+    {
+        using var searcher = new ManagementObjectSearcher("root\\CIMV2", query);
+        using var results = searcher.Get();
+        foreach (ManagementBaseObject row in results)
+        {
+            using (row)
+            {
+                string name = row["Name"] as string ?? string.Empty;
+                if (!name.StartsWith(_gpuInstancePrefix, StringComparison.OrdinalIgnoreCase)) continue;
+                read(row, name);
+            }
         }
     }
 
