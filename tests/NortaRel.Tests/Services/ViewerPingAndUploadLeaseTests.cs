@@ -5,44 +5,11 @@ namespace NortaRel.Tests.Services;
 
 public class ViewerPingAndUploadLeaseTests
 {
-    /// <summary>
-    /// One side of an in-memory message link: what one side sends is handed, as JSON, to the
-    /// handlers the other side registered.
-    /// </summary>
-    private sealed class LinkedTransport : IPingTransport
+    private static (LoopTransport viewer, LoopTransport host) Link()
     {
-        private readonly Dictionary<string, List<Action<JsonElement>>> _handlers = new();
-        public LinkedTransport? Other { get; set; }
-        public bool Up { get; set; } = true;
-
-        public IDisposable RegisterMessageHandler(string type, Action<JsonElement> handler)
-        {
-            if (!_handlers.TryGetValue(type, out var list)) _handlers[type] = list = new();
-            list.Add(handler);
-            return new Registration(() => list.Remove(handler));
-        }
-
-        public bool TrySendJson(object message)
-        {
-            if (!Up || Other is null) return false;
-            using var doc = JsonDocument.Parse(JsonSerializer.Serialize(message));
-            var type = doc.RootElement.GetProperty("type").GetString()!;
-            if (Other._handlers.TryGetValue(type, out var list))
-                foreach (var handler in list.ToArray()) handler(doc.RootElement);
-            return true;
-        }
-
-        private sealed class Registration(Action dispose) : IDisposable
-        {
-            public void Dispose() => dispose();
-        }
-    }
-
-    private static (LinkedTransport viewer, LinkedTransport host) Link()
-    {
-        var viewer = new LinkedTransport();
-        var host = new LinkedTransport { Other = viewer };
-        viewer.Other = host;
+        var viewer = new LoopTransport();
+        var host = new LoopTransport { Peer = viewer };
+        viewer.Peer = host;
         return (viewer, host);
     }
 
