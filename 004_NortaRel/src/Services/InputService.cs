@@ -21,7 +21,7 @@ namespace NortaRel.Services;
 /// </summary>
 internal static class InputService
 {
-    private const string PIPE_NAME = "ObleZoInput";
+    private const string PIPE_NAME = "NortaRelInput";
     private const int CONNECT_TIMEOUT_MS = 500;
     private const int RECONNECT_THROTTLE_MS = 500;
     private const int INPUT_TIMEOUT_MS = 500;

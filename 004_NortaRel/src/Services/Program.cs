@@ -7,12 +7,12 @@ using NortaRel.Core;
 namespace NortaRel.Services;
 
 /// <summary>
-/// Process-level requests to the Windows helper agent (the service behind the "ObleZoInput" pipe,
+/// Process-level requests to the Windows helper agent (the service behind the "NortaRelInput" pipe,
 /// see InputService): relaunching this program as SYSTEM in the interactive session.
 /// </summary>
 internal static class Program
 {
-    private const string AgentPipeName = "ObleZoInput";
+    private const string AgentPipeName = "NortaRelInput";
     private const int AgentTimeoutMs = 3000;
     private static readonly string _logFile = LogHelper.GetPath("inputagent.log");
 
