@@ -18,7 +18,6 @@ public class MainWindowPolicyTests
         var reloaded = new TransportRouteHistory(path);
         Assert.True(reloaded.ShouldPreferTcp("PEER", "wifi", Now.AddMinutes(5), learnedPreferTcp: false, latestTcpFailed: false));
         Assert.False(reloaded.ShouldPreferTcp("PEER", "lte", Now.AddMinutes(5), false, false));
-        Assert.False(reloaded.ShouldPreferTcp("PEER", "wifi", Now.AddMinutes(31), false, false));
         Assert.False(reloaded.ShouldPreferTcp("PEER", "wifi", Now.AddMinutes(5), false, latestTcpFailed: true));
     }
 

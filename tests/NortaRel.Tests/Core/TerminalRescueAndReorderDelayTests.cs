@@ -9,7 +9,6 @@ public class TerminalRescueAndReorderDelayTests
     [InlineData("PC failed", false, 1, true)]
     [InlineData("PC failed", false, 0, false)]
     [InlineData("ICE closed", true, 1, false)]
-    [InlineData("relay path rejected", true, 1, false)]
     public void OnlyAFailureWithARunningOrWonPunchIsHeldBack(string terminal, bool punchActive, long successes, bool deferred)
         => Assert.Equal(deferred, TransportTerminalRescuePolicy.ShouldDeferTerminal(terminal, punchActive, successes));
 

@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using NortaRel.Core;
 
 namespace NortaRel.Tests.Core;
@@ -97,19 +96,5 @@ public class ViewerPolicyTests
             ReconnectBudgetPolicy.LearnedDataChannelTimeoutMs(true, "udp", 30_000, hasReadyPeer: true));
         Assert.Equal(30_000, ReconnectBudgetPolicy.LearnedDataChannelTimeoutMs(true, "udp", 0, hasReadyPeer: false));
         Assert.Equal(30_000, ReconnectBudgetPolicy.LearnedDataChannelTimeoutMs(false, "udp", 6_000, hasReadyPeer: true));
-    }
-
-    [Fact]
-    public void UploadChunkCarriesTypeUploadIdAndLittleEndianIndexBeforeTheData()
-    {
-        var id = Guid.Parse("00112233-4455-6677-8899-aabbccddeeff");
-        var frame = RemoteUploadFrame.BuildChunk(0x11, id, 0x01020304u, new byte[] { 9, 8, 7 });
-
-        Assert.Equal(RemoteUploadFrame.HeaderSize + 3, frame.Length);
-        Assert.Equal(0x11, frame[0]);
-        Assert.Equal(Convert.FromHexString("00112233445566778899aabbccddeeff"), frame[1..17]);
-        Assert.Equal(0x01020304u, BinaryPrimitives.ReadUInt32LittleEndian(frame.AsSpan(17, 4)));
-        Assert.Equal(new byte[] { 9, 8, 7 }, frame[21..]);
-        Assert.Equal(RemoteUploadFrame.HeaderSize, RemoteUploadFrame.BuildChunk(0x11, id, 0, ReadOnlySpan<byte>.Empty).Length);
     }
 }

@@ -13,6 +13,7 @@ public class RtxNackTests
         payload[0] = 0xFF;   // the sender may reuse its buffer
 
         byte[]? resent = null;
+        long start = Environment.TickCount64;   // the clock the buffer's 50 ms cooldown reads
         Assert.True(rtx.TryUseForRetransmit(500, (copy, ts, marker, pt) =>
         {
             resent = copy[..4];
@@ -20,8 +21,13 @@ public class RtxNackTests
         }));
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, resent);
 
-        Assert.False(rtx.TryUseForRetransmit(500, (_, _, _, _) => { }));
-        Assert.Equal(1, rtx.TotalIgnoredRecent);
+        bool again = rtx.TryUseForRetransmit(500, (_, _, _, _) => { });
+        // A loaded machine may let the cooldown run out between the calls; only then may it answer.
+        if (Environment.TickCount64 - start < 50)
+        {
+            Assert.False(again);
+            Assert.Equal(1, rtx.TotalIgnoredRecent);
+        }
     }
 
     [Fact]

@@ -4,7 +4,7 @@ using SIPSorcery.Net;
 
 namespace NortaRel.Tests.Network;
 
-[Collection("SignalingServer")]
+[Collection(ProcessWideState.Name)]
 public class HttpSignalingTests
 {
     [Fact]

@@ -14,7 +14,7 @@ namespace NortaRel.Tests.Network;
 /// The punch against a local TLS punch origin, a local peer socket and the signalling server on
 /// 127.0.0.1. The ICE channel has no TCP port, so no router mapping is asked for.
 /// </summary>
-[Collection("SignalingServer")]
+[Collection(ProcessWideState.Name)]
 public class TcpPunchCoordinatorTests
 {
     private static readonly X509Certificate2 OriginCertificate = CreateCertificate();
@@ -122,9 +122,7 @@ public class TcpPunchCoordinatorTests
         {
             _ = Task.Run(async () =>
             {
-                await Task.Delay(300);
-                using var client = new TcpClient();
-                await client.ConnectAsync(IPAddress.Loopback, clientPort);
+                using var client = await DialAsync(clientPort);
                 var stream = client.GetStream();
                 await stream.WriteAsync(Encoding.UTF8.GetBytes("session-token\n"));
                 dialed.TrySetResult(await ReadLineAsync(stream));
@@ -169,6 +167,21 @@ public class TcpPunchCoordinatorTests
         using var signaling = StartSignaling(origin.Port, Pin);
 
         Assert.Equal("plan_peer_absent", (await Punch()).Reason);
+    }
+
+    /// <summary>Dials until the punch listens, however late a loaded machine lets it start.</summary>
+    private static async Task<TcpClient> DialAsync(int port)
+    {
+        for (long deadline = Environment.TickCount64 + 5_000; ; await Task.Delay(50))
+        {
+            var client = new TcpClient();
+            try
+            {
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                return client;
+            }
+            catch (SocketException) when (Environment.TickCount64 < deadline) { client.Dispose(); }
+        }
     }
 
     private static X509Certificate2 CreateCertificate()

@@ -5,7 +5,7 @@ using SIPSorcery.Net;
 
 namespace NortaRel.Tests.Network;
 
-[Collection("SignalingServer")]
+[Collection(ProcessWideState.Name)]
 public class UdpPunchCoordinatorTests
 {
     [Fact]

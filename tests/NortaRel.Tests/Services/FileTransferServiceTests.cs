@@ -12,8 +12,7 @@ namespace NortaRel.Tests.Services;
 /// pointed into a temporary HOME, where the service saves on this platform. HOME is process-wide,
 /// so these tests run alone, after the parallel ones.
 /// </summary>
-[CollectionDefinition(nameof(FileTransferServiceTests), DisableParallelization = true)]
-[Collection(nameof(FileTransferServiceTests))]
+[Collection(ProcessWideState.Name)]
 public sealed class FileTransferServiceTests : IDisposable
 {
     private readonly string _home = Path.Combine(Path.GetTempPath(), "nortarel-ft-" + Guid.NewGuid().ToString("N"));

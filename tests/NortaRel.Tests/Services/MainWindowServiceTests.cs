@@ -10,6 +10,7 @@ namespace NortaRel.Tests.Services;
 /// The main window's recents, licence and update services against temporary files and an
 /// HttpListener on 127.0.0.1 standing in for the licence and update servers.
 /// </summary>
+[Collection(ProcessWideState.Name)]
 public class MainWindowServiceTests
 {
     private static string TempDir() => Path.Combine(Path.GetTempPath(), "nortarel-test-" + Guid.NewGuid().ToString("N"));

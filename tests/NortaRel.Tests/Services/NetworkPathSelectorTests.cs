@@ -5,6 +5,7 @@ using NortaRel.Services;
 
 namespace NortaRel.Tests.Services;
 
+[Collection(ProcessWideState.Name)]
 public sealed class NetworkPathSelectorTests : IDisposable
 {
     private readonly Func<IEnumerable<IPAddress>, Task> _originalRefresh = NetworkPathSelector.RefreshProbes;

@@ -2,6 +2,7 @@ using NortaRel.Services;
 
 namespace NortaRel.Tests.Services;
 
+[Collection(ProcessWideState.Name)]
 public sealed class PeerEndpointHistoryTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "nortarel-endpoints-" + Guid.NewGuid().ToString("N"));

@@ -34,10 +34,25 @@ public sealed class PingTests
 
         Assert.Equal(0, client.SendProbeNow());
         Assert.False(client.HasAcknowledged(1));
+    }
 
-        responder.Dispose();
-        viewer.Connected = true;
-        long unanswered = client.SendProbeNow();
-        Assert.False(client.HasAcknowledged(unanswered));
+    [Fact]
+    public void APongForATokenNeverSentOrAlreadyAnsweredReportsNothing()
+    {
+        var viewer = new LoopTransport();
+        var host = new LoopTransport { Peer = viewer };
+        viewer.Peer = host;
+        var rtts = new List<double>();
+        using var client = new PingClient(viewer, rtts.Add);
+
+        // No responder: the ping goes unanswered, then the host sends pongs by itself.
+        long token = client.SendProbeNow();
+        host.TrySendJson(new { type = "pong", token = token + 5 });
+        Assert.False(client.HasAcknowledged(token));
+        host.TrySendJson(new { type = "pong", token });
+        host.TrySendJson(new { type = "pong", token });
+
+        Assert.True(client.HasAcknowledged(token));
+        Assert.Single(rtts);
     }
 }

@@ -9,7 +9,7 @@ namespace NortaRel.Tests.Services;
 /// The viewer's invite against an HttpListener on 127.0.0.1 standing in for the signalling
 /// server: the host reads GET /invite/{its id} and then GET /offer/{from_id}.
 /// </summary>
-[Collection("SignalingServer")]
+[Collection(ProcessWideState.Name)]
 public class SignalingInviteTests
 {
     [Fact]

@@ -4,6 +4,7 @@ using NortaRel.Services;
 
 namespace NortaRel.Tests.Services;
 
+[Collection(ProcessWideState.Name)]
 public class StringsTests
 {
     [Fact]

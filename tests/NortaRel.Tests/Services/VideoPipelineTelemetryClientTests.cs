@@ -6,6 +6,7 @@ using NortaRel.Services;
 
 namespace NortaRel.Tests.Services;
 
+[Collection(ProcessWideState.Name)]
 public sealed class VideoPipelineTelemetryClientTests : IDisposable
 {
     private readonly HttpListener _listener = new();

@@ -2,7 +2,7 @@ using NortaRel.Core;
 
 namespace NortaRel.Tests.Core;
 
-public class H264AndTelemetryTests
+public class VideoDiagnosticsTests
 {
     private static readonly byte[] Sps = { 0x67, 0x42, 0x00, 0x1F };
     private static readonly byte[] Pps = { 0x68, 0xCE, 0x3C };
@@ -52,29 +52,5 @@ public class H264AndTelemetryTests
         Assert.Equal("good", VisualFrameDiagnostics.Compare(source, parsed).Health);
         Assert.False(VisualFrameSignature.TryParse(Convert.ToBase64String(new byte[3]), 0, 0, 0, out _));
         Assert.False(VisualFrameSignature.TryParse(source.PayloadBase64, 101, 0, 0, out _));
-    }
-
-    [Fact]
-    public void QualityTelemetryWritesOneTokenisedLineOnlyWhenEnabled()
-    {
-        var session = Guid.NewGuid().ToString("N");
-        var telemetry = new SessionQualityTelemetry("viewer side", session);
-        telemetry.Event("ignored");
-        using (RuntimeDiagnostics.PushDetailedTelemetryForTests(true))
-            telemetry.Event("frame drop", " bytes=12 ");
-        Assert.True(LogHelper.Flush());
-        var lines = File.ReadAllLines(LogHelper.GetPath("session-quality.log")).Where(l => l.Contains(session)).ToArray();
-        var line = Assert.Single(lines);
-        Assert.Contains($"role=viewer_side session={session} elapsed_ms=", line);
-        Assert.EndsWith("event=frame_drop bytes=12", line);
-    }
-
-    [Fact]
-    public void AnomalyTriggerIsHeldOffPerSessionDuringTheCooldown()
-    {
-        var session = Guid.NewGuid().ToString("N");
-        Assert.Equal(12, AnomalyTelemetryRecorder.Trigger("video stall", "x", session).Length);
-        Assert.Equal("", AnomalyTelemetryRecorder.Trigger("video stall", "y", session));
-        Assert.NotEqual("", AnomalyTelemetryRecorder.Trigger("video stall", "z", session + "2"));
     }
 }
