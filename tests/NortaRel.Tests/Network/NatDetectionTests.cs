@@ -12,8 +12,11 @@ namespace NortaRel.Tests.Network;
 /// </summary>
 public class NatDetectionTests
 {
-    /// <summary>Generous for loopback answers, as the responders share a busy thread pool.</summary>
-    private const int TimeoutMs = 1000;
+    /// <summary>
+    /// Generous for loopback answers, as the responders share a thread pool that a loaded machine
+    /// keeps busy; only the cases where an answer is meant to be dropped wait it out.
+    /// </summary>
+    private const int TimeoutMs = 2000;
     private static readonly IPAddress Public = IPAddress.Parse("203.0.113.7");
 
     [Theory]

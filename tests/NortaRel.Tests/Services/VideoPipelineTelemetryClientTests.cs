@@ -27,6 +27,7 @@ public sealed class VideoPipelineTelemetryClientTests : IDisposable
     public void Dispose()
     {
         VideoPipelineTelemetryClient.Endpoint = _previousEndpoint;
+        P2PAuthState.Set(null, null, null);
         _listener.Close();
     }
 
