@@ -131,12 +131,6 @@ internal static class Strings
     };
 
     /// <summary>
-    /// Shown when every reconnect attempt has failed: the tables hold this text as the generic
-    /// connect failure.
-    /// </summary>
-    public static string MaxAttemptsFailed => Get("PeerConnectFailed");
-
-    /// <summary>
     /// The part of <see cref="SharingScreenWith"/> before the peer's ID, which the status watchdog
     /// looks for to tell that the status still shows a host session.
     /// </summary>
