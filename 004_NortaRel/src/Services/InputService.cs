@@ -160,6 +160,13 @@ internal static class InputService
     }
 
     /// <summary>
+    /// Sends one text command to the agent on the shared connection; its reply, or null when
+    /// none came within <paramref name="timeoutMs"/>.
+    /// </summary>
+    public static string? RequestCommand(string command, int timeoutMs)
+        => Request(Encoding.UTF8.GetBytes(command), timeoutMs, out _);
+
+    /// <summary>
     /// Request/response framing de 4 bytes LE + body. committed tells whether the whole request
     /// frame was written and flushed, i.e. whether the agent may have acted on it.
     /// </summary>
