@@ -142,7 +142,7 @@ internal static class ClipboardPipeClient
     /// Clamped at 0. The result never exceeds the original int timeout, so the cast cannot
     /// overflow.
     /// </summary>
-    internal static int Remaining(long deadline) =>
+    private static int Remaining(long deadline) =>
         (int)Math.Max(0L, deadline - Environment.TickCount64);
 
     /// <summary>Aguarda uma Task até o orçamento restante; lança IOException em timeout.</summary>
