@@ -1,9 +1,8 @@
-using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using NortaRel.Core;
+using NortaRel.Network.Nat;
 
 namespace NortaRel.Network.Signaling;
 
@@ -15,12 +14,10 @@ namespace NortaRel.Network.Signaling;
 internal static class InterfaceStunProbe
 {
     private const int TimeoutMs = 1500;
-    private const int RetransmitMs = 500;
     /// <summary>A measured RTT is trusted this long.</summary>
     private const long RttTtlMs = 5 * 60_000;
     /// <summary>A failed probe marks the interface as failing for this long.</summary>
     private const long FailureTtlMs = 60_000;
-    private const uint MagicCookie = 0x2112A442;
 
     private readonly record struct Entry(int? RttMs, long AtMs);
 
@@ -62,20 +59,9 @@ internal static class InterfaceStunProbe
         try
         {
             using var udp = new UdpClient(new IPEndPoint(local, 0));
-            var request = new byte[20];
-            BinaryPrimitives.WriteUInt16BigEndian(request, 0x0001);
-            BinaryPrimitives.WriteUInt32BigEndian(request.AsSpan(4), MagicCookie);
-            RandomNumberGenerator.Fill(request.AsSpan(8, 12));
-            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            timeout.CancelAfter(TimeoutMs);
             long started = Environment.TickCount64;
-            await udp.SendAsync(request, server, timeout.Token).ConfigureAwait(false);
-            var receive = ReceiveResponseAsync(udp, server, request, timeout.Token);
-            // One retransmission if the first request gets no answer in time.
-            if (await Task.WhenAny(receive, Task.Delay(RetransmitMs, timeout.Token)).ConfigureAwait(false) != receive)
-                await udp.SendAsync(request, server, timeout.Token).ConfigureAwait(false);
-            await receive.ConfigureAwait(false);
-            rtt = (int)(Environment.TickCount64 - started);
+            if (await StunBinding.RequestAsync(udp, server, false, false, TimeoutMs, ct).ConfigureAwait(false) != null)
+                rtt = (int)(Environment.TickCount64 - started);
         }
         catch (Exception ex) when (ex is SocketException or OperationCanceledException)
         {
@@ -83,19 +69,5 @@ internal static class InterfaceStunProbe
             if (ct.IsCancellationRequested) return;
         }
         Cache[local] = new Entry(rtt, Environment.TickCount64);
-    }
-
-    private static async Task ReceiveResponseAsync(UdpClient udp, IPEndPoint server, byte[] request, CancellationToken ct)
-    {
-        while (true)
-        {
-            var reply = await udp.ReceiveAsync(ct).ConfigureAwait(false);
-            var b = reply.Buffer;
-            // Binding success response (0x0101) carrying our transaction id.
-            if (reply.RemoteEndPoint.Equals(server) && b.Length >= 20
-                && BinaryPrimitives.ReadUInt16BigEndian(b) == 0x0101
-                && b.AsSpan(4, 16).SequenceEqual(request.AsSpan(4, 16)))
-                return;
-        }
     }
 }

@@ -1,13 +1,12 @@
-using System.Buffers.Binary;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using SIPSorcery.Net;
 using NortaRel.Core;
+using NortaRel.Network.Nat;
 using NortaRel.Network.Signaling;
 
 namespace NortaRel.Services;
@@ -44,13 +43,11 @@ internal sealed partial class PeerService
                 Log("InitAsync: STUN server has no IPv4 address");
                 return null;
             }
-            using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            socket.Bind(new IPEndPoint(IPAddress.Any, 0));
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
             var stunEp = new IPEndPoint(server, AppConfig.StunPort);
-            using var cts = new CancellationTokenSource(3000);
-            var mapped = await StunBindingAsync(socket, stunEp, cts.Token).ConfigureAwait(false);
-            socket.Connect(stunEp);
-            var local = (IPEndPoint)socket.LocalEndPoint!;
+            var mapped = (await StunBinding.RequestAsync(udp, stunEp, false, false, 3000, CancellationToken.None).ConfigureAwait(false))?.Mapped;
+            udp.Client.Connect(stunEp);
+            var local = (IPEndPoint)udp.Client.LocalEndPoint!;
             if (mapped is null)
             {
                 Log("InitAsync: no STUN answer");
@@ -69,72 +66,6 @@ internal sealed partial class PeerService
             Log("InitAsync ERR: " + ex.GetType().Name + ": " + ex.Message);
             return null;
         }
-    }
-
-    /// <summary>
-    /// RFC 5389 binding request; returns the XOR-MAPPED-ADDRESS (or MAPPED-ADDRESS) of the reply,
-    /// or null when no reply for this transaction came before <paramref name="ct"/> ended.
-    /// </summary>
-    internal static async Task<IPEndPoint?> StunBindingAsync(Socket socket, IPEndPoint server, CancellationToken ct)
-    {
-        const uint MagicCookie = 0x2112A442;
-        var request = new byte[20];
-        BinaryPrimitives.WriteUInt16BigEndian(request.AsSpan(0), 0x0001);
-        BinaryPrimitives.WriteUInt16BigEndian(request.AsSpan(2), 0);
-        BinaryPrimitives.WriteUInt32BigEndian(request.AsSpan(4), MagicCookie);
-        RandomNumberGenerator.Fill(request.AsSpan(8, 12));
-        var buffer = new byte[1024];
-        for (int attempt = 0; attempt < 3 && !ct.IsCancellationRequested; attempt++)
-        {
-            await socket.SendToAsync(request, SocketFlags.None, server, ct).ConfigureAwait(false);
-            using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            wait.CancelAfter(800);
-            SocketReceiveFromResult received;
-            try { received = await socket.ReceiveFromAsync(buffer, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), wait.Token).ConfigureAwait(false); }
-            catch (OperationCanceledException)
-            {
-                // No reply within this try: send again, unless the whole wait is over.
-                if (ct.IsCancellationRequested) return null;
-                continue;
-            }
-            var reply = buffer.AsSpan(0, received.ReceivedBytes);
-            // A success response (0x0101) for our transaction id.
-            if (reply.Length < 20 || BinaryPrimitives.ReadUInt16BigEndian(reply) != 0x0101
-                || !reply.Slice(8, 12).SequenceEqual(request.AsSpan(8, 12)))
-                continue;
-            return ParseStunMappedAddress(reply);
-        }
-        return null;
-    }
-
-    internal static IPEndPoint? ParseStunMappedAddress(ReadOnlySpan<byte> reply)
-    {
-        const uint MagicCookie = 0x2112A442;
-        int length = Math.Min(reply.Length - 20, BinaryPrimitives.ReadUInt16BigEndian(reply.Slice(2)));
-        int pos = 20;
-        IPEndPoint? plain = null;
-        while (pos + 4 <= 20 + length)
-        {
-            ushort type = BinaryPrimitives.ReadUInt16BigEndian(reply.Slice(pos));
-            ushort len = BinaryPrimitives.ReadUInt16BigEndian(reply.Slice(pos + 2));
-            var value = reply.Slice(pos + 4, Math.Min(len, reply.Length - pos - 4));
-            // Only IPv4 (family 1) values are read.
-            if ((type == 0x0020 || type == 0x0001) && value.Length >= 8 && value[1] == 0x01)
-            {
-                int port = BinaryPrimitives.ReadUInt16BigEndian(value.Slice(2));
-                uint addr = BinaryPrimitives.ReadUInt32BigEndian(value.Slice(4));
-                if (type == 0x0020)
-                {
-                    port ^= (int)(MagicCookie >> 16);
-                    addr ^= MagicCookie;
-                    return new IPEndPoint(new IPAddress(BitConverter.IsLittleEndian ? BinaryPrimitives.ReverseEndianness(addr) : addr), port);
-                }
-                plain = new IPEndPoint(new IPAddress(BitConverter.IsLittleEndian ? BinaryPrimitives.ReverseEndianness(addr) : addr), port);
-            }
-            // Attributes are padded to 4 bytes.
-            pos += 4 + ((len + 3) & ~3);
-        }
-        return plain;
     }
 
     /// <summary>

@@ -15,9 +15,16 @@ public class InterfaceStunProbeTests
         var answer = Task.Run(async () =>
         {
             var request = await stun.ReceiveAsync().WaitAsync(TimeSpan.FromSeconds(5));
-            var reply = new byte[20];
+            var reply = new byte[32];
             BinaryPrimitives.WriteUInt16BigEndian(reply, 0x0101);
+            BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(2), 12);
             request.Buffer.AsSpan(4, 16).CopyTo(reply.AsSpan(4));   // cookie and transaction id
+            // MAPPED-ADDRESS 127.0.0.1:1.
+            BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(20), 0x0001);
+            BinaryPrimitives.WriteUInt16BigEndian(reply.AsSpan(22), 8);
+            reply[25] = 1;
+            reply[27] = 1;
+            IPAddress.Loopback.GetAddressBytes().CopyTo(reply, 28);
             await stun.SendAsync(reply, request.RemoteEndPoint);
             return request.Buffer;
         });
