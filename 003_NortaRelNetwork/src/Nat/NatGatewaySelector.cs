@@ -10,12 +10,12 @@ namespace NortaRel.Network.Nat;
 /// </summary>
 internal static class NatGatewaySelector
 {
-    internal readonly record struct PreferredIPv4(IPAddress LocalAddress);
+    internal readonly record struct PreferredIPv4(IPAddress LocalAddress, IPAddress Gateway);
 
     /// <summary>
-    /// The first IPv4 address of an adapter with an IPv4 gateway, physical adapters first. A VPN
-    /// or tunnel adapter is never chosen: the gateway behind it is not the local router. Null when
-    /// there is none.
+    /// The first IPv4 address of an adapter with an IPv4 gateway, physical adapters first, and
+    /// that gateway. A VPN or tunnel adapter is never chosen: the gateway behind it is not the
+    /// local router. Null when there is none.
     /// </summary>
     internal static PreferredIPv4? GetPreferredIPv4()
     {
@@ -27,7 +27,7 @@ internal static class NatGatewaySelector
             foreach (var unicast in props.UnicastAddresses)
             {
                 if (unicast.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(unicast.Address))
-                    return new PreferredIPv4(unicast.Address);
+                    return new PreferredIPv4(unicast.Address, props.GatewayAddresses.Select(g => g.Address).First(IsIPv4Gateway));
             }
         }
         return null;
@@ -62,9 +62,11 @@ internal static class NatGatewaySelector
             // An adapter whose properties cannot be read is skipped.
             try { props = nic.GetIPProperties(); }
             catch (NetworkInformationException) { continue; }
-            if (props.GatewayAddresses.Any(g =>
-                    g.Address.AddressFamily == AddressFamily.InterNetwork && !g.Address.Equals(IPAddress.Any)))
+            if (props.GatewayAddresses.Any(g => IsIPv4Gateway(g.Address)))
                 yield return (nic, props);
         }
     }
+
+    private static bool IsIPv4Gateway(IPAddress address)
+        => address.AddressFamily == AddressFamily.InterNetwork && !address.Equals(IPAddress.Any);
 }

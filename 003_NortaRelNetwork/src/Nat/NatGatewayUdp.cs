@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
 namespace NortaRel.Network.Nat;
@@ -16,39 +15,16 @@ internal static class NatGatewayUdp
     private const int Attempts = 4;
 
     /// <summary>
-    /// The preferred IPv4 interface's address and its IPv4 gateway, or null when there is none.
-    /// </summary>
-    internal static (IPAddress Local, IPAddress Gateway)? GetGateway()
-    {
-        var preferred = NatGatewaySelector.GetPreferredIPv4();
-        if (preferred is null) return null;
-        var local = preferred.Value.LocalAddress;
-        foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
-        {
-            if (nic.OperationalStatus != OperationalStatus.Up) continue;
-            IPInterfaceProperties props;
-            try { props = nic.GetIPProperties(); }
-            catch (NetworkInformationException) { continue; }
-            if (!props.UnicastAddresses.Any(u => u.Address.Equals(local))) continue;
-            var gateway = props.GatewayAddresses
-                .Select(g => g.Address)
-                .FirstOrDefault(a => a.AddressFamily == AddressFamily.InterNetwork && !a.Equals(IPAddress.Any));
-            if (gateway is not null) return (local, gateway);
-        }
-        return null;
-    }
-
-    /// <summary>
     /// Runs <paramref name="map"/> from the preferred interface's address against port 5351 of
     /// its gateway; with no gateway, a failed mapping named <paramref name="method"/>.
     /// </summary>
     internal static async Task<NatPortMapping.Result> MapOnGatewayAsync(
         string method, Func<IPAddress, IPEndPoint, Task<NatPortMapping.Result>> map)
     {
-        var gateway = GetGateway();
+        var gateway = NatGatewaySelector.GetPreferredIPv4();
         if (gateway is null)
             return new NatPortMapping.Result(false, method, 0, null);
-        return await map(gateway.Value.Local, new IPEndPoint(gateway.Value.Gateway, ServerPort)).ConfigureAwait(false);
+        return await map(gateway.Value.LocalAddress, new IPEndPoint(gateway.Value.Gateway, ServerPort)).ConfigureAwait(false);
     }
 
     /// <summary>
