@@ -109,12 +109,7 @@ internal sealed class OpusCaptureEncoder : IDisposable
         try
         {
             encoder = OpusCodecFactory.CreateEncoder(WasapiCaptureChannel.SampleRate, 1, OpusApplication.OPUS_APPLICATION_AUDIO);
-            encoder.Bitrate = OpusQualityTuner.BITRATE_BPS;
-            encoder.Complexity = OpusQualityTuner.COMPLEXITY;
-            encoder.PacketLossPercent = OpusQualityTuner.EXPECTED_PACKET_LOSS_PCT;
-            encoder.UseInbandFEC = false;
-            encoder.UseVBR = true;
-            encoder.SignalType = OpusSignal.OPUS_SIGNAL_AUTO;
+            OpusQualityTuner.Apply(encoder);
         }
         catch (Exception ex)
         {

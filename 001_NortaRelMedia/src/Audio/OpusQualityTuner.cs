@@ -64,14 +64,7 @@ internal static class OpusQualityTuner
                 return;
             }
 
-            // These setters act on the live encoder instance, so every packet it encodes
-            // afterwards uses these values.
-            inner.Bitrate = BITRATE_BPS;
-            inner.Complexity = COMPLEXITY;
-            inner.PacketLossPercent = EXPECTED_PACKET_LOSS_PCT;
-            inner.SignalType = OpusSignal.OPUS_SIGNAL_AUTO;
-            inner.UseInbandFEC = false;
-            inner.UseVBR = true;
+            Apply(inner);
 
             Log($"[{contextName}] OPUS tuning APPLIED: bitrate={BITRATE_BPS/1000}kbps " +
                 $"complexity={COMPLEXITY} fec={EXPECTED_PACKET_LOSS_PCT}% signal=AUTO vbr=true");
@@ -81,5 +74,18 @@ internal static class OpusQualityTuner
             // SIPSorcery pode mudar a API interna em release futura. Nunca trava.
             Log($"[{contextName}] WARN: erro aplicando tuning: {ex.GetType().Name}: {ex.Message}");
         }
+    }
+
+    /// <summary>Sets the tuning above on an Opus encoder.</summary>
+    internal static void Apply(Concentus.IOpusEncoder inner)
+    {
+        // These setters act on the live encoder instance, so every packet it encodes
+        // afterwards uses these values.
+        inner.Bitrate = BITRATE_BPS;
+        inner.Complexity = COMPLEXITY;
+        inner.PacketLossPercent = EXPECTED_PACKET_LOSS_PCT;
+        inner.SignalType = OpusSignal.OPUS_SIGNAL_AUTO;
+        inner.UseInbandFEC = false;
+        inner.UseVBR = true;
     }
 }
