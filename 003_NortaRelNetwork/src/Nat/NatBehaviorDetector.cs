@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using NortaRel.Core;
 
 namespace NortaRel.Network.Nat;
 
@@ -46,16 +45,7 @@ internal static class NatBehaviorDetector
 
     public static async Task<Result> DetectAsync(CancellationToken ct = default)
     {
-        var servers = new List<IPEndPoint>();
-        foreach (var (host, port) in NatTypeDetector.DefaultServers)
-        {
-            try
-            {
-                var addresses = await Dns.GetHostAddressesAsync(host, AddressFamily.InterNetwork, ct).ConfigureAwait(false);
-                servers.AddRange(addresses.Select(address => new IPEndPoint(address, port)));
-            }
-            catch (SocketException) { }
-        }
+        var servers = await NatTypeDetector.ResolveServersAsync(ct).ConfigureAwait(false);
         return await DetectAsync(servers, DefaultTimeoutMs, ct).ConfigureAwait(false);
     }
 

@@ -29,6 +29,15 @@ internal static class NatTypeDetector
 
     public static async Task<NatProbeResult> DetectAsync(CancellationToken ct = default)
     {
+        var servers = await ResolveServersAsync(ct).ConfigureAwait(false);
+        if (servers.Count == 0)
+            return new NatProbeResult(NatType.Unknown, "no STUN server resolved", null, null);
+        return await DetectAsync(servers, DefaultTimeoutMs, ct).ConfigureAwait(false);
+    }
+
+    /// <summary>The IPv4 addresses of <see cref="DefaultServers"/>; an unresolved name is logged and skipped.</summary>
+    internal static async Task<List<IPEndPoint>> ResolveServersAsync(CancellationToken ct)
+    {
         var servers = new List<IPEndPoint>();
         foreach (var (host, port) in DefaultServers)
         {
@@ -42,9 +51,7 @@ internal static class NatTypeDetector
                 LogHelper.Write(_logFile, $"STUN server {host} unresolved: {ex.Message}");
             }
         }
-        if (servers.Count == 0)
-            return new NatProbeResult(NatType.Unknown, "no STUN server resolved", null, null);
-        return await DetectAsync(servers, DefaultTimeoutMs, ct).ConfigureAwait(false);
+        return servers;
     }
 
     internal static async Task<NatProbeResult> DetectAsync(IReadOnlyList<IPEndPoint> servers, int timeoutMs, CancellationToken ct)
