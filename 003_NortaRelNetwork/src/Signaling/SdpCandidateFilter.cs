@@ -118,27 +118,12 @@ internal static class SdpCandidateFilter
             }
 
             bool host = string.Equals(parts[7], "host", StringComparison.Ordinal);
-            uint hi = priority & 0xFF000000u, lo = priority & 0xFFu;
-            uint updated = priority;
-            if (host && IsUnreliableHostAddress(ip))
-            {
-                updated = hi | lo;
-                if (updated != priority) lowered++;
-            }
-            else if (host && preferredLocalIPv4 != null && preferredLocalIPv4.Contains(ip))
-            {
-                updated = hi | 0xFFFF00u | lo;
-                if (updated != priority) raised++;
-            }
-            else if (learnedFamily is { } family && ip.AddressFamily == family)
-            {
-                uint local = Math.Min(0xFFFEu, ((priority >> 8) & 0xFFFFu) + 1024u);
-                updated = hi | (local << 8) | lo;
-                if (updated != priority) nudged++;
-            }
-
+            var (rule, updated) = Rank(priority, host, ip, preferredLocalIPv4, learnedFamily);
             if (updated != priority)
             {
+                if (rule == RankRule.Unreliable) lowered++;
+                else if (rule == RankRule.Route) raised++;
+                else nudged++;
                 parts[3] = updated.ToString(CultureInfo.InvariantCulture);
                 kept.Add(string.Join(' ', parts));
             }
@@ -150,6 +135,35 @@ internal static class SdpCandidateFilter
         if (relays + lowered + raised + nudged > 0)
             log?.Invoke($"SDP local: relay_removed={relays} unreliable_lowered={lowered} route_raised={raised} family_nudged={nudged}");
         return JoinLines(kept, sdp);
+    }
+
+    /// <summary>Which ranking rule a local candidate fell under.</summary>
+    internal enum RankRule
+    {
+        None,
+        Unreliable,
+        Route,
+        Family,
+    }
+
+    /// <summary>
+    /// The ranking rules for one local candidate, the first that matches: a host on an unreliable
+    /// address loses its local preference (RFC 8421), a host on <paramref name="preferredLocalIPv4"/>
+    /// gets the top one (0xFFFF), and any candidate of <paramref name="learnedFamily"/> gains 1024,
+    /// capped at 0xFFFE so it never ties the route's host. Returns the rule and the priority it
+    /// gives, which may equal the one passed in.
+    /// </summary>
+    internal static (RankRule Rule, uint Priority) Rank(
+        uint priority, bool host, IPAddress ip, IReadOnlyCollection<IPAddress>? preferredLocalIPv4, AddressFamily? learnedFamily)
+    {
+        uint hi = priority & 0xFF000000u, lo = priority & 0xFFu;
+        if (host && IsUnreliableHostAddress(ip))
+            return (RankRule.Unreliable, hi | lo);
+        if (host && preferredLocalIPv4 != null && preferredLocalIPv4.Contains(ip))
+            return (RankRule.Route, hi | 0xFFFF00u | lo);
+        if (learnedFamily is { } family && ip.AddressFamily == family)
+            return (RankRule.Family, hi | (Math.Min(0xFFFEu, ((priority >> 8) & 0xFFFFu) + 1024u) << 8) | lo);
+        return (RankRule.None, priority);
     }
 
     private static List<string> SplitLines(string sdp)

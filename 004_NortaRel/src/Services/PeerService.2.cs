@@ -627,52 +627,22 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
             // A candidate address that is not an IP literal is left unchanged.
             if (!IPAddress.TryParse(c.address, out var ip)) return;
 
+            // The rules are SdpCandidateFilter's, the same the offer's SDP is ranked by.
             var uint32Priority = c.priority;
-            var hiByte = (uint32Priority >> 24) & 0xFFU;
-            var loByte = uint32Priority & 0xFFU;
-            if (c.type == RTCIceCandidateType.host && SdpCandidateFilter.IsUnreliableHostAddress(ip))
+            var (rule, newPriority) = SdpCandidateFilter.Rank(uint32Priority, c.type == RTCIceCandidateType.host, ip,
+                _preferredLocalIPv4, GetLearnedPreferredAddressFamily());
+            // Unchanged priority returns early so nothing is logged.
+            if (newPriority == uint32Priority) return;
+            c.priority = newPriority;
+            Log(rule switch
             {
-                // Mantemos esses caminhos no ICE, mas sem o desempate contra um
-                // host normal: os bits de preferencia local sao zerados.
-                uint loweredStatus = hiByte << 24 | loByte;
-                // Unchanged priority returns early so nothing is logged.
-                if (loweredStatus == uint32Priority) return;
-                c.priority = loweredStatus;
-                Log($"Trickle: RFC 8421 rebaixou candidate host nao-confiavel {c.address} " +
-                    $"(priority {uint32Priority} -> {loweredStatus})");
-                return;
-            }
-
-            if (c.type == RTCIceCandidateType.host && _preferredLocalIPv4.Contains(ip))
-            {
-                // host IPv4 com rota ativa: preferencia local no maximo (0xFFFF),
-                // colocando este host no topo entre os hosts locais.
-                uint newPriority32 = (hiByte << 24) | 0xFFFF00U | loByte;
-                if (newPriority32 == uint32Priority) return;
-                c.priority = newPriority32;
-                Log($"Trickle: route-aware priorizou candidate host {c.address} " +
-                    $"(priority {uint32Priority} -> {newPriority32})");
-                return;
-            }
-
-            // Candidatos da familia preferida pelo perfil do peer recebem +1024
-            // na preferencia local (limitada a 0xFFFE); sem perfil, mantem a ordem default.
-            var learnedPreferredFamily = GetLearnedPreferredAddressFamily();
-            if (learnedPreferredFamily is not null && ip.AddressFamily == learnedPreferredFamily.Value)
-            {
-                uint byte1 = (uint32Priority >> 8) & 0xFFFFU;
-                // Capped at 0xFFFE so a family nudge never ties the 0xFFFF route-aware host, e.g.
-                // 30000 becomes 31024 and 65000 becomes 65534. Unlike the two branches above, this
-                // one also applies to non-host candidates.
-                uint nudged = Math.Min(0xFFFEU, byte1 + 1024U);
-                uint loweredStatus = (hiByte << 24) | (nudged << 8) | loByte;
-                if (loweredStatus != uint32Priority)
-                {
-                    c.priority = loweredStatus;
-                    Log($"Trickle: perfil do peer priorizou familia {PreferredTransportFamily} em {c.address} " +
-                        $"(priority {uint32Priority} -> {loweredStatus})");
-                }
-            }
+                SdpCandidateFilter.RankRule.Unreliable =>
+                    $"Trickle: RFC 8421 rebaixou candidate host nao-confiavel {c.address} (priority {uint32Priority} -> {newPriority})",
+                SdpCandidateFilter.RankRule.Route =>
+                    $"Trickle: route-aware priorizou candidate host {c.address} (priority {uint32Priority} -> {newPriority})",
+                _ => $"Trickle: perfil do peer priorizou familia {PreferredTransportFamily} em {c.address} " +
+                     $"(priority {uint32Priority} -> {newPriority})",
+            });
         }
         catch (FormatException)
         {
