@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using NortaRel.Network.Nat;
 
@@ -18,10 +17,10 @@ public class UPnPServiceTests
     [InlineData(500, false)]
     public async Task AddPortMappingPostsSoapAndSucceedsOnlyOn2xx(int status, bool expected)
     {
-        using var listener = StartListener(out string baseUrl);
+        using var server = new LocalHttpServer();
         var request = Task.Run(async () =>
         {
-            var ctx = await listener.GetContextAsync();
+            var ctx = await server.Listener.GetContextAsync();
             string body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
             string? action = ctx.Request.Headers["SOAPAction"];
             ctx.Response.StatusCode = status;
@@ -31,7 +30,7 @@ public class UPnPServiceTests
 
         var endpoint = Activator.CreateInstance(
             typeof(UPnPService).GetNestedType("IgdEndpoint", BindingFlags.NonPublic)!,
-            baseUrl + "/ctl", ServiceType, IPAddress.Loopback)!;
+            server.Url + "ctl", ServiceType, IPAddress.Loopback)!;
         object? ok = await CallPrivate("AddPortMappingAsync", endpoint, "192.168.1.10", 5000, 443, "A&B", "TCP");
         var (action, body) = await request;
 
@@ -45,10 +44,10 @@ public class UPnPServiceTests
     [Fact]
     public async Task DeviceDescriptionLocationOffTheLanIsNeverFetched()
     {
-        using var listener = StartListener(out string baseUrl);
-        var request = listener.GetContextAsync();
+        using var server = new LocalHttpServer();
+        var request = server.Listener.GetContextAsync();
 
-        object? endpoint = await CallPrivate("FetchControlEndpointAsync", baseUrl + "/desc.xml", IPAddress.Loopback);
+        object? endpoint = await CallPrivate("FetchControlEndpointAsync", server.Url + "desc.xml", IPAddress.Loopback);
 
         Assert.Null(endpoint);
         Assert.False(request.IsCompleted);
@@ -61,19 +60,6 @@ public class UPnPServiceTests
     [InlineData("<NewExternalIPAddress>not-an-ip</NewExternalIPAddress>", null)]
     public void ExternalIpOnlyAPublicIPv4FromTheRouterIsKept(string xml, string? expected)
         => Assert.Equal(expected, UPnPService.ParseExternalIpAddress(xml)?.ToString());
-
-    private static HttpListener StartListener(out string baseUrl)
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        baseUrl = $"http://127.0.0.1:{port}";
-        var listener = new HttpListener();
-        listener.Prefixes.Add(baseUrl + "/");
-        listener.Start();
-        return listener;
-    }
 
     private static async Task<object?> CallPrivate(string method, params object[] args)
     {

@@ -1,6 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using NortaRel.Core;
 using NortaRel.Services;
 
@@ -58,7 +55,7 @@ public class MainWindowServiceTests
     [Fact]
     public async Task LicenceServerGrantIsTakenWithItsP2PToken()
     {
-        using var server = new Server(_ => (200, """{"valid":true,"trial":true,"days_remaining":5,"p2p_token":"tok-1"}"""));
+        using var server = new LocalHttpServer((_, _, _) => (200, """{"valid":true,"trial":true,"days_remaining":5,"p2p_token":"tok-1"}"""));
         var license = new LicenseService(server.Url, server.Url);
         try
         {
@@ -67,7 +64,7 @@ public class MainWindowServiceTests
             Assert.Equal(5, license.DaysRemaining);
             Assert.False(license.IsConnectionBlocked);
             Assert.Equal("tok-1", P2PAuthState.Token);
-            Assert.Contains("\"hardware_id\":\"HW\"", server.Bodies.Single());
+            Assert.Contains("\"hardware_id\":\"HW\"", server.Requests.Single().Body);
         }
         finally
         {
@@ -81,7 +78,7 @@ public class MainWindowServiceTests
     [InlineData(200, """{"valid":false,"error":"expired"}""", "expired")]
     public async Task RefusedOrUnreadableLicenceAnswerNeverGrants(int status, string body, string expectedError)
     {
-        using var server = new Server(_ => (status, body));
+        using var server = new LocalHttpServer((_, _, _) => (status, body));
         var license = new LicenseService(server.Url, server.Url);
         Assert.False(await Identify(license));
         Assert.False(license.IsValid);
@@ -93,7 +90,7 @@ public class MainWindowServiceTests
     [Fact]
     public async Task UnreachableLicenceServerLeavesNoValidLicence()
     {
-        var license = new LicenseService(ClosedPortUrl(), ClosedPortUrl());
+        var license = new LicenseService(LocalHttpServer.UnusedUrl(), LocalHttpServer.UnusedUrl());
         Assert.False(await Identify(license));
         Assert.False(license.IsValid);
         Assert.Equal(LicenseErrorPresenter.NetworkFailureMessage, license.Error);
@@ -104,7 +101,7 @@ public class MainWindowServiceTests
     public async Task DownloadWhoseHashDoesNotMatchIsDiscardedAndNeverRun()
     {
         string? url = null;
-        using var server = new Server(path => path.EndsWith("installer.exe")
+        using var server = new LocalHttpServer((_, path, _) => path.EndsWith("installer.exe")
             ? (200, "not the installer the manifest describes")
             : (200, $$"""{"version":"99.0.0","url":"{{url}}installer.exe","sha256":"{{new string('0', 64)}}"}"""));
         url = server.Url;
@@ -130,7 +127,7 @@ public class MainWindowServiceTests
     [InlineData(500, "", false, false, "manifest_http_500")]
     public async Task UpdateCheckOffersOnlyANewerVersionUnlessForced(int status, string manifest, bool force, bool expected, string? failure)
     {
-        using var server = new Server(_ => (status, manifest.Replace("SHA", new string('a', 64))));
+        using var server = new LocalHttpServer((_, _, _) => (status, manifest.Replace("SHA", new string('a', 64))));
         var update = new UpdateService(server.Url);
         Assert.Equal(expected, await update.CheckAsync(force));
         Assert.Equal(failure, update.LastCheckFailureReason);
@@ -143,7 +140,7 @@ public class MainWindowServiceTests
     [Fact]
     public async Task UnreachableUpdateServerIsACheckFailure()
     {
-        var update = new UpdateService(ClosedPortUrl());
+        var update = new UpdateService(LocalHttpServer.UnusedUrl());
         Assert.False(await update.CheckAsync(force: false));
         Assert.Equal("manifest_unreachable", update.LastCheckFailureReason);
         Assert.False(await update.DownloadAndInstallAsync(null));
@@ -151,56 +148,4 @@ public class MainWindowServiceTests
 
     private static Task<bool> Identify(LicenseService license)
         => license.IdentifyAsync("HW", "PC", "123-456-789", ["p1"], "INSTALL", 2, ["p2"]);
-
-    private static string ClosedPortUrl()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return $"http://127.0.0.1:{port}/";
-    }
-
-    /// <summary>Answers every request with the status and body the handler picks for its path.</summary>
-    private sealed class Server : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-        public List<string> Bodies { get; } = [];
-        public string Url { get; }
-
-        public Server(Func<string, (int Status, string Body)> handler)
-        {
-            int port = FreePort();
-            Url = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(Url);
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = await _listener.GetContextAsync(); }
-                    catch (Exception) { return; }
-                    lock (Bodies) Bodies.Add(new StreamReader(ctx.Request.InputStream).ReadToEnd());
-                    var (status, body) = handler(ctx.Request.Url!.AbsolutePath);
-                    var bytes = Encoding.UTF8.GetBytes(body);
-                    ctx.Response.StatusCode = status;
-                    ctx.Response.ContentType = "application/json";
-                    ctx.Response.OutputStream.Write(bytes);
-                    ctx.Response.Close();
-                }
-            });
-        }
-
-        private static int FreePort()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
-        public void Dispose() => _listener.Close();
-    }
 }

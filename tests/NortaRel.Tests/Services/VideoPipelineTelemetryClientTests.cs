@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using NortaRel.Core;
 using NortaRel.Services;
@@ -9,18 +8,12 @@ namespace NortaRel.Tests.Services;
 [Collection(ProcessWideState.Name)]
 public sealed class VideoPipelineTelemetryClientTests : IDisposable
 {
-    private readonly HttpListener _listener = new();
+    private readonly LocalHttpServer _server = new(path: "telemetry/");
     private readonly string _previousEndpoint = VideoPipelineTelemetryClient.Endpoint;
 
     public VideoPipelineTelemetryClientTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        _listener.Prefixes.Add($"http://127.0.0.1:{port}/telemetry/");
-        _listener.Start();
-        VideoPipelineTelemetryClient.Endpoint = $"http://127.0.0.1:{port}/telemetry/";
+        VideoPipelineTelemetryClient.Endpoint = _server.Url;
         P2PAuthState.Set("token-1", "111222333", "device-1");
     }
 
@@ -28,7 +21,7 @@ public sealed class VideoPipelineTelemetryClientTests : IDisposable
     {
         VideoPipelineTelemetryClient.Endpoint = _previousEndpoint;
         P2PAuthState.Set(null, null, null);
-        _listener.Close();
+        _server.Dispose();
     }
 
     private static VideoPipelineTelemetrySnapshot Snapshot(string sessionId) => default(VideoPipelineTelemetrySnapshot) with
@@ -43,7 +36,7 @@ public sealed class VideoPipelineTelemetryClientTests : IDisposable
 
     private async Task<(HttpListenerRequest Request, string Body)> NextAsync(int status)
     {
-        var context = await _listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        var context = await _server.Listener.GetContextAsync().WaitAsync(TimeSpan.FromSeconds(10));
         using var reader = new StreamReader(context.Request.InputStream);
         var body = await reader.ReadToEndAsync();
         context.Response.StatusCode = status;
@@ -80,7 +73,7 @@ public sealed class VideoPipelineTelemetryClientTests : IDisposable
         var retry = await NextAsync(200);
         Assert.Equal(first.Body, retry.Body);
 
-        var nothingMore = _listener.GetContextAsync();
+        var nothingMore = _server.Listener.GetContextAsync();
         Assert.NotSame(nothingMore, await Task.WhenAny(nothingMore, Task.Delay(1_500)));
     }
 }
