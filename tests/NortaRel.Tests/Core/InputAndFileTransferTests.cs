@@ -62,47 +62,43 @@ public class InputAndFileTransferTests
     [Fact]
     public void UploadOnlyReachesTheFinalPathOnCommit()
     {
-        var dir = Directory.CreateTempSubdirectory("nortarel-upload").FullName;
-        try
+        using var temp = new TempFolder();
+        var dir = temp.Path;
+        var final = Path.Combine(dir, "doc.bin");
+        using (var upload = AtomicUploadTarget.Create(final))
         {
-            var final = Path.Combine(dir, "doc.bin");
-            using (var upload = AtomicUploadTarget.Create(final))
-            {
-                upload.Write(new byte[] { 9, 8, 7 }, 0, 3);
-                Assert.False(File.Exists(final));
-                Assert.Equal(3, upload.CloseForValidation());
-                upload.Commit();
-                Assert.Throws<InvalidOperationException>(upload.Commit);
-            }
-            Assert.Equal(new byte[] { 9, 8, 7 }, File.ReadAllBytes(final));
-
-            var aborted = AtomicUploadTarget.Create(Path.Combine(dir, "gone.bin"));
-            aborted.Write(new byte[] { 1 }, 0, 1);
-            aborted.Dispose();
-            Assert.Equal(new[] { final }, Directory.GetFiles(dir));
+            upload.Write(new byte[] { 9, 8, 7 }, 0, 3);
+            Assert.False(File.Exists(final));
+            Assert.Equal(3, upload.CloseForValidation());
+            upload.Commit();
+            Assert.Throws<InvalidOperationException>(upload.Commit);
         }
-        finally { Directory.Delete(dir, true); }
+        Assert.Equal(new byte[] { 9, 8, 7 }, File.ReadAllBytes(final));
+
+        var aborted = AtomicUploadTarget.Create(Path.Combine(dir, "gone.bin"));
+        aborted.Write(new byte[] { 1 }, 0, 1);
+        aborted.Dispose();
+        Assert.Equal(new[] { final }, Directory.GetFiles(dir));
     }
 
     [Fact]
     public void FileTreeCollectionSkipsLinksAndHonoursDepth()
     {
-        var root = Directory.CreateTempSubdirectory("nortarel-tree").FullName;
-        var outside = Directory.CreateTempSubdirectory("nortarel-outside").FullName;
-        try
-        {
-            File.WriteAllText(Path.Combine(root, "top.txt"), "t");
-            Directory.CreateDirectory(Path.Combine(root, "sub"));
-            File.WriteAllText(Path.Combine(root, "sub", "deep.txt"), "d");
-            File.WriteAllText(Path.Combine(outside, "secret.txt"), "s");
-            Directory.CreateSymbolicLink(Path.Combine(root, "link"), outside);
+        // Disposed in reverse order: the folder holding the link goes first.
+        using var outsideFolder = new TempFolder();
+        using var rootFolder = new TempFolder();
+        var root = rootFolder.Path;
+        var outside = outsideFolder.Path;
+        File.WriteAllText(Path.Combine(root, "top.txt"), "t");
+        Directory.CreateDirectory(Path.Combine(root, "sub"));
+        File.WriteAllText(Path.Combine(root, "sub", "deep.txt"), "d");
+        File.WriteAllText(Path.Combine(outside, "secret.txt"), "s");
+        Directory.CreateSymbolicLink(Path.Combine(root, "link"), outside);
 
-            var all = SafeFileTreeCollector.Collect(root, "pkg");
-            Assert.Equal(new[] { Path.Combine("pkg", "sub", "deep.txt"), Path.Combine("pkg", "top.txt") },
-                all.Select(i => i.RelativePath).OrderBy(p => p, StringComparer.Ordinal));
-            Assert.Single(SafeFileTreeCollector.Collect(root, "pkg", maxDepth: 0));
-        }
-        finally { Directory.Delete(root, true); Directory.Delete(outside, true); }
+        var all = SafeFileTreeCollector.Collect(root, "pkg");
+        Assert.Equal(new[] { Path.Combine("pkg", "sub", "deep.txt"), Path.Combine("pkg", "top.txt") },
+            all.Select(i => i.RelativePath).OrderBy(p => p, StringComparer.Ordinal));
+        Assert.Single(SafeFileTreeCollector.Collect(root, "pkg", maxDepth: 0));
     }
 
     [Fact]

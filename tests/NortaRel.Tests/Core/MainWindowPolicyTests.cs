@@ -6,12 +6,11 @@ public class MainWindowPolicyTests
 {
     private static readonly DateTime Now = new(2026, 1, 1, 10, 0, 0, DateTimeKind.Utc);
 
-    private static string TempFile() => Path.Combine(Path.GetTempPath(), "nortarel-test-" + Guid.NewGuid().ToString("N"), "history.json");
-
     [Fact]
     public void VideoDeadUdpTeardownPinsTheRouteToTcpAcrossRestarts()
     {
-        var path = TempFile();
+        using var dir = new TempFolder();
+        var path = Path.Combine(dir.Path, "history.json");
         var history = new TransportRouteHistory(path);
         history.Record(TransportRouteHistory.Key("PEER", "wifi"), Now, "udp");
 
@@ -24,7 +23,8 @@ public class MainWindowPolicyTests
     [Fact]
     public void SecondEarlyUdpDeathEscalatesAndStableUdpOrQuietTimeUndoesIt()
     {
-        var history = new TransportRouteHistory(TempFile());
+        using var dir = new TempFolder();
+        var history = new TransportRouteHistory(Path.Combine(dir.Path, "history.json"));
         Assert.Equal(1, history.RecordEarlyUdpFailure("R", Now));
         Assert.False(history.ShouldPreferTcpForEarlyUdpInstability("R", Now));
         Assert.Equal(2, history.RecordEarlyUdpFailure("R", Now.AddMinutes(1)));
@@ -38,8 +38,8 @@ public class MainWindowPolicyTests
     [Fact]
     public void UnreadableRouteHistoryFileStartsEmpty()
     {
-        var path = TempFile();
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var dir = new TempFolder();
+        var path = Path.Combine(dir.Path, "history.json");
         File.WriteAllText(path, "{ not json");
         var history = new TransportRouteHistory(path);
         Assert.Null(history.Get("PEER", Now));

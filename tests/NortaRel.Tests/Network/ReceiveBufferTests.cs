@@ -5,12 +5,12 @@ namespace NortaRel.Tests.Network;
 
 public sealed class ReceiveBufferTests : IDisposable
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("nortarel-rx-").FullName;
+    private readonly TempFolder _dir = new();
     private readonly byte[] _data = "hello world"u8.ToArray();
 
-    public void Dispose() => Directory.Delete(_dir, recursive: true);
+    public void Dispose() => _dir.Dispose();
 
-    private string Target => Path.Combine(_dir, "file.bin");
+    private string Target => Path.Combine(_dir.Path, "file.bin");
 
     [Fact]
     public void ChunksInOrderWithMatchingHashCommitToTheFinalPath()
@@ -21,7 +21,7 @@ public sealed class ReceiveBufferTests : IDisposable
 
         Assert.True(rx.FinalizeTransfer(Convert.ToHexString(SHA256.HashData(_data)).ToLowerInvariant()));
         Assert.Equal(_data, File.ReadAllBytes(Target));
-        Assert.Single(Directory.GetFiles(_dir));
+        Assert.Single(Directory.GetFiles(_dir.Path));
     }
 
     [Theory]
@@ -33,7 +33,7 @@ public sealed class ReceiveBufferTests : IDisposable
         rx.Write(0, _data, 0, written);
 
         Assert.False(rx.FinalizeTransfer(sha));
-        Assert.Empty(Directory.GetFiles(_dir));
+        Assert.Empty(Directory.GetFiles(_dir.Path));
     }
 
     [Theory]
@@ -47,6 +47,6 @@ public sealed class ReceiveBufferTests : IDisposable
         rx.Write(0, _data, 0, 4);
         Assert.Equal(0, rx.Written);
         Assert.False(rx.FinalizeTransfer());
-        Assert.Empty(Directory.GetFiles(_dir));
+        Assert.Empty(Directory.GetFiles(_dir.Path));
     }
 }

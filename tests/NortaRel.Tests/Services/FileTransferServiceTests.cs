@@ -15,7 +15,7 @@ namespace NortaRel.Tests.Services;
 [Collection(ProcessWideState.Name)]
 public sealed class FileTransferServiceTests : IDisposable
 {
-    private readonly string _home = Path.Combine(Path.GetTempPath(), "nortarel-ft-" + Guid.NewGuid().ToString("N"));
+    private readonly TempFolder _home = new();
     private readonly string? _previousHome = Environment.GetEnvironmentVariable("HOME");
     private readonly PeerService _peer = new();
     private readonly FileTransferService _service;
@@ -24,8 +24,7 @@ public sealed class FileTransferServiceTests : IDisposable
 
     public FileTransferServiceTests()
     {
-        Directory.CreateDirectory(_home);
-        Environment.SetEnvironmentVariable("HOME", _home);
+        Environment.SetEnvironmentVariable("HOME", _home.Path);
         _service = new FileTransferService(_peer);
         _service.OnStatus += s => { lock (_status) _status.Add(s); _statusArrived.Release(); };
     }
@@ -34,10 +33,10 @@ public sealed class FileTransferServiceTests : IDisposable
     {
         _service.Dispose();
         Environment.SetEnvironmentVariable("HOME", _previousHome);
-        if (Directory.Exists(_home)) Directory.Delete(_home, recursive: true);
+        _home.Dispose();
     }
 
-    private string Downloads => Path.Combine(_home, "Downloads");
+    private string Downloads => Path.Combine(_home.Path, "Downloads");
 
     private void Deliver(string json) =>
         typeof(PeerService).GetMethod("DispatchJson", BindingFlags.NonPublic | BindingFlags.Instance)!

@@ -10,12 +10,11 @@ namespace NortaRel.Tests.Services;
 [Collection(ProcessWideState.Name)]
 public class MainWindowServiceTests
 {
-    private static string TempDir() => Path.Combine(Path.GetTempPath(), "nortarel-test-" + Guid.NewGuid().ToString("N"));
-
     [Fact]
     public void RecentsPersistNewestFirstOncePerPeer()
     {
-        var path = Path.Combine(TempDir(), "recents.json");
+        using var dir = new TempFolder();
+        var path = Path.Combine(dir.Path, "recents.json");
         var recents = new RecentsService(path);
         recents.Add("111-111-111", "office");
         recents.Add("222-222-222", "home");
@@ -29,16 +28,16 @@ public class MainWindowServiceTests
     [Fact]
     public void UnreadableRecentsFileStartsEmpty()
     {
-        var dir = TempDir();
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "recents.json"), "[{");
-        Assert.Empty(new RecentsService(Path.Combine(dir, "recents.json")).Items);
+        using var dir = new TempFolder();
+        File.WriteAllText(Path.Combine(dir.Path, "recents.json"), "[{");
+        Assert.Empty(new RecentsService(Path.Combine(dir.Path, "recents.json")).Items);
     }
 
     [Fact]
     public void IdentitySurvivesRestartsUntilTheServerHasItRotatedOrRenamed()
     {
-        var path = Path.Combine(TempDir(), "identity.json");
+        using var dir = new TempFolder();
+        var path = Path.Combine(dir.Path, "identity.json");
         var identity = new IdentityService(path);
         var again = new IdentityService(path);
         Assert.Equal((identity.Id, identity.HardwareId), (again.Id, again.HardwareId));

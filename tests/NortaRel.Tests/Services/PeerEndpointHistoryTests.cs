@@ -5,16 +5,16 @@ namespace NortaRel.Tests.Services;
 [Collection(ProcessWideState.Name)]
 public sealed class PeerEndpointHistoryTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "nortarel-endpoints-" + Guid.NewGuid().ToString("N"));
+    private readonly TempFolder _dir = new();
     private readonly string _originalPath = PeerEndpointHistory.PathName;
-    private string FilePath => Path.Combine(_dir, "peer-endpoint-history.json");
+    private string FilePath => Path.Combine(_dir.Path, "peer-endpoint-history.json");
 
     public PeerEndpointHistoryTests() => PeerEndpointHistory.PathName = FilePath;
 
     public void Dispose()
     {
         PeerEndpointHistory.PathName = _originalPath;
-        if (Directory.Exists(_dir)) Directory.Delete(_dir, recursive: true);
+        _dir.Dispose();
     }
 
     private static void Reload() => PeerEndpointHistory.PathName = PeerEndpointHistory.PathName;
@@ -75,7 +75,6 @@ public sealed class PeerEndpointHistoryTests : IDisposable
     [Fact]
     public void AMalformedFileLoadsAsEmptyAndIsReplacedOnTheNextSave()
     {
-        Directory.CreateDirectory(_dir);
         File.WriteAllText(FilePath, "{ not json");
         Reload();
 

@@ -4,13 +4,10 @@ namespace NortaRel.Tests.Services;
 
 public sealed class PeerTransportPerformanceHistoryTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "nortarel-perf-" + Guid.NewGuid().ToString("N"));
-    private string FilePath => Path.Combine(_dir, "peer-transport-performance.json");
+    private readonly TempFolder _dir = new();
+    private string FilePath => Path.Combine(_dir.Path, "peer-transport-performance.json");
 
-    public void Dispose()
-    {
-        if (Directory.Exists(_dir)) Directory.Delete(_dir, recursive: true);
-    }
+    public void Dispose() => _dir.Dispose();
 
     [Fact]
     public void HistoryPersistsAndReloadsTheFastestRoute()

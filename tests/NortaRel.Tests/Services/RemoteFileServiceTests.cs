@@ -7,14 +7,14 @@ namespace NortaRel.Tests.Services;
 
 public sealed class RemoteFileServiceTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "nortarel-remotefile-" + Guid.NewGuid().ToString("N"));
+    private readonly TempFolder _root = new();
     private readonly string _home;
     private readonly PeerService _peer = new();
     private readonly RemoteFileService _service;
 
     public RemoteFileServiceTests()
     {
-        _home = Path.Combine(_root, "home");
+        _home = Path.Combine(_root.Path, "home");
         Directory.CreateDirectory(_home);
         _service = new RemoteFileService(_peer, _home);
         // The viewer asks for the folder before it writes; that grants it.
@@ -25,7 +25,7 @@ public sealed class RemoteFileServiceTests : IDisposable
     {
         _service.Dispose();
         _peer.Dispose();
-        if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
+        _root.Dispose();
     }
 
     private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement.Clone();
@@ -79,8 +79,8 @@ public sealed class RemoteFileServiceTests : IDisposable
             Upload(path, content, Guid.NewGuid(), sha);
         }
 
-        Assert.False(File.Exists(Path.Combine(_root, "escape.txt")));
+        Assert.False(File.Exists(Path.Combine(_root.Path, "escape.txt")));
         Assert.False(Directory.Exists(_home + "2"));
-        Assert.Empty(Directory.GetFiles(_root));
+        Assert.Empty(Directory.GetFiles(_root.Path));
     }
 }
