@@ -35,24 +35,6 @@ internal sealed partial class SessionQualityTelemetry
     }
 
     /// <summary>
-    /// One event line for a named record in a category (e.g. "disconnect" / "peer_disconnected"),
-    /// under the same gate as <see cref="Event"/>. The line is queued, so the task is complete
-    /// on return; <see cref="FlushAsync"/> waits for it to reach disk.
-    /// </summary>
-    public Task RecordAsync(string category, string name, string? details = null)
-    {
-        var suffix = string.IsNullOrWhiteSpace(details) ? string.Empty : " " + details.Trim();
-        Event(category, "name=" + Normalize(name, "record") + suffix);
-        return Task.CompletedTask;
-    }
-
-    /// <summary>
-    /// Waits, off the caller's thread, until the lines queued so far are written (bounded by
-    /// LogHelper.Flush's 2 s). True when they all reached disk.
-    /// </summary>
-    public Task<bool> FlushAsync() => Task.Run(() => LogHelper.Flush());
-
-    /// <summary>
     /// Formats with the invariant culture for use inside details, e.g. 12.345 becomes "12.3".
     /// </summary>
     public static string F(double value, string format = "F1") => value.ToString(format, CultureInfo.InvariantCulture);
