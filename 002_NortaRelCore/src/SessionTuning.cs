@@ -17,13 +17,6 @@ public static class SessionTuning
     /// </summary>
     public const int RapidReconnectAttempts = 4;
 
-    /// <summary>
-    /// Pause between the viewer seeing the peer disconnect and its reconnect taking over the
-    /// window, so a teardown cancelled at once (a new session or a close) never flashes the
-    /// reconnecting state.
-    /// </summary>
-    public const int PeerDisconnectReconnectDebounceMs = 500;
-
     /// Covers a peer that has Open DataChannel but has not accepted the offer
     /// yet (HaveLocalOffer). Retry ERR_PEER_NEGOTIATING shortly without spending
     /// the full display reconnection envelope.
