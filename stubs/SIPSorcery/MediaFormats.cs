@@ -30,9 +30,6 @@ public readonly struct VideoFormat
 /// <summary>An audio format as offered in SDP.</summary>
 public readonly struct AudioFormat
 {
-    /// <summary>The rtpmap encoding name, e.g. "opus".</summary>
-    public string FormatName { get; }
-
     /// <summary>The RTP payload type.</summary>
     public int FormatID { get; }
 
@@ -43,9 +40,8 @@ public readonly struct AudioFormat
     /// <summary>The fmtp parameters.</summary>
     public string? Parameters { get; }
 
-    public AudioFormat(string formatName, int formatID, int clockRate, int channelCount, string? parameters = null)
+    public AudioFormat(int formatID, int clockRate, int channelCount, string? parameters = null)
     {
-        FormatName = formatName;
         FormatID = formatID;
         ClockRate = clockRate;
         ChannelCount = channelCount;
@@ -58,5 +54,5 @@ public static class AudioCommonlyUsedFormats
 {
     /// <summary>Opus as browsers offer it (RFC 7587): payload type 111, 48 kHz, two channels, in-band FEC.</summary>
     public static readonly AudioFormat OpusWebRTC =
-        new("opus", 111, 48000, 2, "minptime=10;useinbandfec=1");
+        new(111, 48000, 2, "minptime=10;useinbandfec=1");
 }

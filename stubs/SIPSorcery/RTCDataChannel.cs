@@ -10,17 +10,13 @@ public enum RTCDataChannelState
 {
     connecting,
     open,
-    closing,
     closed,
 }
 
 /// <summary>SCTP payload protocol identifier of a data channel message (RFC 8831 §8).</summary>
 public enum DataChannelPayloadProtocols : uint
 {
-    WebRTC_String = 51,
     WebRTC_Binary = 53,
-    WebRTC_String_Empty = 56,
-    WebRTC_Binary_Empty = 57,
 }
 
 /// <summary>Options of a new data channel: ordered delivery and a retransmission limit.</summary>
@@ -56,9 +52,6 @@ public class RTCDataChannel
 
     /// <summary>Raised for each message received: the channel, the payload protocol and the bytes.</summary>
     public event Action<RTCDataChannel, DataChannelPayloadProtocols, byte[]>? onmessage;
-
-    /// <summary>Raised with a description when the channel fails.</summary>
-    public event Action<string>? onerror;
 #pragma warning restore CS0067
 
     public RTCDataChannel(string label, RTCDataChannelInit? init = null)

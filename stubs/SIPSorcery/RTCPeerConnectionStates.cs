@@ -6,7 +6,6 @@ namespace SIPSorcery.Net;
 public enum RTCPeerConnectionState
 {
     @new,
-    connecting,
     connected,
     disconnected,
     failed,
@@ -17,9 +16,7 @@ public enum RTCPeerConnectionState
 public enum RTCIceConnectionState
 {
     @new,
-    checking,
     connected,
-    disconnected,
     failed,
     closed,
 }
@@ -38,8 +35,6 @@ public enum RTCSignalingState
     stable,
     have_local_offer,
     have_remote_offer,
-    have_local_pranswer,
-    have_remote_pranswer,
     closed,
 }
 
@@ -47,9 +42,7 @@ public enum RTCSignalingState
 public enum RTCSdpType
 {
     offer,
-    pranswer,
     answer,
-    rollback,
 }
 
 /// <summary>Outcome of setting a remote description.</summary>
