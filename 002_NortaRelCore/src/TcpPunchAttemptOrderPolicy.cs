@@ -48,6 +48,6 @@ public static class TcpPunchAttemptOrderPolicy
     public static bool ShouldRecordSuccess(bool serverDeclaredStale, bool dataChannelReady, string? protocol,
         int attempt, long stableMediaMs, bool failed) =>
         !failed && !serverDeclaredStale && dataChannelReady && attempt > 0
-        && string.Equals(protocol, "tcp", StringComparison.OrdinalIgnoreCase)
+        && TcpPathAdaptationPolicy.IsTcpProtocol(protocol!)
         && stableMediaMs >= TransportEscalationPolicy.StableUdpResetMs;
 }
