@@ -14,7 +14,7 @@ public static class HostRecoveryPolicy
 
     /// <summary>
     /// A pong at most this old proves the session end to end, the same 8 s within which control
-    /// counts as alive elsewhere in the viewer.
+    /// counts as alive in the stall watchdog.
     /// </summary>
-    public const long LivePongMaxAgeMs = 8_000;
+    public const long LivePongMaxAgeMs = VideoStallDecisionPolicy.ControlFreshMs;
 }
