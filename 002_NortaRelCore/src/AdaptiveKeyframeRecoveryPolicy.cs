@@ -37,7 +37,7 @@ public sealed class AdaptiveKeyframeRecoveryPolicy
     public bool ConfirmationReceived { get; private set; }
 
     /// <summary>A tracked IDR is queued and not yet confirmed.</summary>
-    public bool AwaitingConfirmation { get; private set; }
+    public bool AwaitingConfirmation => PostIdrHoldActive && !ConfirmationReceived;
 
     public bool PostIdrHoldActive { get; private set; }
 
@@ -91,7 +91,6 @@ public sealed class AdaptiveKeyframeRecoveryPolicy
     public void OnIdrQueued(uint rtpTimestamp, int bytes, long nowMs, int deliveryBitrateBps, double rttMs)
     {
         AwaitingRtpTimestamp = rtpTimestamp;
-        AwaitingConfirmation = true;
         ConfirmationReceived = false;
         PostIdrHoldActive = true;
         Attempt = Math.Max(1, Attempt);
@@ -107,9 +106,8 @@ public sealed class AdaptiveKeyframeRecoveryPolicy
     /// </summary>
     public bool OnIdrDecoded(uint rtpTimestamp)
     {
-        if (!(AwaitingConfirmation || PostIdrHoldActive) || rtpTimestamp != AwaitingRtpTimestamp)
+        if (!PostIdrHoldActive || rtpTimestamp != AwaitingRtpTimestamp)
             return false;
-        AwaitingConfirmation = false;
         ConfirmationReceived = true;
         return true;
     }
@@ -137,7 +135,6 @@ public sealed class AdaptiveKeyframeRecoveryPolicy
     public void Reset()
     {
         AwaitingRtpTimestamp = 0;
-        AwaitingConfirmation = false;
         ConfirmationReceived = false;
         PostIdrHoldActive = false;
         Attempt = 0;
