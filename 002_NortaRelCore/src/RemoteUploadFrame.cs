@@ -21,4 +21,18 @@ public static class RemoteUploadFrame
         data.CopyTo(frame.AsSpan(HeaderSize));
         return frame;
     }
+
+    /// <summary>Reads the upload id and chunk index of a framed chunk; false when it is too short.</summary>
+    public static bool TryReadHeader(ReadOnlySpan<byte> frame, out Guid uploadId, out uint chunkIndex)
+    {
+        if (frame.Length < HeaderSize)
+        {
+            uploadId = Guid.Empty;
+            chunkIndex = 0;
+            return false;
+        }
+        uploadId = new Guid(frame.Slice(1, 16), bigEndian: true);
+        chunkIndex = BinaryPrimitives.ReadUInt32LittleEndian(frame.Slice(17, 4));
+        return true;
+    }
 }

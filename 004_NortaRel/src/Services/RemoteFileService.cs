@@ -120,11 +120,7 @@ internal sealed class RemoteFileService : IDisposable
                 Log($"fs_write_start REFUSED: invalid size for {path}");
                 return;
             }
-            // An id that is missing or not a GUID means a viewer without the upload-id framing.
-            string? uploadIdText = root.TryGetProperty("upload_id", out var idEl) && idEl.ValueKind == JsonValueKind.String
-                ? idEl.GetString()
-                : null;
-            Guid uploadId = Guid.TryParse(uploadIdText, out var parsed) ? parsed : Guid.Empty;
+            Guid uploadId = ReadUploadId(root);
 
             var buffer = new ReceiveBuffer(path, size);
             ReceiveBuffer? replaced;
@@ -150,10 +146,7 @@ internal sealed class RemoteFileService : IDisposable
         if (_disposed != 0) return;
         try
         {
-            string? uploadIdText = root.TryGetProperty("upload_id", out var idEl) && idEl.ValueKind == JsonValueKind.String
-                ? idEl.GetString()
-                : null;
-            Guid uploadId = Guid.TryParse(uploadIdText, out var parsed) ? parsed : Guid.Empty;
+            Guid uploadId = ReadUploadId(root);
             ReceiveBuffer? buffer;
             lock (_lock) _uploads.Remove(uploadId, out buffer);
             // An unknown id (refused, failed or already finished) gets no verdict; the viewer's
@@ -176,6 +169,13 @@ internal sealed class RemoteFileService : IDisposable
         }
     }
 
+    /// <summary>An id that is missing or not a GUID means a viewer without the upload-id framing.</summary>
+    private static Guid ReadUploadId(JsonElement root) =>
+        root.TryGetProperty("upload_id", out var idEl) && idEl.ValueKind == JsonValueKind.String &&
+        Guid.TryParse(idEl.GetString(), out var parsed)
+            ? parsed
+            : Guid.Empty;
+
     internal void OnData(byte[] data)
     {
         if (_disposed != 0 || data.Length == 0 || data[0] != UploadChunkType) return;
@@ -187,11 +187,11 @@ internal sealed class RemoteFileService : IDisposable
         {
             // A frame whose id names a live upload is the framed form; anything else belongs to
             // the legacy upload, if one is open.
-            if (data.Length >= RemoteUploadFrame.HeaderSize &&
-                _uploads.TryGetValue(new Guid(data.AsSpan(1, 16), bigEndian: true), out buffer))
+            if (RemoteUploadFrame.TryReadHeader(data, out var framedId, out var framedIndex) &&
+                _uploads.TryGetValue(framedId, out buffer))
             {
-                uploadId = new Guid(data.AsSpan(1, 16), bigEndian: true);
-                chunkIndex = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(17, 4));
+                uploadId = framedId;
+                chunkIndex = framedIndex;
                 offset = RemoteUploadFrame.HeaderSize;
             }
             else if (_uploads.TryGetValue(Guid.Empty, out buffer))
