@@ -321,7 +321,7 @@ internal sealed partial class PeerService
             }
 
             trace.Event("answer_post_start", $"sdp_bytes={localSdp.Length}");
-            var posted = await PostAnswerAsync(callerId, localSdp, ct).ConfigureAwait(false);
+            var posted = (await HttpSignaling.PostAnswerResultAsync(callerId, localSdp, ct).ConfigureAwait(false)).Success;
             trace.Event("answer_post_end", $"success={(posted ? 1 : 0)}");
             if (!posted)
             {
@@ -470,7 +470,7 @@ internal sealed partial class PeerService
         {
             try
             {
-                await foreach (var line in PollIceCandidatesAsync(downloadPath, ct).ConfigureAwait(false))
+                await foreach (var line in HttpSignaling.PollIceCandidatesAsync(downloadPath, ct).ConfigureAwait(false))
                 {
                     if (string.IsNullOrWhiteSpace(line)) continue;
                     if (SdpCandidateFilter.IsRelayCandidate(line))
@@ -743,84 +743,5 @@ internal sealed partial class PeerService
             return false;
         UpdatePreferredLocalIPv4(_lastRemote);
         return await TryRecoverIceInPlaceAsync(pc, epoch, trace, true, safeReason, ct).ConfigureAwait(false);
-    }
-
-    // ── Signalling server: the answer and the trickled candidates ──────────
-
-    // Long polls carry their own deadlines, so the client has none.
-    private static readonly HttpClient s_signalingHttp = new() { Timeout = Timeout.InfiniteTimeSpan };
-
-    /// <summary>
-    /// Posts this side's answer to the offer of <paramref name="offererId"/> (POST
-    /// <c>/answer/{id}</c> with <c>{"sdp"}</c> under <see cref="HttpSignaling.BaseUrl"/>), where the
-    /// offerer's answer poll reads it.
-    /// </summary>
-    private static async Task<bool> PostAnswerAsync(string offererId, string sdp, CancellationToken ct)
-    {
-        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        timeout.CancelAfter(TimeSpan.FromSeconds(10));
-        try
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Post, HttpSignaling.BaseUrl + "/answer/" + Uri.EscapeDataString(offererId))
-            {
-                Content = JsonContent.Create(new { sdp }),
-            };
-            P2PAuthState.Apply(request);
-            using var response = await s_signalingHttp.SendAsync(request, timeout.Token).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode)
-                Log($"Answer post HTTP {(int)response.StatusCode}");
-            return response.IsSuccessStatusCode;
-        }
-        catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
-        {
-            Log("Answer post ERR: " + ex.GetType().Name);
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// Long-polls GET <c>/ice/{path}?timeout=25</c> for the candidates the peer trickled there (a
-    /// JSON array of candidate objects; 204 when none yet) and yields each candidate line until
-    /// <paramref name="ct"/> ends.
-    /// </summary>
-    private static async IAsyncEnumerable<string> PollIceCandidatesAsync(string path, [EnumeratorCancellation] CancellationToken ct)
-    {
-        string url = HttpSignaling.BaseUrl + "/ice/" + path + "?timeout=25";
-        while (!ct.IsCancellationRequested)
-        {
-            List<string>? lines = null;
-            try
-            {
-                using var pollCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                pollCts.CancelAfter(TimeSpan.FromSeconds(30));
-                using var request = new HttpRequestMessage(HttpMethod.Get, url);
-                P2PAuthState.Apply(request);
-                using var response = await s_signalingHttp.SendAsync(request, pollCts.Token).ConfigureAwait(false);
-                if (response.StatusCode == HttpStatusCode.OK)
-                {
-                    var items = await response.Content.ReadFromJsonAsync<JsonElement[]>(pollCts.Token).ConfigureAwait(false);
-                    lines = new List<string>();
-                    foreach (var item in items ?? Array.Empty<JsonElement>())
-                        if (item.ValueKind == JsonValueKind.Object && item.TryGetProperty("candidate", out var c) && c.ValueKind == JsonValueKind.String)
-                            lines.Add(c.GetString()!);
-                }
-                else if (response.StatusCode is not (HttpStatusCode.NoContent or HttpStatusCode.NotFound or HttpStatusCode.RequestTimeout))
-                {
-                    Log($"ICE poll HTTP {(int)response.StatusCode} path={path}");
-                    await Task.Delay(500, ct).ConfigureAwait(false);
-                }
-            }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }
-            catch (OperationCanceledException) { yield break; }
-            catch (Exception ex) when (ex is HttpRequestException or JsonException)
-            {
-                Log("ICE poll ERR: " + ex.Message);
-                try { await Task.Delay(500, ct).ConfigureAwait(false); }
-                catch (OperationCanceledException) { yield break; }
-            }
-            if (lines is null) continue;
-            foreach (var line in lines)
-                yield return line;
-        }
     }
 }
