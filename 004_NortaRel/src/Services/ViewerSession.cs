@@ -194,19 +194,29 @@ internal sealed class ViewerSession : IDisposable
     /// <summary>
     /// Waits up to <paramref name="timeoutSeconds"/> for the host's answer to the offer this
     /// session posted under <see cref="FromId"/>. The wait is registered before the caller sends
-    /// its invite, so an answer that comes while the invite is still being sent is kept. Null on
-    /// timeout, cancellation, or when <see cref="DiscardPendingWait"/> ends it first.
+    /// its invite, so an answer that comes while the invite is still being sent is kept. An answer
+    /// is also handed to <see cref="Peer"/> (<see cref="PeerService.SetAnswerFromInvite"/>), whose
+    /// connect applies it without a second poll. Null on timeout, cancellation, or when
+    /// <see cref="DiscardPendingWait"/> ends it first.
     /// </summary>
     public Task<string?> WaitForAnswerAsync(int timeoutSeconds, CancellationToken ct)
     {
         var pending = new TaskCompletionSource<string?>(TaskCreationOptions.RunContinuationsAsynchronously);
         // A wait of an earlier generation still pending ends with no answer.
         Interlocked.Exchange(ref _pendingAnswer, pending)?.TrySetResult(null);
+        var key = FromId;
         _ = SafeRun.SafeAsync(async () =>
         {
-            await PollSignalingAsync(Math.Max(1, timeoutSeconds), ct).ConfigureAwait(false);
-            // Out of operations or cancelled: the wait ends with no answer.
-            pending.TrySetResult(null);
+            // Without an offer key there is nothing to poll.
+            var answer = string.IsNullOrEmpty(key)
+                ? null
+                : await HttpSignaling.PollAnswerAsync(key, Math.Max(1, timeoutSeconds), ct).ConfigureAwait(false);
+            if (answer != null)
+            {
+                _log($"answer recebida ({answer.Length}B)");
+                Peer.SetAnswerFromInvite(answer);
+            }
+            pending.TrySetResult(answer);
         });
         return pending.Task;
     }
@@ -214,44 +224,6 @@ internal sealed class ViewerSession : IDisposable
     /// <summary>Ends the pending answer wait, if any, with no answer.</summary>
     public void DiscardPendingWait()
         => Interlocked.Exchange(ref _pendingAnswer, null)?.TrySetResult(null);
-
-    /// <summary>
-    /// Polls the signaling server for the answer to this session's offer, one operation (a
-    /// one-second long poll) at a time, at most <paramref name="maxOps"/> of them. An answer is
-    /// handed to <see cref="Peer"/> (<see cref="PeerService.SetAnswerFromInvite"/>), whose connect
-    /// applies it without a second poll, and to the pending <see cref="WaitForAnswerAsync"/>, if
-    /// one is registered. ok is true once an answer arrived or the session's peer is established;
-    /// ops is the number of polls made.
-    /// </summary>
-    public async Task<(bool ok, string? answerSdp, int ops)> PollSignalingAsync(int maxOps, CancellationToken ct)
-    {
-        var key = FromId;
-        int ops = 0;
-        while (ops < maxOps && !ct.IsCancellationRequested && Volatile.Read(ref _disposed) == 0)
-        {
-            if (Peer.IsEstablished)
-                return (true, null, ops);
-            if (string.IsNullOrEmpty(key))
-            {
-                // Without an offer key there is nothing to poll; the peer's state still decides.
-                try { await Task.Delay(1000, ct).ConfigureAwait(false); }
-                catch (OperationCanceledException) { break; }
-                ops++;
-                continue;
-            }
-            ops++;
-            var answer = await HttpSignaling.PollAnswerAsync(key, 1, ct).ConfigureAwait(false);
-            if (answer != null)
-            {
-                _log($"answer recebida apos {ops} operacoes de signaling ({answer.Length}B)");
-                // The peer's answer wait takes it from here rather than polling for it again.
-                Peer.SetAnswerFromInvite(answer);
-                Volatile.Read(ref _pendingAnswer)?.TrySetResult(answer);
-                return (true, answer, ops);
-            }
-        }
-        return (Peer.IsEstablished, null, ops);
-    }
 
     /// <summary>Traz a janela desta sessão para frente (restaura se minimizada) se
     /// realmente está viva e visível. Retorna false se não há janela visível — o
