@@ -214,13 +214,6 @@ internal sealed partial class PeerService
     /// </summary>
     public void SetAnswerFromInvite(string sdp) => Volatile.Write(ref _answerFromInvite, sdp);
 
-    /// <summary>Tears down the dead connection before the viewer reconnects.</summary>
-    public Task PrepareForReconnectAsync()
-    {
-        CloseConnection("prepare_reconnect");
-        return Task.CompletedTask;
-    }
-
     /// <summary>
     /// Clears the flags and timestamps a previous attempt left, so they can't leak into a new
     /// attempt's disconnect or liveness checks. Both the offerer and the answerer call it before

@@ -410,14 +410,6 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     {
         if (rttMs < 0 || double.IsNaN(rttMs)) return;
         Interlocked.Exchange(ref _controlRttBits, BitConverter.DoubleToInt64Bits(rttMs));
-        // The minimum only goes down; -1 means none recorded yet.
-        while (true)
-        {
-            var bits = Interlocked.Read(ref _minimumControlRttBits);
-            var min = BitConverter.Int64BitsToDouble(bits);
-            if (min >= 0 && min <= rttMs) break;
-            if (Interlocked.CompareExchange(ref _minimumControlRttBits, BitConverter.DoubleToInt64Bits(rttMs), bits) == bits) break;
-        }
     }
 
     private void UpdateMediaRtt(double rttMs)

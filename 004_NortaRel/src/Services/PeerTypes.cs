@@ -8,8 +8,8 @@ using SIPSorcery.Net;
 namespace NortaRel.Services;
 
 /// <summary>
-/// A peer's endpoints as the directory lists them (public and local address, NAT verdict) plus
-/// what its app version supports.
+/// A peer's endpoints as the directory lists them (public and local address, NAT verdict) and its
+/// app version.
 /// </summary>
 internal sealed record PeerInfo(string PublicIp, int PublicPort, string LocalIp, int LocalPort)
 {
@@ -21,8 +21,6 @@ internal sealed record PeerInfo(string PublicIp, int PublicPort, string LocalIp,
     public int NatMappedPortPrimary { get; init; }
     public int NatMappedPortAlternate { get; init; }
     public string RemoteAppVersion { get; init; } = "";
-    public bool HostSupportsDedicatedInputMoveChannel { get; init; } = true;
-    public bool HostSupportsDedicatedFileChannel { get; init; } = true;
 
     /// <summary>"ip:port" of the public endpoint, or null when the directory has no public IP.</summary>
     public string? PublicEndpoint => string.IsNullOrWhiteSpace(PublicIp) || PublicPort <= 0
