@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 using SIPSorcery.Net;
 
@@ -75,7 +74,7 @@ internal sealed partial class PeerService
                 return;
             }
             if (data is null || data.Length == 0) return;
-            DispatchJson(dc, Encoding.UTF8.GetString(data));
+            DispatchJson(dc, data);
         };
     }
 
@@ -83,11 +82,11 @@ internal sealed partial class PeerService
     /// Routes one JSON message to the handlers registered for its "type" (or short "t") field.
     /// Keepalive probes are answered here; their acks stamp the pong time.
     /// </summary>
-    private void DispatchJson(RTCDataChannel source, string json)
+    private void DispatchJson(RTCDataChannel source, byte[] json)
     {
         JsonDocument doc;
         try { doc = JsonDocument.Parse(json); }
-        catch (JsonException) { Log($"DC message is not JSON ({json.Length} chars)"); return; }
+        catch (JsonException) { Log($"DC message is not JSON ({json.Length} bytes)"); return; }
         using (doc)
         {
             var root = doc.RootElement;
@@ -99,9 +98,7 @@ internal sealed partial class PeerService
 
             if (type == "keepalive")
             {
-                try { if (source.readyState == RTCDataChannelState.open) source.send(KeepalivePong); }
-                catch (ObjectDisposedException) { }
-                catch (InvalidOperationException) { }
+                TrySend(source, KeepalivePong);
                 return;
             }
             if (type == "keepalive_ack")

@@ -41,7 +41,7 @@ public sealed class FileTransferServiceTests : IDisposable
 
     private void Deliver(string json) =>
         typeof(PeerService).GetMethod("DispatchJson", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(_peer, new object[] { new RTCDataChannel("control"), json });
+            .Invoke(_peer, new object[] { new RTCDataChannel("control"), System.Text.Encoding.UTF8.GetBytes(json) });
 
     private void DeliverChunk(uint id, uint index, byte[] payload) =>
         ((Action<byte[]>)typeof(PeerService).GetField("DataReceived", BindingFlags.NonPublic | BindingFlags.Instance)!
