@@ -152,7 +152,8 @@ internal sealed partial class PeerService
     {
         while (true)
         {
-            var state = _rxVideoFrames.GetOrAdd(timestamp, _ => _rxFrameStatePool.TryTake(out var pooled) ? pooled : new RxFramePipelineState());
+            var state = _rxVideoFrames.GetOrAdd(timestamp,
+                static (_, pool) => pool.TryTake(out var pooled) ? pooled : new RxFramePipelineState(), _rxFrameStatePool);
             if (state.TryAcquire())
                 return state;
             // Retired under this key: drop the stale mapping and map a new state.
