@@ -328,23 +328,12 @@ sealed partial class PeerService : IDisposable, IPingTransport
             var openTcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             _channel.onopen += () => { Log("DC OPEN"); openTcs.TrySetResult(true); };
 
+            // Local candidates go to "_to_answerer", and the listener started below reads
+            // remote ones from "_to_offerer".
+            var candidateUploadPath = System.Uri.EscapeDataString(myId) + "_to_answerer";
             // Attached before setLocalDescription, which starts gathering, so no local candidate
             // is missed.
-            _pc.onicecandidate += c =>
-            {
-                if (c?.candidate == null) return;
-                if (c.type == RTCIceCandidateType.relay || NortaRel.Network.Signaling.SdpCandidateFilter.IsRelayCandidate(c.candidate))
-                {
-                    Log("ICE local relay rejected by P2P-only policy");
-                    return;
-                }
-                AdjustLocalCandidatePriority(c);
-                // Local candidates go to "_to_answerer", and the listener started below reads
-                // remote ones from "_to_offerer".
-                var uploadPath = System.Uri.EscapeDataString(myId) + "_to_answerer";
-                _ = HttpSignaling.PostIceCandidateAsync(uploadPath, c);
-                PostPredictedSymmetricNatCandidates(c, uploadPath);
-            };
+            _pc.onicecandidate += c => UploadLocalCandidate(c, candidateUploadPath);
 
             trace.Event("offer_create_start", null);
             var offer = _pc!.createOffer(null);

@@ -270,18 +270,7 @@ internal sealed partial class PeerService
             };
 
             var uploadPath = Uri.EscapeDataString(callerId) + "_to_offerer";
-            pc.onicecandidate += c =>
-            {
-                if (c?.candidate == null) return;
-                if (c.type == RTCIceCandidateType.relay || SdpCandidateFilter.IsRelayCandidate(c.candidate))
-                {
-                    Log("ICE local relay rejected by P2P-only policy");
-                    return;
-                }
-                AdjustLocalCandidatePriority(c);
-                _ = HttpSignaling.PostIceCandidateAsync(uploadPath, c);
-                PostPredictedSymmetricNatCandidates(c, uploadPath);
-            };
+            pc.onicecandidate += c => UploadLocalCandidate(c, uploadPath);
 
             var offer = SdpCandidateFilter.EnforceP2pOnly(sdpOffer, Log);
             var res = pc.setRemoteDescription(new RTCSessionDescriptionInit { type = RTCSdpType.offer, sdp = offer });
@@ -491,6 +480,23 @@ internal sealed partial class PeerService
                 Log("ICE trickle listener ERR: " + ex.GetType().Name + ": " + ex.Message);
             }
         }, CancellationToken.None);
+    }
+
+    /// <summary>
+    /// Trickles one local candidate to <paramref name="uploadPath"/> for the peer's listener, with
+    /// the symmetric-NAT predictions made from it. Relay candidates are dropped (P2P only).
+    /// </summary>
+    private void UploadLocalCandidate(RTCIceCandidate? c, string uploadPath)
+    {
+        if (c?.candidate == null) return;
+        if (c.type == RTCIceCandidateType.relay || SdpCandidateFilter.IsRelayCandidate(c.candidate))
+        {
+            Log("ICE local relay rejected by P2P-only policy");
+            return;
+        }
+        AdjustLocalCandidatePriority(c);
+        _ = HttpSignaling.PostIceCandidateAsync(uploadPath, c);
+        PostPredictedSymmetricNatCandidates(c, uploadPath);
     }
 
     /// <summary>Applies the candidates queued before the remote description was set.</summary>
