@@ -197,38 +197,22 @@ internal readonly record struct SentNalDiagnostic(uint Timestamp, ushort FirstSe
 
 /// <summary>
 /// Sequence continuity between completed frames: the gap between the last sequence of one
-/// frame and the first of the next, per SSRC.
+/// frame and the first of the next, per SSRC. The frame's first sequence is observed for the gap,
+/// then its last one, on the receive path's <see cref="RtpSequenceContinuityTracker"/>; a frame at
+/// or before the previous one (reordered) reports no gap.
 /// </summary>
 internal sealed class CompletedFrameContinuityTracker
 {
-    private readonly object _sync = new();
-    private bool _initialized;
-    private uint _ssrc;
-    private ushort _lastSequence;
+    private readonly RtpSequenceContinuityTracker _sequence = new();
 
     public int ObserveFrame(uint ssrc, ushort firstSequence, ushort lastSequence)
     {
-        lock (_sync)
-        {
-            int missing = 0;
-            if (_initialized && _ssrc == ssrc)
-            {
-                // A frame at or before the previous one (reordered) reports no gap.
-                int delta = unchecked((short)(firstSequence - _lastSequence));
-                if (delta > 1) missing = delta - 1;
-                if (unchecked((short)(lastSequence - _lastSequence)) <= 0) return missing;
-            }
-            _initialized = true;
-            _ssrc = ssrc;
-            _lastSequence = lastSequence;
-            return missing;
-        }
+        int missing = _sequence.Observe(ssrc, firstSequence);
+        _sequence.Observe(ssrc, lastSequence);
+        return missing;
     }
 
-    public void Reset()
-    {
-        lock (_sync) { _initialized = false; _ssrc = 0; _lastSequence = 0; }
-    }
+    public void Reset() => _sequence.Reset();
 }
 
 internal readonly record struct InputWatchdogObservation(bool ChannelOpen);
