@@ -26,7 +26,6 @@ internal sealed partial class PeerService
             if (label == ControlDataChannelLabel)
             {
                 Volatile.Write(ref _channelOpened, 1);
-                _dcEverOpened = true;
                 Interlocked.CompareExchange(ref _controlChannelOpenedTickMs, Environment.TickCount64, 0);
                 if (Interlocked.CompareExchange(ref _traceFirstControlChannelOpened, 1, 0) == 0)
                     _activeConnectionTrace?.Event("control_channel_opened", $"elapsed_ms={_activeConnectionTrace.ElapsedMilliseconds} awaited={(checkedFromTask ? 1 : 0)}");
@@ -165,10 +164,7 @@ internal sealed partial class PeerService
     public bool SendInputJson(object message)
     {
         var json = JsonSerializer.Serialize(message);
-        if (TrySend(_inputHighChannel, json)) return true;
-        if (_inputHighChannel is not null && _inputHighChannel.readyState != RTCDataChannelState.connecting)
-            _inputSendHitClosedChannel = true;
-        return TrySend(_channel, json);
+        return TrySend(_inputHighChannel, json) || TrySend(_channel, json);
     }
 
     /// <summary>Mouse moves: unordered input-move channel when open, else control.</summary>

@@ -229,10 +229,8 @@ internal sealed partial class PeerService
         Interlocked.Exchange(ref _lastInboundDataTicks, 0);
         Interlocked.Exchange(ref _lastPongTicks, 0);
         Interlocked.Exchange(ref _lastProbeSentTicks, 0);
-        _dcEverOpened = false;
         _fileDcEverOpened = false;
         _iceConnectedAtTicks = 0;
-        _inputSendHitClosedChannel = false;
     }
 
     // ── Answerer (host) ────────────────────────────────────────────────────

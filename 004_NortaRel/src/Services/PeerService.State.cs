@@ -72,12 +72,10 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     private ConnectionAttemptTrace? _activeConnectionTrace;
     private PeerInfo? _lastRemote;
     private TaskCompletionSource<string>? _iceTerminalTcs;
-    private bool _dcEverOpened;
     private bool _fileDcEverOpened;
     private int _channelOpened;
     private int _dataChannelRestartAttempts;
     private int _dataChannelRestartQueued;
-    private bool _inputSendHitClosedChannel;
     private readonly ConcurrentDictionary<string, List<Action<System.Text.Json.JsonElement>>> _messageHandlers = new(StringComparer.Ordinal);
     private long _controlMsgs, _inputMoveMsgs, _inputHighMsgs, _fileMsgs, _staleEpochDrops, _staleChannelCloses;
 
