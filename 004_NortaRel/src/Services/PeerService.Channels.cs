@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 using SIPSorcery.Net;
 
@@ -27,7 +26,6 @@ internal sealed partial class PeerService
             if (label == ControlDataChannelLabel)
             {
                 Volatile.Write(ref _channelOpened, 1);
-                _dcEverOpened = true;
                 Interlocked.CompareExchange(ref _controlChannelOpenedTickMs, Environment.TickCount64, 0);
                 if (Interlocked.CompareExchange(ref _traceFirstControlChannelOpened, 1, 0) == 0)
                     _activeConnectionTrace?.Event("control_channel_opened", $"elapsed_ms={_activeConnectionTrace.ElapsedMilliseconds} awaited={(checkedFromTask ? 1 : 0)}");
@@ -75,7 +73,7 @@ internal sealed partial class PeerService
                 return;
             }
             if (data is null || data.Length == 0) return;
-            DispatchJson(dc, Encoding.UTF8.GetString(data));
+            DispatchJson(dc, data);
         };
     }
 
@@ -83,11 +81,11 @@ internal sealed partial class PeerService
     /// Routes one JSON message to the handlers registered for its "type" (or short "t") field.
     /// Keepalive probes are answered here; their acks stamp the pong time.
     /// </summary>
-    private void DispatchJson(RTCDataChannel source, string json)
+    private void DispatchJson(RTCDataChannel source, byte[] json)
     {
         JsonDocument doc;
         try { doc = JsonDocument.Parse(json); }
-        catch (JsonException) { Log($"DC message is not JSON ({json.Length} chars)"); return; }
+        catch (JsonException) { Log($"DC message is not JSON ({json.Length} bytes)"); return; }
         using (doc)
         {
             var root = doc.RootElement;
@@ -99,9 +97,7 @@ internal sealed partial class PeerService
 
             if (type == "keepalive")
             {
-                try { if (source.readyState == RTCDataChannelState.open) source.send(KeepalivePong); }
-                catch (ObjectDisposedException) { }
-                catch (InvalidOperationException) { }
+                TrySend(source, KeepalivePong);
                 return;
             }
             if (type == "keepalive_ack")
@@ -168,10 +164,7 @@ internal sealed partial class PeerService
     public bool SendInputJson(object message)
     {
         var json = JsonSerializer.Serialize(message);
-        if (TrySend(_inputHighChannel, json)) return true;
-        if (_inputHighChannel is not null && _inputHighChannel.readyState != RTCDataChannelState.connecting)
-            _inputSendHitClosedChannel = true;
-        return TrySend(_channel, json);
+        return TrySend(_inputHighChannel, json) || TrySend(_channel, json);
     }
 
     /// <summary>Mouse moves: unordered input-move channel when open, else control.</summary>

@@ -72,12 +72,10 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     private ConnectionAttemptTrace? _activeConnectionTrace;
     private PeerInfo? _lastRemote;
     private TaskCompletionSource<string>? _iceTerminalTcs;
-    private bool _dcEverOpened;
     private bool _fileDcEverOpened;
     private int _channelOpened;
     private int _dataChannelRestartAttempts;
     private int _dataChannelRestartQueued;
-    private bool _inputSendHitClosedChannel;
     private readonly ConcurrentDictionary<string, List<Action<System.Text.Json.JsonElement>>> _messageHandlers = new(StringComparer.Ordinal);
     private long _controlMsgs, _inputMoveMsgs, _inputHighMsgs, _fileMsgs, _staleEpochDrops, _staleChannelCloses;
 
@@ -410,14 +408,6 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     {
         if (rttMs < 0 || double.IsNaN(rttMs)) return;
         Interlocked.Exchange(ref _controlRttBits, BitConverter.DoubleToInt64Bits(rttMs));
-        // The minimum only goes down; -1 means none recorded yet.
-        while (true)
-        {
-            var bits = Interlocked.Read(ref _minimumControlRttBits);
-            var min = BitConverter.Int64BitsToDouble(bits);
-            if (min >= 0 && min <= rttMs) break;
-            if (Interlocked.CompareExchange(ref _minimumControlRttBits, BitConverter.DoubleToInt64Bits(rttMs), bits) == bits) break;
-        }
     }
 
     private void UpdateMediaRtt(double rttMs)
