@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using System.Net;
 using System.Net.Sockets;
 using SIPSorcery.Net;
