@@ -8,8 +8,7 @@ using SIPSorcery.Net;
 namespace NortaRel.Services;
 
 /// <summary>
-/// A peer's endpoints as the directory lists them (public and local address, NAT verdict) and its
-/// app version.
+/// A peer's endpoints as the directory lists them (public and local address, NAT verdict).
 /// </summary>
 internal sealed record PeerInfo(string PublicIp, int PublicPort, string LocalIp, int LocalPort)
 {
@@ -18,9 +17,6 @@ internal sealed record PeerInfo(string PublicIp, int PublicPort, string LocalIp,
     public string NatType { get; init; } = "";
     public string NatMapping { get; init; } = "";
     public string NatFiltering { get; init; } = "";
-    public int NatMappedPortPrimary { get; init; }
-    public int NatMappedPortAlternate { get; init; }
-    public string RemoteAppVersion { get; init; } = "";
 
     /// <summary>"ip:port" of the public endpoint, or null when the directory has no public IP.</summary>
     public string? PublicEndpoint => string.IsNullOrWhiteSpace(PublicIp) || PublicPort <= 0

@@ -150,9 +150,6 @@ public partial class MainWindow
             NatType = entry.nat_type ?? "",
             NatMapping = entry.nat_mapping ?? "",
             NatFiltering = entry.nat_filtering ?? "",
-            NatMappedPortPrimary = entry.nat_port_a,
-            NatMappedPortAlternate = entry.nat_port_b,
-            RemoteAppVersion = entry.app_version ?? "",
         };
 
     /// <summary>
