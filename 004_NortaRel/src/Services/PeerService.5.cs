@@ -124,7 +124,7 @@ namespace NortaRel.Services
                         () => mode switch
                         {
                             AudioSourceMode.MicOnly => new AudioCaptureService(AudioCaptureService.SourceType.Microphone),
-                            AudioSourceMode.SystemPlusMic => new AudioMixCaptureService(useMicCapture: false),
+                            AudioSourceMode.SystemPlusMic => new AudioMixCaptureService(useMicCapture: true),
                             _ => new AudioCaptureService(AudioCaptureService.SourceType.SystemLoopback)
                         },
                         device =>

@@ -25,8 +25,11 @@ internal sealed class UserPrefs
     /// <summary>Volume of the received audio, 0 to 1.</summary>
     public float AudioVolume { get; set; } = 1.0f;
 
-    /// <summary>Whether this PC, as host, keeps its microphone out of the shared audio.</summary>
-    public bool HostMicMuted { get; set; }
+    /// <summary>
+    /// Whether this PC, as host, keeps its microphone out of the shared audio. Muted until the
+    /// host turns sharing on.
+    /// </summary>
+    public bool HostMicMuted { get; set; } = true;
 
     /// <summary>
     /// A missing, unreadable or malformed file gives the defaults, like a first run.
