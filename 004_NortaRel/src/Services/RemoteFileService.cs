@@ -243,10 +243,12 @@ internal sealed class RemoteFileService : IDisposable
         {
             foreach (var granted in _grantedRoots)
             {
-                // The separator after the root keeps "C:\Data2" from passing as inside "C:\Data".
+                // The separator after the folder keeps "C:\Data2" from passing as inside "C:\Data";
+                // a granted drive root such as "C:\" keeps its own separator.
                 if (full.Length > granted.Length &&
                     full.StartsWith(granted, PathComparison) &&
-                    (full[granted.Length] == Path.DirectorySeparatorChar || full[granted.Length] == Path.AltDirectorySeparatorChar))
+                    (Path.EndsInDirectorySeparator(granted) ||
+                     full[granted.Length] == Path.DirectorySeparatorChar || full[granted.Length] == Path.AltDirectorySeparatorChar))
                 {
                     path = full;
                     return true;

@@ -30,14 +30,15 @@ public sealed class RemoteFileServiceTests : IDisposable
 
     private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement.Clone();
 
-    private void Upload(string path, byte[] content, Guid id, string sha256)
+    private void Upload(string path, byte[] content, Guid id, string sha256, RemoteFileService? service = null)
     {
-        _service.HandleWriteStart(Json(JsonSerializer.Serialize(new { type = "fs_write_start", path, size = content.Length, upload_id = id.ToString("D") })));
+        service ??= _service;
+        service.HandleWriteStart(Json(JsonSerializer.Serialize(new { type = "fs_write_start", path, size = content.Length, upload_id = id.ToString("D") })));
         uint chunk = 0;
         for (int offset = 0; offset < content.Length; offset += 4)
-            _service.OnData(RemoteUploadFrame.BuildChunk(RemoteFileService.UploadChunkType, id, chunk++,
+            service.OnData(RemoteUploadFrame.BuildChunk(RemoteFileService.UploadChunkType, id, chunk++,
                 content.AsSpan(offset, Math.Min(4, content.Length - offset))));
-        _service.HandleWriteDone(Json(JsonSerializer.Serialize(new { type = "fs_write_done", path, upload_id = id.ToString("D"), chunks = chunk, sha256 })));
+        service.HandleWriteDone(Json(JsonSerializer.Serialize(new { type = "fs_write_done", path, upload_id = id.ToString("D"), chunks = chunk, sha256 })));
     }
 
     [Fact]
@@ -82,5 +83,19 @@ public sealed class RemoteFileServiceTests : IDisposable
         Assert.False(File.Exists(Path.Combine(_root.Path, "escape.txt")));
         Assert.False(Directory.Exists(_home + "2"));
         Assert.Empty(Directory.GetFiles(_root.Path));
+    }
+
+    [Fact]
+    public void UploadUnderAGrantedDriveRootIsCommitted()
+    {
+        var content = "into the root"u8.ToArray();
+        var target = Path.Combine(_root.Path, "c.txt");
+        using var peer = new PeerService();
+        using var service = new RemoteFileService(peer, Path.GetPathRoot(_root.Path));
+        service.HandleGetHome(Json("{\"type\":\"fs_get_home\"}"));
+
+        Upload(target, content, Guid.NewGuid(), Convert.ToHexString(SHA256.HashData(content)), service);
+
+        Assert.Equal(content, File.ReadAllBytes(target));
     }
 }
