@@ -69,7 +69,7 @@ public partial class ViewerWindow : Window
         }
         var accepted = pipeline.Accepted;
         var delivered = pipeline.Delivered;
-        _peer.TryGetReceivedFrameGapDetails(rtpTimestamp, out var rtpGapCount, out var rtpLargestGap);
+        _peer.TryGetReceivedFrameGapDetails(rtpTimestamp, out var acceptedFirstMissing, out var deliveredFirstMissing);
         _ = _peer.SendJsonAsync(new
         {
             type = "video_diag_request",
@@ -81,12 +81,12 @@ public partial class ViewerWindow : Window
             accepted_seq_first = accepted.FirstSequence,
             accepted_seq_last = accepted.LastSequence,
             accepted_markers = accepted.MarkerCount,
-            rtp_gap_count = rtpGapCount,
+            accepted_first_missing = acceptedFirstMissing,
             delivered_packets = delivered.PacketCount,
             delivered_seq_first = delivered.FirstSequence,
             delivered_seq_last = delivered.LastSequence,
             delivered_markers = delivered.MarkerCount,
-            largest_rtp_gap = rtpLargestGap,
+            delivered_first_missing = deliveredFirstMissing,
             security_rejects = pipeline.SecurityRejectCount,
             security_error = pipeline.SecurityLastError,
             reorder_dropped = pipeline.ReorderDroppedPackets,
