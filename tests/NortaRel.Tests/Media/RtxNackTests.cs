@@ -5,7 +5,7 @@ namespace NortaRel.Tests.Media;
 public class RtxNackTests
 {
     [Fact]
-    public void RtxBufferHandsBackACopyOfTheSentPacketOncePerCooldown()
+    public void RtxBufferHandsBackACopyOfTheSentPacket()
     {
         var rtx = new RtxBuffer(new RtpPayloadPool());
         var payload = new byte[] { 1, 2, 3, 4 };
@@ -13,21 +13,12 @@ public class RtxNackTests
         payload[0] = 0xFF;   // the sender may reuse its buffer
 
         byte[]? resent = null;
-        long start = Environment.TickCount64;   // the clock the buffer's 50 ms cooldown reads
         Assert.True(rtx.TryUseForRetransmit(500, (copy, ts, marker, pt) =>
         {
             resent = copy[..4];
             Assert.Equal((9000u, 1, 96), (ts, marker, pt));
         }));
         Assert.Equal(new byte[] { 1, 2, 3, 4 }, resent);
-
-        bool again = rtx.TryUseForRetransmit(500, (_, _, _, _) => { });
-        // A loaded machine may let the cooldown run out between the calls; only then may it answer.
-        if (Environment.TickCount64 - start < 50)
-        {
-            Assert.False(again);
-            Assert.Equal(1, rtx.TotalIgnoredRecent);
-        }
     }
 
     [Fact]

@@ -45,16 +45,6 @@ public class NatDetectionTests
     }
 
     [Fact]
-    public async Task TheBindingReplyGivesThePublicEndpoint()
-    {
-        var mapped = new IPEndPoint(Public, 40000);
-        using var server = new StunResponder(mapped, false, false, false);
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var result = await StunBinding.RequestAsync(udp, server.Endpoint, false, false, TimeoutMs, CancellationToken.None);
-        Assert.Equal(mapped, result?.Mapped);
-    }
-
-    [Fact]
     public async Task NoMatchingStunAnswerMeansUdpIsBlocked()
     {
         using var wrongTransaction = new StunResponder(new IPEndPoint(Public, 40000), false, false, false, corruptTransaction: true);

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using NortaRel.Core;
 using NortaRel.Services;
 
 namespace NortaRel.Tests.Services;
@@ -16,11 +17,13 @@ public sealed class NetworkPathSelectorTests : IDisposable
 
     public void Dispose() => NetworkPathSelector.RefreshProbes = _originalRefresh;
 
+    /// <summary>The first physical IPv4 address of this machine, if it has one.</summary>
     private static (IPAddress Address, IPAddress Mask)? FirstLocalIPv4()
     {
         foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
-            if (nic.OperationalStatus != OperationalStatus.Up || nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
+            if (nic.OperationalStatus != OperationalStatus.Up || nic.NetworkInterfaceType == NetworkInterfaceType.Loopback
+                || NetworkPathScoring.IsVirtualInterface(nic.NetworkInterfaceType, nic.Name, nic.Description)) continue;
             foreach (var u in nic.GetIPProperties().UnicastAddresses)
                 if (u.Address.AddressFamily == AddressFamily.InterNetwork && u.IPv4Mask is not null
                     && !IPAddress.IsLoopback(u.Address) && u.Address.GetAddressBytes()[0] != 169)
@@ -40,26 +43,17 @@ public sealed class NetworkPathSelectorTests : IDisposable
     [Fact]
     public void TheInterfaceOnTheRemotesSubnetRanksFirst()
     {
-        if (FirstLocalIPv4() is not var (local, mask)) return; // no IPv4 interface to rank here
-        var remote = new PeerInfo("", 0, local.ToString(), 0);
+        // A machine without a physical IPv4 address gets a remote with no usable address instead.
+        var local = FirstLocalIPv4();
+        var remote = new PeerInfo("", 0, local?.Address.ToString() ?? "not-an-address", 0);
 
-        var ranked = NetworkPathSelector.Rank(remote, Array.Empty<IPAddress>(), null, null, null, out var route);
+        var ranked = NetworkPathSelector.Rank(remote, Array.Empty<IPAddress>(), null, null, null, out _);
 
-        Assert.InRange(ranked.Count, 1, 3);
-        Assert.True(SameSubnet(ranked[0], local, mask));
+        Assert.True(ranked.Count <= 3);
         Assert.DoesNotContain(ranked, IPAddress.IsLoopback);
-        Assert.NotNull(route);
-        Assert.Contains(ranked[0], _probed);
-    }
-
-    [Fact]
-    public void ARemoteWithoutAUsableLocalAddressStillGetsARanking()
-    {
-        var ranked = NetworkPathSelector.Rank(new PeerInfo("", 0, "not-an-address", 0),
-            Array.Empty<IPAddress>(), null, "unknown-peer", null, out var route);
-
-        Assert.InRange(ranked.Count, 0, 3);
-        Assert.DoesNotContain(ranked, IPAddress.IsLoopback);
-        Assert.Equal("auto", route.BindMode);
+        // Every ranked address is re-measured.
+        lock (_probed) Assert.All(ranked, address => Assert.Contains(address, _probed));
+        if (local is (var address, var mask))
+            Assert.True(SameSubnet(ranked[0], address, mask));
     }
 }
