@@ -6,15 +6,7 @@ namespace SIPSorcery.Media;
 /// <summary>Stand-in for SIPSorcery's audio encoder.</summary>
 public class AudioEncoder
 {
-    /// <summary>Whether the linear PCM formats are offered.</summary>
-    public bool IncludeLinearFormats { get; }
-
-    /// <summary>Whether Opus is offered.</summary>
-    public bool IncludeOpus { get; }
-
     public AudioEncoder(bool includeLinearFormats = false, bool includeOpus = false)
     {
-        IncludeLinearFormats = includeLinearFormats;
-        IncludeOpus = includeOpus;
     }
 }

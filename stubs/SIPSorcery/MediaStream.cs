@@ -41,7 +41,7 @@ public class VideoStream : MediaStream
     public IVideoRtxBridge? VideoRtx { get; set; }
 
     /// <summary>How long the reorder buffer waits for a missing packet; null while there is no buffer.</summary>
-    public TimeSpan? ReorderBufferTimeout { get; private set; }
+    internal TimeSpan? ReorderBufferTimeout { get; private set; }
 
     internal VideoStream(RTPChannel rtpChannel) : base(rtpChannel)
     {

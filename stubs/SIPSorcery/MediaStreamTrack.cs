@@ -16,17 +16,15 @@ public enum MediaStreamStatusEnum
 /// <summary>A local or remote media track: its kind, payload formats, direction and SSRC.</summary>
 public class MediaStreamTrack
 {
-    public SDPMediaTypesEnum Kind { get; }
-
-    public bool IsRemote { get; }
+    internal SDPMediaTypesEnum Kind { get; }
 
     /// <summary>The payload formats offered, in order of preference.</summary>
-    public List<SDPAudioVideoMediaFormat> Capabilities { get; }
+    internal List<SDPAudioVideoMediaFormat> Capabilities { get; }
 
-    public MediaStreamStatusEnum StreamStatus { get; set; }
+    internal MediaStreamStatusEnum StreamStatus { get; }
 
     /// <summary>Header extensions by local id.</summary>
-    public Dictionary<int, RTPHeaderExtension> HeaderExtensions { get; }
+    internal Dictionary<int, RTPHeaderExtension> HeaderExtensions { get; }
 
     /// <summary>The synchronisation source of the track's RTP stream, drawn at random (RFC 3550 §8).</summary>
     public uint Ssrc { get; set; }
@@ -42,7 +40,6 @@ public class MediaStreamTrack
         Dictionary<int, RTPHeaderExtension>? headerExtensions = null)
     {
         Kind = kind;
-        IsRemote = isRemote;
         Capabilities = capabilities;
         StreamStatus = streamStatus;
         HeaderExtensions = headerExtensions ?? new Dictionary<int, RTPHeaderExtension>();

@@ -33,13 +33,10 @@ public class RTCPeerConnection : IDisposable
 
     public RTCPeerConnection(RTCConfiguration? configuration = null)
     {
-        Configuration = configuration;
         NewIceCredentials();
         _rtpIceChannel.OnIceGatheringStateChange += state => onicegatheringstatechange?.Invoke(state);
         _rtpIceChannel.OnIceConnectionStateChange += state => oniceconnectionstatechange?.Invoke(state);
     }
-
-    public RTCConfiguration? Configuration { get; }
 
     public RTCSignalingState signalingState { get; private set; } = RTCSignalingState.stable;
 
