@@ -6,9 +6,9 @@ using NortaRel.Media.Video;
 namespace NortaRel.Services;
 
 /// <summary>
-/// The members the other pieces call and none defined: frame acquisition and admission, the
-/// post-IDR hold, the screen-configuration and input-to-render correlations, the remote input
-/// handler, the feedback and media-progress watchdogs and the disconnect handler.
+/// Frame acquisition and admission, the post-IDR hold, the screen-configuration and
+/// input-to-render correlations, the remote input handler, the feedback and media-progress
+/// watchdogs and the disconnect handler.
 /// </summary>
 internal sealed partial class HostSession : IDisposable
 {

@@ -21,8 +21,7 @@ internal static class StartupOptions
     public static bool ShouldStartMinimized()
     {
         bool fromArgs = Environment.GetCommandLineArgs().Skip(1).Any(a =>
-            a.Equals("--minimized", StringComparison.OrdinalIgnoreCase)
-            || a.Equals("/minimized", StringComparison.OrdinalIgnoreCase));
+            a.Equals("--minimized", StringComparison.OrdinalIgnoreCase));
         bool marked = false;
         try
         {

@@ -75,7 +75,8 @@ public partial class MainWindow
             StatusText.Text = Strings.Get("CannotConnectSelf");
             return;
         }
-        // Without a valid licence this PC only hosts; the viewer's reconnect makes the same check.
+        // Without a valid licence this PC only hosts; the viewer's reconnect stops when the server
+        // refuses the licence.
         if (_license.IsConnectionBlocked)
         {
             StatusText.Text = Strings.Get("ExpiredConnectBlocked");
