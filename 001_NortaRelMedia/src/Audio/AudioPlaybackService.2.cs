@@ -136,6 +136,10 @@ internal sealed class AudioPlaybackService : IDisposable
             };
 
             // WaveOutEvent: callback-driven Windows waveOut with backpressure.
+            try { _waveOut?.Dispose(); }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
+            catch (Win32Exception) { }
             _waveOut = new WaveOutEvent
             {
                 // IMPORTANT: keep the WaveOut/device latency smaller than the BufferedWaveProvider.
