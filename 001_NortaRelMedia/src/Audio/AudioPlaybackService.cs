@@ -168,6 +168,10 @@ internal sealed class AudioPlaybackService : IDisposable
                 DiscardOnBufferOverflow = true, // descarta em overflow ao inves de travar producer
             };
 
+            try { _waveOut?.Dispose(); }
+            catch (ObjectDisposedException) { }
+            catch (InvalidOperationException) { }
+            catch (System.ComponentModel.Win32Exception) { }
             _waveOut = new WaveOutEvent
             {
                 DesiredLatency = INITIAL_BUFFER_MS,
@@ -179,11 +183,11 @@ internal sealed class AudioPlaybackService : IDisposable
                 GetRecoveryTargetBytes,
                 OnPlaybackRecovered);
 
-            _waveOut.PlaybackStopped += (_, _) =>
+            _waveOut.PlaybackStopped += (sender, _) =>
             {
-                // A device stop clears _started, so later packets are dropped until Start runs
-                // again.
-                _started = false;
+                // A stop of the current device clears _started, so later packets are dropped
+                // until Start runs again.
+                if (ReferenceEquals(sender, _waveOut)) _started = false;
             };
 
             // Init only; Play waits in TryStartPlaybackWhenBuffered until the prebuffer is
