@@ -296,7 +296,7 @@ internal sealed partial class RtpPacer : IDisposable
             // bounded wake still handles stalls/alternating priority-normal packets.
             var remainingQueue = QueueCount;
             if (remainingQueue > 0)
-                ScheduleDrain(remainingQueue >= HIGH_QUEUE_FAST_DRAIN ? 0 : DRAIN_INTERVAL_MS);
+                ScheduleDrain(DRAIN_INTERVAL_MS);
             else if (Volatile.Read(in _requestedDelayMs) == int.MaxValue)
                 Interlocked.Exchange(ref _drainScheduled, 0);
         }
