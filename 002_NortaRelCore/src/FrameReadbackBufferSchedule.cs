@@ -37,12 +37,12 @@ public sealed class FrameReadbackBufferSchedule
             return readyFirst;
         }
 
-        // In steady state the indices swap. The returned value is the previous ready index, not
-        // the new one.
+        // In steady state the indices swap. The returned value is the new ready index, as on the
+        // first copy.
         int previousReady = ReadyIndex;
         ReadyIndex = WriteIndex;
         WriteIndex = previousReady;
-        return previousReady;
+        return ReadyIndex;
     }
 
     public void Reset()
