@@ -190,10 +190,11 @@ namespace NortaRel.Network.Nat
                     try
                     {
                         var resultTask = udp.ReceiveAsync();
-                        // The 500 ms per-receive wait ends the loop at the first quiet gap, so
-                        // discovery can finish before the 2000 ms deadline; the deadline only
-                        // bounds a stream of replies that each arrive within 500 ms.
-                        if (await Task.WhenAny(resultTask, Task.Delay(500)) != resultTask)
+                        // Each receive waits only for the time left before the 2000 ms deadline,
+                        // so a reply delayed within the MX window is still read.
+                        var remaining = deadline - DateTime.UtcNow;
+                        if (remaining <= TimeSpan.Zero ||
+                            await Task.WhenAny(resultTask, Task.Delay(remaining)) != resultTask)
                             break;
 
                         var result = await resultTask;
