@@ -482,6 +482,7 @@ namespace NortaRel.Services
             bool MatchInt(string property, int expected)
             {
                 return descriptor.TryGetProperty(property, out var value)
+                    && value.ValueKind == JsonValueKind.Number
                     && value.TryGetInt32(out var parsed) && parsed == expected;
             }
             bool MatchBool(string property, bool expected)
