@@ -302,8 +302,11 @@ namespace NortaRel.Views
                                     uploadIdEl.ValueKind == JsonValueKind.String
                     ? uploadIdEl.GetString()
                     : null;
-                // The first fs_write_ready received wins, whatever id it carries. A mismatched id
-                // still counts as accepted.
+                // A reply carrying a different id belongs to an earlier file and is ignored. A
+                // reply without an id comes from a legacy host and is accepted.
+                if (readyUploadId != null &&
+                    !string.Equals(readyUploadId, uploadId.ToString("D"), StringComparison.OrdinalIgnoreCase))
+                    return;
                 tcs.TrySetResult(readyUploadId);
             });
             // source: "drop" = arquivo escolhido no viewer.
