@@ -816,7 +816,10 @@ namespace NortaRel.Views
                     () => _peer.IsEstablished && Volatile.Read(ref _disconnectHandled) == 0);
 
                 if (!_peer.IsEstablished || Volatile.Read(ref _disconnectHandled) != 0)
+                {
+                    Interlocked.Exchange(ref _netProbationRunning, 0);
                     return;
+                }
 
                 // Keep one continuous bounded probation until the application-level
                 // health signals prove the new route. Restarting this loop after every
@@ -864,7 +867,7 @@ namespace NortaRel.Views
                         || string.Equals(iceState, "completed", StringComparison.OrdinalIgnoreCase);
 
                     if (!DescribedTransportPolicy.ShouldEscalateNetworkProbation(protocolSettled, controlAlive))
-                        break; // transporte se auto-curou — stream segue
+                        return; // transporte se auto-curou — stream segue
 
                     var alternateProfile = DescribedTransportFallbackCoordinator.BuildAlternateProfile(
                         _peer.DescribedTransportProfileJson,
