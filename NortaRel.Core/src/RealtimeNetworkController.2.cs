@@ -1506,7 +1506,7 @@ public sealed class RealtimeNetworkController
         // The window is rounded down to whole 1200-byte MSS, then clamped to at least 240,000
         // bytes. At low rates the floor dominates.
         adjusted = Math.Max(MediaMssBytes, (adjusted / MediaMssBytes) * MediaMssBytes);
-        return Math.Clamp(adjusted, 240_000L, 2_000_000L);
+        return Math.Clamp(adjusted, MinimumP2pCongestionWindowBytes, 2_000_000L);
     }
 
     private static int ClampNetwork(int bitrateBps)

@@ -1338,7 +1338,7 @@ public sealed class RealtimeNetworkController
         {
             return 0.72 - (fillRatio - 1.0) / 0.5 * 0.30;
         }
-        return 0.35;
+        return MinimumPushbackFactor;
     }
 
     private static double QueuePushbackFactor(double queueDelayMs, double pacerQueueMs)
