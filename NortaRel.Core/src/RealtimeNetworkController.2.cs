@@ -990,13 +990,13 @@ public sealed class RealtimeNetworkController
         // The probe step is 35% of the rate, at least 750 kbps, or 130% of confirmed output if
         // that is larger. The step is capped at scene demand divided by 0.9, but never drops below
         // the current rate.
-        var quarterProbeStepBps = Math.Max(
+        var probeStepBps = Math.Max(
             StarvedMotionMinimumStepBps,
             (int)Math.Ceiling(_networkBitrateBps * StarvedMotionStepFraction));
         var outputFloorBps = confirmedBps > 0
             ? (int)Math.Ceiling(confirmedBps * 1.3)
-            : _networkBitrateBps + quarterProbeStepBps;
-        var probeTargetBps = Math.Max(_networkBitrateBps + quarterProbeStepBps, outputFloorBps);
+            : _networkBitrateBps + probeStepBps;
+        var probeTargetBps = Math.Max(_networkBitrateBps + probeStepBps, outputFloorBps);
         if (sceneDemandBps > 0)
         {
             const double sceneHeadroom = 0.9;
