@@ -1021,8 +1021,8 @@ public sealed class RealtimeNetworkController
         // The rate is doubled, with at least a 2 Mbps step; ClampNetwork then caps it at 12 Mbps.
         // The window is widened to the new bandwidth-delay product so the probe is not
         // window-limited.
-        var oneMbpsProbeBps = Math.Max(2_000_000, _networkBitrateBps);
-        _networkBitrateBps = ClampNetwork(_networkBitrateBps + oneMbpsProbeBps);
+        var probeStepBps = Math.Max(2_000_000, _networkBitrateBps);
+        _networkBitrateBps = ClampNetwork(_networkBitrateBps + probeStepBps);
         _alrDetector.SetEstimatedBitrate(_networkBitrateBps);
         _pushbackFactor = Math.Max(_pushbackFactor, 0.85);
         _encoderHeadroom = Math.Max(_encoderHeadroom, 0.76);
