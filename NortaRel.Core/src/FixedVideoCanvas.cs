@@ -1,7 +1,7 @@
 namespace NortaRel.Core;
 
 /// <summary>
-/// Milestone 15E-1: a fixed native video canvas.
+/// A fixed native video canvas.
 ///
 /// The canvas equals the native source size, so the complete source-pixel field is
 /// shown. Nothing crops, zooms, or resizes the source.
