@@ -19,11 +19,11 @@ public static class FixedVideoCanvas
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(sourceHeight);
         // The 8192 cap per side keeps width times height far from int overflow, though the area
         // check below is still done in long.
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(sourceWidth, 8192);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(sourceHeight, 8192);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(sourceWidth, NonNegotiableNortaRelContract.MaximumNativeWidth);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(sourceHeight, NonNegotiableNortaRelContract.MaximumNativeHeight);
 
         // RGBA receive + encoder margins remain bounded on a constrained client.
-        if ((long)sourceWidth * sourceHeight > 40_000_000L)
+        if ((long)sourceWidth * sourceHeight > NonNegotiableNortaRelContract.MaximumNativePixels)
             throw new ArgumentOutOfRangeException(
                 nameof(sourceWidth),
                 "Resolucao nativa excede o limite seguro do encoder");
