@@ -24,7 +24,7 @@ public static class P2pNetcheckRacePolicy
         // With no TCP evidence the hedge is held to 350..600 ms, and a negative value means unset
         // and gives 600; TCP evidence zeroes it. For example, 200 becomes 350 and 900 becomes 600.
         var hedgeMs = existingPreferTcp ? 0 :
-            existingHedgeDelayMs < 0 ? 600 : Math.Clamp(existingHedgeDelayMs, 350, 600);
+            existingHedgeDelayMs < 0 ? AdaptiveTransportHedgePolicy.DefaultDelayMs : Math.Clamp(existingHedgeDelayMs, AdaptiveTransportHedgePolicy.AggressiveDelayMs, AdaptiveTransportHedgePolicy.DefaultDelayMs);
         var family = NormalizeFamily(existingPreferredFamily);
         var preferTcp = existingPreferTcp;
         var reason = existingPreferTcp ? "existing_tcp_evidence" : "normal";
@@ -55,7 +55,7 @@ public static class P2pNetcheckRacePolicy
             // switches to TCP by itself.
             if (hardMapping || restrictedFiltering)
             {
-                hedgeMs = Math.Min(hedgeMs, 350);
+                hedgeMs = Math.Min(hedgeMs, AdaptiveTransportHedgePolicy.AggressiveDelayMs);
                 reason = hardMapping && restrictedFiltering ? "hard_mapping_and_filtering" :
                     hardMapping ? "port_dependent_mapping" : "restricted_filtering";
             }
