@@ -115,13 +115,13 @@ public static class VideoQueueControllerPolicy
             ? KeyframeStartQueueDelayMs
             : SoftQueueDelayMs;
         var urgentMinAgeMs = keyframe
-            ? 800.0
-            : 70.0;
+            ? ReadyEncodedFrameDrainPolicy.KeyframeUrgentAgeMs
+            : ReadyEncodedFrameDrainPolicy.NormalUrgentAgeMs;
         var staleMs = keyframe
-            ? 1050.0
-            : 110.0;
+            ? ReadyEncodedFrameDrainPolicy.KeyframeReanchorAgeMs
+            : ReadyEncodedFrameDrainPolicy.NormalReanchorAgeMs;
         var urgentQueueDelayMs = keyframe
-            ? 250.0
+            ? ReadyEncodedFrameDrainPolicy.KeyframeUrgentQueueDelayLimitMs
             : HardQueueDelayMs;
         var expiredMs = keyframe
             ? 1200.0
