@@ -26,7 +26,7 @@ public static class CaptureResetKeyframePolicy
     /// </summary>
     public static bool ShouldSuppressHostStallDuringAccessLost(long lastRestoreTickMs, long nowTickMs)
     {
-        const int quietWindowMs = 8_000;
+        const int quietWindowMs = AccessLostReinitCooldownMs;
         // Suppression lasts 8 s after a restore; a zero timestamp means no restore has happened
         // and nothing is suppressed.
         return lastRestoreTickMs > 0 && nowTickMs - lastRestoreTickMs < quietWindowMs;
