@@ -1178,14 +1178,14 @@ public sealed class RealtimeNetworkController
             _congestionWindowBytes = adaptiveWindowBytes;
         }
         else if (clean && !pressure &&
-                 _congestionWindowBytes - totalWindowFillBytes >= 1200L * 3)
+                 _congestionWindowBytes - totalWindowFillBytes >= MediaMssBytes * 3L)
         {
             // While congestion is clean and window headroom remains, grow the window by a
             // small MSS-aligned step toward the adaptive target.
-            var increaseStep = Math.Max(1200L * 2, _congestionWindowBytes / 20);
+            var increaseStep = Math.Max(MediaMssBytes * 2L, _congestionWindowBytes / 20);
             var maxIncrease = Math.Min(adaptiveWindowBytes - _congestionWindowBytes, increaseStep);
-            maxIncrease = (maxIncrease / 1200L) * 1200L;
-            if (maxIncrease >= 1200)
+            maxIncrease = (maxIncrease / MediaMssBytes) * MediaMssBytes;
+            if (maxIncrease >= MediaMssBytes)
             {
                 _congestionWindowBytes += maxIncrease;
             }
