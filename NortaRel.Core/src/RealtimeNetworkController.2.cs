@@ -446,7 +446,7 @@ public sealed class RealtimeNetworkController
 
         // The first eight seconds of startup tolerate the lagging CC estimate.
         var isWithinStartupGrace = _state == RealtimeNetworkState.Startup &&
-            (nowMs - _stateSinceMs) <= 8000;
+            (nowMs - _stateSinceMs) <= StartupBurstGuardMs;
         var confirmedRatio = confirmedBitrateBps / Math.Max(1.0, _networkBitrateBps);
         var isWithinLongStartupGrace = _state == RealtimeNetworkState.Startup &&
             (nowMs - _stateSinceMs) <= AggressiveStartupRampWindowMs;
