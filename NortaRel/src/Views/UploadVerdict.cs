@@ -15,10 +15,10 @@ namespace NortaRel.Views
         /// <summary>
         /// Sends the done message and waits for the host's result. A result is matched by upload
         /// id when there is one, else by path. <c>confirmed</c> is the host's <c>complete</c>;
-        /// <c>actual</c> the size it expected and <c>bytesWritten</c> what it wrote. With no
+        /// <c>expected</c> the size it expected and <c>bytesWritten</c> what it wrote. With no
         /// result in time, or when the done message cannot be sent, both sizes are -1.
         /// </summary>
-        public static async Task<(bool confirmed, long actual, long bytesWritten)> SendDoneAndAwaitAsync(
+        public static async Task<(bool confirmed, long expected, long bytesWritten)> SendDoneAndAwaitAsync(
             PeerService peer,
             string remotePath,
             int timeoutMs,

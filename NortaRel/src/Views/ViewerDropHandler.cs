@@ -221,13 +221,13 @@ namespace NortaRel.Views
                         confirmed++;
                         continue;
                     }
-                    // A non-negative actual means the host reported a size, so the bytes written
+                    // A non-negative expected means the host reported a size, so the bytes written
                     // are shown against it. Otherwise the file is reported as timed out.
-                    if (verdict.actual >= 0)
+                    if (verdict.expected >= 0)
                         _setStatus(string.Format(
                             Strings.FtUploadIncomplete,
                             relativeName,
-                            $"{ByteSizeFormatter.Format(Math.Max(0, verdict.bytesWritten))} / {ByteSizeFormatter.Format(verdict.actual)}"));
+                            $"{ByteSizeFormatter.Format(Math.Max(0, verdict.bytesWritten))} / {ByteSizeFormatter.Format(verdict.expected)}"));
                     else
                         _setStatus(string.Format(Strings.FtTimeoutItem, relativeName));
                 }
