@@ -116,10 +116,10 @@ public partial class MainWindow
                 string ackReason = update.InstallPostponed
                     ? "became_busy_during_download"
                     : update.LastFailureReason;
-                string fSstatus = UpdateFailurePolicy.AckStatus(ackReason);
-                string fSdetail = UpdateFailurePolicy.AckDetail(ackReason);
-                Log($"Remote update id={command.command_id} nao instalou: status={fSstatus} motivo={fSdetail}");
-                await AckRemoteUpdateCommandAsync(command.command_id, fSstatus, fSdetail)
+                string failureStatus = UpdateFailurePolicy.AckStatus(ackReason);
+                string failureDetail = UpdateFailurePolicy.AckDetail(ackReason);
+                Log($"Remote update id={command.command_id} nao instalou: status={failureStatus} motivo={failureDetail}");
+                await AckRemoteUpdateCommandAsync(command.command_id, failureStatus, failureDetail)
                     .ConfigureAwait(false);
             }
         }
