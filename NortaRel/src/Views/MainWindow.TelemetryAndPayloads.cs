@@ -48,7 +48,7 @@ public partial class MainWindow : Window
     });
     // v2.39.198: intervalo entre checagens silenciosas do software instalado.
     private static readonly TimeSpan SilentUpdateInterval = TimeSpan.FromHours(1);
-    private static (int Symmetric, int Reset) _behaviorSymmetricObservation = (0, 0);
+    private static (int Primary, int Alternate) _behaviorSymmetricObservation = (0, 0);
 
     private sealed record IncomingConnectContext(
         string SdpOffer,
