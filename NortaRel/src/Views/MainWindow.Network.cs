@@ -507,7 +507,7 @@ public partial class MainWindow
                 local_ip = _myInfo.LocalIp,
                 local_port = _myInfo.LocalPort,
                 machine = Environment.MachineName,
-                version = "2.40.159",
+                version = BuildInfo.Version,
                 process_instance_id = s_processInstanceId,
                 has_send_recv = _peer?.IncomingTransportReady ?? false,
                 media_bind_mode = EffectiveLocalNatType == "Symmetric" ? "tcp_direct" : "udp_stun",
