@@ -381,7 +381,7 @@ public partial class MainWindow : Window
         {
             // -1 means there is no peer. Like any age of 90 s or more, it counts as idle.
             long inboundAge = _peer?.InboundDataAgeMs ?? -1;
-            if (!HasActiveHostSession || (inboundAge >= 0 && inboundAge < 90_000))
+            if (!HasActiveHostSession || (inboundAge >= 0 && inboundAge < HostSessionReaperPolicy.PeerIdleTimeoutMs))
             { _hostSessionPeerIdleSinceTicks = 0; return; }
             // The first idle tick only stamps the start time. The policy is consulted from the
             // next tick on, so disposal comes at least one 10 s interval after idling begins.
