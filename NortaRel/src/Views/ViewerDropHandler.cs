@@ -185,7 +185,7 @@ namespace NortaRel.Views
                         if (modernUpload)
                         {
                             frame = RemoteUploadFrame.BuildChunk(
-                                0x11,
+                                RemoteFileService.UploadChunkType,
                                 uploadId,
                                 chunkIndex,
                                 chunkBuf.AsSpan(0, read));
@@ -193,7 +193,7 @@ namespace NortaRel.Views
                         else
                         {
                             frame    = new byte[read + 1];
-                            frame[0] = 0x11;
+                            frame[0] = RemoteFileService.UploadChunkType;
                             Buffer.BlockCopy(chunkBuf, 0, frame, 1, read);
                         }
 
