@@ -157,7 +157,7 @@ namespace NortaRel.Views
                 {
                     // Chunks are 80 KB. A 200000-byte file is sent as 81920 + 81920 + 36160 bytes,
                     // which leaves chunkIndex at 3.
-                    var chunkBuf   = new byte[81920];
+                    var chunkBuf   = new byte[FileTransferTuning.ChunkPayloadBytes];
                     var chunkIndex = 0u;
 
                     int read;
@@ -247,7 +247,7 @@ namespace NortaRel.Views
         private static void CollectFiles(string dir, string relative,
             List<(string localPath, string relativeName)> files)
         {
-            foreach (var item in SafeFileTreeCollector.Collect(dir, relative, 64))
+            foreach (var item in SafeFileTreeCollector.Collect(dir, relative, SafeFileTreeCollector.DefaultMaxDepth))
                 files.Add((item.FullPath, item.RelativePath));
         }
 
