@@ -684,10 +684,10 @@ public partial class MainWindow : Window
                 // SafeAsync.
                 SafeRun.SafeAsync(async () =>
                 {
-                    const string directory = "https://directory.example/api/p2p/connection-end";
+                    const string connectionEndUrl = "https://directory.example/api/p2p/connection-end";
                     var payload = SignalingPayloadCore.ConnectionEnd(endUuid, endFrom, endTo, endGeneration);
 
-                    using var resp = await SendP2PAsync(_http, HttpMethod.Post, directory, payload);
+                    using var resp = await SendP2PAsync(_http, HttpMethod.Post, connectionEndUrl, payload);
                 });
             }
 
