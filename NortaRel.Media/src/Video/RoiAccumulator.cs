@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 namespace NortaRel.Media.Video;
 
 /// <summary>
-/// Internal accumulator para transparent ROI fast-forward sub-dirty-rect (§L).
+/// Internal accumulator para transparent ROI fast-forward sub-dirty-rect.
 /// Acumula regions de todos os frames capturados desde o último SendFrame.
 /// </summary>
 internal sealed class RoiAccumulator

@@ -5,7 +5,7 @@ namespace NortaRel.Network.Transport;
 
 /// <summary>
 /// Grava os chunks de um transfer recebido em <path>.part e renomeia para <path> ao concluir.
-/// Sem buffering em memoria do arquivo inteiro (ADR-004).
+/// Sem buffering em memoria do arquivo inteiro.
 /// </summary>
 internal sealed class ReceiveBuffer : IDisposable
 {

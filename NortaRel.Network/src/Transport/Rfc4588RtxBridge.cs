@@ -4,7 +4,7 @@ using SIPSorcery.Net;
 namespace NortaRel.Network.Transport;
 
 /// <summary>
-/// Unwrapper minimo de RTP para RFC 4588 (RTX SSRC-multiplexado). Converte o payload do canal RTX (PT 101) de volta em pacote de midia PT 100 com seq original, antes de entrar no pipeline de midia da sessao — ADR-016 sessao 79.
+/// Unwrapper minimo de RTP para RFC 4588 (RTX SSRC-multiplexado). Converte o payload do canal RTX (PT 101) de volta em pacote de midia PT 100 com seq original, antes de entrar no pipeline de midia da sessao.
 /// </summary>
 public sealed class Rfc4588RtxBridge : IVideoRtxBridge
 {
