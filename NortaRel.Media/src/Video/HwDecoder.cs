@@ -119,10 +119,10 @@ public sealed unsafe partial class HwDecoder : IDisposable
             {
                 // This flag is true only when the encoder profile is not high444. With the current
                 // Profile it is false, so D3D11VA is never tried and the software decoder is used.
-                var isHighChroma =
+                var isNotHigh444 =
                     !string.Equals(H264EncoderProfile.Profile, "high444",
                         StringComparison.OrdinalIgnoreCase);
-                if (!_forceSoftware && isHighChroma &&
+                if (!_forceSoftware && isNotHigh444 &&
                     SafeVideoFeaturePolicy.GpuDecodeEnabled)
                 {
                     int hwCreateResult = ffmpeg.av_hwdevice_ctx_create(
