@@ -382,11 +382,11 @@ namespace NortaRel.Network.Nat
         {
             if (address.AddressFamily != AddressFamily.InterNetwork)
                 return false;
-            const byte TenPrefix = 100;
+            const byte CgnatFirstOctet = 100;
             const byte CgnatMinSecond = 64;
             const byte CgnatMaxSecond = 127;
             byte[] bytes = address.GetAddressBytes();
-            return bytes[0] == TenPrefix && bytes[1] >= CgnatMinSecond && bytes[1] <= CgnatMaxSecond;
+            return bytes[0] == CgnatFirstOctet && bytes[1] >= CgnatMinSecond && bytes[1] <= CgnatMaxSecond;
         }
 
         internal static bool IsPrivateIPv4(IPAddress address)
