@@ -23,10 +23,10 @@ public sealed class HwEncoder : IDisposable
     private bool _extraPacketWarned;
     private long _frameCount;
     private bool _forceKeyframePending;
-    private int _threadCount = 4;
-    private int _networkTargetBps = 2_000_000;
+    private int _threadCount = H264EncoderProfile.DefaultThreadCount;
+    private int _networkTargetBps = H264EncoderProfile.DefaultBitrateBps;
     private int _nominalRateControlBps;
-    private int _nominalFps = 60;
+    private int _nominalFps = H264EncoderProfile.DefaultNominalFps;
     private bool _visualRefreshKeyframePending;
     private bool _visualRefreshBudgetArmed;
     private bool _startupRefinementBudgetArmed;
@@ -92,15 +92,15 @@ public sealed class HwEncoder : IDisposable
         int width,
         int height,
         AVPixelFormat srcPixFmt = AVPixelFormat.AV_PIX_FMT_BGRA,
-        int threadCount = 4,
+        int threadCount = H264EncoderProfile.DefaultThreadCount,
         VideoScalerMode? scalerMode = null,
-        int nominalFps = 60)
+        int nominalFps = H264EncoderProfile.DefaultNominalFps)
     {
         if (_initialized) return true;
 
         // The thread count is clamped to 1–6. With a count of 0 or 12, this yields 1 or 6.
-        _threadCount = Math.Clamp(threadCount, 1, 6);
-        _nominalFps = nominalFps > 0 ? nominalFps : 60;
+        _threadCount = Math.Clamp(threadCount, 1, H264EncoderProfile.MaximumThreadCount);
+        _nominalFps = nominalFps > 0 ? nominalFps : H264EncoderProfile.DefaultNominalFps;
         int nativeWidth = width;
         int nativeHeight = height;
 
@@ -161,8 +161,8 @@ public sealed class HwEncoder : IDisposable
             ctx->framerate    = ffmpeg.av_make_q(_nominalFps, 1);
             // The very large GOP means keyframes come only from the first frame or explicit
             // requests, not on a timer.
-            ctx->gop_size     = 9999;
-            _networkTargetBps = 2_000_000;
+            ctx->gop_size     = H264EncoderProfile.GopSize;
+            _networkTargetBps = H264EncoderProfile.DefaultBitrateBps;
             int rateControlFps = _nominalFps;
             _nominalRateControlBps = H264EncoderProfile.EncoderRateControlBitrateBps(
                 _networkTargetBps, rateControlFps);
@@ -174,8 +174,8 @@ public sealed class HwEncoder : IDisposable
             ctx->rc_buffer_size = _compactTcpIdr
                 ? H264EncoderProfile.TcpCompactVisualRefreshVbvBufferBits(_networkTargetBps)
                 : H264EncoderProfile.VisualRefreshVbvBufferBits(_networkTargetBps);
-            ctx->refs         = 1;
-            ctx->max_b_frames = 0;
+            ctx->refs         = H264EncoderProfile.Refs;
+            ctx->max_b_frames = H264EncoderProfile.MaxBFrames;
             ctx->color_range  = AVColorRange.AVCOL_RANGE_JPEG;
             ctx->color_primaries = AVColorPrimaries.AVCOL_PRI_BT709;
             ctx->color_trc    = AVColorTransferCharacteristic.AVCOL_TRC_BT709;
@@ -654,12 +654,12 @@ public sealed class HwEncoder : IDisposable
             roi[0].bottom = _height;
             roi[0].left = 0;
             roi[0].right = _width;
-            roi[0].qoffset = ffmpeg.av_make_q(1, 5);
+            roi[0].qoffset = ffmpeg.av_make_q(H264EncoderProfile.RoiBackgroundQOffsetNumerator, H264EncoderProfile.RoiBackgroundQOffsetDenominator);
 
             for (int i = 0; i < result.RegionCount; i++)
             {
                 var r = encodedRects[i];
-                int margin = 16;
+                int margin = H264EncoderProfile.RoiQualityPaddingPixels;
 
                 roi[i + 1].self_size = (uint)structSize;
                 roi[i + 1].top = Math.Max(0, r.Y - margin);
