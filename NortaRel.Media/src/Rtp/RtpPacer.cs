@@ -86,7 +86,7 @@ internal sealed partial class RtpPacer : IDisposable
     private bool _normalFrameInFlight;
     private uint _normalFrameTimestamp;
     private int _priorityBurstPackets;
-    private int _normalBurstLimitMs = 5;
+    private int _normalBurstLimitMs = DRAIN_INTERVAL_MS;
     // Startup/recovery keyframe boost: crédito de pacing separado para o IDR.
     private uint _startupBoostTimestamp;
     private long _startupBoostRemainingBytes;
