@@ -191,7 +191,7 @@ internal sealed class AdaptiveJitterController
                 // entradas antigas. Se o P95 ja caiu, forca o decaimento
                 // gradual aqui. Step de 1ms a cada 12s evita micro-flutuacao;
                 // apos a histerese o ritmo e o mesmo de slow-converge original.
-                _currentTargetMs = Math.Max(floorTargetMs, _currentTargetMs - 1);
+                _currentTargetMs = Math.Max(floorTargetMs, _currentTargetMs - SLOW_DECAY_STEP_MS);
                 _lastTargetDecayTicks = nowTicks;
             }
             _lastUpdateTicks = nowTicks;

@@ -64,7 +64,7 @@ internal sealed class AudioPlaybackService : IDisposable
     /// </summary>
     private readonly AudioSilenceSuspensionPolicy _silencePolicy = new(
         peakThreshold: 64,
-        silentFramesBeforeSuspend: 25);
+        silentFramesBeforeSuspend: AudioSilenceSuspensionPolicy.DefaultSilentFramesBeforeSuspend);
     /// <summary>
     /// Written on the packet thread and read on the output callback thread.
     /// </summary>
@@ -458,7 +458,7 @@ internal sealed class AudioPlaybackService : IDisposable
         double bufferedMs = _waveProvider.BufferedDuration.TotalMilliseconds;
         // The start threshold is clamped to [80, 150] ms, so a target that grew to 400 ms still
         // starts playback at 150 ms of buffered audio.
-        int startTargetMs = Math.Clamp(_adaptiveTargetMs, 80, INITIAL_BUFFER_MS);
+        int startTargetMs = Math.Clamp(_adaptiveTargetMs, AdaptiveJitterController.MIN_MS, INITIAL_BUFFER_MS);
         if (bufferedMs < startTargetMs)
             return;
 
