@@ -66,9 +66,9 @@ public sealed class ChatService : IDisposable
     {
         if (Volatile.Read(ref _disposed) != 0) return;
         if (string.IsNullOrWhiteSpace(text)) return;
-        if (!PayloadLimits.FitsUtf8(text, 16384))
+        if (!PayloadLimits.FitsUtf8(text, PayloadLimits.MaxChatUtf8Bytes))
         {
-            Log($"Send DROP: chat exceeds {16384} UTF-8 bytes");
+            Log($"Send DROP: chat exceeds {PayloadLimits.MaxChatUtf8Bytes} UTF-8 bytes");
             return;
         }
         // The size check runs first, so oversized messages never consume a rate slot.
@@ -117,9 +117,9 @@ public sealed class ChatService : IDisposable
             if (textEl.ValueKind != JsonValueKind.String) return;
             var text = textEl.GetString();
             if (string.IsNullOrEmpty(text)) return;
-            if (!PayloadLimits.FitsUtf8(text, 16384))
+            if (!PayloadLimits.FitsUtf8(text, PayloadLimits.MaxChatUtf8Bytes))
             {
-                Log($"Receive DROP: chat exceeds {16384} UTF-8 bytes");
+                Log($"Receive DROP: chat exceeds {PayloadLimits.MaxChatUtf8Bytes} UTF-8 bytes");
                 return;
             }
             // Inbound uses its own window, so a chatty peer cannot use up the local send quota.
@@ -165,7 +165,7 @@ public sealed class ChatService : IDisposable
     /// </summary>
     private bool AllowMessage(Queue<long> timestamps)
     {
-        const int limit = 5;
+        const int limit = PayloadLimits.MaxChatMessagesPerSecond;
         const int windowMs = 1000;
         var now = Environment.TickCount64;
 
@@ -186,7 +186,7 @@ public sealed class ChatService : IDisposable
     /// </summary>
     private void AddBounded(ChatMessage msg)
     {
-        const int maxItems = 500;
+        const int maxItems = PayloadLimits.MaxChatMessages;
         while (Items.Count >= maxItems)
             Items.RemoveAt(0);
         Items.Add(msg);
