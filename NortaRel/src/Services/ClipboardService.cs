@@ -15,7 +15,7 @@ namespace NortaRel.Services;
 internal sealed class ClipboardService : IDisposable
 {
     /// <summary>The host drops a paste above 1 MiB of UTF-8, so a larger one is not sent.</summary>
-    private const int MaxPasteUtf8Bytes = 1048576;
+    private const int MaxPasteUtf8Bytes = PayloadLimits.MaxClipboardUtf8Bytes;
     private const int PipeTimeoutMs = 1000;
 
     private static readonly string _logFile = LogHelper.GetPath("clipboard.log");
