@@ -68,7 +68,7 @@ internal sealed class ConnectionAttemptTrace
         if (_sessionId == "incoming-ready" && name is not ("connection_attempt_end" or "incoming_transport_prepare_failed")) return;
         if (!_connectionPolicy.Admit(name, _elapsed.ElapsedMilliseconds)) return;
         // The sequence advances only for events that pass every filter, starting at 1.
-        ConnectionTelemetryClient.Report(new ConnectionTelemetryEvent(_sessionId, _traceId, _side, _remotePeerId, _epoch, Interlocked.Increment(ref _sequence), name, "2.40.159", _elapsed.ElapsedMilliseconds, DateTimeOffset.UtcNow, ConnectionTelemetryPolicy.SanitizeFields(details)));
+        ConnectionTelemetryClient.Report(new ConnectionTelemetryEvent(_sessionId, _traceId, _side, _remotePeerId, _epoch, Interlocked.Increment(ref _sequence), name, BuildInfo.Version, _elapsed.ElapsedMilliseconds, DateTimeOffset.UtcNow, ConnectionTelemetryPolicy.SanitizeFields(details)));
     }
 
     public void RecordLocalCandidate(RTCIceCandidate? candidate)
