@@ -232,9 +232,9 @@ internal static class PeerEndpointHistory
             });
             // Keeps the 6 newest samples, then re-sorts them oldest first so the list stays
             // chronological. Example: a 7th sample pushes out the oldest.
-            if (entry.SuccessfulRoutes.Count > 6)
+            if (entry.SuccessfulRoutes.Count > MaxSuccessfulRoutes)
                 entry.SuccessfulRoutes = entry.SuccessfulRoutes
-                    .OrderByDescending(x => x.UpdatedUtc).Take(6).OrderBy(x => x.UpdatedUtc).ToList();
+                    .OrderByDescending(x => x.UpdatedUtc).Take(MaxSuccessfulRoutes).OrderBy(x => x.UpdatedUtc).ToList();
             Save();
         }
     }
@@ -419,7 +419,7 @@ internal static class PeerEndpointHistory
                     : (samples[middle - 1] + samples[middle]) / 2;
                 // Age penalty is whole days times 250 ms, capped at 7250 (29 days). Example: a
                 // route last seen 3.9 days ago gets 3 × 250 = 750 ms added to its median.
-                var ageDays = (long)Math.Clamp(Math.Floor(Math.Max(0, (now - newest.UpdatedUtc).TotalDays)) * 250,
+                var ageDays = (long)Math.Clamp(Math.Floor(Math.Max(0, (now - newest.UpdatedUtc).TotalDays)) * RouteAgePenaltyPerDayMs,
                     0, 7250);
                 return new SuccessfulRoute
                 {
