@@ -419,7 +419,7 @@ internal static class PeerEndpointHistory
                     : (samples[middle - 1] + samples[middle]) / 2;
                 // Age penalty is whole days times 250 ms, capped at 7250 (29 days). Example: a
                 // route last seen 3.9 days ago gets 3 × 250 = 750 ms added to its median.
-                var ageDays = (long)Math.Clamp(Math.Floor(Math.Max(0, (now - newest.UpdatedUtc).TotalDays)) * RouteAgePenaltyPerDayMs,
+                var agePenaltyMs = (long)Math.Clamp(Math.Floor(Math.Max(0, (now - newest.UpdatedUtc).TotalDays)) * RouteAgePenaltyPerDayMs,
                     0, 7250);
                 return new SuccessfulRoute
                 {
@@ -428,7 +428,7 @@ internal static class PeerEndpointHistory
                     Type = newest.Type,
                     Protocol = "udp",
                     LocalPort = newest.LocalPort,
-                    ConnectMs = median + ageDays,
+                    ConnectMs = median + agePenaltyMs,
                     UpdatedUtc = newest.UpdatedUtc
                 };
             })
