@@ -220,10 +220,10 @@ internal sealed class PeerTransportPerformanceHistory
                     preferredFamily = preferredFamily == "ipv6" ? "ipv4" : "ipv6";
             }
             // True only when the newest tcp sample with a known outcome failed.
-            var udpResponded = recent.FirstOrDefault(x => x.Protocol == "tcp" && (x.RouteFailed || x.StableMediaMs >= 30_000))?.RouteFailed ?? false;
-            var udpFailed = recent.FirstOrDefault(x => x.Protocol == "udp" && (x.RouteFailed || x.StableMediaMs >= 30_000));
-            var preferUdpOnce = udpResponded && udpFailed != null && !udpFailed.RouteFailed && udpInstabilityScore < 2;
-            var preferTcp = !udpResponded && AdaptiveTransportHedgePolicy.ShouldPreferTcpFromPerformance(
+            var latestTcpFailed = recent.FirstOrDefault(x => x.Protocol == "tcp" && (x.RouteFailed || x.StableMediaMs >= 30_000))?.RouteFailed ?? false;
+            var latestUdpOutcome = recent.FirstOrDefault(x => x.Protocol == "udp" && (x.RouteFailed || x.StableMediaMs >= 30_000));
+            var preferUdpOnce = latestTcpFailed && latestUdpOutcome != null && !latestUdpOutcome.RouteFailed && udpInstabilityScore < 2;
+            var preferTcp = !latestTcpFailed && AdaptiveTransportHedgePolicy.ShouldPreferTcpFromPerformance(
                 recent.Length, udpCount, tcpCount, udpScore, tcpScore, udpMedian, tcpMedian);
             var delay = AdaptiveTransportHedgePolicy.HedgeDelayMs(preferTcp, recent.Length, udpCount, tcpCount, median, preferredProtocol, udpInstabilityScore);
             // This overrides the delay computed by the policy.
@@ -231,7 +231,7 @@ internal sealed class PeerTransportPerformanceHistory
             return new PeerTransportPerformanceProfile(
                 recent.Length, udpCount, tcpCount, preferredProtocol,
                 preferredFamily, preferredIceType, median, udpMedian, tcpMedian,
-                udpScore, tcpScore, preferTcp, delay, udpResponded, preferUdpOnce);
+                udpScore, tcpScore, preferTcp, delay, latestTcpFailed, preferUdpOnce);
         }
     }
 
