@@ -140,10 +140,10 @@ internal static class NetworkPathSelector
                     bool last = remembered != null && remembered.Equals(ip);
                     // The success count is credited only to the remembered address; every other
                     // address scores with zero.
-                    int backbone = last ? successes : 0;
+                    int rememberedSuccesses = last ? successes : 0;
                     int? stun = InterfaceStunProbe.GetCachedRtt(ip);
 
-                    candidates.Add((ip, nic, hasGateway, sameSubnet, routeSel, last, isVirtual, (stun, backbone)));
+                    candidates.Add((ip, nic, hasGateway, sameSubnet, routeSel, last, isVirtual, (stun, rememberedSuccesses)));
                 }
             }
         }
