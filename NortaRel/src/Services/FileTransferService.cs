@@ -241,11 +241,11 @@ internal sealed class FileTransferService : IDisposable
             if (_incoming.Count >= MAX_INCOMING && !_incoming.ContainsKey(id))
                 throw new IOException("limite de transferencias simultaneas atingido");
             var path = SafeDownloadPath(name);
-            var root2 = Path.GetPathRoot(path);
+            var pathRoot = Path.GetPathRoot(path);
             // The space check is skipped when the path has no root or the drive is not ready.
-            if (!string.IsNullOrEmpty(root2))
+            if (!string.IsNullOrEmpty(pathRoot))
             {
-                var drive = new DriveInfo(root2);
+                var drive = new DriveInfo(pathRoot);
                 if (drive.IsReady && drive.AvailableFreeSpace < size + MIN_FREE_RESERVE_BYTES)
                     throw new IOException("espaco em disco insuficiente");
             }
