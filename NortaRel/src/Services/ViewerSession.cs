@@ -285,12 +285,11 @@ internal sealed class ViewerSession : IDisposable
                             var w = Window;
                             // Dispose on the window's own dispatcher so the P2P/panel
                             // teardown never races the UI thread.
-                            var self = this;
                             // break leaves the loop right away, so no busy post follows a server
                             // disconnect request, while Dispose may still be queued on the
                             // dispatcher.
                             if (w is not null && !w.Dispatcher.CheckAccess())
-                                SafeRun.Safe(() => w.Dispatcher.BeginInvoke(self.Dispose));
+                                SafeRun.Safe(() => w.Dispatcher.BeginInvoke(Dispose));
                             else SafeRun.Safe(Dispose);
                             break;
                         }
