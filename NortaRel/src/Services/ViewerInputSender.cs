@@ -1286,7 +1286,6 @@ internal sealed class ViewerInputSender : IDisposable
                      Stopwatch.Frequency) &&
                  Interlocked.CompareExchange(ref _ackRecoveryRequested, 1, 0) == 0)
         {
-            var exhausted = exhaustedSentTicks;
             var epoch = _peer.CurrentSessionEpoch;
             Log("ViewerInputSender: retries esgotados sem ACK; recuperando canal de input");
             // The notification runs off the writer thread and outside _connectionGate. It
@@ -1296,7 +1295,7 @@ internal sealed class ViewerInputSender : IDisposable
             {
                 if (_disposed == 0 &&
                     _connectionActive != 0 &&
-                    Interlocked.Read(ref _lastAckReceivedTicks) < exhausted)
+                    Interlocked.Read(ref _lastAckReceivedTicks) < exhaustedSentTicks)
                     _peer.NotifyPeerDisconnected(
                         "input channel unresponsive (ACK retries exhausted)", epoch);
             });
