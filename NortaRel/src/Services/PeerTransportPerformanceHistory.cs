@@ -162,13 +162,13 @@ internal sealed class PeerTransportPerformanceHistory
                     - (sample.RouteFailed ? 3 : 0));
                 if (sample.Protocol == "udp") udpScore += sampleScore;
                 else if (sample.Protocol == "tcp") tcpScore += sampleScore;
-                var probeScopedRouteKey = sample.Protocol + "|" + sample.Family + "|" + sample.IceType;
-                if (routeScores.TryGetValue(probeScopedRouteKey, out var routeScore))
+                var routeKey = sample.Protocol + "|" + sample.Family + "|" + sample.IceType;
+                if (routeScores.TryGetValue(routeKey, out var routeScore))
                 {
-                    routeScores[probeScopedRouteKey] = (routeScore.Score + sampleScore, routeScore.Sample);
+                    routeScores[routeKey] = (routeScore.Score + sampleScore, routeScore.Sample);
                     continue;
                 }
-                routeScores[probeScopedRouteKey] = (sampleScore, sample);
+                routeScores[routeKey] = (sampleScore, sample);
             }
             var groupedRoutes = recent
                 .GroupBy(x => x.Protocol + "|" + x.Family + "|" + x.IceType, StringComparer.Ordinal)
