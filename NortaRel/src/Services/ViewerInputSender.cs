@@ -1221,7 +1221,7 @@ internal sealed class ViewerInputSender : IDisposable
             // ACK perdido nao significa input perdido. Repete High elegivel a retry
             // (ate 2x) antes de virar falha final. Move nao retenta (coalescencia
             // natural).
-            if (!pending.IsMove && _connectionActive != 0 && pending.Message.AckRetryCount < 2)
+            if (!pending.IsMove && _connectionActive != 0 && pending.Message.AckRetryCount < InputAckTimeoutPolicy.HighMaxRetries)
             {
                 // The comparand makes this sweep the only one that starts a retry for this entry.
                 // If another path changed the entry first, this pass leaves it alone.
