@@ -21,11 +21,11 @@ internal sealed class FileTransferService : IDisposable
     /// Leading byte of every chunk frame; frames that FileChunkFrame.TryParse rejects are dropped
     /// by ProcessData.
     /// </summary>
-    public const byte FileChunkPrefix = 3;
+    public const byte FileChunkPrefix = FileChunkFrame.Prefix;
     /// <summary>
     /// 80 KiB per frame; a 1 MiB file goes out as 13 frames, numbered 0 to 12.
     /// </summary>
-    private const int CHUNK_SIZE = 81920;
+    private const int CHUNK_SIZE = FileTransferTuning.ChunkPayloadBytes;
     /// <summary>
     /// Applies both to local files being sent and to the size a peer declares in file_start.
     /// </summary>
