@@ -60,7 +60,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                 // ICE restart: signal waiters that Connected arrived.
                 Volatile.Read(ref _iceRestartConnectedTcs)?.TrySetResult(true);
 
-                // F16.3: mede latencia DTLS handshake (ICE-Connected -> DTLS-Connected).
+                // Mede latencia DTLS handshake (ICE-Connected -> DTLS-Connected).
                 // O timestamp fica em _iceConnectedAtTicks, setado quando ICE chega em Connected.
                 var t0 = _iceConnectedAtTicks;
                 // Zero means ICE never stamped Connected, so no DTLS latency is logged.
@@ -94,7 +94,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                     return;
                 }
 
-                // IA1.5 sticky-port: record which local IP the nominated path used.
+                // Sticky port: record which local IP the nominated path used.
                 // Next session on the same network will preferr this IP when binding.
                 var activeLocal = GetActiveLocalRouteAddress();
                 trace.RecordNominatedPath(pc, activeLocal);
@@ -143,9 +143,9 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
             }
             else if (state is RTCPeerConnectionState.closed or RTCPeerConnectionState.failed)
             {
-                // F10: Do NOT null _pc here. CreatePeerConnection can return dead peers
+                // Do NOT null _pc here. CreatePeerConnection can return dead peers
                 // (closed/failed immediately). Nulling _pc would break WaitConnectedAsync
-                // and FE-18/19/20 detection. CleanupConnection / DisposeWebRtc manages cleanup.
+                // and dead-peer detection. CleanupConnection / DisposeWebRtc manages cleanup.
                 terminalTcs.TrySetResult($"PC {state}");
 
                 // Startup must not turn an aborted attempt into a session-ending
@@ -153,7 +153,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                 // from SessionController. A PC that already connected stays fatal.
                 if (!_hasBeenConnected && state == RTCPeerConnectionState.failed)
                 {
-                    // F16.3: mede quanto tempo o DTLS handshake demorou antes de falhar.
+                    // Mede quanto tempo o DTLS handshake demorou antes de falhar.
                     var tfail = _iceConnectedAtTicks;
                     if (tfail > 0)
                     {
@@ -192,7 +192,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                 if (!_hasBeenConnected)
                     return;
 
-                // F8.2: Wait grace period — "disconnected" often recovers without user knowing.
+                // Wait grace period — "disconnected" often recovers without user knowing.
                 // Only fire PeerDisconnected if still disconnected after grace.
                 _ = Task.Run(async () =>
                 {
@@ -261,7 +261,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                         $"rtp_age_ms={terminalLiveness.InboundRtpAgeMs} data_age_ms={terminalLiveness.InboundDataAgeMs} " +
                         $"pong_age_ms={terminalLiveness.PongAgeMs}");
 
-                    // F8.2.1: Attempt ICE restart before giving up.
+                    // Attempt ICE restart before giving up.
                     if (!await TryRecoverIceInPlaceAsync(
                             pc, pcEpoch, trace,
                             includeBareSession: false,
@@ -310,7 +310,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     private void FirePeerDisconnected(string reason)
     {
         var reasonkey = ConnectionTelemetryPolicy.NormalizeReason(reason);
-        // F13.B1: Silence disconnect callbacks during CleanupConnection — UI
+        // Silence disconnect callbacks during CleanupConnection — UI
         // already shows cleanup cause. Prevents race where ICE Disconnected event
         // fires MessageBox "peer went away" while user is still in error dialog.
         if (Interlocked.CompareExchange(ref _suppressDisconnectCallbacks, 0, 0) == 1)
