@@ -93,7 +93,7 @@ internal sealed partial class HostSession : IDisposable
         }
         _backpressureKeyframeRecovery.Reset();
         string? icePath = _peer.GetActiveIceCandidateType();
-        Volatile.Write(ref _classifiedPathKind, 1);
+        Volatile.Write(ref _classifiedPathKind, (int)SceneLinkPathKind.Wifi);
         int currentTransportBitrate;
         // The bitrate is read under its own lock so the controller reset starts from a consistent
         // value.
@@ -283,7 +283,7 @@ internal sealed partial class HostSession : IDisposable
         long now = Environment.TickCount64;
         long last = Interlocked.Read(ref _lastWindowDragHintPollTick);
         // Non-forced hints are polled at most once per 33 ms.
-        if (!force && now - last < 33) return;
+        if (!force && now - last < WindowDragHintPollIntervalMs) return;
         Interlocked.Exchange(ref _lastWindowDragHintPollTick, now);
 
         var (offsetX, offsetY) = _capture.ScreenOffset();
