@@ -169,7 +169,7 @@ internal sealed partial class HostSession : IDisposable
                 {
                     var (drainReady, drainPacerMs, drainQueuedBytes, drainInflightBytes, drainCwndBytes, drainFillRatio) =
                         GetPostIdrTransportDrainSnapshot();
-                    bool pendingKeyframeAcknowledged = _capture.HasPendingKeyframe;
+                    bool keyframePending = _capture.HasPendingKeyframe;
                     AdaptiveKeyframeRequestDecision retryDecision = default;
                     int delivery;
                     lock (_mediaTargetLock) delivery = _currentPacerBitrate;
@@ -183,7 +183,7 @@ internal sealed partial class HostSession : IDisposable
                         confirmationAtAttempt = _adaptiveKeyframeRecovery.ConfirmationReceived;
                         // A viewer confirmation can arrive between the first read above
                         // and this point. Keep the stale decision from being committed.
-                        if (!confirmationAtAttempt && !pendingKeyframeAcknowledged)
+                        if (!confirmationAtAttempt && !keyframePending)
                             retryDecision = _adaptiveKeyframeRecovery.TryAcceptRequest(
                                 Environment.TickCount64, false, delivery, recoveryRtt);
                     }
@@ -198,7 +198,7 @@ internal sealed partial class HostSession : IDisposable
                         }
                         // Read again after arming, so the suppression check below sees the
                         // keyframe that was just prepared.
-                        pendingKeyframeAcknowledged = _capture.HasPendingKeyframe;
+                        keyframePending = _capture.HasPendingKeyframe;
                         _qualityTelemetry.Event("post_idr_retry_armed",
                             $"reason={retryDecision.Reason} retry_ms={retryDecision.RetryMs} " +
                             $"attempt={retryDecision.Attempt} previous_rtp_ts={awaitedAtAttempt} " +
@@ -220,7 +220,7 @@ internal sealed partial class HostSession : IDisposable
                             drainReady,
                             drainCwndBytes == 0 && drainQueuedBytes == 0 &&
                             drainPacerMs == 0.0 && _peer.DirectTcpQueuedBytes == 0);
-                        suppressDuringDrain = !releaseHold && _adaptiveKeyframeRecovery.ShouldSuppressCapture(pendingKeyframeAcknowledged);
+                        suppressDuringDrain = !releaseHold && _adaptiveKeyframeRecovery.ShouldSuppressCapture(keyframePending);
                     }
                     if (releaseHold)
                     {
@@ -248,22 +248,22 @@ internal sealed partial class HostSession : IDisposable
                 // again from zero.
                 if (_peer.TryConsumeVideoTransportFailure(out bool transportKeyframeFailure))
                 {
-                    var tcpInflight = TcpPathAdaptationPolicy.IsTcpProtocol(_peer.GetActiveIceProtocol());
-                    if (tcpInflight && !transportKeyframeFailure) _tcpConsecutivePDrops++;
+                    var tcpPath = TcpPathAdaptationPolicy.IsTcpProtocol(_peer.GetActiveIceProtocol());
+                    if (tcpPath && !transportKeyframeFailure) _tcpConsecutivePDrops++;
                     else _tcpConsecutivePDrops = 0;
                     bool armRecovery = TcpPathAdaptationPolicy.ShouldArmIdrAfterSendFailure(
-                        tcpInflight, transportKeyframeFailure, _tcpConsecutivePDrops);
+                        tcpPath, transportKeyframeFailure, _tcpConsecutivePDrops);
                     if (armRecovery) _tcpConsecutivePDrops = 0;
                     if (armRecovery) _backpressureKeyframeRecovery.OnEncodedFrameDropped(transportKeyframeFailure, frameNow);
                     _qualityTelemetry.Event("transport_frame_send_failed",
-                        $"key={(transportKeyframeFailure ? 1 : 0)} recovery_required={(armRecovery ? 1 : 0)} tcp={(tcpInflight ? 1 : 0)} " +
+                        $"key={(transportKeyframeFailure ? 1 : 0)} recovery_required={(armRecovery ? 1 : 0)} tcp={(tcpPath ? 1 : 0)} " +
                         $"pacer_ms={SessionQualityTelemetry.F(_peer.VideoPacerQueueDelayMs)} " +
                         $"network_kbps={_currentBitrate / 1000}");
                     ReportVideoPipelineTelemetry("transport_failure",
                         transportKeyframeFailure ? "socket_keyframe_failure" :
                         armRecovery ? "socket_pframe_failure" : "socket_pframe_dropped",
                         0, "pacer_socket_send", 0);
-                    Log($"Transport frame failure consumed: key={(transportKeyframeFailure ? 1 : 0)} tcp={(tcpInflight ? 1 : 0)} arm_idr={(armRecovery ? 1 : 0)}");
+                    Log($"Transport frame failure consumed: key={(transportKeyframeFailure ? 1 : 0)} tcp={(tcpPath ? 1 : 0)} arm_idr={(armRecovery ? 1 : 0)}");
                 }
                 // Starting value; it may be replaced after backpressure arming below.
                 bool keyframeRequest = _capture.HasPendingKeyframe;
@@ -405,12 +405,12 @@ internal sealed partial class HostSession : IDisposable
                             // Tracked keyframes start a viewer-confirmation wait (and the post-IDR
                             // hold). Others are counted as routine, with telemetry only for the
                             // first two and every 60th.
-                            bool trackVisualRoutineReview;
+                            bool trackForConfirmation;
                             lock (_adaptiveKeyframeRecoveryLock)
-                                trackVisualRoutineReview = KeyframeConfirmationPolicy.ShouldTrack(
+                                trackForConfirmation = KeyframeConfirmationPolicy.ShouldTrack(
                                     directRecoveryFrame, _adaptiveKeyframeRecovery.AwaitingConfirmation,
                                     _adaptiveKeyframeRecovery.PostIdrHoldActive);
-                            if (trackVisualRoutineReview)
+                            if (trackForConfirmation)
                             {
                                 int deliveryBps;
                                 lock (_mediaTargetLock) deliveryBps = _currentPacerBitrate;
@@ -596,7 +596,7 @@ internal sealed partial class HostSession : IDisposable
                             // Elapsed is at least 3 s here, so the divisions are safe. Example: 90
                             // frames and 1,125,000 bytes over 3.0 s give 30 fps and 3000 kbps.
                             double elapsed = reportTimer.ElapsedMilliseconds / 1000.0;
-                            double fps2s = dSent / elapsed;
+                            double actualFps = dSent / elapsed;
                             double outKbps = dBytes * 8.0 / elapsed / 1000.0;
                             var hardware = _hardwareUsage.Latest;
                             AccumulateQualityBucket(_capture.TargetFps, Environment.TickCount64);
@@ -614,7 +614,7 @@ internal sealed partial class HostSession : IDisposable
                                 ? $"{hardware.GpuPercent:F1}%/{hardware.GpuDedicatedMemoryMb:F0}MB"
                                 : "n/a";
                             Log($"StreamLoop tele: cap={sessEnc} sent={sessSent} empty={sessEmpty} " +
-                                $"(Δ3s cap={dCap} sent={dSent} empty={dEmpty} fps={fps2s:F1}) " +
+                                $"(Δ3s cap={dCap} sent={dSent} empty={dEmpty} fps={actualFps:F1}) " +
                                 $"network={_currentBitrate / 1000}k encoder={_capture.EffectiveEncoderBitrate / 1000}k " +
                                 $"cpu={hardware.ProcessCpuPercent:F1}% gpu={gpuText} mem={hardware.WorkingSetMb:F0}MB " +
                                 $"governor={_capture.TargetFps}fps/{_capture.EncoderThreadCount}t preset={_capture.EncoderPreset} " +
@@ -744,7 +744,7 @@ internal sealed partial class HostSession : IDisposable
                                 controlReason == "route-warmup" ? "route_warmup" : "none";
                             var (sourceWidth, sourceHeight) = _capture.ScreenSize();
                             _qualityTelemetry.Event("host_sample",
-                                $"actual_fps={SessionQualityTelemetry.F(fps2s)} target_fps={_capture.TargetFps} " +
+                                $"actual_fps={SessionQualityTelemetry.F(actualFps)} target_fps={_capture.TargetFps} " +
                                 $"source_change_fps={SessionQualityTelemetry.F(_capture.LastSourceChangeFps)} " +
                                 $"rate_control_fps={_capture.EncoderRateControlFps} nominal_rc_kbps={_capture.EncoderRateControlBitrate / 1000} " +
                                 $"output_kbps={SessionQualityTelemetry.F(outKbps, "F0")} network_kbps={_currentBitrate / 1000} " +
@@ -774,7 +774,7 @@ internal sealed partial class HostSession : IDisposable
                                 $"audio_playback_started={(audioPlayback.Started ? 1 : 0)} audio_playback_buffer_ms={SessionQualityTelemetry.F(audioPlayback.PlaybackBufferMs)} audio_playback_jitter_target_ms={audioPlayback.JitterTargetMs} audio_playback_jitter_floor_ms={audioPlayback.JitterLearnedFloorMs} audio_playback_jitter_underrun_age_ms={audioPlayback.JitterUnderrunAgeMs} audio_playback_jitter_hold_ms={audioPlayback.JitterFloorHoldRemainingMs} audio_playback_low_buffer={audioPlayback.PotentialUnderruns} audio_playback_underruns={audioPlayback.ConfirmedUnderruns} audio_playback_underrun_bytes={audioPlayback.ConfirmedUnderrunBytes} audio_playback_underrun_age_ms={audioPlayback.ConfirmedUnderrunAgeMs} audio_playback_primed={(audioPlayback.PlaybackPrimed ? 1 : 0)} audio_playback_rebuffering={(audioPlayback.Rebuffering ? 1 : 0)} audio_playback_rebuffers={audioPlayback.Rebuffers} audio_playback_rebuffer_recoveries={audioPlayback.RebufferRecoveries} audio_playback_rebuffer_age_ms={audioPlayback.RebufferAgeMs} audio_playback_overflows={audioPlayback.BufferOverflows} audio_playback_latency_trims={audioPlayback.LatencyTrims} audio_playback_latency_trimmed_bytes={audioPlayback.LatencyTrimmedBytes} " +
                                 $"private_mb={SessionQualityTelemetry.F(hardware.PrivateMemoryMb, "F0")} gc_heap_mb={SessionQualityTelemetry.F(hardware.GcHeapMb, "F0")} gc_fragmented_mb={SessionQualityTelemetry.F(hardware.GcFragmentedMb, "F0")} gc_committed_mb={SessionQualityTelemetry.F(hardware.GcCommittedMb, "F0")} pool_rents={framePool.Rents} pool_returns={framePool.Returns} pool_in_use={framePool.OutstandingBuffers} pool_in_use_mb={SessionQualityTelemetry.F(framePool.OutstandingBytes / 1048576.0)} pool_peak_in_use={framePool.PeakOutstandingBuffers} pool_peak_mb={SessionQualityTelemetry.F(framePool.PeakOutstandingBytes / 1048576.0)} pool_largest_mb={SessionQualityTelemetry.F(framePool.LargestBufferBytes / 1048576.0)} pool_rented_mb_total={SessionQualityTelemetry.F(framePool.TotalRentedBytes / 1048576.0)} rtp_pool_created={rtpPool.Created} rtp_pool_reused={rtpPool.Reused} rtp_pool_returned={rtpPool.Returned} rtp_pool_discarded={rtpPool.Discarded} alloc_mb_s={SessionQualityTelemetry.F(hardware.AllocatedMbPerSec)} gen0={hardware.Gen0Collections} gen1={hardware.Gen1Collections} gen2={hardware.Gen2Collections} gc_pause_pct={SessionQualityTelemetry.F(hardware.GcPausePercent)} gc_last_pause_ms={SessionQualityTelemetry.F(hardware.LastGcPauseMs)} process_threads={hardware.ProcessThreadCount} handles={hardware.HandleCount} threadpool_threads={hardware.ThreadPoolThreadCount} threadpool_pending={hardware.ThreadPoolPendingCount} threadpool_completed_s={SessionQualityTelemetry.F(hardware.ThreadPoolCompletedPerSec)} audio_health={audioHealth} runtime_health={runtimeHealth} health={health} present_without_metadata={_capture.MetadataLessPresentationFrames}");
                             string anomalyDetail =
-                                $"health={health} fps={fps2s:F1} target_fps={_capture.TargetFps} " +
+                                $"health={health} fps={actualFps:F1} target_fps={_capture.TargetFps} " +
                                 $"bitrate_kbps={_currentBitrate / 1000} rtt_ms={Volatile.Read(ref _latestNetworkRttMs):F1} " +
                                 $"pacer_ms={_peer.VideoPacerQueueDelayMs:F1} e2e_p95_ms={latency.P95:F1} " +
                                 $"input_agent_p95_ms={_inputAgentLatency.Snapshot(false).P95:F1}";
