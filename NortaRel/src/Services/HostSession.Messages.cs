@@ -217,10 +217,10 @@ internal sealed partial class HostSession : IDisposable
         long sessionAgeMs = Math.Max(0L, Environment.TickCount64 - _sessionStartedTick);
         // During the first 8000 ms of a session a runtime stall report only gets a keyframe; e.g.
         // a stall report at 5000 ms changes no fallback state.
-        bool lateRuntimeStallNoise = sessionAgeMs < 8000L &&
+        bool earlyRuntimeStallNoise = sessionAgeMs < 8000L &&
                                      (reason.Contains("runtime_video_stall", StringComparison.OrdinalIgnoreCase) ||
                                       reason.Contains("repeated_runtime_video_stall", StringComparison.OrdinalIgnoreCase));
-        if (lateRuntimeStallNoise)
+        if (earlyRuntimeStallNoise)
         {
             _qualityTelemetry.Event(
                 "video_safe_mode_ignored",
