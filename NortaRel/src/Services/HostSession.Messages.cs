@@ -897,7 +897,7 @@ internal sealed partial class HostSession : IDisposable
             // bytes is 1 MiB.
             if (text.Length == 0 || !PayloadLimits.FitsUtf8(
                     text,
-                    1048576))
+                    PayloadLimits.MaxClipboardUtf8Bytes))
             {
                 return;
             }
