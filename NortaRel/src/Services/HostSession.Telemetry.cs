@@ -309,7 +309,7 @@ namespace NortaRel.Services
                 "host",
                 $"{_peer.TelemetrySessionId}-e{_peer.CurrentSessionEpoch}",
                 eventName,
-                "2.40.159",
+                BuildInfo.Version,
                 establishment.AttemptElapsedMs,
                 SafeVideoFeaturePolicy.IsSafeMode || _peer.SessionSafeVideoModeActive
                     || _capture.SessionSafeVideoModeActive || Volatile.Read(ref _remoteSessionVideoFallbackMask) != 0,
