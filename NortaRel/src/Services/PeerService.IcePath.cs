@@ -719,7 +719,7 @@ namespace NortaRel.Services
 
             // The signal exists before the request is sent, so a fast reply from the peer has
             // something to complete.
-            var outcomeSignal2 = GetOrCreateRouteMigrationOutcomeSignal();
+            var answererOutcomeSignal = GetOrCreateRouteMigrationOutcomeSignal();
             var requestSent = TrySendJson(new RouteMigrationRequestMessage<string, string, int>(
                 "route_migration_request", safeReason, sessionEpoch));
             trace.Event("route_migration_requested",
@@ -728,7 +728,7 @@ namespace NortaRel.Services
             {
                 // A failed send completes the shared signal, so duplicate callers waiting on it
                 // return false at once.
-                outcomeSignal2.TrySetResult(new IceRestartOutcome(false, 0, "answerer", "route_request_send_failed", 0));
+                answererOutcomeSignal.TrySetResult(new IceRestartOutcome(false, 0, "answerer", "route_request_send_failed", 0));
                 return false;
             }
 
@@ -737,7 +737,7 @@ namespace NortaRel.Services
                 var lifetime = _iceRestartLifetimeCts?.Token ?? CancellationToken.None;
                 using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct, lifetime);
                 timeout.CancelAfter(CurrentIceRestartTimeoutMs + InputWatchdogIntervalMs);
-                var outcome = await outcomeSignal2.Task.WaitAsync(timeout.Token).ConfigureAwait(false);
+                var outcome = await answererOutcomeSignal.Task.WaitAsync(timeout.Token).ConfigureAwait(false);
                 return outcome.Success;
             }
             catch (OperationCanceledException)
@@ -747,7 +747,7 @@ namespace NortaRel.Services
                 // the signal is left open for the real result.
                 if (!ct.IsCancellationRequested && !(_iceRestartLifetimeCts?.IsCancellationRequested ?? false))
                 {
-                    outcomeSignal2.TrySetResult(new IceRestartOutcome(
+                    answererOutcomeSignal.TrySetResult(new IceRestartOutcome(
                         false, 0, "answerer", "route_request_timeout",
                         CurrentIceRestartTimeoutMs + InputWatchdogIntervalMs));
                 }

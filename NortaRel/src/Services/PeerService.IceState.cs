@@ -523,12 +523,12 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                     sdpMid = "0",
                     sdpMLineIndex = 0,
                 };
-                var age = known.HistoryAgeMs > 0 ? $" rank={i+1} history_ms={known.HistoryAgeMs}" : $" rank={i+1} legacy=1";
+                var rankSuffix = known.HistoryAgeMs > 0 ? $" rank={i+1} history_ms={known.HistoryAgeMs}" : $" rank={i+1} legacy=1";
                 // With a queue, a candidate that cannot be applied yet waits for the remote
                 // description. With no queue it is added directly.
                 if (queue is not null && !queue.TryAcceptOrQueue(init))
                 {
-                    Log($"ICE candidato historico enfileirado (pre-SRD): {known.Ip}:{known.Port}{age}");
+                    Log($"ICE candidato historico enfileirado (pre-SRD): {known.Ip}:{known.Port}{rankSuffix}");
                     trace.RecordRemoteCandidate(cand, $"remembered_rank_{i+1}_queued");
                     continue;
                 }
@@ -537,7 +537,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                 var pc = _pc;
                 if (pc is null) return;
                 pc.addIceCandidate(init);
-                Log($"ICE candidato historico aplicado: {known.Ip}:{known.Port}{age}");
+                Log($"ICE candidato historico aplicado: {known.Ip}:{known.Port}{rankSuffix}");
                 trace.RecordRemoteCandidate(cand, $"remembered_rank_{i+1}_applied");
             }
         }

@@ -615,8 +615,8 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     /// <summary>Requests a keyframe/IDR via RTCP PLI.</summary>
     public void RequestKeyframe()
     {
-        var pc = _pc; var dt = _videoTrack;
-        if (pc == null || dt == null) return;
+        var pc = _pc; var videoTrack = _videoTrack;
+        if (pc == null || videoTrack == null) return;
         try
         {
             uint senderSsrc = _recvVideoSsrc;
