@@ -342,7 +342,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
                     Payload = buffer,
                     Timestamp = ts,
                     MarkerBit = marker,
-                    PayloadTypeId = 101,
+                    PayloadTypeId = NortaRel.Network.Transport.Rfc4588RtxBridge.RtxPayloadType,
                     SeqNum = rtxSeq,
                     SyncSourceOverride = rtxSsrc,
                     IsRetransmission = true,

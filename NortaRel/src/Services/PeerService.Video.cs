@@ -71,7 +71,7 @@ internal sealed partial class PeerService
                 {
                     int before = built;
                     built += BuildH264NalPackets(frame, ranges[i].Offset, ranges[i].Length, i == nalCount - 1,
-                        isKeyframe, 100, ttl, firstSeq, packets, built);
+                        isKeyframe, NortaRel.Network.Transport.Rfc4588RtxBridge.PrimaryPayloadType, ttl, firstSeq, packets, built);
                     if (built > before)
                         RecordSentNalDiagnostic(new SentNalDiagnostic(ts, (ushort)(firstSeq + before), built - before,
                             frame[ranges[i].Offset] & 0x1F));

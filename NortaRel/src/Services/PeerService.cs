@@ -205,7 +205,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
     {
         // Payload type 100 at the 90 kHz video clock. packetization-mode=1 is H.264
         // non-interleaved mode, which allows large NAL units to be fragmented across packets.
-        var h264VideoFormat = new SipVideoFormat(VideoCodecsEnum.H264, 100, 90000, "packetization-mode=1");
+        var h264VideoFormat = new SipVideoFormat(VideoCodecsEnum.H264, NortaRel.Network.Transport.Rfc4588RtxBridge.PrimaryPayloadType, 90000, "packetization-mode=1");
 
         // The TWCC header extension with id 5 is offered on the video track only.
         _twccExtension = new TransportWideCCExtension(5);
@@ -227,7 +227,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
             // back to payload type 100.
             videoFormats.Add(new(
                 SDPMediaTypesEnum.video,
-                id: 101,
+                id: NortaRel.Network.Transport.Rfc4588RtxBridge.RtxPayloadType,
                 name: "rtx",
                 clockRate: 90000,
                 channels: 1,
