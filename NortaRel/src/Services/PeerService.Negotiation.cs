@@ -30,7 +30,7 @@ sealed partial class PeerService : IDisposable, IPingTransport
                 try
                 {
                     var rtp = pc.GetRtpChannel();
-                    localPort = tcp ? (rtp?.DirectTcpPort ?? 0) : ((RTPChannel?)rtp)?.RTPPort ?? 0;
+                    localPort = tcp ? (rtp?.DirectTcpPort ?? 0) : rtp?.RTPPort ?? 0;
                 }
                 catch (ObjectDisposedException)
                 {
