@@ -30,7 +30,7 @@ namespace NortaRel.Services
             // When no ICE terminal source exists, this falls back to a delay that only ends on
             // cancellation. So this slot can only fire for a terminal ICE state or a cancelled
             // token.
-            var heartbeatTask = iceTerminalTcs ?? Task.Delay(System.Threading.Timeout.Infinite, ct);
+            var iceTerminalWaitTask = iceTerminalTcs ?? Task.Delay(System.Threading.Timeout.Infinite, ct);
             // Snapshots repeat every 5 s, checked only on loop passes. At 12300 ms elapsed, the
             // next one is due at 17300 ms or the first pass after it.
             var nextHeartbeatMs = trace.ElapsedMilliseconds + 5000;
@@ -52,7 +52,7 @@ namespace NortaRel.Services
                 // The 250 ms poll keeps the loop turning, so the snapshot heartbeat and the
                 // post-ICE stall check run even when nothing else completes.
                 var poll = Task.Delay(250, ct);
-                var completed = await Task.WhenAny(openTcs.Task, hardDeadlineTask, heartbeatTask, poll).ConfigureAwait(false);
+                var completed = await Task.WhenAny(openTcs.Task, hardDeadlineTask, iceTerminalWaitTask, poll).ConfigureAwait(false);
                 // Cancelled delays finish WhenAny without throwing. This check turns that case
                 // into a plain false before any completed task is inspected.
                 if (ct.IsCancellationRequested)
@@ -75,7 +75,7 @@ namespace NortaRel.Services
                     trace.Event("datachannel_wait_end", $"result={(opened ? "opened" : "closed")} total_ms={trace.ElapsedMilliseconds}");
                     return opened;
                 }
-                if (completed == heartbeatTask)
+                if (completed == iceTerminalWaitTask)
                 {
                     string terminalState = iceTerminalTcs != null
                         ? await iceTerminalTcs.ConfigureAwait(false)
