@@ -208,7 +208,7 @@ internal sealed partial class PeerService : IDisposable, IPingTransport
         var h264VideoFormat = new SipVideoFormat(VideoCodecsEnum.H264, NortaRel.Network.Transport.Rfc4588RtxBridge.PrimaryPayloadType, 90000, "packetization-mode=1");
 
         // The TWCC header extension with id 5 is offered on the video track only.
-        _twccExtension = new TransportWideCCExtension(5);
+        _twccExtension = new TransportWideCCExtension(_twccExtId);
         var videoExtensions = new Dictionary<int, RTPHeaderExtension>
         {
             { _twccExtension.Id, _twccExtension }
