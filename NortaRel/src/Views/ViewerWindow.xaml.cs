@@ -66,9 +66,9 @@ namespace NortaRel.Views
         private long _lastRenderedTick;
         private uint _lastDecodedRtpTimestamp;
         private uint _lastRenderedRtpTimestamp;
-        // S49: real wall-clock time the viewer spend in WindowState.Minimized, accumulated across
+        // Real wall-clock time the viewer spend in WindowState.Minimized, accumulated across
         // every Minimized→restored transition. PeerService reads a snapshot of this via a getter
-        // wired at Connect time (S47) and embeds it in SessionReport. 0 = no minimize observed.
+        // wired at Connect time and embeds it in SessionReport. 0 = no minimize observed.
         // _minimizedStartedTick is sentinel: -1 = not currently minimized; ≥0 = tick at which the
         // current Minimized state began.
         private long _minimizedStartedTick;
@@ -110,7 +110,7 @@ namespace NortaRel.Views
         private PingClient? _pingClient;
         private HwDecoder? _decoder;
         private WriteableBitmap? _wbmp;
-        // S13c (2026-10-06): GpuFramePresenter zero-copy NV12→D3D11 path. Fields null when the
+        // GpuFramePresenter zero-copy NV12→D3D11 path. Fields null when the
         // feature flag is OFF (the legacy WriteableBitmap.WritePixels path runs unchanged) and
         // also defensively null when the flag is ON but D3D11 device creation failed, falling
         // back to the WriteableBitmap path per-frame.
@@ -126,11 +126,11 @@ namespace NortaRel.Views
         private int _wbmpW, _wbmpH;
         private int _frameCount;
         private long _bytesInWindow;
-        // RAWBUG BN-H.9d: real (non-conceal) VCL NAL counter for the *current* compound frame.
+        // Real (non-conceal) VCL NAL counter for the *current* compound frame.
         // Set by OnDecodedFrame from the OnNal callback's real-slice count. If the value at the next
         // IDR is >0 while no decode has succeeded since, the compound is stranded — restart decoder.
         private int _expectedVclNalCount;
-        // RAWBUG BN-H.22 (S11b): ScreenImage é Stretch=Uniform num host fixo, então o retângulo
+        // ScreenImage é Stretch=Uniform num host fixo, então o retângulo
         // de pintura é menor que o host na direção não dominante (margens laterais ou verticais
         // de letterbox). O input pointer→remoto mapeia apenas esse retângulo, separado por eixo.
         private int _streamContentX;
@@ -138,7 +138,7 @@ namespace NortaRel.Views
         private volatile bool _hasScreenConfiguration;
         private int _windowFitQueued;
         private int _lastFpsValue;
-        // S44: single-slot pending render frame. Written by the UI dispatcher (OnDecodedFrame),
+        // Single-slot pending render frame. Written by the UI dispatcher (OnDecodedFrame),
         // read+cleared by ApplyPendingRender also on the UI dispatcher. Both sides are in the same
         // thread context, so Interlocked would be overkill; the _renderQueued bool provides a
         // synchronization point — if true, ApplyPendingRender is already queued/running and will
@@ -149,11 +149,11 @@ namespace NortaRel.Views
         /// stay on the UI dispatcher, as the comment above requires.
         /// </summary>
         private bool _renderQueued;
-        // S56b: single-slot guard. 1 while a Task.Run NetProbation round is in-flight; OnStreamControl
+        // Single-slot guard. 1 while a Task.Run NetProbation round is in-flight; OnStreamControl
         // NetStabilizing drops any message that arrives when this is already 1.
         private int _netProbationRunning;
-        // S47-REFACTOR 14 (2026-06-27): monitor topology + display-mode-switch gate state.
-        // _monitors: cached vm-global list (forwarded by ViewerInputSender wrapper, Task 14.2).
+        // Monitor topology + display-mode-switch gate state.
+        // _monitors: cached vm-global list (forwarded by ViewerInputSender wrapper).
         // _currentMonitorIndex: index of the streamed monitor in that list.
         // _monitorListRefreshTcs: resolves FilePayload.MonitorListRefresh handler; awaited by
         //   OnFullscreenClick to close the refresh race for fresh-list truth before sending msgs.
@@ -161,27 +161,27 @@ namespace NortaRel.Views
         private int _currentMonitorIndex = 0;
         private TaskCompletionSource<bool>? _monitorListRefreshTcs;
         private DispatcherTimer? _pingUiTimer;
-        // S68 C5a-iii (2026-07-11): thread.Timer-driven stream-stall watchdog, immune to
+        // thread.Timer-driven stream-stall watchdog, immune to
         // WM_TIMER coalescing. Callback body marshals action to UI via Dispatcher.Invoke;
         // STA-affinity preserved.
         private System.Threading.Timer? _stallWatchdogTimer;
-        // S55 S4: single-flight guard for ViewerTelemetry's WMI+DirectX sampling
+        // Single-flight guard for ViewerTelemetry's WMI+DirectX sampling
         // (0 = free, 1 = sample in flight). Interlocked.Exchange ensures only one
         // Task.Run sample is ever running.
         private int _viewerTelemetrySampleBusy;
-        // RAWBUG BN-H.14: updated on every window-state transition.
+        // Updated on every window-state transition.
         private volatile bool _isMinimized;
         /// <summary>
         /// Plain bool, so it must only be read and written from one thread context.
         /// </summary>
         private bool _videoOkSent;
-        // RAWBUG BN-H.8: received-frame count at the last successful decode.
-        // Lets the watchdog distinguish "decoder paused while packets keep arriving" (the
-        // RAWBUG BN-H.9a decoder wedge) from "no packets arriving at all" (transport down).
+        // Received-frame count at the last successful decode.
+        // Lets the watchdog distinguish "decoder paused while packets keep arriving" (a
+        // decoder wedge) from "no packets arriving at all" (transport down).
         private long _streamReceivedAtLastDecode;
         // Sentinela: 0 = sem evidência armada corrente.
         private long _activeRtpStallEvidenceStartedTick;
-        // S11e/R1b: ticks monotônicos explícitos, sentinela 0 = nunca.
+        // Ticks monotônicos explícitos, sentinela 0 = nunca.
         private long _lastIdrFailureRestartTick;
         private long _lastVisualInputTick;
         private const int RenderAckIntervalMs = 100;
@@ -190,16 +190,16 @@ namespace NortaRel.Views
         /// from window creation.
         /// </summary>
         private long _lastRenderAckTick = System.Environment.TickCount64;
-        // RAWBUG BN-H.10: single-fire CAS guard for the stall watchdog branches.
+        // Single-fire CAS guard for the stall watchdog branches.
         private int _stallReconnectRequested;
-        // R2 transient escalation, reset on fresh frame, keyframe arrival, or reconnected.
+        // Transient escalation, reset on fresh frame, keyframe arrival, or reconnected.
         // Counts the latest fresh-fault stall episode only; it must never become permanent
         // enough to hide an independent later stall.
         private int _runtimeStallRecoveryStage;
         private int _stallRtcpKeyframeAttempts;
-        // R2 stub: last time we sent a control-channel RequestKeyframe, so we don't spam.
+        // Last time we sent a control-channel RequestKeyframe, so we don't spam.
         private long _lastControlKeyframeRequestTick;
-        // R2: stage timing/circuit state.
+        // Stage timing/circuit state.
         private long _runtimeStallRecoveryStartedTick;
         private long _stallCircuitWindowStartedTick;
         private int _stallReconnectsInWindow;
@@ -209,14 +209,14 @@ namespace NortaRel.Views
         /// </summary>
         private static ViewerWindow? s_clipboardOwner;
         private long _dataPktCount;
-        // BN-H.3 dispatcher-freeze diagnostic. Per-second window counters (reset on each log line):
+        // Dispatcher-freeze diagnostic. Per-second window counters (reset on each log line):
         // _decodeFailuresTotal: TryDecodeNal returned 0 (decoder rejected push).
         // _concealedFramesTotal: decoded frames whose NV12 was produced from a stale base.
         // _renderedFramesTotal: bitmap dispatch (RenderFrameToBitmap successful invocations).
         private long _decodeFailuresTotal;
         private long _concealedFramesTotal;
         private long _renderedFramesTotal;
-        // RAWBUG BN-H.8 Update #3 — cumulative counters across the *stream* (not per-second window).
+        // Cumulative counters across the *stream* (not per-second window).
         // Distinct from _decodeFailuresTotal etc which are reset each per-second log line. These feed
         // the 90s keep-alive summary log (gap-diagnosed 2026-06-12).
         private long _streamReceivedFrames;
@@ -239,7 +239,7 @@ namespace NortaRel.Views
         private long _lastAudioFaultTick;
         private long _streamDecoderRejects;
         private long _streamAwaitingIdrSkips;
-        // S47-REFACTOR 11 first-frame recovery: single fire guard so PeerService.ViewerFirstRenderTick
+        // First-frame recovery: single fire guard so PeerService.ViewerFirstRenderTick
         // is set exactly once per stream session. Interlocked.Exchange sets 1 on the first OnDecodedFrame;
         // subsequent calls see 1.
         private int _firstRenderLogged;
