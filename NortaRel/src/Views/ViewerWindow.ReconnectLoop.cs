@@ -22,35 +22,35 @@ public partial class ViewerWindow : Window
         internal async Task runReconnectLoop()
         {
             CancellationToken token = reconnectToken;
-            int[] array = s_reconnectDelaysMs;
-            for (int num = 0; !token.IsCancellationRequested; num++)
+            int[] delaysMs = s_reconnectDelaysMs;
+            for (int attemptIndex = 0; !token.IsCancellationRequested; attemptIndex++)
             {
                 try
                 {
                     // The backoff comes from s_reconnectDelaysMs by index. Once the table runs
                     // out, every later attempt waits 15000 ms.
-                    int num9 = ((num >= array.Length) ? 15000 : array[num]);
+                    int delayMs = ((attemptIndex >= delaysMs.Length) ? 15000 : delaysMs[attemptIndex]);
                     // The label reads "n/total" while inside the table, then "continua #n" for the
                     // unbounded tail.
-                    string msg = ((num < array.Length) ? $"{num + 1}/{array.Length}" : $"continua #{num + 1}");
-                    // Attempts with num 0 to 3 are marked rapid. This flag also feeds the learned
-                    // data channel timeout.
-                    bool fastMapping = num < 4;
+                    string msg = ((attemptIndex < delaysMs.Length) ? $"{attemptIndex + 1}/{delaysMs.Length}" : $"continua #{attemptIndex + 1}");
+                    // Attempts with attemptIndex 0 to 3 are marked rapid. This flag also feeds the
+                    // learned data channel timeout.
+                    bool fastMapping = attemptIndex < 4;
                     Log(fastMapping ? ("Reconexão P2P rápida " + msg + " (novo mapeamento UDP)...") : ("Reconexão tentativa " + msg + "..."));
-                    Viewer._qualityTelemetry.Event("reconnect_attempt_scheduled", $"attempt={num + 1} rapid={(fastMapping ? 1 : 0)} delay_ms={num9}");
+                    Viewer._qualityTelemetry.Event("reconnect_attempt_scheduled", $"attempt={attemptIndex + 1} rapid={(fastMapping ? 1 : 0)} delay_ms={delayMs}");
                     Stopwatch delayWatch = Stopwatch.StartNew();
                     // A false result means the backoff was cancelled, so the loop ends instead of
                     // retrying.
-                    if (!(await Viewer.WaitReconnectDelayAsync(num9, token)))
+                    if (!(await Viewer.WaitReconnectDelayAsync(delayMs, token)))
                     {
-                        Viewer._qualityTelemetry.Event("reconnect_attempt_cancelled", $"attempt={num + 1} stage=backoff elapsed_ms={delayWatch.ElapsedMilliseconds}");
+                        Viewer._qualityTelemetry.Event("reconnect_attempt_cancelled", $"attempt={attemptIndex + 1} stage=backoff elapsed_ms={delayWatch.ElapsedMilliseconds}");
                         return;
                     }
-                    Viewer._qualityTelemetry.Event("reconnect_backoff_end", $"attempt={num + 1} elapsed_ms={delayWatch.ElapsedMilliseconds}");
-                    Viewer._qualityTelemetry.Event("remote_ready_wait_start", $"attempt={num + 1}");
+                    Viewer._qualityTelemetry.Event("reconnect_backoff_end", $"attempt={attemptIndex + 1} elapsed_ms={delayWatch.ElapsedMilliseconds}");
+                    Viewer._qualityTelemetry.Event("remote_ready_wait_start", $"attempt={attemptIndex + 1}");
                     Stopwatch remoteReadyWatch = Stopwatch.StartNew();
                     bool remoteReady = await Viewer._peer.WaitForRemoteReadyAsync(token);
-                    Viewer._qualityTelemetry.Event("remote_ready_wait_end", $"attempt={num + 1} success={(remoteReady ? 1 : 0)} elapsed_ms={remoteReadyWatch.ElapsedMilliseconds}");
+                    Viewer._qualityTelemetry.Event("remote_ready_wait_end", $"attempt={attemptIndex + 1} success={(remoteReady ? 1 : 0)} elapsed_ms={remoteReadyWatch.ElapsedMilliseconds}");
                     // If the remote never becomes ready, the whole loop ends rather than counting
                     // a failed attempt.
                     if (!remoteReady)
@@ -60,13 +60,13 @@ public partial class ViewerWindow : Window
                     MainWindow.RefreshReconnectTransportProfile(Viewer._peer);
                     // Answer timeout in seconds by one-based attempt: 1 → 8, 2 → 10, 3 and 4 → 15,
                     // and 5 onward → 20.
-                    int num2 = ((num + 1 <= 4) ? ((num + 1) switch
+                    int answerTimeoutSeconds = ((attemptIndex + 1 <= 4) ? ((attemptIndex + 1) switch
                     {
                         1 => 8,
                         2 => 10,
                         _ => 15,
                     }) : 20);
-                    int num3 = ReconnectBudgetPolicy.LearnedDataChannelTimeoutMs(fastMapping, Volatile.Read(ref Viewer._lastDeadPathProtocol), PeerConnectHistory.Get(Viewer._peer.RemoteProfileKey), hasReadyPeer: true);
+                    int dataChannelTimeoutMs = ReconnectBudgetPolicy.LearnedDataChannelTimeoutMs(fastMapping, Volatile.Read(ref Viewer._lastDeadPathProtocol), PeerConnectHistory.Get(Viewer._peer.RemoteProfileKey), hasReadyPeer: true);
                     // Only a transition not yet emitted is updated. ReconnectStartTick keeps the
                     // first attempt's tick, and Attempts never decreases.
                     lock (Viewer._networkTransitionLock)
@@ -78,14 +78,14 @@ public partial class ViewerWindow : Window
                             {
                                 networkTransition.ReconnectStartTick = Environment.TickCount64;
                             }
-                            networkTransition.Attempts = Math.Max(networkTransition.Attempts, num + 1);
+                            networkTransition.Attempts = Math.Max(networkTransition.Attempts, attemptIndex + 1);
                         }
                     }
-                    Viewer._qualityTelemetry.Event("reconnect_attempt_start", $"attempt={num + 1} answer_timeout_s={num2} dc_timeout_ms={num3} " + $"rapid={(fastMapping ? 1 : 0)} last_path={Volatile.Read(ref Viewer._lastDeadPathProtocol) ?? "-"}");
+                    Viewer._qualityTelemetry.Event("reconnect_attempt_start", $"attempt={attemptIndex + 1} answer_timeout_s={answerTimeoutSeconds} dc_timeout_ms={dataChannelTimeoutMs} " + $"rapid={(fastMapping ? 1 : 0)} last_path={Volatile.Read(ref Viewer._lastDeadPathProtocol) ?? "-"}");
                     Stopwatch attemptWatch = Stopwatch.StartNew();
-                    bool ok = await Viewer._peer.ReconnectAsync(num2, num3, token);
-                    Viewer._qualityTelemetry.Event("reconnect_attempt_end", $"attempt={num + 1} success={(ok ? 1 : 0)} elapsed_ms={attemptWatch.ElapsedMilliseconds} " + $"peer_epoch={Viewer._peer.CurrentSessionEpoch} connection={Viewer._peer.ConnectionType}");
-                    MainWindow.ReportConnectAttemptTelemetry(Viewer._peer, num + 1, ok, attemptWatch.ElapsedMilliseconds, token.IsCancellationRequested, Viewer._peer.GetIceAttemptDiagnostics(), ok || Viewer._peer.SignalingLicenseDenied, "reconnect");
+                    bool ok = await Viewer._peer.ReconnectAsync(answerTimeoutSeconds, dataChannelTimeoutMs, token);
+                    Viewer._qualityTelemetry.Event("reconnect_attempt_end", $"attempt={attemptIndex + 1} success={(ok ? 1 : 0)} elapsed_ms={attemptWatch.ElapsedMilliseconds} " + $"peer_epoch={Viewer._peer.CurrentSessionEpoch} connection={Viewer._peer.ConnectionType}");
+                    MainWindow.ReportConnectAttemptTelemetry(Viewer._peer, attemptIndex + 1, ok, attemptWatch.ElapsedMilliseconds, token.IsCancellationRequested, Viewer._peer.GetIceAttemptDiagnostics(), ok || Viewer._peer.SignalingLicenseDenied, "reconnect");
                     // A license denial ends the loop and shows the license message instead of
                     // retrying. The UI is left alone if cancellation has already started.
                     if (!ok && Viewer._peer.SignalingLicenseDenied)
@@ -103,16 +103,16 @@ public partial class ViewerWindow : Window
                         long transitionId = 0L;
                         lock (Viewer._networkTransitionLock)
                         {
-                            NetworkTransitionState networkTransition2 = Viewer._networkTransition;
-                            if (networkTransition2 != null && !networkTransition2.Emitted)
+                            NetworkTransitionState networkTransition = Viewer._networkTransition;
+                            if (networkTransition != null && !networkTransition.Emitted)
                             {
-                                networkTransition2.ReconnectEndTick = Environment.TickCount64;
-                                networkTransition2.Outcome = "reconnected";
+                                networkTransition.ReconnectEndTick = Environment.TickCount64;
+                                networkTransition.Outcome = "reconnected";
                                 // transitionId stays 0 unless the transition already has a first
                                 // render tick.
-                                if (networkTransition2.FirstRenderTick > 0)
+                                if (networkTransition.FirstRenderTick > 0)
                                 {
-                                    transitionId = networkTransition2.Id;
+                                    transitionId = networkTransition.Id;
                                 }
                             }
                         }
@@ -140,9 +140,9 @@ public partial class ViewerWindow : Window
                                 Viewer._peer.EnableAudioCapture(PeerService.AudioSourceMode.MicOnly);
                                 Log("AudioCapture (mic) re-habilitado apos reconexao");
                             }
-                            catch (Exception ex2)
+                            catch (Exception ex)
                             {
-                                Log("Re-enable mic ERR: " + ex2.Message);
+                                Log("Re-enable mic ERR: " + ex.Message);
                             }
                         }
                         // Fallback, stall recovery and PLI backoff state are cleared so the new
@@ -177,9 +177,9 @@ public partial class ViewerWindow : Window
                             // reconnected session.
                             Viewer.Reconnected?.Invoke();
                         }
-                        catch (Exception ex3)
+                        catch (Exception ex)
                         {
-                            Log("Reconnected handler ERR: " + ex3.Message);
+                            Log("Reconnected handler ERR: " + ex.Message);
                         }
                         return;
                     }
@@ -192,9 +192,9 @@ public partial class ViewerWindow : Window
                 {
                     return;
                 }
-                catch (Exception ex4)
+                catch (Exception ex)
                 {
-                    Log($"Reconexão tentativa {num + 1} ERR: {ex4.Message}");
+                    Log($"Reconexão tentativa {attemptIndex + 1} ERR: {ex.Message}");
                 }
             }
         }
