@@ -90,7 +90,7 @@ public partial class ViewerWindow : Window
             "reconnect_preserved_transport_memory",
             $"reason={reason} transition_id={transitionId} connection={_peer.ConnectionType}");
         var scope = new ReconnectScope(this, _reconnectLifetimeCts.Token);
-        _ = scope.runReconnectLoop();
+        _ = scope.RunReconnectLoopAsync();
     }
 
     private sealed partial class ReconnectScope
@@ -98,12 +98,12 @@ public partial class ViewerWindow : Window
         public ReconnectScope(ViewerWindow viewer, CancellationToken token)
         {
             Viewer = viewer;
-            reconnectToken = token;
+            ReconnectToken = token;
         }
 
         public ViewerWindow Viewer;
 
-        public CancellationToken reconnectToken;
+        public CancellationToken ReconnectToken;
 
         /// <summary>
         /// Runs on the UI thread after a reconnect: a new stream epoch, the per-stream counters

@@ -19,9 +19,9 @@ public partial class ViewerWindow : Window
         /// ready, or signaling denies the license. There is no attempt cap. Any other exception is
         /// logged and the loop moves on to the next attempt.
         /// </summary>
-        internal async Task runReconnectLoop()
+        internal async Task RunReconnectLoopAsync()
         {
-            CancellationToken token = reconnectToken;
+            CancellationToken token = ReconnectToken;
             int[] delaysMs = s_reconnectDelaysMs;
             for (int attemptIndex = 0; !token.IsCancellationRequested; attemptIndex++)
             {
