@@ -93,7 +93,7 @@ public partial class ViewerWindow : Window
                         Viewer._qualityTelemetry.Event("reconnect_stopped", "license_required");
                         if (!token.IsCancellationRequested)
                         {
-                            await ((DispatcherObject)Viewer).Dispatcher.InvokeAsync(() => Viewer.FpsText.Text = Strings.LicenseInvalidConnect);
+                            await Viewer.Dispatcher.InvokeAsync(() => Viewer.FpsText.Text = Strings.LicenseInvalidConnect);
                         }
                         return;
                     }
@@ -164,7 +164,7 @@ public partial class ViewerWindow : Window
                             Viewer._stallPliBackoff.Reset();
                         }
                         Viewer.SendSessionStateAsync("reconnect");
-                        ((DispatcherObject)Viewer).Dispatcher.Invoke(new Action(ResetStreamState));
+                        Viewer.Dispatcher.Invoke(new Action(ResetStreamState));
                         Viewer._inputSender.SetConnectionActive(true);
                         // Clearing this flag lets the next disconnect be handled again.
                         Interlocked.Exchange(ref Viewer._disconnectHandled, 0);
