@@ -498,7 +498,7 @@ namespace NortaRel.Views
 
                     // Tell the host which RTP timestamp is actually on screen.
                     var nowTick = Environment.TickCount64;
-                    if (nowTick - _lastRenderAckTick >= 100) // cap at ~10/s
+                    if (nowTick - _lastRenderAckTick >= RenderAckIntervalMs) // cap at ~10/s
                     {
                         _lastRenderAckTick = nowTick;
                         _peer.SendJsonAsync(new { type = "video_rendered", rtp_ts = pending.RtpTimestamp });

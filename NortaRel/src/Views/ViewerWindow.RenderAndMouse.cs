@@ -158,7 +158,7 @@ public partial class ViewerWindow : Window
             var now = Environment.TickCount64;
             // The ack is limited to one every 100 ms. At 60 fps a frame arrives about every 16.7
             // ms, so roughly one frame in six is acknowledged.
-            if (now - _lastRenderAckTick >= 100)
+            if (now - _lastRenderAckTick >= RenderAckIntervalMs)
             {
                 _lastRenderAckTick = now;
                 // The send is not awaited, so rendering never waits on the network.
