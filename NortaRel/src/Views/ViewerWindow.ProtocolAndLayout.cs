@@ -627,12 +627,12 @@ public partial class ViewerWindow
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
         // Tecla de tela cheia: alterna localmente e o key-up não vai pro host.
-        if (e.Key == (Key)RenderAckIntervalMs)
+        if (e.Key == Key.F11)
         {
             e.Handled = true;
             // The key-up is recorded so OnKeyUp swallows it. The host never receives a key-up
             // without its key-down. A held key toggles only once.
-            _localOnlyKeyUps.Add(KeyInterop.VirtualKeyFromKey((Key)RenderAckIntervalMs));
+            _localOnlyKeyUps.Add(KeyInterop.VirtualKeyFromKey(Key.F11));
             if (!e.IsRepeat) ToggleFullscreen();
             return;
         }
