@@ -69,7 +69,7 @@ public partial class ViewerWindow : Window
         try
         {
             if (!TryPresentDecodedFrame(pending.Frame, pending.RtpTimestamp, out var targetStride,
-                    out var comparison, out var copyMs, out var stale))
+                    out var renderedVisual, out var visualSignatureRenderMs, out var stale))
             {
                 // A stale frame is counted as coalesced, like a deadline drop, and not as a render
                 // failure.
@@ -85,11 +85,11 @@ public partial class ViewerWindow : Window
                 return;
             }
 
-            if (comparison is not null)
+            if (renderedVisual is not null)
             {
                 var renderMs = Stopwatch.GetElapsedTime(presentTicks).TotalMilliseconds;
-                RecordRenderedVisual(pending.RtpTimestamp, comparison, renderMs, targetStride);
-                PerfCounter.Record("visual_signature_render", copyMs);
+                RecordRenderedVisual(pending.RtpTimestamp, renderedVisual, renderMs, targetStride);
+                PerfCounter.Record("visual_signature_render", visualSignatureRenderMs);
             }
 
             if (ScreenImage.Visibility == Visibility.Collapsed)
