@@ -45,14 +45,14 @@ namespace NortaRel.Views
             string? deadPath;
             bool orphanDisconnect;
             long disconnectTick = Environment.TickCount64;
-            NetworkTransitionState? obstructedTransition;
+            NetworkTransitionState? currentTransition;
             // With no transition in flight, or with the last one already emitted, a new one is
             // opened and marked disconnect_without_os_event. Otherwise the disconnect joins the
             // pending transition.
             lock (_networkTransitionLock)
             {
-                obstructedTransition = _networkTransition;
-                if (obstructedTransition == null || obstructedTransition.Emitted)
+                currentTransition = _networkTransition;
+                if (currentTransition == null || currentTransition.Emitted)
                 {
                     _networkTransition = new NetworkTransitionState
                     {
@@ -64,10 +64,10 @@ namespace NortaRel.Views
                         DisconnectTick = disconnectTick
                     };
                 }
-                else if (obstructedTransition.DisconnectTick == 0)
+                else if (currentTransition.DisconnectTick == 0)
                 {
                     // Only the first disconnect tick is kept for a pending transition.
-                    obstructedTransition.DisconnectTick = disconnectTick;
+                    currentTransition.DisconnectTick = disconnectTick;
                 }
             }
 
@@ -78,11 +78,11 @@ namespace NortaRel.Views
                 _peer.LastDisconnectReason,
                 "signaling_session_orphan",
                 StringComparison.Ordinal);
-            long mediaAliveMs = Environment.TickCount64;
+            long nowTick = Environment.TickCount64;
             long firstFrameTick = Volatile.Read(ref _transportFirstFrameTick);
             // -1 means no first frame was seen. Example: first frame at tick 10000 and now 14500
             // gives 4500 ms.
-            long mediaLifetimeMs = firstFrameTick > 0 ? Math.Max(0, mediaAliveMs - firstFrameTick) : -1;
+            long mediaLifetimeMs = firstFrameTick > 0 ? Math.Max(0, nowTick - firstFrameTick) : -1;
             long receivedMediaFrames = Interlocked.Read(ref _streamReceivedFrames);
             // Registered at most once per transport through the CompareExchange guard. It is
             // skipped for an orphaned signaling session or a user-initiated close, since neither
