@@ -274,10 +274,9 @@ namespace NortaRel.Views
                 // -1 means no frame has been rendered yet.
                 long renderAgeClose = lastRenderedClose > 0 ? Math.Max(0, nowCloseMs - lastRenderedClose) : -1;
                 string closeProtocol = _peer.GetActiveIceProtocol();
-                string closeIceProtocol = closeProtocol;
                 var livenessSnap = _peer.GetTransportLivenessSnapshot();
                 bool manualCloseDeadUdpVideo = TransportEscalationPolicy.IsManualCloseOfDeadUdpVideo(
-                    protocol: closeIceProtocol,
+                    protocol: closeProtocol,
                     minimized: _isMinimized,
                     sessionAgeMs: Math.Max(0, nowCloseMs - _sessionStartedTick),
                     receivedRtpPackets: closeVideoSnap.RxRtpPackets,
