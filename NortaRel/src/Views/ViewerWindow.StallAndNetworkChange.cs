@@ -101,7 +101,7 @@ namespace NortaRel.Views
                                     reason = noRtp ? "viewer_startup_no_rtp_early" : "viewer_startup_" + startupCause,
                                     elapsedMs = noRtpMs,
                                     stallMs = controlAttemptMs,
-                                    appVersion = "2.40.159"
+                                    appVersion = BuildInfo.Version
                                 });
                                 _peer.RequestKeyframe();
                             }
@@ -126,7 +126,7 @@ namespace NortaRel.Views
                                         type = "video_startup_recovery",
                                         reason = "viewer_startup_no_rtp_circuit_open",
                                         elapsedMs = startupTiming.AttemptElapsedMs,
-                                        appVersion = "2.40.159"
+                                        appVersion = BuildInfo.Version
                                     });
                                     _peer.RequestKeyframe();
                                 }
@@ -633,7 +633,7 @@ namespace NortaRel.Views
                 reason,
                 stalled_ms = stalledMs,
                 rtcpAttempts,
-                appVersion = "2.40.159"
+                appVersion = BuildInfo.Version
             });
         }
 

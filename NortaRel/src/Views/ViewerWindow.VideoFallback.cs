@@ -196,7 +196,7 @@ namespace NortaRel.Views
                 Role: "viewer",
                 SessionId: $"{_peer.TelemetrySessionId}-e{_peer.CurrentSessionEpoch}",
                 Event: eventName,
-                AppVersion: "2.40.159",
+                AppVersion: BuildInfo.Version,
                 ElapsedMs: timing.AttemptElapsedMs,
                 SafeMode: SessionSafeVideoModeActive,
                 AsyncCapture: false,
@@ -345,7 +345,7 @@ namespace NortaRel.Views
                 mask = (int)components,
                 profile = SessionVideoFallbackProfile.Describe(components),
                 source = "viewer_window",
-                version = "2.40.159"
+                version = BuildInfo.Version
             });
 
             // Give the new path a fresh independent decode base, but avoid a DispatcherTimer.
@@ -457,7 +457,7 @@ namespace NortaRel.Views
             {
                 type = "video_producer_recovery",
                 reason,
-                version = "2.40.159"
+                version = BuildInfo.Version
             });
             _peer.RequestKeyframe();
         }
@@ -572,7 +572,7 @@ namespace NortaRel.Views
                 mask = previous,
                 profile = SessionVideoFallbackProfile.Describe(restored),
                 source = "viewer_window",
-                version = "2.40.159"
+                version = BuildInfo.Version
             });
             _peer.RequestKeyframe();
             var profile = SessionVideoFallbackProfile.Describe(restored);

@@ -173,7 +173,7 @@ public partial class ViewerWindow : Window
                     reason = Volatile.Read(ref _sessionVideoFallbackReason),
                     mask = (int)fallbackMask,
                     capabilities = SessionVideoFallbackProfile.Describe(fallbackMask),
-                    version = "2.40.159",
+                    version = BuildInfo.Version,
                     requested_by = "viewer_window"
                 }).ConfigureAwait(false);
             }
