@@ -707,8 +707,8 @@ public partial class ViewerWindow
         // of its position are not forwarded. The local pointer position and drag preview are still
         // updated.
         bool isDoubleClick = Environment.TickCount64 - _doubleClickAnchorTick <= 450L &&
-                              Math.Abs(x - _doubleClickAnchorX) <= MaximumPendingDecodeFrames &&
-                              Math.Abs(y - _doubleClickAnchorY) <= MaximumPendingDecodeFrames;
+                              Math.Abs(x - _doubleClickAnchorX) <= 12 &&
+                              Math.Abs(y - _doubleClickAnchorY) <= 12;
         if (AnyRemoteMouseButtonPressed(e.MouseDevice) || !isDoubleClick)
             _inputSender.SendMove(x, y, _remoteW, _remoteH);
         UpdateWindowDragPreview(x, y);
