@@ -304,8 +304,8 @@ namespace NortaRel.Views
                 // more points at the decode side. The tick below records how long that evidence
                 // has held without a break.
                 bool suppressionCandidate = inboundVideoAgeMs >= 0
-                    && inboundVideoAgeMs <= 1200
-                    && decodedAgeMs >= 2500;
+                    && inboundVideoAgeMs <= SessionTuning.ActiveRtpFreshnessMs
+                    && decodedAgeMs >= SessionTuning.ActiveRtpDecodeStallThresholdMs;
                 long activeRtpStallEvidenceAgeMs = long.MaxValue;
                 if (suppressionCandidate)
                 {
@@ -361,7 +361,7 @@ namespace NortaRel.Views
                     // Backoff resets only when control is fresh (8000 ms or less) and no input
                     // waits on a frame. Otherwise the PLI cooldown keeps growing.
                     if (controlAgeMs >= 0
-                        && controlAgeMs <= 8000
+                        && controlAgeMs <= VideoStallDecisionPolicy.ControlFreshMs
                         && expectedInputWaitMs < 0)
                     {
                         lock (_stallPliLock)
@@ -437,10 +437,10 @@ namespace NortaRel.Views
                         // These use the same limits as elsewhere in this method: 1200 ms for
                         // inbound video and 8000 ms for control.
                         bool transportAlive = inboundVideoAgeMs >= 0
-                            && inboundVideoAgeMs <= 1200;
+                            && inboundVideoAgeMs <= SessionTuning.ActiveRtpFreshnessMs;
                         bool controlHealthy = liveness.ControlChannelOpen
                             && controlAgeMs >= 0
-                            && controlAgeMs <= 8000;
+                            && controlAgeMs <= VideoStallDecisionPolicy.ControlFreshMs;
                         var fallbackComponents = SessionVideoFallbackProfile.ForRuntimeStall(
                             transportAlive,
                             controlHealthy);
