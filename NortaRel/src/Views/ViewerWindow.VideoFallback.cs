@@ -478,8 +478,8 @@ namespace NortaRel.Views
             var decodeAgeMs = lastDecodedTick > 0 ? Math.Max(0, now - lastDecodedTick) : -1;
             // Both render and decode must be within 6000 ms. An age of -1, meaning no frame yet,
             // is never healthy.
-            var cadenceHealthy = renderAgeMs >= 0 && renderAgeMs <= 6000 &&
-                                 decodeAgeMs >= 0 && decodeAgeMs <= 6000;
+            var cadenceHealthy = renderAgeMs >= 0 && renderAgeMs <= SessionVideoFallbackRestorePolicy.MaxRenderAgeMs &&
+                                 decodeAgeMs >= 0 && decodeAgeMs <= SessionVideoFallbackRestorePolicy.MaxDecodedAgeMs;
             var rendered = Interlocked.Read(ref _renderedFramesTotal);
             var decoded = Interlocked.Read(ref _streamDecodedFrames);
             var errorSnapshot = Interlocked.Read(ref _decodeFailuresTotal) +
@@ -531,7 +531,7 @@ namespace NortaRel.Views
             // A restore within 30000 ms of the window start uses the one fast probe. For example,
             // since = 10000 and now = 25000 gives 15000 ms, which is a fast probe. Nothing shown
             // here clears _fallbackFastProbeUsed, even on restore.
-            var fastProbe = now - since < 30000;
+            var fastProbe = now - since < SessionVideoFallbackRestorePolicy.HealthyDurationMs;
             if (fastProbe)
                 Volatile.Write(ref _fallbackFastProbeUsed, 1);
             RestoreSessionVideoFallback(fastProbe ? "healthy_frames_fast_probe" : "healthy_frames");
