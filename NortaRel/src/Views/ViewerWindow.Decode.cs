@@ -265,7 +265,7 @@ namespace NortaRel.Views
             var now = Environment.TickCount64;
             Volatile.Write(ref _lastDecodedRtpTimestamp, rtpTimestamp);
             // A gap of 8,000 ms or more since the previous decode counts as coming out of a stall.
-            var longGap = now - Volatile.Read(ref _lastDecodedTick) >= 8000;
+            var longGap = now - Volatile.Read(ref _lastDecodedTick) >= SessionTuning.StallThresholdMs;
             Volatile.Write(ref _lastDecodedTick, now);
             Interlocked.Exchange(ref _streamReceivedAtLastDecode, streamFrame);
             Interlocked.Exchange(ref _stallRtcpKeyframeAttempts, 0);
