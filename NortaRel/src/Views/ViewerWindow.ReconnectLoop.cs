@@ -35,7 +35,7 @@ public partial class ViewerWindow : Window
                     string msg = ((attemptIndex < delaysMs.Length) ? $"{attemptIndex + 1}/{delaysMs.Length}" : $"continua #{attemptIndex + 1}");
                     // Attempts with attemptIndex 0 to 3 are marked rapid. This flag also feeds the
                     // learned data channel timeout.
-                    bool fastMapping = attemptIndex < 4;
+                    bool fastMapping = attemptIndex < SessionTuning.RapidReconnectAttempts;
                     Log(fastMapping ? ("Reconexão P2P rápida " + msg + " (novo mapeamento UDP)...") : ("Reconexão tentativa " + msg + "..."));
                     Viewer._qualityTelemetry.Event("reconnect_attempt_scheduled", $"attempt={attemptIndex + 1} rapid={(fastMapping ? 1 : 0)} delay_ms={delayMs}");
                     Stopwatch delayWatch = Stopwatch.StartNew();
