@@ -50,8 +50,8 @@ public partial class ViewerWindow
         long visualWarningAgeMs = TelemetryHealthPolicy.AgeMs(now, Interlocked.Read(ref _lastVisualWarningTick));
         long visualFailureAgeMs = TelemetryHealthPolicy.AgeMs(now, Interlocked.Read(ref _lastVisualFailureTick));
         long visualRenderDropAgeMs = TelemetryHealthPolicy.AgeMs(now, Interlocked.Read(ref _lastVisualRenderDropTick));
-        bool visualWarningRecent = TelemetryHealthPolicy.IsRecent(now, Interlocked.Read(ref _lastVisualWarningTick), 15_000);
-        bool visualFailureRecent = TelemetryHealthPolicy.IsRecent(now, Interlocked.Read(ref _lastVisualFailureTick), 30_000);
+        bool visualWarningRecent = TelemetryHealthPolicy.IsRecent(now, Interlocked.Read(ref _lastVisualWarningTick), TelemetryHealthPolicy.VisualWarningActiveMs);
+        bool visualFailureRecent = TelemetryHealthPolicy.IsRecent(now, Interlocked.Read(ref _lastVisualFailureTick), TelemetryHealthPolicy.VisualFailureActiveMs);
         bool visualRenderDropRecent = TelemetryHealthPolicy.IsRecent(now, Interlocked.Read(ref _lastVisualRenderDropTick), 15_000);
         bool rtpAnomalyRecent = TelemetryHealthPolicy.IsRecent(now, _peer.LastRxMarkerAnomalyTick, 30_000);
         bool rtpAbandonRecent = TelemetryHealthPolicy.IsRecent(now, _peer.LastRxAbandonedFrameTick, 30_000);
