@@ -59,7 +59,7 @@ internal sealed partial class HostSession : IDisposable
                     type = "protocol_error",
                     code = "video_contract_mismatch",
                     field = streamMismatch,
-                    expective = "2.40.159"
+                    expective = BuildInfo.Version
                 });
             }
 
