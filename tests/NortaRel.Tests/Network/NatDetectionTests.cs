@@ -56,7 +56,7 @@ public class NatDetectionTests
     }
 
     [Fact]
-    public async Task UnnattedHostReachedFromTheServersOtherAddressIsOpenInternet()
+    public async Task HostWithoutNatReachedFromTheServersOtherAddressIsOpenInternet()
     {
         using var server = new StunResponder(mapped: null, advertiseOther: true, answerChangeBoth: true, answerChangePort: true);
         var result = await NatTypeDetector.DetectAsync([server.Endpoint], TimeoutMs, CancellationToken.None);
