@@ -191,7 +191,7 @@ namespace NortaRel.Services
                     trace.Event("datachannel_wait_end", $"result=post_ice_handshake_stalled since_ice_ms={sinceIceMs} total_ms={trace.ElapsedMilliseconds}");
                     return false;
                 }
-                // If the poll or heartbeat slot wins without matching anything above, the loop
+                // If the poll or ICE-terminal wait wins without matching anything above, the loop
                 // goes round again.
                 if (completed == hardDeadlineTask)
                 {
