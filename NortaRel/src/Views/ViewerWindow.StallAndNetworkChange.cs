@@ -815,12 +815,6 @@ namespace NortaRel.Views
                     changeTick,
                     () => _peer.IsEstablished && Volatile.Read(ref _disconnectHandled) == 0);
 
-                if (!_peer.IsEstablished || Volatile.Read(ref _disconnectHandled) != 0)
-                {
-                    Interlocked.Exchange(ref _netProbationRunning, 0);
-                    return;
-                }
-
                 // Keep one continuous bounded probation until the application-level
                 // health signals prove the new route. Restarting this loop after every
                 // failed route probe was the source of the endless alternating
@@ -830,6 +824,10 @@ namespace NortaRel.Views
                 const int maxProbeIterations = 10;
                 try
                 {
+                // A session gone before probation starts returns here; the finally below still
+                // clears the single-loop flag.
+                if (!_peer.IsEstablished || Volatile.Read(ref _disconnectHandled) != 0)
+                    return;
                 while (_peer.IsEstablished
                     && Volatile.Read(ref _disconnectHandled) == 0
                     && probe++ < maxProbeIterations)
